@@ -1,0 +1,85 @@
+using System;
+
+namespace MelvoDex.Weapons;
+
+internal enum EnemyHitCosmeticReason
+{
+    None,
+    NoHittable,
+    GroundedOnly,
+    NoMainScript,
+}
+
+internal struct HitConfirmContext
+{
+    public bool IsServer;
+    public ulong LocalClientId;
+    public bool AttackerKnown;
+    public bool AttackerControlled;
+    public bool AttackerDead;
+    public bool AttackerIsLocalPlayer;
+    public ulong AttackerClientId;
+    public bool AttackerConnected;
+    public int Force;
+    public bool LocalPulsedByVanillaHook;
+}
+
+internal struct HitConfirmDecision
+{
+    public HitConfirmRoute Route;
+    public ulong TargetClientId;
+}
+
+/// <summary>
+/// Starts at 1, so a zeroed kind matches no member.
+/// </summary>
+internal enum HitConfirmKind : byte
+{
+    Melee = 1,
+    Chainsaw,
+    Fire,
+    Gun,
+}
+
+/// <summary>
+/// Skip is zero, the route of a default decision.
+/// </summary>
+internal enum HitConfirmRoute : byte
+{
+    Skip,
+    PulseLocal,
+    SendToAttacker,
+}
+
+internal enum HostSlowVerdict
+{
+    Keep,
+    Send,
+    RemoveExpired,
+    RemoveDead,
+}
+
+internal enum ImpactMaterial
+{
+    Neutral,
+    Flesh,
+    Insect,
+    Metal,
+    Ethereal,
+    Inert,
+}
+
+/// <summary>
+/// One bit per trait; Hazard at 32 leaves 64 and 128 free in the byte.
+/// </summary>
+[Flags]
+internal enum MarkAnchorTraits : byte
+{
+    None = 0,
+    ImpactSurface = 1,
+    Rigidbody = 2,
+    Grabbable = 4,
+    Enemy = 8,
+    Player = 16,
+    Hazard = 32,
+}
