@@ -1,0 +1,268 @@
+// Stand-in for the Unity engine: GameObject (components, activation, tags, layers, scene, lookups).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public sealed partial class GameObject
+    {
+        internal readonly List<Component> _components = new List<Component>();
+        private bool _activeSelf = true;
+        private int _layer;
+        private string _tag = "Untagged";
+        internal int SceneHandle;
+
+        public GameObject() : this("New Game Object")
+        {
+        }
+
+        public GameObject(string name) : this(name, Type.EmptyTypes)
+        {
+        }
+
+        public GameObject(string name, params Type[] components)
+        {
+            _name = name;
+            SceneHandle = SceneManagement.SceneManager.ActiveHandle;
+            bool rect = components != null && components.Contains(typeof(RectTransform));
+            Attach(rect ? new RectTransform() : new Transform());
+            if (components == null) return;
+            foreach (Type type in components)
+            {
+                if (type == typeof(RectTransform) || type == typeof(Transform)) continue;
+                AddComponent(type);
+            }
+        }
+
+        private GameObject(GameObject source)
+        {
+            _name = source._name;
+            _activeSelf = source._activeSelf;
+            _layer = source._layer;
+            _tag = source._tag;
+            hideFlags = source.hideFlags;
+        }
+
+        public Transform transform => _components.Count > 0 ? (Transform)_components[0] : null;
+
+        public GameObject gameObject => this;
+
+        public bool activeSelf => _activeSelf;
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                if (_destroyed || !_activeSelf || SceneHandle == 0) return false;
+                Transform parent = transform?._parent;
+                return (object)parent == null || parent._gameObject.activeInHierarchy;
+            }
+        }
+
+        public int layer
+        {
+            get => _layer;
+            set => _layer = value;
+        }
+
+        public string tag
+        {
+            get => _tag;
+            set => _tag = value;
+        }
+
+        public SceneManagement.Scene scene => new SceneManagement.Scene(SceneHandle);
+
+        public bool CompareTag(string tag) => _tag == tag;
+
+        internal void Attach(Component component)
+        {
+            component._gameObject = this;
+            _components.Add(component);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            var component = (Component)Activator.CreateInstance(componentType, true);
+            Attach(component);
+            if (component is MonoBehaviour mb) EngineHost.RegisterBehaviour(mb);
+            if (activeInHierarchy && component is Behaviour behaviour) behaviour.Activate();
+            return component;
+        }
+
+        public T GetComponent<T>()
+        {
+            foreach (Component c in _components)
+            {
+                if (c is T match && !c._destroyed) return match;
+            }
+            return default;
+        }
+
+        public Component GetComponent(Type type)
+        {
+            foreach (Component c in _components)
+            {
+                if (type.IsInstanceOfType(c) && !c._destroyed) return c;
+            }
+            return null;
+        }
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
+        public T[] GetComponents<T>() => _components.Where(c => !c._destroyed).OfType<T>().ToArray();
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            foreach (T found in EnumerateInChildren<T>(includeInactive)) return found;
+            return default;
+        }
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => EnumerateInChildren<T>(includeInactive).ToArray();
+
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            result.AddRange(EnumerateInChildren<T>(includeInactive));
+        }
+
+        private IEnumerable<T> EnumerateInChildren<T>(bool includeInactive)
+        {
+            if (!includeInactive && !activeInHierarchy) yield break;
+            foreach (T c in GetComponents<T>()) yield return c;
+            foreach (Transform child in transform._children.ToArray())
+            {
+                foreach (T c in child._gameObject.EnumerateInChildren<T>(includeInactive)) yield return c;
+            }
+        }
+
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = transform; (object)t != null; t = t._parent)
+            {
+                GameObject go = t._gameObject;
+                if (!includeInactive && !go.activeInHierarchy) continue;
+                T found = go.GetComponent<T>();
+                if (found != null) return found;
+            }
+            return default;
+        }
+
+        public void SetActive(bool value)
+        {
+            if (_activeSelf == value) return;
+            bool was = activeInHierarchy;
+            _activeSelf = value;
+            if (activeInHierarchy != was) RunActivation(!was);
+        }
+
+        // Runs Awake/OnEnable (or OnDisable) through this object and its active children.
+        internal void RunActivation(bool active)
+        {
+            foreach (Component c in _components.ToArray())
+            {
+                if (c._destroyed) continue;
+                if (c is Behaviour b)
+                {
+                    if (active) b.Activate();
+                    else b.Deactivate(true);
+                }
+            }
+            foreach (Transform child in transform._children.ToArray())
+            {
+                if (child._gameObject._activeSelf && !child._gameObject._destroyed) child._gameObject.RunActivation(active);
+            }
+        }
+
+        internal void SetSceneRecursive(int handle)
+        {
+            SceneHandle = handle;
+            foreach (Transform child in transform._children) child._gameObject.SetSceneRecursive(handle);
+        }
+
+        internal GameObject CloneHierarchy(Dictionary<Object, Object> map)
+        {
+            var clone = new GameObject(this);
+            map[this] = clone;
+            foreach (Component c in _components)
+            {
+                if (c._destroyed) continue;
+                var copy = (Component)c.ShallowCopy();
+                copy.ResetForClone();
+                clone.Attach(copy);
+                map[c] = copy;
+                if (copy is MonoBehaviour mb) EngineHost.RegisterBehaviour(mb);
+            }
+            foreach (Transform child in transform._children)
+            {
+                if (child._gameObject._destroyed) continue;
+                GameObject childClone = child._gameObject.CloneHierarchy(map);
+                childClone.transform._parent = clone.transform;
+                clone.transform._children.Add(childClone.transform);
+            }
+            return clone;
+        }
+
+        internal override void DestroyNow()
+        {
+            if (_destroyed) return;
+            if (activeInHierarchy) RunActivation(false);
+            DestroyTree();
+            Transform t = transform;
+            if ((object)t._parent != null) t._parent._children.Remove(t);
+            t._parent = null;
+        }
+
+        private void DestroyTree()
+        {
+            foreach (Component c in _components.ToArray())
+            {
+                if (c is MonoBehaviour mb) mb.RunDestroy();
+            }
+            foreach (Transform child in transform._children.ToArray())
+            {
+                child._gameObject.DestroyTree();
+            }
+            foreach (Component c in _components) c.MarkDestroyed();
+            MarkDestroyed();
+        }
+
+        public static GameObject Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (name.Contains('/'))
+            {
+                string trimmed = name.TrimStart('/');
+                int slash = trimmed.IndexOf('/');
+                string rootName = slash < 0 ? trimmed : trimmed.Substring(0, slash);
+                foreach (GameObject root in SceneObjects().Where(g => (object)g.transform._parent == null && g._name == rootName))
+                {
+                    Transform found = slash < 0 ? root.transform : root.transform.Find(trimmed.Substring(slash + 1));
+                    if (found != null && found._gameObject.activeInHierarchy) return found._gameObject;
+                }
+                return null;
+            }
+            return SceneObjects().FirstOrDefault(g => g._name == name && g.activeInHierarchy);
+        }
+
+        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
+
+        public static GameObject[] FindGameObjectsWithTag(string tag) =>
+            SceneObjects().Where(g => g._tag == tag && g.activeInHierarchy).ToArray();
+
+        private static IEnumerable<GameObject> SceneObjects() => LiveObjects().OfType<GameObject>().Where(g => g.SceneHandle != 0);
+    }
+}

@@ -1,0 +1,47 @@
+// Stand-in for the Unity engine: scenes (one active scene plus the DontDestroyOnLoad scene).
+using System;
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene : IEquatable<Scene>
+    {
+        private readonly int _handle;
+
+        internal Scene(int handle)
+        {
+            _handle = handle;
+        }
+
+        public int handle => _handle;
+
+        public string name => _handle == SceneManager.ActiveHandle ? SceneManager.ActiveSceneName
+            : _handle == SceneManager.DontDestroyOnLoadHandle ? "DontDestroyOnLoad" : null;
+
+        public bool isLoaded => _handle != 0;
+
+        public bool IsValid() => _handle != 0;
+
+        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
+        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
+
+        public bool Equals(Scene other) => _handle == other._handle;
+        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override int GetHashCode() => _handle;
+    }
+
+    public static class SceneManager
+    {
+        internal const int ActiveHandle = 1;
+        internal const int DontDestroyOnLoadHandle = 2;
+        internal static string ActiveSceneName = "SampleSceneRelay";
+
+        public static Scene GetActiveScene() => new Scene(ActiveHandle);
+
+        public static void MoveGameObjectToScene(GameObject go, Scene scene)
+        {
+            if (!go || !scene.IsValid()) throw new ArgumentException("A valid GameObject and a valid, loaded scene are required.");
+            if ((object)go.transform._parent != null) throw new ArgumentException("Only root GameObjects can be moved to a scene.");
+            go.SetSceneRecursive(scene.handle);
+        }
+    }
+}
