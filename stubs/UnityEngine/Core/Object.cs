@@ -48,7 +48,7 @@ namespace UnityEngine
             Register();
         }
 
-        private void Register()
+        internal void Register()
         {
             _instanceId = ++s_nextInstanceId;
             _destroyed = false;
