@@ -188,9 +188,10 @@ namespace MelvoDex.Weapons
             reason == ChainsawCancelReason.RoundReset || reason == ChainsawCancelReason.ShipLeave ||
             reason == ChainsawCancelReason.Despawn || reason == ChainsawCancelReason.Disconnect;
 
-        // A pocket or unequip keeps a half-done pull count; a drop, death or invalid holder loses it.
+        // A drop or death loses a half-done pull count; a pocket, unequip or otherwise invalid holder
+        // (a pocketed saw reads as one) keeps it.
         private static bool LosesPullCount(ChainsawCancelReason reason) =>
-            reason != ChainsawCancelReason.Pocket && reason != ChainsawCancelReason.Unequip;
+            reason == ChainsawCancelReason.Drop || reason == ChainsawCancelReason.Death;
 
         internal static bool ClearsStart(in ChainsawState s, ChainsawCancelReason reason) =>
             LosesStart(reason) || (LosesPullCount(reason) && !IsStarted(in s));
