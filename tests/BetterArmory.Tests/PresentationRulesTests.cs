@@ -1,0 +1,72 @@
+using MelvoDex;
+using MelvoDex.Weapons;
+using Xunit;
+
+namespace BetterArmory.Tests
+{
+    public class PresentationRulesTests
+    {
+        [Fact]
+        public void StackedDecalsFanOutWithinTheirCapAndWrap()
+        {
+            Assert.Equal(BulletHoleDecalModel.StackedMinOffset, BulletHoleDecalModel.OffsetForStackSlot(0));
+            Assert.Equal(BulletHoleDecalModel.StackedMinOffset, BulletHoleDecalModel.OffsetForStackSlot(BulletHoleDecalModel.StackedSlotCount));
+            Assert.Equal(BulletHoleDecalModel.StackedMaxOffset, BulletHoleDecalModel.OffsetForStackSlot(-1), 5);
+            Assert.True(BulletHoleDecalModel.OffsetForStackSlot(18) <= BulletHoleDecalModel.StackedMaxOffset);
+        }
+
+        [Fact]
+        public void DecalFadesOverItsLastWindowAndGoesWithItsSurface()
+        {
+            Assert.Equal(1f, BulletHoleDecalModel.OpacityForRemaining(5f, 2f));
+            Assert.Equal(0.25f, BulletHoleDecalModel.OpacityForRemaining(0.5f, 2f));
+            Assert.Equal(0f, BulletHoleDecalModel.OpacityForRemaining(0f, 0f));
+            Assert.Equal(1f, BulletHoleDecalModel.OpacityForRemaining(0.1f, 0f));
+            Assert.True(BulletHoleDecalModel.OutlivedSurface(true, false, true, true));
+            Assert.True(BulletHoleDecalModel.OutlivedSurface(false, true, true, false));
+            Assert.False(BulletHoleDecalModel.OutlivedSurface(false, false, false, true));
+        }
+
+        [Fact]
+        public void ThrowableWidgetFadesInAndOutAndHidesAtOnceOutsideGameplay()
+        {
+            var fade = new ThrowableWidgetFade();
+            for (int i = 0; i < 10; i++) fade.Step(true, true, 0.035f);
+            Assert.Equal(1f, fade.Alpha);
+            fade.Step(false, true, 0.035f);
+            Assert.True(fade.Visible && fade.Alpha < 1f);
+            fade.Step(true, false, 0.035f);
+            Assert.False(fade.Visible);
+        }
+
+        [Fact]
+        public void FlameStreamRampsUpAndReleasesForAtLeastTheParticleLifetime()
+        {
+            var envelope = new FlamethrowerStreamEnvelope();
+            Assert.False(envelope.Release(1f, 0.4f));
+            envelope.Start();
+            envelope.Tick(0.125f, 0.25f);
+            Assert.Equal(0.5f, envelope.Intensity, 4);
+            Assert.True(envelope.Release(1f, 0.4f));
+            envelope.Tick(0.7f, 0.25f);
+            Assert.True(envelope.Active);
+            Assert.False(envelope.ShouldEmit);
+            envelope.Tick(0.3f, 0.25f);
+            Assert.False(envelope.Active);
+            Assert.Equal(0f, envelope.Intensity);
+        }
+
+        [Fact]
+        public void MessageHandlersRegisterOncePerMessagingInstance()
+        {
+            var latch = new NamedMessageLatch();
+            var first = new object();
+            Assert.False(latch.TryArm(first, true));
+            Assert.True(latch.TryArm(first, false));
+            Assert.False(latch.TryArm(first, false));
+            Assert.True(latch.TryArm(new object(), false));
+            latch.Disarm();
+            Assert.True(latch.TryArm(first, false));
+        }
+    }
+}
