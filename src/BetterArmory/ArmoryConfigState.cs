@@ -17,7 +17,7 @@ namespace BetterArmory
     /// </summary>
     internal sealed class ArmoryConfigState
     {
-        internal const string FileName = "BetterArmory.state.txt";
+        internal const string StateFileName = "BetterArmory.state.txt";
 
         private const string Header =
             "# Better Armory bookkeeping: records which one-time setting updates have already run on\r\n"

@@ -22,7 +22,7 @@ namespace BetterArmory
             ArmorySaveMode mode = ArmorySaveBridge.Mode;
             // Only a host, or a client in Standalone mode, registers anything. Other clients
             // listen on neither channel.
-            if (mode == ArmorySaveMode.None) return;
+            if (mode == ArmorySaveMode.NotSettled) return;
 
             NetworkManager manager = NetworkManager.Singleton;
             var messaging = manager != null ? manager.CustomMessagingManager : null;

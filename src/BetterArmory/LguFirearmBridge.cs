@@ -98,7 +98,7 @@ namespace BetterArmory
             {
                 // Silver Bullets only adds a flag. Damage and range are left to the other
                 // upgrades.
-                modifiers.Flags |= MelvoDex.Weapons.LguShotModifierFlags.ExplosiveFlavor;
+                modifiers.Flags |= MelvoDex.Weapons.LguShotModifiers.SilverBulletsFlag;
             }
 
             return modifiers;

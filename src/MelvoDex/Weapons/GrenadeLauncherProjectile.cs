@@ -207,23 +207,4 @@ namespace MelvoDex.Weapons
             if (renderer != null && material != null) renderer.sharedMaterial = material;
         }
     }
-
-    /// <summary>
-    /// Records which messaging object a handler was registered on, compared by reference. TryArm
-    /// succeeds only for a new non-null object while no shutdown is in progress. Disarm lets the
-    /// next object register again.
-    /// </summary>
-    internal sealed class NamedMessageLatch
-    {
-        private object _registeredOn;
-
-        internal bool IsArmed => _registeredOn != null;
-        internal bool TryArm(object messaging, bool shutdownInProgress)
-        {
-            if (messaging == null || shutdownInProgress || _registeredOn == messaging) return false;
-            _registeredOn = messaging;
-            return true;
-        }
-        internal void Disarm() { _registeredOn = null; }
-    }
 }
