@@ -270,8 +270,8 @@ internal static class ExtinguisherSlow
                         HostTable.MarkSent(id, owner);
                         break;
 
-                    case HostSlowVerdict.EndedGone:
-                    case HostSlowVerdict.EndedExpired:
+                    case HostSlowVerdict.RemoveDead:
+                    case HostSlowVerdict.RemoveExpired:
                         HostTable.Remove(id);
                         break;
                 }

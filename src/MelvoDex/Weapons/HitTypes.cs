@@ -10,26 +10,6 @@ internal enum EnemyHitCosmeticReason
     NoMainScript,
 }
 
-internal struct HitConfirmContext
-{
-    public bool IsServer;
-    public ulong LocalClientId;
-    public bool AttackerKnown;
-    public bool AttackerControlled;
-    public bool AttackerDead;
-    public bool AttackerIsLocalPlayer;
-    public ulong AttackerClientId;
-    public bool AttackerConnected;
-    public int Force;
-    public bool LocalPulsedByVanillaHook;
-}
-
-internal struct HitConfirmDecision
-{
-    public HitConfirmRoute Route;
-    public ulong TargetClientId;
-}
-
 /// <summary>
 /// Starts at 1, so a zeroed kind matches no member.
 /// </summary>

@@ -2,22 +2,6 @@ using System;
 
 namespace MelvoDex.Weapons
 {
-    /// <summary>What the save shim should do with a loaded save.</summary>
-    internal enum LegacyScrapSaveDecision
-    {
-        None,
-        Mismatch,
-        Shim
-    }
-
-    /// <summary>How the catalogue classifies one saved entry.</summary>
-    internal enum LegacyScrapSaveEntry
-    {
-        Aborts,
-        Scrap,
-        LegacyWeapon
-    }
-
     /// <summary>
     /// Pure decision behind the save compatibility shim for weapons that older versions saved as
     /// scrap. Pure shapes and numbers only: a test can build any save and ask what the shim would do.
