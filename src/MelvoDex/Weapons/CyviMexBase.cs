@@ -832,7 +832,7 @@ namespace MelvoDex.Weapons
                 forward.x, forward.y, forward.z,
                 camera != null ? Vector3.Distance(origin, camera.transform.position) : float.PositiveInfinity,
                 now - _lastRocketLaunchAt);
-            if (verdict != RocketLaunchVerdict.Accepted)
+            if (verdict != RocketLaunchVerdict.Accept)
             {
                 // The throttle is static, so rejections from every launcher share one log line
                 // every 2 seconds.

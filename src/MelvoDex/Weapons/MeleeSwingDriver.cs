@@ -948,7 +948,7 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
             MeleeClipRef r = refs[i];
             switch (r.Source)
             {
-                case MeleeClipSource.Family:
+                case MeleeClipSource.Impact:
                     clips[i] = WeaponImpactAudioRuntimeAssets.ClipFor(r.Family, r.Variant);
                     break;
                 case MeleeClipSource.VanillaKnifeSwing:

@@ -34,13 +34,6 @@ internal struct MeleeCandidate
     public bool IsHolder;
 }
 
-internal enum MeleeClipSource : byte
-{
-    ImpactBundle,
-    VanillaKnifeHit,
-    VanillaKnifeSwing,
-}
-
 /// <summary>
 /// None is zero, the kind of a default MeleeCandidate.
 /// </summary>
