@@ -70,12 +70,12 @@ internal static class ChainsawAudioRules
 		switch (next)
 		{
 			case ChainsawEngineSound.Idle:
-				return previous == ChainsawEngineSound.None
+				return previous == ChainsawEngineSound.Off
 					? ChainsawEngineCue.Start
 					: ChainsawEngineCue.RevDown;
 
 			case ChainsawEngineSound.Running:
-				return previous == ChainsawEngineSound.None
+				return previous == ChainsawEngineSound.Off
 					? ChainsawEngineCue.StartRevving
 					: ChainsawEngineCue.RevUp;
 

@@ -44,7 +44,7 @@ internal static class ChainsawContactAudioRules
 			switch (af)
 			{
 				case WeaponImpactSoundFamily.Metal:
-				case WeaponImpactSoundFamily.Shield:
+				case WeaponImpactSoundFamily.Tinplate:
 					return ChainsawContactMaterial.Metal;
 				case WeaponImpactSoundFamily.Wood:
 					return ChainsawContactMaterial.Wood;

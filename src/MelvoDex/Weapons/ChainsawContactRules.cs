@@ -871,7 +871,7 @@ namespace MelvoDex.Weapons
         {
             // Wall releases match on kind alone; other kinds must also match the target id.
             return releaseKind == openKind &&
-                (releaseKind == ChainsawContactKind.Wall || releaseTargetId == openTargetId);
+                (releaseKind == ChainsawContactKind.World || releaseTargetId == openTargetId);
         }
 
         /// <summary>Nonzero key per (weapon, enemy) so one stream's create/update/end never cross another pairing.</summary>

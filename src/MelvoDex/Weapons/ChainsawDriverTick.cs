@@ -132,7 +132,7 @@ internal sealed partial class ChainsawDriver
             _barPoseEye.x, _barPoseEye.y, _barPoseEye.z, _barPoseForward.x, _barPoseForward.y, _barPoseForward.z,
             hostEye.x, hostEye.y, hostEye.z, hostForward.x, hostForward.y, hostForward.z,
             _barPoseBase.x, _barPoseBase.y, _barPoseBase.z);
-        if (verdict != ChainsawBarPoseEyeVerdict.Applied && verdict != ChainsawBarPoseEyeVerdict.BarRefused && verdict != ChainsawBarPoseEyeVerdict.NoHostEye)
+        if (verdict != ChainsawBarPoseEyeVerdict.Accepted && verdict != ChainsawBarPoseEyeVerdict.BarRefused && verdict != ChainsawBarPoseEyeVerdict.NoHostEye)
             NoteBarPoseEyeRejection(holder, verdict, now, hostEye, hostForward);
         return verdict;
     }

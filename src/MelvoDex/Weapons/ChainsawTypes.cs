@@ -164,6 +164,7 @@ internal enum ChainsawContactVfxLifecycle : byte
     RoundReset,
     Despawned,
     Destroyed,
+    Scrapped,
 }
 
 internal enum ChainsawContactVfxStop : byte
@@ -272,6 +273,8 @@ internal enum ChainsawHudState : byte
     Empty,
     Pulling,
     Starting,
+    Locked,
+    Venting,
 }
 
 internal struct ChainsawPresentationFrame

@@ -469,7 +469,7 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
 
         var verdict = ExtinguisherRules.EvaluateUse(
             matches, valid, aimValid, spraying, weapon.Magazine, now, _lastUseMessageTime);
-        if (verdict != ExtinguisherUseVerdict.Run)
+        if (verdict != ExtinguisherUseVerdict.Accepted)
         {
             LogRefusal(verdict, senderClientId, spraying);
             return;

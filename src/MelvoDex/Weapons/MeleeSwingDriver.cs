@@ -260,7 +260,7 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
         // This is the swing boundary; the hit time is derived from the profile after acceptance.
         float now = Time.time;
         MeleeSwingVerdict verdict = MeleeSwingRules.EvaluateRequest(_server, profile, now, senderMatches, holderValid, aimValid);
-        if (verdict != MeleeSwingVerdict.Accept)
+        if (verdict != MeleeSwingVerdict.Accepted)
         {
             LogRefusal(verdict, senderClientId, serial);
             return;
