@@ -118,9 +118,9 @@ namespace MelvoDex.Weapons
         private static bool TryBeginRequest(ulong pickupId)
         {
             ulong? abandonedPickupId;
-            // Any outcome other than Sent means the slot is busy with another request and this one
+            // Any outcome other than Started means the slot is busy with another request and this one
             // is dropped. An abandoned id is an earlier request the gate gave up waiting for.
-            if (Gate.TryBegin(pickupId, UnityEngine.Time.unscaledTime, out abandonedPickupId) != AmmoCollectRequestGate.Outcome.Sent)
+            if (Gate.TryBegin(pickupId, UnityEngine.Time.unscaledTime, out abandonedPickupId) != AmmoCollectBegin.Started)
             {
                 return false;
             }

@@ -27,7 +27,7 @@ namespace MelvoDex.Weapons
             bool enabled = tuning == null || tuning.BlindEnabled;
             bool victimIsHolder = holder != null && victim == holder;
             if (ExtinguisherRules.EvaluateBlindTarget(enabled, victimIsHolder,
-                victim.isPlayerControlled, victim.isPlayerDead) != BlindDecision.Mark) return;
+                victim.isPlayerControlled, victim.isPlayerDead) != BlindTargetVerdict.Accept) return;
 
             float seconds = ExtinguisherRules.ClampBlindSeconds(tuning != null ? tuning.BlindSeconds : float.NaN);
             ulong victimId = victim.actualClientId;

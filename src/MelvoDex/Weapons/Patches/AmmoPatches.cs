@@ -102,7 +102,7 @@ namespace MelvoDex.Weapons.Patches
             }
 
             // Every route other than a modded box runs vanilla's grab.
-            if (route != AmmoPickupRoute.ModdedBox) return true;
+            if (route != AmmoPickupRoute.ArmoryPickup) return true;
 
             // A box whose consumption has started is not grabbed.
             return !pickup.ConsumptionStarted;
@@ -160,7 +160,7 @@ namespace MelvoDex.Weapons.Patches
                 GrabbableObject held = __instance.isHoldingObject ? __instance.currentlyHeldObjectServer : null;
                 AmmoGroundClick click = AmmoPickupCollectModel.GroundClick(box, interaction,
                     box ? AmmoReserve.RoomFor(pickup.Config.AmmoType) : 0, WeaponHolderReconciliation.IsArmoryWeapon(held));
-                if (click == AmmoGroundClick.Fallthrough) return true;
+                if (click == AmmoGroundClick.PassOn) return true;
 
                 // Build mode is cancelled for both a load and a swallowed click.
                 ShipBuildModeManager build = ShipBuildModeManager.Instance;

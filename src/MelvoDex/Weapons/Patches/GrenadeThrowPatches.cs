@@ -630,7 +630,7 @@ internal static class GrenadeThrowPatches
         PlayerControllerB player, ThrowableThirdPersonPresentation? body)
     {
         // A live gesture releases itself; otherwise the vanilla upper-body throw takes over.
-        if (ThrowableBodyThrowRules.ReleasePath(body != null && body.IsLive) == BodyReleasePath.Gesture)
+        if (ThrowableBodyThrowRules.ReleasePath(body != null && body.IsLive) == ThrowableBodyRelease.Pack)
         {
             body!.Release();
             return body;
@@ -643,7 +643,7 @@ internal static class GrenadeThrowPatches
 
     private static float BodyThrowSeconds(ThrowableThirdPersonPresentation? body) =>
         ThrowableBodyThrowRules.RestoreSeconds(
-            body != null ? ThrowableBodyRelease.PlaybackFinished : ThrowableBodyRelease.Cancelled,
+            body != null ? ThrowableBodyRelease.Pack : ThrowableBodyRelease.Vanilla,
             1.16f);
 
     /// <summary>
