@@ -46,6 +46,11 @@ namespace UnityEngine
         internal List<KeyValuePair<int, object>> Properties = new List<KeyValuePair<int, object>>();
         internal List<string> Keywords = new List<string>();
 
+        // A blank material (an asset loaded from a placeholder bundle) uses the engine's default shader.
+        private Material() : this(Shader.Find("Standard"))
+        {
+        }
+
         public Material(Shader shader)
         {
             this.shader = shader;

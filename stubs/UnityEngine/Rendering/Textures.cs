@@ -22,7 +22,8 @@ namespace UnityEngine
         private Color[] _pixels;
         private bool _readable = true;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
+        // A blank texture (an asset loaded from a placeholder bundle) is one pixel.
+        private Texture2D() : this(1, 1, TextureFormat.RGBA32, false, false)
         {
         }
 
