@@ -7,7 +7,6 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class UnityWebRequest : IDisposable
@@ -40,7 +39,7 @@ namespace UnityEngine.Networking
                 result = Result.ConnectionError;
                 error = "Cannot read " + Uri + ": " + ex.Message;
             }
-            return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+            return new UnityWebRequestAsyncOperation { isDone = true };
         }
 
         public void Dispose()

@@ -174,32 +174,11 @@ namespace UnityEngine
                 colorMax = Color.white;
                 this.gradient = gradient;
             }
-
-            public Color color
-            {
-                get => colorMax;
-                set => colorMax = value;
-            }
-
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
         public struct Burst
         {
-            public float time;
             public MinMaxCurve count;
-            public int cycleCount;
-            public float repeatInterval;
-            public float probability;
-
-            public Burst(float time, MinMaxCurve count)
-            {
-                this.time = time;
-                this.count = count;
-                cycleCount = 1;
-                repeatInterval = 0.01f;
-                probability = 1f;
-            }
         }
 
         public struct MainModule

@@ -42,7 +42,6 @@ namespace UnityEngine
     public partial class Material : Object
     {
         private static readonly int ColorId = Shader.PropertyToID("_Color");
-        private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
         internal List<KeyValuePair<int, object>> Properties = new List<KeyValuePair<int, object>>();
         internal List<string> Keywords = new List<string>();
 
@@ -89,18 +88,11 @@ namespace UnityEngine
         public float GetFloat(int nameID) => PropertyList.TryGet(Properties, nameID, out object v) && v is float f ? f : 0f;
 
         public void SetInt(string name, int value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => PropertyList.Set(Properties, nameID, value);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => PropertyList.TryGet(Properties, nameID, out object v) ? v as Texture : null;
-
-        public Texture mainTexture
-        {
-            get => GetTexture(MainTexId);
-            set => SetTexture(MainTexId, value);
-        }
 
         public void EnableKeyword(string keyword)
         {
@@ -118,10 +110,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> Properties = new Dictionary<int, object>();
 
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Properties[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => Properties[nameID] = value;
-        public void Clear() => Properties.Clear();
     }
 }

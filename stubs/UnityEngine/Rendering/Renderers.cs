@@ -39,7 +39,7 @@ namespace UnityEngine
         }
 
         // Reading material gives this renderer its own copy of the shared material, once.
-        public Material[] materials
+        private Material[] materials
         {
             get
             {
@@ -55,7 +55,6 @@ namespace UnityEngine
                 }
                 return (Material[])_instanced.Clone();
             }
-            set => sharedMaterials = value;
         }
 
         public Material material
@@ -138,11 +137,9 @@ namespace UnityEngine
 
     public partial class TrailRenderer : Renderer
     {
-        public int positionCount { get; private set; }
-
+        // Nothing is simulated, so a trail has no points to clear.
         public void Clear()
         {
-            positionCount = 0;
         }
     }
 

@@ -35,11 +35,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             _pixels = new Color[width * height];
         }
-
-        public TextureFormat format { get; private set; }
 
         private void CheckReadable()
         {
@@ -240,10 +237,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        // The pivot argument is normalised (0..1 of the rect); the pivot property is in pixels, as on the engine.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             if (texture == null)
@@ -253,9 +246,7 @@ namespace UnityEngine
             return new Sprite
             {
                 texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit
+                rect = rect
             };
         }
     }
