@@ -14,7 +14,6 @@ namespace UnityEngine
 namespace UnityEngine.UI { internal static class NamespaceAnchor { } }
 namespace UnityEngine.AI { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Audio { internal static class NamespaceAnchor { } }
-namespace UnityEngine.Networking { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Rendering { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Rendering.HighDefinition { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Events { internal static class NamespaceAnchor { } }
