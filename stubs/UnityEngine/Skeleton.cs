@@ -16,7 +16,6 @@ namespace UnityEngine.AI { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Audio { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Rendering { internal static class NamespaceAnchor { } }
 namespace UnityEngine.Rendering.HighDefinition { internal static class NamespaceAnchor { } }
-namespace UnityEngine.Events { internal static class NamespaceAnchor { } }
 namespace UnityEngine.InputSystem { internal static class NamespaceAnchor { } }
 namespace UnityEngine.InputSystem.Utilities { internal static class NamespaceAnchor { } }
 namespace Unity.Collections { internal static class NamespaceAnchor { } }

@@ -33,19 +33,11 @@ namespace UnityEngine
             set => _extents = value;
         }
 
-        public Vector3 min
-        {
-            get => _center - _extents;
-            set => SetMinMax(value, max);
-        }
+        public Vector3 min => _center - _extents;
 
-        public Vector3 max
-        {
-            get => _center + _extents;
-            set => SetMinMax(min, value);
-        }
+        public Vector3 max => _center + _extents;
 
-        public void SetMinMax(Vector3 min, Vector3 max)
+        internal void SetMinMax(Vector3 min, Vector3 max)
         {
             _extents = (max - min) * 0.5f;
             _center = min + _extents;
@@ -57,6 +49,11 @@ namespace UnityEngine
         {
             Encapsulate(bounds.min);
             Encapsulate(bounds.max);
+        }
+
+        public void Expand(float amount)
+        {
+            _extents += new Vector3(amount, amount, amount) * 0.5f;
         }
 
         public bool Contains(Vector3 point)
@@ -100,7 +97,7 @@ namespace UnityEngine
             set => _direction = value.normalized;
         }
 
-        public Vector3 GetPoint(float distance) => _origin + _direction * distance;
+        internal Vector3 GetPoint(float distance) => _origin + _direction * distance;
     }
 
     [Serializable]
