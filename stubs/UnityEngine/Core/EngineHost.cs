@@ -36,7 +36,6 @@ namespace UnityEngine
             }
             Broadcast("Update");
             ResumeCoroutines(CoroutinePhase.Update);
-            RunPendingStarts();
             Broadcast("LateUpdate");
             Application.RaiseBeforeRender();
             ResumeCoroutines(CoroutinePhase.EndOfFrame);
@@ -72,11 +71,16 @@ namespace UnityEngine
 
         private static void DestroyEverything()
         {
-            foreach (GameObject go in Object.LiveObjects().OfType<GameObject>().Where(g => (object)g.transform._parent == null).ToArray())
+            for (int pass = 0; pass < 4; pass++)
             {
-                go.DestroyNow();
+                Object[] live = Object.LiveObjects().ToArray();
+                if (live.Length == 0) break;
+                foreach (GameObject go in live.OfType<GameObject>().Where(g => (object)g.transform._parent == null))
+                {
+                    go.DestroyNow();
+                }
+                foreach (Object o in live) o.DestroyNow();
             }
-            foreach (Object o in Object.LiveObjects()) o.DestroyNow();
             Object.s_objects.Clear();
         }
 
@@ -116,8 +120,18 @@ namespace UnityEngine
             return found;
         }
 
-        private static int ExecutionOrder(MonoBehaviour behaviour) =>
-            behaviour.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        private static readonly Dictionary<Type, int> s_executionOrder = new Dictionary<Type, int>();
+
+        private static int ExecutionOrder(MonoBehaviour behaviour)
+        {
+            Type type = behaviour.GetType();
+            if (!s_executionOrder.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+                s_executionOrder[type] = order;
+            }
+            return order;
+        }
 
         private static MonoBehaviour[] Ordered()
         {

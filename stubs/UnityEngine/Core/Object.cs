@@ -316,9 +316,21 @@ namespace UnityEngine
                         newList.Add(item is Object element && map.TryGetValue(element, out Object mappedElement) ? mappedElement : item);
                     }
                     return newList;
+                case Events.UnityEvent _:
+                    return Activator.CreateInstance(value.GetType(), true);
                 default:
-                    return value;
+                    return IsGenericUnityEvent(value.GetType()) ? Activator.CreateInstance(value.GetType(), true) : value;
             }
+        }
+
+        // Runtime listeners are not part of a copy, so a cloned event starts empty.
+        private static bool IsGenericUnityEvent(Type type)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Events.UnityEvent<>)) return true;
+            }
+            return false;
         }
     }
 }
