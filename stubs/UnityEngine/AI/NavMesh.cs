@@ -1,0 +1,73 @@
+// Stand-in for the Unity engine: navigation. No mesh is baked, so every point counts as on the mesh and paths run straight.
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position;
+        public float distance;
+        public bool hit;
+    }
+
+    public class NavMeshPath
+    {
+        internal Vector3[] Corners = new Vector3[0];
+
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
+
+        public int GetCornersNonAlloc(Vector3[] results)
+        {
+            int n = System.Math.Min(results.Length, Corners.Length);
+            System.Array.Copy(Corners, results, n);
+            return n;
+        }
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+
+        // The queried point itself is the nearest mesh point (distance 0, always within maxDistance).
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = new NavMeshHit { position = sourcePosition, distance = 0f, hit = maxDistance >= 0f };
+            return hit.hit;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.Corners = new[] { sourcePosition, targetPosition };
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
+        }
+    }
+
+    public class NavMeshAgent : Behaviour
+    {
+        public float speed = 3.5f;
+        public Vector3 velocity;
+        public bool isOnNavMesh => this != null && enabled && gameObject.activeInHierarchy;
+
+        private Vector3 _destination;
+
+        public Vector3 destination
+        {
+            get => _destination;
+            set => SetDestination(value);
+        }
+
+        public bool SetDestination(Vector3 target)
+        {
+            _destination = target;
+            return isOnNavMesh;
+        }
+
+        public bool Warp(Vector3 newPosition)
+        {
+            transform.position = newPosition;
+            _destination = newPosition;
+            return true;
+        }
+    }
+}
