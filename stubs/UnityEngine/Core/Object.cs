@@ -316,6 +316,13 @@ namespace UnityEngine
                         newList.Add(item is Object element && map.TryGetValue(element, out Object mappedElement) ? mappedElement : item);
                     }
                     return newList;
+                case IDictionary dictionary when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>):
+                    var newDictionary = (IDictionary)Activator.CreateInstance(value.GetType(), value.GetType().GetProperty("Comparer").GetValue(value));
+                    foreach (DictionaryEntry entry in dictionary)
+                    {
+                        newDictionary[entry.Key] = entry.Value is Object element && map.TryGetValue(element, out Object mappedElement) ? mappedElement : entry.Value;
+                    }
+                    return newDictionary;
                 case Events.UnityEvent _:
                     return Activator.CreateInstance(value.GetType(), true);
                 default:
