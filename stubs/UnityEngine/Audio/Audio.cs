@@ -36,19 +36,6 @@ namespace UnityEngine
             };
         }
 
-        internal static AudioClip Decoded(string name, int samples, int channels, int frequency, float[] data)
-        {
-            return new AudioClip
-            {
-                name = name,
-                samples = Math.Max(0, samples),
-                channels = Math.Max(1, channels),
-                frequency = frequency > 0 ? frequency : 44100,
-                _data = data ?? new float[0],
-                loadState = AudioDataLoadState.Loaded
-            };
-        }
-
         // Writes interleaved samples starting at the given sample frame; the data wraps at the end of the clip.
         public bool SetData(float[] data, int offsetSamples)
         {
