@@ -443,27 +443,19 @@ namespace MelvoDex.Weapons
             int slot = 0;
             if (kind != ChainsawContactKind.World)
             {
-                slot = -1;
-                for (int i = 1; i < records.Length && slot < 0; i++)
-                {
-                    if (records[i].Open && records[i].Kind == kind && records[i].LocalId == localId)
-                        slot = i;
-                }
-                for (int i = 1; i < records.Length && slot < 0; i++)
+                int match = -1, free = -1, stalest = 1;
+                for (int i = 1; i < records.Length; i++)
                 {
                     if (!records[i].Open)
-                        slot = i;
+                        free = free < 0 ? i : free;
+                    else if (records[i].Kind == kind && records[i].LocalId == localId)
+                        match = i;
+                    if (records[i].LastSeenAt < records[stalest].LastSeenAt)
+                        stalest = i;
                 }
-                if (slot < 0)
-                {
-                    slot = 1;
-                    for (int i = 2; i < records.Length; i++)
-                    {
-                        if (records[i].LastSeenAt < records[slot].LastSeenAt)
-                            slot = i;
-                    }
+                slot = match >= 0 ? match : free >= 0 ? free : stalest;
+                if (match < 0 && free < 0)
                     evicted = records[slot];
-                }
             }
             records[slot] = new ChainsawContactRecord
             {
