@@ -724,9 +724,9 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
         }
 
         MeleeSwingProfile profile = Profile;
-        // Without a profile, receivers draw the Normal contact kind.
+        // Without a profile, receivers draw the Melee contact kind.
         WeaponWorldContactKind visual = MeleeSwingRules.HitDrawKind(isV2, profile != null
-            ? profile.WorldContactKind : WeaponWorldContactKind.Normal);
+            ? profile.WorldContactKind : WeaponWorldContactKind.Melee);
         PlayHit(kind, point, normal, surfaceIndex, family, visual, strike, visualTarget,
             _weapon.playerHeldBy, serial);
     }

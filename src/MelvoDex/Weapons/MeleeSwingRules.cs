@@ -181,8 +181,8 @@ internal static class MeleeSwingRules
         p.AlternateClips = p.AlternateClips >= 2 ? 2 : 0;
         p.FpSwingTrigger = p.FpSwingTrigger ?? string.Empty;
         p.TpSwingTrigger = p.TpSwingTrigger ?? string.Empty;
-        if (p.WorldContactKind < WeaponWorldContactKind.Auto
-            || p.WorldContactKind > WeaponWorldContactKind.Metal)
+        if (p.WorldContactKind < WeaponWorldContactKind.Melee
+            || p.WorldContactKind > WeaponWorldContactKind.MeleeBlunt)
         {
             p.WorldContactKind = WeaponWorldContactKind.Melee;
         }

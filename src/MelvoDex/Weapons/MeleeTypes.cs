@@ -22,6 +22,9 @@ internal enum MeleeCancelReason : byte
     RoundReset,
     ShipLeave,
     Disconnect,
+    HolderRevoked,
+    HostStop,
+    Reload,
 }
 
 internal struct MeleeCandidate

@@ -66,8 +66,9 @@ namespace MelvoDex.Weapons
         HitscanSingle,
         FullAutoHitscan,
         ContinuousStream,
+        LobbedProjectile = 4,
         /// <summary>
-        /// Explicit 5 leaves no member with value 4, and the members after it count on from 5:
+        /// Explicit 5, and the members after it count on from 5:
         /// Melee is 6, ExternalShot 7, MeleeSwing 8, ExtinguisherStream 9.
         /// </summary>
         RocketProjectile = 5,

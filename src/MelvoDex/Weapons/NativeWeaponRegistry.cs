@@ -721,7 +721,7 @@ namespace MelvoDex.Weapons
                 string hand = config.TwoHanded ? "two-handed" : "one-handed";
                 return $"{hand} extinguisher";
             }
-            if (config.FireMode == WeaponFireMode.PumpSlugHitscan)
+            if (config.FireMode == WeaponFireMode.HitscanPellets)
             {
                 // For example, a magazine of 2 reads "2-shell shotgun".
                 return $"{config.MagazineSize}-shell shotgun";
@@ -1071,8 +1071,8 @@ namespace MelvoDex.Weapons
         {
             if (config == null) return false;
             return config.FireMode == WeaponFireMode.FullAutoHitscan
-                || config.FireMode == WeaponFireMode.SemiAutoHitscan
-                || config.FireMode == WeaponFireMode.PumpSlugHitscan;
+                || config.FireMode == WeaponFireMode.HitscanSingle
+                || config.FireMode == WeaponFireMode.HitscanPellets;
         }
 
         /// <summary>Loads the asset set's named fire clips; returns null when no names are

@@ -358,8 +358,8 @@ namespace MelvoDex.Weapons
             };
 
             WeaponConfig config = WeaponCatalog.ById(configId);
-            // An unknown id still plays an impact, with Generic ammo.
-            WeaponAmmoType ammo = config != null ? config.AmmoType : WeaponAmmoType.Generic;
+            // An unknown id still plays an impact, with no ammo type (None).
+            WeaponAmmoType ammo = config != null ? config.AmmoType : WeaponAmmoType.None;
             SingleHit.Clear();
             SingleHit.Add(hit);
             WeaponImpactEffects.PlayShotImpacts(SingleHit, 1f, ammo);

@@ -904,7 +904,7 @@ namespace MelvoDex.Weapons.Patches
             // A disconnect stops streams as lost authority; every other hook stops them as a round
             // reset.
             ExtinguisherStreamDriver.CancelAll(disconnect
-                ? ExtinguisherStopReason.AuthorityLost
+                ? ExtinguisherStopReason.Disconnect
                 : ExtinguisherStopReason.RoundReset);
             ExtinguisherSlow.ResetAll();
             ExtinguisherDouse.Clear();
