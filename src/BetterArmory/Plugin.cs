@@ -244,8 +244,8 @@ namespace BetterArmory
             // also the ones melee and shovel marks use.
             WeaponBulletHoleDecals.Configure(
                 WeaponsBulletHoleDecalsEnabled.Value, WeaponsMeleeMarksEnabled.Value,
-                requestedLifetimeSeconds: 15f, requestedFadeSeconds: 2f,
-                requestedMaxActiveDecals: 32, requestedSizeMeters: 1f);
+                lifetimeSeconds: 15f, fadeSeconds: 2f,
+                maxLive: 32, scale: 1f);
             if (WeaponsLegacyEnemySpherecast.Value)
             {
                 Log.LogWarning("[CyviMexVfx] Legacy Enemy Spherecast is ON: enemy damage ignores the pellet direction and sweeps a 5 m sphere " +

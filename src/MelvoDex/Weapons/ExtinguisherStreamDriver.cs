@@ -774,7 +774,7 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         var inside = ExtinguisherRules.IsInsideCone(ruleOrigin, ruleDirection, ToRules(point), range);
         // The occlusion test runs only for points already inside the cone.
         var occluded = inside && FlamethrowerStreamDriver.IsWorldOccluded(origin, point, target);
-        return ExtinguisherRules.AcceptsTarget(inside, occluded, validOrigin: true);
+        return ExtinguisherRules.AcceptsTarget(inside, occluded, alive: true);
     }
 
     private static void HitEnemy(EnemyAI enemy)

@@ -405,10 +405,10 @@ internal static class GrenadeThrowPatches
         state.Stow = BetterArmory.Interactive.HeldItemStowService.Begin(
             player,
             StowReason,
-            fallbackDurationSeconds: 14f,
-            allowBurstBuffered: true,
-            allowPocket: true,
-            allowEmpty: true);
+            timeoutSeconds: 14f,
+            disableItemActions: true,
+            force: true,
+            silent: true);
         var stowed = state.Stow.IsActive;
         // One of the two ways holds item input back: the stow when it became active, otherwise
         // disabling the item actions. Cleanup undoes whichever was used.
@@ -437,7 +437,7 @@ internal static class GrenadeThrowPatches
                 // machine move on to the release.
                 var events = state.Machine.Tick(
                     Time.deltaTime,
-                    holdRequested: ReadThrowKeyDown(),
+                    keyDown: ReadThrowKeyDown(),
                     state.Timing);
                 if (!HandleThrowEvents(state, events))
                 {
@@ -2227,10 +2227,10 @@ internal static class GrenadeThrowPatches
         var stow = BetterArmory.Interactive.HeldItemStowService.Begin(
             player,
             StowReason,
-            fallbackDurationSeconds: 14f,
-            allowBurstBuffered: false,
-            allowPocket: true,
-            allowEmpty: true);
+            timeoutSeconds: 14f,
+            disableItemActions: false,
+            force: true,
+            silent: true);
         presentation.Stow = stow;
         // The third-person pack's gesture when available, otherwise the vanilla throw.
         ThrowableThirdPersonPresentation? body = null;
