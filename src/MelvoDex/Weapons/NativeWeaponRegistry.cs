@@ -237,6 +237,20 @@ namespace MelvoDex.Weapons
             return cached;
         }
 
+        // An ammo family is hidden only when it has weapons and every one of them is hidden for a
+        // missing bundle; a family no weapon fires (throwables) is never hidden.
+        internal static bool IsAmmoFamilyHiddenForMissingBundle(WeaponAmmoType family)
+        {
+            bool any = false;
+            foreach (WeaponConfig weapon in WeaponCatalog.AllRegistered())
+            {
+                if (weapon == null || weapon.AmmoType != family) continue;
+                if (!IsHiddenForMissingBundle(weapon)) return false;
+                any = true;
+            }
+            return any;
+        }
+
         /// <summary>
         /// Builds the inactive master prefab with its networking, physics, audio, weapon component,
         /// visual, pickup box and scan node. It also returns the holder that must stay alive

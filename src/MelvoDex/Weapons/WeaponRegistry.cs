@@ -124,8 +124,8 @@ internal static class WeaponRegistry
         NativeWeaponRegistry.CopyCatalogValues(
             config,
             item,
-            sourceWeight: null,
-            weightAlreadyIncludesSource: CarriesOwnWeight(config));
+            prefab: null,
+            carry: CarriesOwnWeight(config));
         item.isScrap = config.IsScrap;
         item.isConductiveMetal = false;
         item.spawnPrefab = clone;
@@ -167,8 +167,8 @@ internal static class WeaponRegistry
         DawnLibCompat.RegisterItem(
             weaponId,
             item,
-            isAvailable: () => ArmoryContentConfig.IsWeaponInShop(config),
-            price: () => ArmoryContentConfig.WeaponShopPrice(weaponId, config.ShopPrice),
+            shopEnabled: () => ArmoryContentConfig.IsWeaponInShop(config),
+            shopPrice: () => ArmoryContentConfig.WeaponShopPrice(weaponId, config.ShopPrice),
             shopDescription: config.ShopDescription,
             interiorWeight: interiorWeight);
         // Stored only after registration returns; a throw above leaves nothing stored for this id.
@@ -195,8 +195,8 @@ internal static class WeaponRegistry
             NativeWeaponRegistry.FollowCatalog(
                 config,
                 item,
-                sourceWeight: null,
-                weightAlreadyIncludesSource: CarriesOwnWeight(config));
+                prefab: null,
+                carry: CarriesOwnWeight(config));
         }
         catch (Exception e)
         {

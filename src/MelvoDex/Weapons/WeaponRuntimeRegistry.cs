@@ -7,6 +7,13 @@ namespace MelvoDex.Weapons
     /// </summary>
     internal static class WeaponRuntimeRegistry
     {
+        // Runs the registration pass of both registries; each returns at once when already done.
+        internal static void TryRegisterAll()
+        {
+            WeaponRegistry.TryRegisterAll();
+            NativeWeaponRegistry.TryRegisterAll();
+        }
+
         internal static UnityEngine.GameObject PrefabFor(string configId)
         {
             WeaponConfig config = ExactConfig(configId);
