@@ -231,7 +231,7 @@ namespace MelvoDex.Weapons
 
             // Reusing a loaded bundle matters because Unity refuses to load the same bundle a
             // second time.
-            AssetBundle[] assetBundles = AssetBundle.GetAllLoadedAssetBundles();
+            AssetBundle[] assetBundles = System.Linq.Enumerable.ToArray(AssetBundle.GetAllLoadedAssetBundles());
             for (int i = 0; i < assetBundles.Length; i++)
             {
                 AssetBundle candidate = assetBundles[i];

@@ -149,7 +149,7 @@ namespace MelvoDex.Weapons
         private static AssetBundle GetOrLoadBundle()
         {
             if (_bundle != null) return _bundle;
-            AssetBundle[] allBundles = AssetBundle.GetAllLoadedAssetBundles();
+            AssetBundle[] allBundles = System.Linq.Enumerable.ToArray(AssetBundle.GetAllLoadedAssetBundles());
             for (int index = 0; index < allBundles.Length; index++)
             {
                 AssetBundle bundle = allBundles[index];

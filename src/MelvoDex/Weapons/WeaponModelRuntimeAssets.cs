@@ -449,7 +449,7 @@ namespace MelvoDex.Weapons
         {
             // Any loaded bundle holding an asset of this name wins over the weapon's own bundle,
             // in the order Unity lists the bundles.
-            AssetBundle[] loadedBundles = AssetBundle.GetAllLoadedAssetBundles();
+            IEnumerable<AssetBundle> loadedBundles = AssetBundle.GetAllLoadedAssetBundles();
             foreach (AssetBundle loadedBundle in loadedBundles)
             {
                 // Assets cannot be loaded from streamed scene bundles, so those are skipped before

@@ -850,7 +850,7 @@ namespace MelvoDex.Weapons
             }
         }
 
-        [HarmonyPatch(typeof(FlamethrowerStreamDriver), nameof(FlamethrowerStreamDriver.ApplyReplicatedState))]
+        [HarmonyPatch(typeof(FlamethrowerStreamDriver), "ApplyReplicatedState")]
         [HarmonyPostfix]
         private static void FlamethrowerReplicatedState_Postfix(FlamethrowerStreamDriver __instance, bool firing, bool reloading, int fuel)
         {
