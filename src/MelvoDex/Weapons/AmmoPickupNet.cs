@@ -4,7 +4,7 @@ using BetterArmory;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using Y4NGZInteractions;
+using ZENRIRIXInteractions;
 
 namespace MelvoDex.Weapons
 {

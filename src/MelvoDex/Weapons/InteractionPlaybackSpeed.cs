@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using BetterArmory;
-using Y4NGZInteractions.InteractionAnimationApi;
+using ZENRIRIXInteractions.InteractionAnimationApi;
 
 namespace MelvoDex.Weapons
 {

@@ -5,7 +5,7 @@ using System.IO;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
-using Y4NGZInteractions.InteractionAnimationApi;
+using ZENRIRIXInteractions.InteractionAnimationApi;
 
 namespace MelvoDex.Weapons
 {
@@ -344,7 +344,7 @@ namespace MelvoDex.Weapons
 
         internal static bool ApiOwnsPlayerBody(PlayerControllerB player)
         {
-            return player != null && Y4NGZInteractions.InteractionAnimationApi.LCInteractionAnimationAPI.TryGetActiveInteraction(player, out _);
+            return player != null && ZENRIRIXInteractions.InteractionAnimationApi.LCInteractionAnimationAPI.TryGetActiveInteraction(player, out _);
         }
 
         private static bool IsAlive(IY4NGZFpWeapon weapon)
@@ -990,7 +990,7 @@ namespace MelvoDex.Weapons
             _interactionEndedHooked = true;
             try
             {
-                Y4NGZInteractions.InteractionAnimationApi.LCInteractionAnimationAPI.InteractionEnded += OnInteractionEnded;
+                ZENRIRIXInteractions.InteractionAnimationApi.LCInteractionAnimationAPI.InteractionEnded += OnInteractionEnded;
             }
             catch (Exception ex)
             {

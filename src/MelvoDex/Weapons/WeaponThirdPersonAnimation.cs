@@ -6,7 +6,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using Y4NGZInteractions.InteractionAnimationApi;
+using ZENRIRIXInteractions.InteractionAnimationApi;
 
 namespace MelvoDex.Weapons
 {
