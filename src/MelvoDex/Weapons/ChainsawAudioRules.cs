@@ -70,12 +70,12 @@ internal static class ChainsawAudioRules
 		switch (next)
 		{
 			case ChainsawEngineSound.Idle:
-				return previous == ChainsawEngineSound.Off
+				return previous == ChainsawEngineSound.None
 					? ChainsawEngineCue.Start
 					: ChainsawEngineCue.RevDown;
 
 			case ChainsawEngineSound.Running:
-				return previous == ChainsawEngineSound.Off
+				return previous == ChainsawEngineSound.None
 					? ChainsawEngineCue.StartRevving
 					: ChainsawEngineCue.RevUp;
 

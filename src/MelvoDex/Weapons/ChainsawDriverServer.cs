@@ -470,7 +470,7 @@ internal sealed partial class ChainsawDriver
         EnemyAICollisionDetect detect = collider.GetComponent<EnemyAICollisionDetect>();
         bool wants = detect != null && detect.onlyCollideWhenGrounded && !detect.alwaysAllowHitting;
         bool alreadyHit = TickEnemies.Contains(enemy);
-        if (ChainsawRules.ClassifyEnemy(true, dead, wants, alreadyHit, false) != ChainsawVerdict.Accepted)
+        if (ChainsawRules.ClassifyEnemy(true, dead, wants, alreadyHit, false) != ChainsawVerdict.Applied)
             return false;
         Vector3 eye = axis.Eye;
         Vector3 contact = CutContact(collider, false, in axis, out Vector3 barPoint);
@@ -526,7 +526,7 @@ internal sealed partial class ChainsawDriver
         bool inAnimation = player.inAnimationWithEnemy != null;
         bool alreadyHit = TickPlayers.Contains(player);
         // The holder is passed in, so classification can refuse self-cuts.
-        if (ChainsawRules.ClassifyPlayer(true, isHolder, controlled, dead, inAnimation, alreadyHit, false) != ChainsawVerdict.Accepted)
+        if (ChainsawRules.ClassifyPlayer(true, isHolder, controlled, dead, inAnimation, alreadyHit, false) != ChainsawVerdict.Applied)
             return false;
         Vector3 eye = axis.Eye;
         Vector3 contact = CutContact(collider, true, in axis, out Vector3 barPoint);

@@ -231,11 +231,11 @@ internal enum ChainsawEngineCue : byte
 }
 
 /// <summary>
-/// Off is zero, so an unset engine sound is Off.
+/// None is zero, so an unset engine sound is None.
 /// </summary>
 internal enum ChainsawEngineSound : byte
 {
-    Off,
+    None,
     Idle,
     Running,
 }
@@ -386,6 +386,7 @@ internal enum ChainsawTargetVerdict : byte
 internal enum ChainsawVerdict : byte
 {
     Accepted,
+    Applied = Accepted,
     NotHolder,
     HolderInvalid,
     Pulling,
