@@ -237,6 +237,20 @@ namespace MelvoDex.Weapons
             return cached;
         }
 
+        // An ammo family is hidden only when it has weapons and every one of them is hidden for a
+        // missing bundle; a family no weapon fires (throwables) is never hidden.
+        internal static bool IsAmmoFamilyHiddenForMissingBundle(WeaponAmmoType family)
+        {
+            bool any = false;
+            foreach (WeaponConfig weapon in WeaponCatalog.AllRegistered())
+            {
+                if (weapon == null || weapon.AmmoType != family) continue;
+                if (!IsHiddenForMissingBundle(weapon)) return false;
+                any = true;
+            }
+            return any;
+        }
+
         /// <summary>
         /// Builds the inactive master prefab with its networking, physics, audio, weapon component,
         /// visual, pickup box and scan node. It also returns the holder that must stay alive
@@ -721,7 +735,7 @@ namespace MelvoDex.Weapons
                 string hand = config.TwoHanded ? "two-handed" : "one-handed";
                 return $"{hand} extinguisher";
             }
-            if (config.FireMode == WeaponFireMode.PumpSlugHitscan)
+            if (config.FireMode == WeaponFireMode.HitscanPellets)
             {
                 // For example, a magazine of 2 reads "2-shell shotgun".
                 return $"{config.MagazineSize}-shell shotgun";
@@ -1071,8 +1085,8 @@ namespace MelvoDex.Weapons
         {
             if (config == null) return false;
             return config.FireMode == WeaponFireMode.FullAutoHitscan
-                || config.FireMode == WeaponFireMode.SemiAutoHitscan
-                || config.FireMode == WeaponFireMode.PumpSlugHitscan;
+                || config.FireMode == WeaponFireMode.HitscanSingle
+                || config.FireMode == WeaponFireMode.HitscanPellets;
         }
 
         /// <summary>Loads the asset set's named fire clips; returns null when no names are
