@@ -1,2 +1,0 @@
-// Stand-in: namespace anchors of this stand-in assembly (filled by the files beside it).
-namespace Unity.Netcode { internal static class NamespaceAnchor { } }
