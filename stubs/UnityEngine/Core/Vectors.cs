@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: Vector2 and Vector3 value types.
 using System;
+using System.Globalization;
 
 namespace UnityEngine
 {
@@ -138,6 +139,10 @@ namespace UnityEngine
         public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
         public override bool Equals(object obj) => obj is Vector3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+        public override string ToString() => ToString("F2");
+
+        public string ToString(string format) =>
+            "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " +
+            z.ToString(format, CultureInfo.InvariantCulture) + ")";
     }
 }
