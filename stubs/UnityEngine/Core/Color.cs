@@ -67,6 +67,15 @@ namespace UnityEngine
         private static byte ToByte(float f) => (byte)MathF.Round(Mathf.Clamp01(f) * 255f);
     }
 
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color color)
+        {
+            Color32 c = color;
+            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
+        }
+    }
+
     public struct GradientColorKey
     {
         public Color color;
