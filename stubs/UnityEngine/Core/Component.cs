@@ -89,13 +89,13 @@ namespace UnityEngine
         // Called when the object becomes active in the hierarchy or the behaviour is enabled.
         internal void Activate()
         {
-            if (_destroyed || _gameObject == null || !_gameObject.activeInHierarchy) return;
+            if (_destroyed || _gameObject == null || !_gameObject.IsLive) return;
             var mb = this as MonoBehaviour;
             if (mb != null && !mb._awoken)
             {
                 mb._awoken = true;
                 mb.SendMessageNow("Awake");
-                if (_destroyed || !_gameObject.activeInHierarchy) return;
+                if (_destroyed || !_gameObject.IsLive) return;
             }
             if (_enabled && !_enableCalled)
             {
@@ -154,7 +154,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (_destroyed || _gameObject == null || !_gameObject.activeInHierarchy)
+            if (_destroyed || _gameObject == null || !_gameObject.IsLive)
             {
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
                 return null;

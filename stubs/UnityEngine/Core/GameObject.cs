@@ -54,11 +54,14 @@ namespace UnityEngine
         {
             get
             {
-                if (_destroyed || !_activeSelf || SceneHandle == 0) return false;
+                if (_destroyed || !_activeSelf) return false;
                 Transform parent = transform?._parent;
                 return (object)parent == null || parent._gameObject.activeInHierarchy;
             }
         }
+
+        // Scripts run only on objects that live in a scene (not on asset prefabs).
+        internal bool IsLive => SceneHandle != 0 && activeInHierarchy;
 
         public int layer
         {
@@ -164,9 +167,9 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (_activeSelf == value) return;
-            bool was = activeInHierarchy;
+            bool was = IsLive;
             _activeSelf = value;
-            if (activeInHierarchy != was) RunActivation(!was);
+            if (IsLive != was) RunActivation(!was);
         }
 
         // Runs Awake/OnEnable (or OnDisable) through this object and its active children.
@@ -219,7 +222,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (_destroyed) return;
-            if (activeInHierarchy) RunActivation(false);
+            if (IsLive) RunActivation(false);
             DestroyTree();
             Transform t = transform;
             if ((object)t._parent != null) t._parent._children.Remove(t);

@@ -179,11 +179,11 @@ namespace UnityEngine
             var found = new List<T>();
             foreach (Object o in LiveObjects())
             {
-                if (!(o is T match)) continue;
+                if (!(o is T match) || (o.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) continue;
                 GameObject go = o as GameObject ?? (o as Component)?._gameObject;
                 if ((object)go != null)
                 {
-                    if (!go.scene.IsValid()) continue;
+                    if (!go.scene.IsValid() || (go.hideFlags & HideFlags.DontSave) == HideFlags.DontSave) continue;
                     if (!includeInactive && !go.activeInHierarchy) continue;
                 }
                 found.Add(match);

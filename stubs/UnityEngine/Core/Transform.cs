@@ -207,7 +207,7 @@ namespace UnityEngine
                 return;
             }
             if (ReferenceEquals(parent, _parent)) return;
-            bool wasActive = _gameObject.activeInHierarchy;
+            bool wasActive = _gameObject.IsLive;
             Vector3 worldPosition = position;
             Quaternion worldRotation = rotation;
             Vector3 worldScale = lossyScale;
@@ -219,11 +219,11 @@ namespace UnityEngine
                 _localScale = (object)parent == null ? worldScale : DivideScale(worldScale, parent.lossyScale);
             }
             if ((object)parent != null) _gameObject.SetSceneRecursive(parent._gameObject.SceneHandle);
-            bool nowActive = _gameObject.activeInHierarchy;
+            bool nowActive = _gameObject.IsLive;
             if (wasActive != nowActive) _gameObject.RunActivation(nowActive);
             foreach (MonoBehaviour mb in _gameObject.GetComponentsInChildren<MonoBehaviour>(true))
             {
-                if (mb._gameObject.activeInHierarchy) mb.SendMessageNow("OnTransformParentChanged");
+                if (mb._gameObject.IsLive) mb.SendMessageNow("OnTransformParentChanged");
             }
         }
 
