@@ -6,8 +6,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public class NavMeshPath
@@ -31,8 +29,8 @@ namespace UnityEngine.AI
         // The queried point itself is the nearest mesh point (distance 0, always within maxDistance).
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, distance = 0f, hit = maxDistance >= 0f };
-            return hit.hit;
+            hit = new NavMeshHit { position = sourcePosition };
+            return maxDistance >= 0f;
         }
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
@@ -46,28 +44,6 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         public float speed = 3.5f;
-        public Vector3 velocity;
         public bool isOnNavMesh => this != null && enabled && gameObject.activeInHierarchy;
-
-        private Vector3 _destination;
-
-        public Vector3 destination
-        {
-            get => _destination;
-            set => SetDestination(value);
-        }
-
-        public bool SetDestination(Vector3 target)
-        {
-            _destination = target;
-            return isOnNavMesh;
-        }
-
-        public bool Warp(Vector3 newPosition)
-        {
-            transform.position = newPosition;
-            _destination = newPosition;
-            return true;
-        }
     }
 }

@@ -76,7 +76,6 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => Put(id, value ? 1f : 0f);
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => Put(id, 1f);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => Put(id, 0f);
 
         // The clip a state hash names, by short name or "Layer.Name" full path.
@@ -92,11 +91,6 @@ namespace UnityEngine
         }
 
         public bool HasState(int layerIndex, int stateID) => Clip(layerIndex, stateID) != null;
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        {
-            Play(StringToHash(stateName), layer, normalizedTime);
-        }
 
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {

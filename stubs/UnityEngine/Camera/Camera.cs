@@ -19,7 +19,7 @@ namespace UnityEngine
             }
         }
 
-        public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
+        private float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
 
         // x, y in 0..1 across the view, z the distance in front of the camera along its forward axis.
         public Vector3 WorldToViewportPoint(Vector3 position)

@@ -23,7 +23,6 @@ namespace UnityEngine.InputSystem
         private static readonly List<InputAction> Enabled = new List<InputAction>();
         private readonly List<InputBinding> _bindings = new List<InputBinding>();
         private bool _down, _pressedThisFrame;
-        private ButtonControl _active;
 
         public InputAction(string name = null, InputActionType type = default, string binding = null, string interactions = null, string processors = null, string expectedControlType = null)
         {
@@ -107,7 +106,7 @@ namespace UnityEngine.InputSystem
             if (_down)
             {
                 _down = false;
-                Raise(canceled, false, false, true);
+                Raise(canceled, false);
             }
         }
 
@@ -138,32 +137,25 @@ namespace UnityEngine.InputSystem
 
         private void Poll()
         {
-            ButtonControl pressedControl = null;
-            foreach (InputBinding b in _bindings)
-            {
-                ButtonControl c = Resolve(b.effectivePath);
-                if (c != null && c.isPressed) { pressedControl = c; break; }
-            }
-            bool down = pressedControl != null;
+            bool down = IsPressed();
             if (down == _down) return;
             _down = down;
             if (down)
             {
-                _active = pressedControl;
                 _pressedThisFrame = true;
-                Raise(started, true, false, false);
-                Raise(performed, false, true, false);
+                Raise(started, false);
+                Raise(performed, true);
             }
             else
             {
-                Raise(canceled, false, false, true);
+                Raise(canceled, false);
             }
         }
 
-        private void Raise(Action<CallbackContext> handler, bool s, bool p, bool c)
+        private void Raise(Action<CallbackContext> handler, bool performedPhase)
         {
             if (handler == null) return;
-            var context = new CallbackContext(this, _active, s, p, c);
+            var context = new CallbackContext(performedPhase);
             foreach (Action<CallbackContext> h in handler.GetInvocationList())
             {
                 try
@@ -179,22 +171,14 @@ namespace UnityEngine.InputSystem
 
         public struct CallbackContext
         {
-            private readonly bool _started, _performed, _canceled;
+            private readonly bool _performed;
 
-            internal CallbackContext(InputAction action, InputControl control, bool started, bool performed, bool canceled)
+            internal CallbackContext(bool performed)
             {
-                this.action = action;
-                this.control = control;
-                _started = started;
                 _performed = performed;
-                _canceled = canceled;
             }
 
-            public InputAction action { get; }
-            public InputControl control { get; }
-            public bool started => _started;
             public bool performed => _performed;
-            public bool canceled => _canceled;
         }
     }
 

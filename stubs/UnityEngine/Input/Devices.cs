@@ -20,24 +20,21 @@ namespace UnityEngine.InputSystem
 
     public class InputControl
     {
-        internal InputControl(InputDevice device, string name, string displayName)
+        internal InputControl(string name, string displayName)
         {
-            this.device = device;
             this.name = name;
             this.displayName = displayName;
         }
 
         public string name { get; }
         public string displayName { get; }
-        public InputDevice device { get; }
-        public string path => device == null ? "/" + name : "/" + device.name + "/" + name;
     }
 
     public class InputDevice : InputControl
     {
         internal readonly List<ButtonControl> Buttons = new List<ButtonControl>();
 
-        internal InputDevice(string name) : base(null, name, name)
+        internal InputDevice(string name) : base(name, name)
         {
             InputRuntime.Hook();
         }
@@ -68,7 +65,7 @@ namespace UnityEngine.InputSystem
                 string s = k.ToString();
                 string name = s.StartsWith("Digit", StringComparison.Ordinal) ? s.Substring(5) : char.ToLowerInvariant(s[0]) + s.Substring(1);
                 string display = name.Length == 1 ? name.ToUpperInvariant() : s;
-                _keys[(int)k] = new KeyControl(this, name, display);
+                _keys[(int)k] = new KeyControl(name, display);
                 Buttons.Add(_keys[(int)k]);
             }
         }
@@ -94,7 +91,7 @@ namespace UnityEngine.InputSystem
 
         private ButtonControl Add(string name, string display)
         {
-            var b = new ButtonControl(this, name, display);
+            var b = new ButtonControl(name, display);
             Buttons.Add(b);
             return b;
         }
@@ -132,7 +129,7 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl : InputControl
     {
-        internal ButtonControl(InputDevice device, string name, string displayName) : base(device, name, displayName)
+        internal ButtonControl(string name, string displayName) : base(name, displayName)
         {
         }
 
@@ -154,7 +151,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(InputDevice device, string name, string displayName) : base(device, name, displayName)
+        internal KeyControl(string name, string displayName) : base(name, displayName)
         {
         }
     }

@@ -28,19 +28,16 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 1 << 2;
-        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = -1;
-
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers = true;
+        private const int DefaultRaycastLayers = ~(1 << 2);
+        internal const int AllLayers = -1;
+        internal static readonly Vector3 Gravity = new Vector3(0f, -9.81f, 0f);
 
         private static readonly HashSet<(Collider, Collider)> Ignored = new HashSet<(Collider, Collider)>();
         private static readonly List<RaycastHit> HitScratch = new List<RaycastHit>();
 
         internal static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction query)
         {
-            bool triggers = query == QueryTriggerInteraction.Collide || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = query == QueryTriggerInteraction.Collide || query == QueryTriggerInteraction.UseGlobal;
             foreach (Collider c in Collider.Scene())
             {
                 if (!c.Live || (c.isTrigger && !triggers) || (layerMask & (1 << c.gameObject.layer)) == 0) continue;

@@ -16,10 +16,6 @@ namespace UnityEngine
         public PhysicMaterialCombine frictionCombine;
         public PhysicMaterialCombine bounceCombine;
 
-        public PhysicMaterial()
-        {
-        }
-
         public PhysicMaterial(string name)
         {
             this.name = name;
@@ -31,7 +27,6 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public Collider thisCollider { get; internal set; }
-        public Collider otherCollider { get; internal set; }
     }
 
     public class Collision
@@ -39,7 +34,6 @@ namespace UnityEngine
         internal ContactPoint[] Contacts = Array.Empty<ContactPoint>();
 
         public Collider collider { get; internal set; }
-        public Vector3 relativeVelocity { get; internal set; }
         public int contactCount => Contacts.Length;
         public ContactPoint GetContact(int index) => Contacts[index];
     }
@@ -87,7 +81,7 @@ namespace UnityEngine
 
         private void Step(float dt)
         {
-            if (useGravity) velocity += Physics.gravity * dt;
+            if (useGravity) velocity += Physics.Gravity * dt;
             velocity *= 1f / (1f + drag * dt);
             angularVelocity *= 1f / (1f + angularDrag * dt);
             if (angularVelocity.sqrMagnitude > 1e-8f)
@@ -127,7 +121,6 @@ namespace UnityEngine
                 if (bestCollider != null)
                 {
                     move = dir * Mathf.Max(0f, best - 0.001f);
-                    Vector3 relative = velocity;
                     float into = Vector3.Dot(velocity, bestNormal);
                     Vector3 tangent = velocity - bestNormal * into;
                     float bounce = Combine(own.sharedMaterial, bestCollider.sharedMaterial, false);
@@ -138,8 +131,8 @@ namespace UnityEngine
                     float keep = slide > 1e-6f ? Mathf.Max(0f, slide - friction * (-into) * (1f + e)) / slide : 0f;
                     velocity = tangent * keep - bestNormal * (into * e);
                     current.Add(bestCollider);
-                    first = new Collision { collider = bestCollider, relativeVelocity = relative };
-                    first.Contacts = new[] { new ContactPoint { point = bestPoint, normal = bestNormal, thisCollider = own, otherCollider = bestCollider } };
+                    first = new Collision { collider = bestCollider };
+                    first.Contacts = new[] { new ContactPoint { point = bestPoint, normal = bestNormal, thisCollider = own } };
                 }
             }
             transform.position += move;
@@ -162,7 +155,7 @@ namespace UnityEngine
         {
             Vector3 p = other.ClosestPoint(centre);
             Vector3 n = (centre - p).sqrMagnitude > 1e-12f ? (centre - p).normalized : Vector3.up;
-            return new Collision { collider = other, Contacts = new[] { new ContactPoint { point = p, normal = n, thisCollider = own, otherCollider = other } } };
+            return new Collision { collider = other, Contacts = new[] { new ContactPoint { point = p, normal = n, thisCollider = own } } };
         }
 
         private static float Combine(PhysicMaterial a, PhysicMaterial b, bool friction)
