@@ -6,7 +6,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using Y4NGZInteractions.InteractionAnimationApi;
+using ZENRIRIXInteractions.InteractionAnimationApi;
 
 namespace MelvoDex.Weapons
 {
@@ -850,7 +850,7 @@ namespace MelvoDex.Weapons
             }
         }
 
-        [HarmonyPatch(typeof(FlamethrowerStreamDriver), nameof(FlamethrowerStreamDriver.ApplyReplicatedState))]
+        [HarmonyPatch(typeof(FlamethrowerStreamDriver), "ApplyReplicatedState")]
         [HarmonyPostfix]
         private static void FlamethrowerReplicatedState_Postfix(FlamethrowerStreamDriver __instance, bool firing, bool reloading, int fuel)
         {
