@@ -1,5 +1,5 @@
 // Stand-in for the interactions plug-in: registers animation packs, tracks the active interaction of each player,
-// plays it for its duration on frame ticks and raises InteractionEnded when it stops.
+// plays it for its duration on the engine's frame ticks and raises InteractionEnded when it stops.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -38,8 +38,12 @@ namespace ZENRIRIXInteractions.InteractionAnimationApi
         private static readonly Dictionary<(string Pack, string Interaction), Clip> Clips = new Dictionary<(string, string), Clip>();
         private static readonly List<Session> Active = new List<Session>();
         private static long _nextId;
-        private static GameObject _runner;
         private static readonly BepInEx.Logging.ManualLogSource Log = new BepInEx.Logging.ManualLogSource("Interactions");
+
+        static LCInteractionAnimationAPI()
+        {
+            EngineHost.FrameEnded += () => Tick(Time.deltaTime);
+        }
 
         public static event EventHandler<InteractionAnimationEndedEventArgs> InteractionEnded;
 
@@ -123,7 +127,6 @@ namespace ZENRIRIXInteractions.InteractionAnimationApi
                     End(running, InteractionAnimationStopReason.Interrupted);
                 }
             }
-            EnsureRunner();
             var session = new Session
             {
                 Handle = new InteractionAnimationHandle(++_nextId),
@@ -347,25 +350,6 @@ namespace ZENRIRIXInteractions.InteractionAnimationApi
                     Log.LogError("InteractionEnded handler threw: " + ex);
                 }
             }
-        }
-
-        private static void EnsureRunner()
-        {
-            if (_runner == null)
-            {
-                _runner = new GameObject("InteractionAnimationRunner");
-                UnityEngine.Object.DontDestroyOnLoad(_runner);
-                _runner.AddComponent<InteractionAnimationRunner>();
-            }
-        }
-    }
-
-    // Drives the active interactions on the engine's frame loop.
-    public sealed class InteractionAnimationRunner : MonoBehaviour
-    {
-        private void Update()
-        {
-            LCInteractionAnimationAPI.Tick(Time.deltaTime);
         }
     }
 }
