@@ -228,13 +228,9 @@ namespace UnityEngine
 
         internal static bool isQuitting;
 
-        public static bool isPlaying => true;
-
         internal static void RaiseQuitting() => quitting?.Invoke();
 
         internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
-
-        public static void Quit() => EngineHost.Quit();
     }
 
     public static class Debug

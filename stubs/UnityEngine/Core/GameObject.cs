@@ -69,10 +69,22 @@ namespace UnityEngine
             set => _layer = value;
         }
 
+        // The project's tag table: the built-in tags plus the game's.
+        private static readonly HashSet<string> DefinedTags = new HashSet<string>
+        {
+            "Untagged", "Respawn", "Finish", "EditorOnly", "MainCamera", "Player", "GameController",
+            "PhysicsProp", "InteractTrigger", "Enemy", "Aluminum", "Catwalk", "Wood", "Tree", "Concrete",
+            "Gravel", "Grass", "Metal", "Carpet", "Rock", "Snow", "Puddle", "Mud",
+        };
+
         public string tag
         {
             get => _tag;
-            set => _tag = value;
+            set
+            {
+                if (!DefinedTags.Contains(value ?? "")) throw new InvalidOperationException("Tag: " + value + " is not defined.");
+                _tag = value;
+            }
         }
 
         public SceneManagement.Scene scene => new SceneManagement.Scene(SceneHandle);
@@ -242,30 +254,5 @@ namespace UnityEngine
             foreach (Component c in _components) c.MarkDestroyed();
             MarkDestroyed();
         }
-
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            if (name.Contains('/'))
-            {
-                string trimmed = name.TrimStart('/');
-                int slash = trimmed.IndexOf('/');
-                string rootName = slash < 0 ? trimmed : trimmed.Substring(0, slash);
-                foreach (GameObject root in SceneObjects().Where(g => (object)g.transform._parent == null && g._name == rootName))
-                {
-                    Transform found = slash < 0 ? root.transform : root.transform.Find(trimmed.Substring(slash + 1));
-                    if (found != null && found._gameObject.activeInHierarchy) return found._gameObject;
-                }
-                return null;
-            }
-            return SceneObjects().FirstOrDefault(g => g._name == name && g.activeInHierarchy);
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            SceneObjects().Where(g => g._tag == tag && g.activeInHierarchy).ToArray();
-
-        private static IEnumerable<GameObject> SceneObjects() => LiveObjects().OfType<GameObject>().Where(g => g.SceneHandle != 0);
     }
 }
