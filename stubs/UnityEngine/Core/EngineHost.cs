@@ -262,9 +262,7 @@ namespace UnityEngine
     {
         public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var instance = (T)Activator.CreateInstance(typeof(T), true);
-            instance.name = typeof(T).Name;
-            return instance;
+            return (T)Activator.CreateInstance(typeof(T), true);
         }
     }
 }

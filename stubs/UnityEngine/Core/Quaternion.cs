@@ -74,7 +74,8 @@ namespace UnityEngine
         private static float Wrap(float degrees)
         {
             degrees %= 360f;
-            return degrees < 0f ? degrees + 360f : degrees;
+            if (degrees < 0f) degrees += 360f;
+            return degrees == 0f || degrees >= 360f ? 0f : degrees;
         }
 
         public static Quaternion Inverse(Quaternion q)
