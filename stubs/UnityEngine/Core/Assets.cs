@@ -58,6 +58,7 @@ namespace UnityEngine
             foreach (string listed in _assetNames)
             {
                 if (string.Equals(listed, assetName, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(Path.GetFileName(listed), assetName, StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(Path.GetFileNameWithoutExtension(listed), assetName, StringComparison.OrdinalIgnoreCase))
                 {
                     return listed;
