@@ -228,13 +228,9 @@ namespace UnityEngine
 
         internal static bool isQuitting;
 
-        public static bool isPlaying => true;
-
         internal static void RaiseQuitting() => quitting?.Invoke();
 
         internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
-
-        public static void Quit() => EngineHost.Quit();
     }
 
     public static class Debug
@@ -266,9 +262,7 @@ namespace UnityEngine
     {
         public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var instance = (T)Activator.CreateInstance(typeof(T), true);
-            instance.name = typeof(T).Name;
-            return instance;
+            return (T)Activator.CreateInstance(typeof(T), true);
         }
     }
 }
