@@ -1,0 +1,136 @@
+// Stand-in for the game: the host's part opens a session as host or client with a local player.
+using GameNetcodeStuff;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+public static class GameSession
+{
+    public static PlayerControllerB StartHost(string username = "Host", int saveFileNum = 0)
+    {
+        return Open(true, 0, username, saveFileNum);
+    }
+
+    public static PlayerControllerB StartClient(ulong clientId, string username = "Client")
+    {
+        return Open(false, clientId, username, 0);
+    }
+
+    public static void Grab(PlayerControllerB player, GrabbableObject item)
+    {
+        player.currentlyGrabbingObject = item;
+        player.isGrabbingObjectAnimation = true;
+        player.StartCoroutine(player.GrabObject());
+    }
+
+    internal static void SpawnOnNetwork(GameObject spawned)
+    {
+        NetworkObject networkObject = spawned.GetComponent<NetworkObject>();
+        if (networkObject != null && !networkObject.IsSpawned && NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer)
+        {
+            networkObject.Spawn();
+        }
+    }
+
+    private static PlayerControllerB Open(bool host, ulong clientId, string username, int saveFileNum)
+    {
+        NetworkManager network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        GameNetworkManager gameNetwork = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+        gameNetwork.isHostingGame = host;
+        gameNetwork.saveFileNum = saveFileNum;
+        gameNetwork.currentSaveFileName = "LCSaveFile" + (saveFileNum + 1);
+
+        GameObject systems = new GameObject("Systems");
+        systems.AddComponent<NetworkObject>();
+        StartOfRound round = systems.AddComponent<StartOfRound>();
+        round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
+        level.PlanetName = "Level";
+        round.levels = new[] { level };
+        round.currentLevel = level;
+        round.elevatorTransform = new GameObject("Ship").transform;
+        RoundManager roundManager = systems.AddComponent<RoundManager>();
+        roundManager.mapPropsContainer = new GameObject("mapPropsContainer");
+        HUDManager hud = systems.AddComponent<HUDManager>();
+        for (int i = 0; i < hud.controlTipLines.Length; i++)
+        {
+            hud.controlTipLines[i] = new GameObject("ControlTip" + i).AddComponent<TextMeshProUGUI>();
+            hud.itemSlotIcons[i] = new GameObject("ItemSlotIcon" + i).AddComponent<Image>();
+        }
+        hud.itemOnlySlotIcon = new GameObject("ItemOnlySlotIcon").AddComponent<Image>();
+        hud.UIAudio = systems.AddComponent<AudioSource>();
+        systems.AddComponent<SoundManager>();
+        systems.AddComponent<Terminal>();
+        IngamePlayerSettings settings = systems.AddComponent<IngamePlayerSettings>();
+        InputActionAsset actions = ScriptableObject.CreateInstance<InputActionAsset>();
+        InputActionMap movement = actions.AddActionMap("Movement");
+        movement.AddAction("ActivateItem", InputActionType.Button, "<Mouse>/leftButton");
+        movement.AddAction("ItemSecondaryUse", InputActionType.Button, "<Keyboard>/q");
+        movement.AddAction("ItemTertiaryUse", InputActionType.Button, "<Keyboard>/e");
+        movement.AddAction("Interact", InputActionType.Button, "<Keyboard>/e");
+        movement.AddAction("DiscardHeldObject", InputActionType.Button, "<Keyboard>/g");
+        foreach (string name in new[] { "ActivateItem", "ItemSecondaryUse", "ItemTertiaryUse", "Interact", "DiscardHeldObject" })
+        {
+            actions.FindAction(name).Enable();
+        }
+        settings.playerInput = systems.AddComponent<PlayerInput>();
+        settings.playerInput.actions = actions;
+        InputSystem.actions = actions;
+
+        if (host)
+        {
+            network.StartHost();
+        }
+        else
+        {
+            network.SetClientId(clientId);
+            network.StartClient();
+        }
+        SpawnOnNetwork(systems);
+
+        int count = (int)clientId + 1;
+        round.allPlayerScripts = new PlayerControllerB[count];
+        for (int i = 0; i < count; i++)
+        {
+            round.allPlayerScripts[i] = CreatePlayer(i, i == 0);
+        }
+        PlayerControllerB local = round.allPlayerScripts[count - 1];
+        local.playerUsername = username;
+        local.actualClientId = clientId;
+        local.ConnectClientToPlayerObject();
+        if (host)
+        {
+            round.LoadShipGrabbableItems();
+        }
+        return local;
+    }
+
+    private static PlayerControllerB CreatePlayer(int index, bool hostObject)
+    {
+        GameObject body = new GameObject("Player" + index);
+        body.AddComponent<NetworkObject>();
+        PlayerControllerB player = body.AddComponent<PlayerControllerB>();
+        player.playerClientId = (ulong)index;
+        player.actualClientId = (ulong)index;
+        player.isHostPlayerObject = hostObject;
+        player.thisPlayerBody = body.transform;
+        player.playerBodyAnimator = body.AddComponent<Animator>();
+        player.itemAudio = body.AddComponent<AudioSource>();
+        player.playerCollider = body.AddComponent<CapsuleCollider>();
+        player.quickMenuManager = body.AddComponent<QuickMenuManager>();
+        GameObject view = new GameObject("PlayerCamera");
+        view.transform.SetParent(body.transform, false);
+        view.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        player.gameplayCamera = view.AddComponent<Camera>();
+        player.localItemHolder = new GameObject("LocalItemHolder").transform;
+        player.localItemHolder.SetParent(view.transform, false);
+        player.localItemHolder.localPosition = new Vector3(0.3f, -0.3f, 0.5f);
+        player.localArmsTransform = view.transform;
+        player.cursorTip = new GameObject("CursorTip").AddComponent<TextMeshProUGUI>();
+        player.cursorIcon = new GameObject("CursorIcon").AddComponent<Image>();
+        SpawnOnNetwork(body);
+        return player;
+    }
+}
