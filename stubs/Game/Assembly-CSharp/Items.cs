@@ -86,6 +86,10 @@ public class GrabbableObject : NetworkBehaviour
     public Vector3 startFallingPosition;
     public Vector3 targetFloorPosition;
     public MeshRenderer mainObjectRenderer;
+    public Rigidbody propBody;
+    public Collider[] propColliders;
+    public Vector3 originalScale = Vector3.one;
+    public bool rotateObject;
 
     public virtual void Start()
     {

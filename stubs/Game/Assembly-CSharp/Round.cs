@@ -233,7 +233,12 @@ public class StartOfRound : NetworkBehaviour
 public class FootstepSurface
 {
     public string surfaceTag;
-    public AudioClip[] clips;
+    public AudioClip hitSurfaceSFX;
+}
+
+public class MineshaftElevatorController : NetworkBehaviour
+{
+    public Transform elevatorBottomPoint;
 }
 
 public class RoundManager : NetworkBehaviour
@@ -242,7 +247,7 @@ public class RoundManager : NetworkBehaviour
     public SelectableLevel currentLevel;
     public GameObject mapPropsContainer;
     public RuntimeDungeon dungeonGenerator;
-    public GameObject currentMineshaftElevator;
+    public MineshaftElevatorController currentMineshaftElevator;
     public SteamValveHazard[] steamValves = new SteamValveHazard[0];
     public bool dungeonFinishedGeneratingForAllPlayers;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
