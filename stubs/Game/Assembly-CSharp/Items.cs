@@ -7,7 +7,6 @@ using UnityEngine;
 
 public class ItemGroup : ScriptableObject
 {
-    public string itemSpawnTypeName;
 }
 
 public class Item : ScriptableObject
@@ -321,7 +320,6 @@ public class WalkieTalkie : GrabbableObject
 {
     public static List<WalkieTalkie> allWalkieTalkies = new List<WalkieTalkie>();
     public AudioSource target;
-    public bool isBeingUsedByPlayer;
 
     public static void TransmitOneShotAudio(AudioSource audioSource, AudioClip clip, float vol = 1f)
     {

@@ -22,7 +22,6 @@ public class SpawnableEnemyWithRarity
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;
-    public int levelID;
     public int minScrap = 8;
     public int maxScrap = 12;
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();

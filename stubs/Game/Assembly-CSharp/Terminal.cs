@@ -1,5 +1,6 @@
 // Stand-in for the game: the ship terminal (shop listing and purchases delivered to the ship).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Unity.Netcode;
 using UnityEngine;
@@ -17,6 +18,7 @@ public class Terminal : NetworkBehaviour
     public int groupCredits = 60;
     public List<GrabbableObject> deliveredItems = new List<GrabbableObject>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string ListShopItems()
     {
         var text = new StringBuilder();
@@ -30,6 +32,7 @@ public class Terminal : NetworkBehaviour
         return text.ToString();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GrabbableObject BuyItem(int index)
     {
         if (index < 0 || index >= buyableItemsList.Count)
