@@ -107,6 +107,33 @@ namespace GameNetcodeStuff
             if (IsOwner && isPlayerControlled && !isPlayerDead)
             {
                 SetHoverTipAndCurrentInteractTrigger();
+                HoldInteraction();
+            }
+        }
+
+        private InputAction interactAction;
+        private InteractTrigger holdingTrigger;
+        private float holdFill;
+
+        private void HoldInteraction()
+        {
+            if (holdingTrigger == null)
+            {
+                return;
+            }
+            InteractTrigger trigger = holdingTrigger;
+            if (interactAction == null || !interactAction.IsPressed() || hoveringOverTrigger != trigger || !trigger.interactable)
+            {
+                holdingTrigger = null;
+                trigger.onStopInteract?.Invoke(this);
+                return;
+            }
+            holdFill += Time.deltaTime * trigger.timeToHoldSpeedMultiplier;
+            trigger.holdingInteractEvent?.Invoke(Mathf.Clamp01(holdFill / Mathf.Max(trigger.timeToHold, 0.0001f)));
+            if (holdFill >= trigger.timeToHold)
+            {
+                holdingTrigger = null;
+                trigger.Interact(transform);
             }
         }
 
@@ -148,9 +175,13 @@ namespace GameNetcodeStuff
 
         private bool subscribedToInput;
 
-        private static void Subscribe(InputActionAsset actions, string name, System.Action<InputAction.CallbackContext> performed, System.Action<InputAction.CallbackContext> canceled)
+        private void Subscribe(InputActionAsset actions, string name, System.Action<InputAction.CallbackContext> performed, System.Action<InputAction.CallbackContext> canceled)
         {
             InputAction action = actions.FindAction(name);
+            if (name == "Interact")
+            {
+                interactAction = action;
+            }
             if (action == null)
             {
                 return;
@@ -244,7 +275,12 @@ namespace GameNetcodeStuff
             SetHoverTipAndCurrentInteractTrigger();
             if (hoveringOverTrigger != null)
             {
-                if (hoveringOverTrigger.interactable)
+                if (hoveringOverTrigger.interactable && hoveringOverTrigger.holdInteraction)
+                {
+                    holdingTrigger = hoveringOverTrigger;
+                    holdFill = 0f;
+                }
+                else if (hoveringOverTrigger.interactable)
                 {
                     hoveringOverTrigger.Interact(transform);
                 }
