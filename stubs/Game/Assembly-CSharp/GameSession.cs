@@ -90,21 +90,49 @@ public static class GameSession
         }
         SpawnOnNetwork(systems);
 
-        int count = (int)clientId + 1;
+        int count = System.Math.Max(4, (int)clientId + 1);
         round.allPlayerScripts = new PlayerControllerB[count];
         for (int i = 0; i < count; i++)
         {
             round.allPlayerScripts[i] = CreatePlayer(i, i == 0);
         }
-        PlayerControllerB local = round.allPlayerScripts[count - 1];
+        round.allPlayerScripts[0].isPlayerControlled = true;
+        PlayerControllerB local = round.allPlayerScripts[(int)clientId];
         local.playerUsername = username;
-        local.actualClientId = clientId;
         local.ConnectClientToPlayerObject();
         if (host)
         {
+            network.OnClientConnectedCallback += id => OnClientConnected(round, id);
+            network.OnClientDisconnectCallback += id => OnClientDisconnected(round, id);
             round.LoadShipGrabbableItems();
         }
         return local;
+    }
+
+    private static void OnClientConnected(StartOfRound round, ulong clientId)
+    {
+        foreach (PlayerControllerB player in round.allPlayerScripts)
+        {
+            if (!player.isPlayerControlled && player != round.allPlayerScripts[0])
+            {
+                player.actualClientId = clientId;
+                player.isPlayerControlled = true;
+                player.NetworkObject.ChangeOwnership(clientId);
+                return;
+            }
+        }
+    }
+
+    private static void OnClientDisconnected(StartOfRound round, ulong clientId)
+    {
+        for (int i = 1; i < round.allPlayerScripts.Length; i++)
+        {
+            if (round.allPlayerScripts[i].isPlayerControlled && round.allPlayerScripts[i].actualClientId == clientId)
+            {
+                round.OnPlayerDC(i, clientId);
+                return;
+            }
+        }
     }
 
     private static PlayerControllerB CreatePlayer(int index, bool hostObject)
