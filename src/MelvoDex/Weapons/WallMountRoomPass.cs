@@ -61,7 +61,7 @@ namespace MelvoDex.Weapons
             // Entry rules are checked before classification, and a failure at either step leaves
             // the candidate list unchanged.
             if (FacilityRoomRules.EntryVerdict(isOnMainPath, pathDepth, containsEntrance)
-                != RoomEntryCheck.Eligible)
+                != RoomTileVerdict.Candidate)
             {
                 return false;
             }
