@@ -323,6 +323,8 @@ namespace UnityEngine
                         newDictionary[entry.Key] = entry.Value is Object element && map.TryGetValue(element, out Object mappedElement) ? mappedElement : entry.Value;
                     }
                     return newDictionary;
+                case IEnumerable set when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(HashSet<>):
+                    return Activator.CreateInstance(value.GetType(), set, value.GetType().GetProperty("Comparer").GetValue(value));
                 case Events.UnityEvent _:
                     return Activator.CreateInstance(value.GetType(), true);
                 default:
