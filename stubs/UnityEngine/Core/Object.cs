@@ -287,49 +287,61 @@ namespace UnityEngine
             {
                 object value = field.GetValue(target);
                 object mapped = RemapValue(value, map);
-                if (!ReferenceEquals(mapped, value)) field.SetValue(target, mapped);
+                if (!ReferenceEquals(mapped, value) || (value is ValueType && !field.FieldType.IsPrimitive && !field.FieldType.IsEnum)) field.SetValue(target, mapped);
             }
         }
 
         private static object RemapValue(object value, Dictionary<Object, Object> map)
         {
+            if (value == null) return null;
+            Type type = value.GetType();
+            Type definition = type.IsGenericType ? type.GetGenericTypeDefinition() : null;
             switch (value)
             {
-                case null:
-                    return null;
-                case Object o:
-                    return map.TryGetValue(o, out Object clone) ? clone : o;
+                case Object _:
+                case ValueType _:
+                    return RemapElement(value, map);
                 case Array array when array.Rank == 1:
                     var copy = (Array)array.Clone();
-                    if (!array.GetType().GetElementType().IsValueType)
-                    {
-                        for (int i = 0; i < copy.Length; i++)
-                        {
-                            if (copy.GetValue(i) is Object element && map.TryGetValue(element, out Object mappedElement)) copy.SetValue(mappedElement, i);
-                        }
-                    }
+                    for (int i = 0; i < copy.Length; i++) copy.SetValue(RemapElement(copy.GetValue(i), map), i);
                     return copy;
-                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
-                    var newList = (IList)Activator.CreateInstance(value.GetType());
-                    foreach (object item in list)
-                    {
-                        newList.Add(item is Object element && map.TryGetValue(element, out Object mappedElement) ? mappedElement : item);
-                    }
+                case IList list when definition == typeof(List<>):
+                    var newList = (IList)Activator.CreateInstance(type);
+                    foreach (object item in list) newList.Add(RemapElement(item, map));
                     return newList;
-                case IDictionary dictionary when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>):
-                    var newDictionary = (IDictionary)Activator.CreateInstance(value.GetType(), value.GetType().GetProperty("Comparer").GetValue(value));
-                    foreach (DictionaryEntry entry in dictionary)
-                    {
-                        newDictionary[entry.Key] = entry.Value is Object element && map.TryGetValue(element, out Object mappedElement) ? mappedElement : entry.Value;
-                    }
+                case IDictionary dictionary when definition == typeof(Dictionary<,>):
+                    var newDictionary = (IDictionary)Activator.CreateInstance(type, type.GetProperty("Comparer").GetValue(value));
+                    foreach (DictionaryEntry entry in dictionary) newDictionary[entry.Key] = RemapElement(entry.Value, map);
                     return newDictionary;
-                case IEnumerable set when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(HashSet<>):
-                    return Activator.CreateInstance(value.GetType(), set, value.GetType().GetProperty("Comparer").GetValue(value));
+                case IEnumerable set when definition == typeof(HashSet<>):
+                    return Activator.CreateInstance(type, set, type.GetProperty("Comparer").GetValue(value));
                 case Events.UnityEvent _:
-                    return Activator.CreateInstance(value.GetType(), true);
+                    return Activator.CreateInstance(type, true);
                 default:
-                    return IsGenericUnityEvent(value.GetType()) ? Activator.CreateInstance(value.GetType(), true) : value;
+                    return IsGenericUnityEvent(type) ? Activator.CreateInstance(type, true) : value;
             }
+        }
+
+        private static readonly Dictionary<Type, FieldInfo[]> s_structRefFields = new Dictionary<Type, FieldInfo[]>();
+
+        // An object reference, or a struct whose reference fields point into the copied hierarchy.
+        private static object RemapElement(object value, Dictionary<Object, Object> map)
+        {
+            if (value is Object o) return map.TryGetValue(o, out Object clone) ? clone : o;
+            if (value == null || value.GetType().IsPrimitive || value is Enum) return value;
+            Type type = value.GetType();
+            if (!type.IsValueType) return value;
+            if (!s_structRefFields.TryGetValue(type, out FieldInfo[] fields))
+            {
+                fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    .Where(f => f.FieldType == typeof(object) || typeof(Object).IsAssignableFrom(f.FieldType)).ToArray();
+                s_structRefFields[type] = fields;
+            }
+            foreach (FieldInfo field in fields)
+            {
+                if (field.GetValue(value) is Object element && map.TryGetValue(element, out Object mapped)) field.SetValue(value, mapped);
+            }
+            return value;
         }
 
         // Runtime listeners are not part of a copy, so a cloned event starts empty.
