@@ -376,6 +376,7 @@ namespace GameNetcodeStuff
                 {
                     ItemSlots[slot] = fillSlotWithItem;
                 }
+                SetSlotIcon(slot, fillSlotWithItem.itemProperties != null ? fillSlotWithItem.itemProperties.itemIcon : null);
             }
             GrabbableObject next = slot == 50 ? ItemOnlySlot : ItemSlots[slot];
             if (previous != null && previous != next)
@@ -399,8 +400,22 @@ namespace GameNetcodeStuff
             timeSinceSwitchingSlots = 0f;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SetSlotIcon(int slot, Sprite icon)
+        {
+            HUDManager hud = HUDManager.Instance;
+            if (!IsOwner || hud == null)
+            {
+                return;
+            }
+            Image image = slot == 50 ? hud.itemOnlySlotIcon : slot >= 0 && slot < hud.itemSlotIcons.Length ? hud.itemSlotIcons[slot] : null;
+            if (image != null)
+            {
+                image.sprite = icon;
+                image.enabled = icon != null;
+            }
+        }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetSpecialGrabAnimationBool(bool setTrue, GrabbableObject currentItem = null)
         {
             if (playerBodyAnimator != null)
@@ -474,10 +489,12 @@ namespace GameNetcodeStuff
             if (slot >= 0)
             {
                 ItemSlots[slot] = null;
+                SetSlotIcon(slot, null);
             }
             else if (ItemOnlySlot == dropItem)
             {
                 ItemOnlySlot = null;
+                SetSlotIcon(50, null);
             }
             if (currentlyHeldObjectServer == dropItem)
             {
