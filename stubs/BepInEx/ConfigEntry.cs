@@ -42,13 +42,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         public abstract object Clamp(object value);
 
         internal abstract string ToDescriptionString();
@@ -56,7 +49,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
             {

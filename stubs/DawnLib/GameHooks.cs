@@ -1,5 +1,4 @@
-// Stand-in for the DawnLib plug-in: the hooks that put registered prefabs and items into the game's lists and evaluate
-// shop prices, purchase predicates and scrap weights when the game lists the shop, sells or spawns scrap.
+// Stand-in for the DawnLib plug-in: game hooks feeding its prefabs, shop entries and scrap weights into the game's lists.
 using System;
 using System.Collections.Generic;
 using HarmonyLib;

@@ -1,5 +1,4 @@
-// Stand-in for the interactions plug-in: registers animation packs, tracks the active interaction of each player,
-// plays it for its duration on the engine's frame ticks and raises InteractionEnded when it stops.
+// Stand-in for the interactions plug-in: animation packs, each player's active interaction played on frame ticks, ended events.
 using System;
 using System.Collections.Generic;
 using System.IO;
