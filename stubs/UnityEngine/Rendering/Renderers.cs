@@ -199,7 +199,8 @@ namespace UnityEngine
                 {
                     if (indices[i] < 0 || indices[i] >= _vertices.Length)
                     {
-                        throw new System.ArgumentException("Mesh.triangles: index " + indices[i] + " is out of the vertex range " + _vertices.Length + ".");
+                        Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: " + indices.Length + ", VertexCount: " + _vertices.Length);
+                        return;
                     }
                 }
                 _triangles = (int[])indices.Clone();

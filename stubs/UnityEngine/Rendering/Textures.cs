@@ -60,7 +60,8 @@ namespace UnityEngine
             CheckReadable();
             if (colors.Length != _pixels.Length)
             {
-                throw new ArgumentException("Texture2D.SetPixels: " + colors.Length + " colours for " + _pixels.Length + " pixels.");
+                Debug.LogError("Texture2D.SetPixels: " + colors.Length + " colours for " + _pixels.Length + " pixels.");
+                return;
             }
             Array.Copy(colors, _pixels, colors.Length);
         }
@@ -70,7 +71,8 @@ namespace UnityEngine
             CheckReadable();
             if (colors.Length != _pixels.Length)
             {
-                throw new ArgumentException("Texture2D.SetPixels32: " + colors.Length + " colours for " + _pixels.Length + " pixels.");
+                Debug.LogError("Texture2D.SetPixels32: " + colors.Length + " colours for " + _pixels.Length + " pixels.");
+                return;
             }
             for (int i = 0; i < colors.Length; i++)
             {
