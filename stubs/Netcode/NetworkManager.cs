@@ -149,6 +149,16 @@ namespace Unity.Netcode
             OnClientDisconnectCallback?.Invoke(clientId);
         }
 
+        // Host's part, on a client peer: the object appears as the absent server spawned it, owned by the given client.
+        public void SpawnFromServer(NetworkObject networkObject, ulong ownerClientId = ServerClientId)
+        {
+            if (!IsListening || IsServer)
+            {
+                throw new InvalidOperationException("Only a running client peer receives the server's spawns.");
+            }
+            networkObject.BeginSpawn(this, ownerClientId);
+        }
+
         public void AddNetworkPrefab(GameObject prefab)
         {
             NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = prefab });

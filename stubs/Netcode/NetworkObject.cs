@@ -2,6 +2,7 @@
 // listed in the spawn manager, OnNetworkSpawn on its behaviours), gives its ownership away and despawns it.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -23,15 +24,21 @@ namespace Unity.Netcode
 
         public bool IsSpawned { get; private set; }
 
+        // Not inlined, so that a patch on Spawn sees every call.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Spawn(bool destroyWithScene = false)
         {
-            NetworkManager manager = ServerManager("spawn");
+            BeginSpawn(ServerManager("spawn"), NetworkManager.ServerClientId);
+        }
+
+        internal void BeginSpawn(NetworkManager manager, ulong ownerClientId)
+        {
             if (IsSpawned)
             {
                 throw new InvalidOperationException($"'{name}' is already spawned.");
             }
             NetworkObjectId = manager.SpawnManager.NextNetworkObjectId++;
-            OwnerClientId = NetworkManager.ServerClientId;
+            OwnerClientId = ownerClientId;
             IsSpawned = true;
             manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             foreach (NetworkBehaviour behaviour in OwnBehaviours())
