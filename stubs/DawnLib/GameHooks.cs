@@ -222,6 +222,11 @@ namespace Dawn
         private static void Patch(Type type, string method, string hook, bool postfix)
         {
             var target = AccessTools.Method(type, method);
+            if (target == null)
+            {
+                DawnLib.Log.LogError("Cannot hook " + type.Name + "." + method + ": the game has no such method.");
+                return;
+            }
             var patch = new HarmonyMethod(AccessTools.Method(typeof(GameHooks), hook));
             _harmony.Patch(target, prefix: postfix ? null : patch, postfix: postfix ? patch : null);
         }
