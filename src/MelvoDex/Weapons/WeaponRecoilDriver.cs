@@ -236,11 +236,11 @@ internal sealed class WeaponRecoilDriver : MonoBehaviour
         if (ZENRIRIXInteractions.InteractionAnimationApi.LCInteractionAnimationAPI.TryGetActiveInteraction(
                 player,
                 ZENRIRIXInteractions.InteractionAnimationApi.InteractionAnimationPresentationKind.Presented,
-                ref activeInteraction)
+                out activeInteraction)
             || ZENRIRIXInteractions.InteractionAnimationApi.LCInteractionAnimationAPI.TryGetActiveInteraction(
                 player,
                 ZENRIRIXInteractions.InteractionAnimationApi.InteractionAnimationPresentationKind.InPlay,
-                ref activeInteraction))
+                out activeInteraction))
         {
             EnterJanitorState(JanitorState.SessionActive);
             return;
