@@ -39,7 +39,7 @@ namespace UnityEngine
         {
             foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
             {
-                if ((field.Attributes & FieldAttributes.NotSerialized) == 0 && !field.IsInitOnly) yield return field;
+                if (!field.IsDefined(typeof(NonSerializedAttribute), false) && !field.IsInitOnly) yield return field;
             }
         }
 
