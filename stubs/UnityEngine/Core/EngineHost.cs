@@ -21,7 +21,7 @@ namespace UnityEngine
 
         public static void Step(float deltaTime)
         {
-            FrameStarted?.Invoke();
+            Raise(FrameStarted);
             Time.Advance(deltaTime);
 
             RunPendingStarts();
@@ -40,7 +40,24 @@ namespace UnityEngine
             Application.RaiseBeforeRender();
             ResumeCoroutines(CoroutinePhase.EndOfFrame);
             ProcessDestroys(false);
-            FrameEnded?.Invoke();
+            Raise(FrameEnded);
+        }
+
+        // Each handler runs on its own, so one that throws is logged and the frame goes on.
+        internal static void Raise(Action handlers)
+        {
+            if (handlers == null) return;
+            foreach (Action handler in handlers.GetInvocationList())
+            {
+                try
+                {
+                    handler();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
         }
 
         public static void Run(float seconds, float deltaTime = 1f / 60f)
@@ -228,9 +245,9 @@ namespace UnityEngine
 
         internal static bool isQuitting;
 
-        internal static void RaiseQuitting() => quitting?.Invoke();
+        internal static void RaiseQuitting() => EngineHost.Raise(quitting);
 
-        internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
+        internal static void RaiseBeforeRender() => EngineHost.Raise(onBeforeRender);
     }
 
     public static class Debug
