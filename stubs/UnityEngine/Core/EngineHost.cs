@@ -17,8 +17,6 @@ namespace UnityEngine
         public static event Action FrameStarted;
         public static event Action FrameEnded;
 
-        internal static bool InFixedStep { get; private set; }
-
         public static void Step(float deltaTime)
         {
             Raise(FrameStarted);
@@ -29,9 +27,7 @@ namespace UnityEngine
             while (s_fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
             {
                 s_fixedAccumulator -= Time.fixedDeltaTime;
-                InFixedStep = true;
                 Broadcast("FixedUpdate");
-                InFixedStep = false;
                 ResumeCoroutines(CoroutinePhase.FixedUpdate);
             }
             Broadcast("Update");
