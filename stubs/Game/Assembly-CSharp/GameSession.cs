@@ -43,6 +43,7 @@ public static class GameSession
         gameNetwork.currentSaveFileName = "LCSaveFile" + (saveFileNum + 1);
 
         GameObject systems = new GameObject("Systems");
+        systems.SetActive(false);
         systems.AddComponent<NetworkObject>();
         StartOfRound round = systems.AddComponent<StartOfRound>();
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
@@ -88,6 +89,7 @@ public static class GameSession
             network.SetClientId(clientId);
             network.StartClient();
         }
+        systems.SetActive(true);
         SpawnOnNetwork(systems);
 
         int count = System.Math.Max(4, (int)clientId + 1);
