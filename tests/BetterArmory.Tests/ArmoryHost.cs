@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace BetterArmory.Tests
+{
+    // The host's part for the tests, as in example/: the chainloader loads the plug-ins from the test output folder,
+    // the stand-in game opens a session as host with one local player, and frames run. Once per test process:
+    // the plug-in's state is static.
+    internal static class ArmoryHost
+    {
+        private static readonly StringBuilder LogText = new StringBuilder();
+
+        internal static string ConfigFolder { get; private set; }
+
+        internal static string Log
+        {
+            get { lock (LogText) return LogText.ToString(); }
+        }
+
+        internal static void EnsureStarted()
+        {
+            if (ConfigFolder != null) return;
+            ConfigFolder = Path.Combine(Path.GetTempPath(), "BetterArmory-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ConfigFolder);
+            Paths.ConfigPath = ConfigFolder;
+            Console.SetOut(new TeeWriter(Console.Out));
+            Chainloader.LoadPlugins(AppContext.BaseDirectory);
+            GameSession.StartHost();
+            EngineHost.Run(1f);
+        }
+
+        private sealed class TeeWriter : StringWriter
+        {
+            private readonly TextWriter _console;
+
+            internal TeeWriter(TextWriter console) => _console = console;
+
+            public override void Write(char value)
+            {
+                lock (LogText) LogText.Append(value);
+                _console.Write(value);
+            }
+
+            public override void Write(string value)
+            {
+                lock (LogText) LogText.Append(value);
+                _console.Write(value);
+            }
+
+            public override void WriteLine(string value) => Write(value + Environment.NewLine);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System.IO;
+using MelvoDex.Weapons;
+using Xunit;
+
+namespace BetterArmory.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void PluginLoadsBindsItsConfigAndRegistersTheContent()
+        {
+            ArmoryHost.EnsureStarted();
+
+            string cfg = File.ReadAllText(Path.Combine(ArmoryHost.ConfigFolder, "com.zenririx.betterarmory.cfg"));
+            Assert.Contains("[Acquisition]", cfg);
+            Assert.Contains("[Keybinds]", cfg);
+            Assert.Equal(11, NativeWeaponRegistry.RegisteredCount);
+            Assert.Equal(7, AmmoPickupRegistry.RegisteredCount);
+            Assert.DoesNotContain("hidden: world bundle missing", ArmoryHost.Log);
+            Assert.Contains("BetterArmory 1.1.2 loaded", ArmoryHost.Log);
+        }
+    }
+}
