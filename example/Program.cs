@@ -1,5 +1,6 @@
 // The host's part of a run: the stand-in chainloader loads the plug-ins from this program's folder, the stand-in
-// game opens a session as host with one local player, frames run for a few seconds, then the application quits.
+// game loads its own items and opens a session as host with one local player, frames run for a few seconds, then the
+// application quits.
 using System;
 using System.IO;
 using BepInEx;
@@ -11,6 +12,7 @@ Directory.CreateDirectory(configFolder);
 Paths.ConfigPath = configFolder;
 Console.WriteLine("Config folder: " + configFolder);
 
+VanillaItems.Load();
 Chainloader.LoadPlugins(AppContext.BaseDirectory);
 GameSession.StartHost();
 EngineHost.Run(5f);

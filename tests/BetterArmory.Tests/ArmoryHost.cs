@@ -28,6 +28,7 @@ namespace BetterArmory.Tests
             Directory.CreateDirectory(ConfigFolder);
             Paths.ConfigPath = ConfigFolder;
             Console.SetOut(new TeeWriter(Console.Out));
+            VanillaItems.Load();
             Chainloader.LoadPlugins(AppContext.BaseDirectory);
             GameSession.StartHost();
             EngineHost.Run(1f);

@@ -14,8 +14,7 @@ namespace BetterArmory.Tests
             string cfg = File.ReadAllText(Path.Combine(ArmoryHost.ConfigFolder, "com.zenririx.betterarmory.cfg"));
             Assert.Contains("[Acquisition]", cfg);
             Assert.Contains("[Keybinds]", cfg);
-            Assert.Equal(11, NativeWeaponRegistry.RegisteredCount);
-            Assert.Equal(7, AmmoPickupRegistry.RegisteredCount);
+            Assert.Contains("registration pass: native=11 ammo=7 clones=1", ArmoryHost.Log);
             Assert.DoesNotContain("hidden: world bundle missing", ArmoryHost.Log);
             Assert.Contains("BetterArmory 1.1.2 loaded", ArmoryHost.Log);
         }

@@ -47,6 +47,7 @@ public static class GameSession
         systems.AddComponent<NetworkObject>();
         StartOfRound round = systems.AddComponent<StartOfRound>();
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        VanillaItems.AddTo(round.allItemsList);
         SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.PlanetName = "Level";
         round.levels = new[] { level };
