@@ -1,5 +1,4 @@
 using System.IO;
-using MelvoDex.Weapons;
 using Xunit;
 
 namespace BetterArmory.Tests
