@@ -84,6 +84,8 @@ namespace BetterArmory.Tests
                 Assert.True(ArmorySaveBridge.TryGetCurrentKey(out string clientKey));
                 Assert.Equal("HOST#" + hostGuid, clientKey);
                 Assert.Equal("HOST#" + hostGuid, ArmoryHostSaveIdentity.CurrentHostSaveKey);
+                AmmoReserve.Add(WeaponAmmoType.Fuel, 5);
+                Assert.Equal(5, ReadJson(hostReserveFile, "fuel"));
             }
             finally
             {
