@@ -64,6 +64,7 @@ namespace BetterArmory.Tests
             NetworkManager host = NetworkManager.Singleton;
             NetworkManager client = new GameObject("JoinedClientPeer").AddComponent<NetworkManager>();
             string hostReserveFile = ReservePath("HOST#" + hostGuid);
+            int logStart = ArmoryHost.Log.Length;
             try
             {
                 client.SetClientId(1);
@@ -74,7 +75,7 @@ namespace BetterArmory.Tests
                 int requests = client.CustomMessagingManager.SentMessages.Count(m =>
                     m.Name == ArmoryHostSaveIdentityNet.RequestMessage && m.TargetClientId == NetworkManager.ServerClientId);
                 Assert.InRange(requests, 2, 6);
-                Assert.Contains("The host has not sent its save identity", ArmoryHost.Log);
+                Assert.Contains("The host has not sent its save identity", ArmoryHost.Log.Substring(logStart));
                 Assert.False(ArmorySaveBridge.TryGetCurrentKey(out _));
 
                 Assert.True(client.CustomMessagingManager.DeliverNamedMessage(
