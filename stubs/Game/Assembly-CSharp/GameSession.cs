@@ -140,6 +140,7 @@ public static class GameSession
     private static PlayerControllerB CreatePlayer(int index, bool hostObject)
     {
         GameObject body = new GameObject("Player" + index);
+        body.layer = 3;                                  // the players' layer (StartOfRound.playersMask)
         body.AddComponent<NetworkObject>();
         PlayerControllerB player = body.AddComponent<PlayerControllerB>();
         player.playerClientId = (ulong)index;

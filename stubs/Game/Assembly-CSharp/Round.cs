@@ -44,7 +44,8 @@ public class StartOfRound : NetworkBehaviour
     public bool shipIsLeaving;
     public bool hangarDoorsClosed = true;
     public bool localPlayerUsingController;
-    public int collidersAndRoomMaskAndDefault = ~0;
+    // The level's solid geometry: Default (0), Room (8) and Colliders (11); enemies (19) and players (3) are not in it.
+    public int collidersAndRoomMaskAndDefault = 1 << 0 | 1 << 8 | 1 << 11;
     public int playersMask = 1 << 3;
     public Transform elevatorTransform;
     public Collider shipInnerRoomBounds;

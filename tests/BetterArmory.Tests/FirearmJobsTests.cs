@@ -1,0 +1,398 @@
+using System.Collections.Generic;
+using System.Linq;
+using GameNetcodeStuff;
+using MelvoDex.Weapons;
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace BetterArmory.Tests
+{
+    // The firearm jobs (fire, reload, safety, magazine, RPG-7) driven as a player would: a registered weapon
+    // spawned, grabbed into the local player's hands, the use button, R and Q pressed, frames run.
+    public class FirearmJobsTests
+    {
+        private const string ShotMessage = "ZENRIRIX_Weapon_Shot_v3";
+        private const string StateMessage = "ZENRIRIX_Weapon_State_v2";
+
+        [Fact]
+        public void RevolverShotsSpendARoundAtItsCadenceHurtAndKillTheEnemyButNotThroughAWall()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            bool connected = scene.ConnectRemoteClient();
+            CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
+            EnemyAI enemy = scene.SpawnEnemy(5f, 3);
+            int sent = Messages.Count;
+
+            Click();
+            Assert.Equal(5, revolver.Magazine);
+            Assert.Equal(1, enemy.enemyHP);
+            if (connected)
+            {
+                Assert.Contains(Messages.Skip(sent), m => m.Name == ShotMessage && m.TargetClientId == 1);
+                Assert.Contains(Messages.Skip(sent), m => m.Name == StateMessage && m.TargetClientId == 1);
+            }
+            Click();                                    // inside the revolver's fire window: nothing
+            Assert.Equal(5, revolver.Magazine);
+            EngineHost.Run(0.8f);
+            Click();
+            Assert.Equal(4, revolver.Magazine);
+            Assert.True(enemy.isEnemyDead);
+
+            EnemyAI behindWall = scene.SpawnEnemy(5f, 3);
+            scene.SpawnWall(2f);
+            EngineHost.Run(0.8f);
+            Click();
+            Assert.Equal(3, revolver.Magazine);
+            Assert.Equal(3, behindWall.enemyHP);
+        }
+
+        [Fact]
+        public void HeavyShotgunPelletsLandAsOneCappedHitAndAnEmptyTriggerStartsAReload()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            CyviMexBase shotgun = scene.SpawnHeld(WeaponCatalog.HeavyShotgunId);
+            EnemyAI enemy = scene.SpawnEnemy(2f, 20);
+
+            Click();
+            Assert.Equal(3, shotgun.Magazine);
+            // Ten pellets of force 1 land; the near cap (5) lets one capped hit through.
+            Assert.Equal(15, enemy.enemyHP);
+
+            scene.SetReserve(WeaponAmmoType.ShotgunShells, 4);
+            shotgun.Magazine = 0;
+            EngineHost.Run(1.2f);
+            Click();
+            Assert.True(shotgun.IsReloading);
+            Assert.Equal(15, enemy.enemyHP);
+        }
+
+        [Fact]
+        public void AssaultRifleOnSafetyHoldsFireUntilQFlipsItThenFiresFullAutoAtItsCadence()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            CyviMexBase rifle = scene.SpawnHeld(WeaponCatalog.MX16A4Id);
+            Assert.True(rifle.SafetyOn);
+
+            Hold(0.3f);
+            Assert.Equal(30, rifle.Magazine);
+
+            Tap(Key.Q);
+            Assert.False(rifle.SafetyOn);
+            Hold(0.5f);                                  // 750 rpm: a round every 0.08 s
+            Assert.InRange(30 - rifle.Magazine, 6, 8);
+            int afterRelease = rifle.Magazine;
+            EngineHost.Run(0.3f);
+            Assert.Equal(afterRelease, rifle.Magazine);
+        }
+
+        [Fact]
+        public void AShotFiredOnAnotherPlayersClientHurtsTheLocalPlayerOnItsOwnClient()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            if (!scene.ConnectRemoteClient())
+                return;
+            PlayerControllerB shooter = StartOfRound.Instance.allPlayerScripts[1];
+            shooter.transform.position = new Vector3(0f, 0f, 5f);
+            shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
+            CyviMexBase pistol = scene.SpawnHeld(WeaponCatalog.X18Id, shooter);
+            pistol.NetworkObject.ChangeOwnership(1);
+            int health = Local.health;
+
+            Transform eye = shooter.gameplayCamera.transform;
+            byte[] shot = Payload(w =>
+            {
+                w.WriteValueSafe(pistol.NetworkObjectId);
+                w.WriteValueSafe(1u);
+                w.WriteValueSafe(eye.position.x); w.WriteValueSafe(eye.position.y); w.WriteValueSafe(eye.position.z);
+                w.WriteValueSafe(eye.forward.x); w.WriteValueSafe(eye.forward.y); w.WriteValueSafe(eye.forward.z);
+                w.WriteValueSafe(0f);
+                w.WriteValueSafe(1f); w.WriteValueSafe(1f); w.WriteValueSafe((byte)0);
+            });
+            NetworkManager.Singleton.CustomMessagingManager.DeliverNamedMessage(ShotMessage, 1, shot);
+
+            Assert.Equal(16, pistol.Magazine);
+            Assert.InRange(Local.health, health - 22, health - 12);   // the pistol's 22 close, 12 far
+        }
+
+        [Fact]
+        public void ReloadKeyDrawsFromTheReserveRevolverReturnsItsRoundsShotgunLoadsShellByShell()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
+            revolver.Magazine = 4;
+            scene.SetReserve(WeaponAmmoType.SmallCaliberRounds, 10);
+            Tap(Key.R);
+            Assert.True(revolver.IsReloading);
+            Assert.Equal(14, AmmoReserve.Get(WeaponAmmoType.SmallCaliberRounds));   // the 4 unspent went back first
+            EngineHost.Run(9f);
+            Assert.False(revolver.IsReloading);
+            Assert.Equal(6, revolver.Magazine);
+            Assert.Equal(8, AmmoReserve.Get(WeaponAmmoType.SmallCaliberRounds));
+            scene.Drop(revolver);
+
+            CyviMexBase shotgun = scene.SpawnHeld(WeaponCatalog.HeavyShotgunId);
+            shotgun.Magazine = 1;
+            scene.SetReserve(WeaponAmmoType.ShotgunShells, 0);
+            Tap(Key.R);                                  // an empty reserve loads nothing
+            Assert.False(shotgun.IsReloading);
+            Assert.Equal(1, shotgun.Magazine);
+
+            scene.SetReserve(WeaponAmmoType.ShotgunShells, 10);
+            EngineHost.Run(0.3f);                        // the reload key waits 0.2 s after its last press
+            Tap(Key.R);
+            EngineHost.Run(0.65f + 0.87f + 0.1f);        // start beat, then one shell a beat
+            Assert.Equal(3, shotgun.Magazine);
+            Click();                                     // the trigger cuts the reload; it fires nothing
+            Assert.False(shotgun.IsReloading);
+            EngineHost.Run(3f);
+            Assert.Equal(3, shotgun.Magazine);
+            Assert.Equal(8, AmmoReserve.Get(WeaponAmmoType.ShotgunShells));
+        }
+
+        [Fact]
+        public void MagazineSurvivesAShipSaveAndLoadAndAGrabPublishesIt()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            bool connected = scene.ConnectRemoteClient();
+            CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
+            Click();
+            Assert.Equal(5, revolver.Magazine);
+            scene.Drop(revolver, destroy: false);
+            revolver.isInShipRoom = true;
+            GameNetworkManager.Instance.SaveGame();
+            Object.Destroy(revolver.gameObject);
+            EngineHost.Run(0.1f);
+
+            var before = new HashSet<CyviMexBase>(Object.FindObjectsByType<CyviMexBase>(FindObjectsSortMode.None));
+            StartOfRound.Instance.LoadShipGrabbableItems();
+            CyviMexBase loaded = Object.FindObjectsByType<CyviMexBase>(FindObjectsSortMode.None)
+                .Single(w => !before.Contains(w) && w.ConfigId == WeaponCatalog.RevolverId);
+            scene.Track(loaded.gameObject);
+            EngineHost.Run(0.1f);
+            Assert.Equal(5, loaded.Magazine);
+
+            int sent = Messages.Count;
+            scene.Grab(loaded);
+            if (connected)
+            {
+                byte[] state = Messages.Skip(sent).First(m => m.Name == StateMessage && m.TargetClientId == 1).Bytes;
+                Assert.Equal(loaded.NetworkObjectId, System.BitConverter.ToUInt64(state, 0));
+                Assert.Equal(5, System.BitConverter.ToInt32(state, 8));
+                Assert.Equal(1, state[14]);              // authoritative
+            }
+            scene.Drop(loaded, destroy: false);
+            Object.Destroy(loaded.gameObject);
+            EngineHost.Run(0.1f);
+            GameNetworkManager.Instance.SaveGame();
+        }
+
+        [Fact]
+        public void Rpg7RocketFliesHitsAndBlastsTheEnemySparesItsShooterAndReloadsFromTheRocketReserve()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            CyviMexBase launcher = scene.SpawnHeld(WeaponCatalog.Rpg7Id);
+            Tap(Key.Q);
+            Assert.False(launcher.SafetyOn);
+            EnemyAI enemy = scene.SpawnEnemy(12f, 20);
+            int health = Local.health;
+
+            Click();
+            Assert.Equal(0, launcher.Magazine);
+            Assert.Equal(20, enemy.enemyHP);             // the rocket is still in flight
+            EngineHost.Run(1f);
+            Assert.Equal(20 - 8 - 6, enemy.enemyHP);     // direct hit, then the blast
+            Assert.Equal(health, Local.health);
+
+            scene.SetReserve(WeaponAmmoType.Rockets, 2);
+            Tap(Key.R);
+            EngineHost.Run(6f);
+            Assert.Equal(1, launcher.Magazine);
+            Assert.Equal(1, AmmoReserve.Get(WeaponAmmoType.Rockets));
+
+            // With the host's self damage off, a blast 3 m away neither kills nor hurts its shooter.
+            RocketTuning tuning = WeaponCatalog.Rpg7.Rocket;
+            bool selfDamage = tuning.SelfDamage;
+            tuning.SelfDamage = false;
+            try
+            {
+                scene.SpawnWall(3f);
+                EngineHost.Run(1f);
+                Click();
+                Assert.Equal(0, launcher.Magazine);
+                EngineHost.Run(1f);
+                Assert.False(Local.isPlayerDead);
+                Assert.Equal(health, Local.health);
+            }
+            finally
+            {
+                tuning.SelfDamage = selfDamage;
+            }
+        }
+
+        // ------------------------------------------------------------------ host's part helpers
+
+        private static PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
+
+        private static List<CustomMessagingManager.SentMessage> Messages =>
+            NetworkManager.Singleton.CustomMessagingManager.SentMessages;
+
+        private static void Click()
+        {
+            Mouse.current.Press(Mouse.current.leftButton);
+            EngineHost.Step(1f / 60f);
+            Mouse.current.Release(Mouse.current.leftButton);
+            EngineHost.Step(1f / 60f);
+        }
+
+        private static void Hold(float seconds)
+        {
+            Mouse.current.Press(Mouse.current.leftButton);
+            EngineHost.Run(seconds);
+            Mouse.current.Release(Mouse.current.leftButton);
+            EngineHost.Step(1f / 60f);
+        }
+
+        private static void Tap(Key key)
+        {
+            Keyboard.current.Press(key);
+            EngineHost.Step(1f / 60f);
+            Keyboard.current.Release(key);
+            EngineHost.Step(1f / 60f);
+        }
+
+        private static byte[] Payload(System.Action<FastBufferWriter> write)
+        {
+            using var writer = new FastBufferWriter(64, Allocator.Temp);
+            write(writer);
+            return writer.ToArray();
+        }
+
+        // What one test put in the world, taken away again at its end.
+        private sealed class Scene : System.IDisposable
+        {
+            private readonly List<GameObject> _spawned = new List<GameObject>();
+            private readonly Dictionary<WeaponAmmoType, int> _reserves = new Dictionary<WeaponAmmoType, int>();
+            private bool _connected;
+
+            private readonly int _health;
+
+            internal Scene()
+            {
+                _health = Local.health;
+                Local.transform.position = Vector3.zero;
+                Local.transform.rotation = Quaternion.identity;
+                Local.gameplayCamera.transform.localRotation = Quaternion.identity;
+            }
+
+            internal bool ConnectRemoteClient()
+            {
+                if (NetworkManager.Singleton.ConnectedClients.ContainsKey(1))
+                    return true;
+                NetworkManager.Singleton.ConnectClient(1);
+                return _connected = true;
+            }
+
+            internal CyviMexBase SpawnHeld(string weaponId, PlayerControllerB holder = null)
+            {
+                holder = holder ?? Local;
+                GameObject go = Object.Instantiate(NativeWeaponRegistry.PrefabFor(weaponId),
+                    holder.transform.position + holder.transform.forward, Quaternion.identity);
+                go.GetComponent<NetworkObject>().Spawn();
+                _spawned.Add(go);
+                CyviMexBase weapon = go.GetComponent<CyviMexBase>();
+                Grab(weapon, holder);
+                return weapon;
+            }
+
+            internal void Grab(CyviMexBase weapon, PlayerControllerB holder = null)
+            {
+                holder = holder ?? Local;
+                GameSession.Grab(holder, weapon);
+                EngineHost.Run(0.4f);
+                Assert.Same(weapon, holder.currentlyHeldObjectServer);
+            }
+
+            internal void Drop(CyviMexBase weapon, bool destroy = true)
+            {
+                weapon.playerHeldBy?.DropHeldItem(weapon);
+                if (destroy)
+                    Object.Destroy(weapon.gameObject);
+                EngineHost.Step(1f / 60f);
+            }
+
+            internal void Track(GameObject go) => _spawned.Add(go);
+
+            internal EnemyAI SpawnEnemy(float distance, int hp)
+            {
+                Transform eye = Local.gameplayCamera.transform;
+                GameObject go = new GameObject("FirearmTestEnemy");
+                go.layer = 19;
+                go.transform.position = eye.position + eye.forward * distance;
+                EnemyAI enemy = go.AddComponent<EnemyAI>();
+                enemy.enemyHP = hp;
+                go.AddComponent<NetworkObject>().Spawn();
+                go.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 1f);
+                go.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+                _spawned.Add(go);
+                return enemy;
+            }
+
+            internal void SpawnWall(float distance)
+            {
+                Transform eye = Local.gameplayCamera.transform;
+                GameObject go = new GameObject("FirearmTestWall");
+                go.transform.position = eye.position + eye.forward * distance;
+                go.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.2f);
+                _spawned.Add(go);
+            }
+
+            internal void SetReserve(WeaponAmmoType family, int count)
+            {
+                if (!_reserves.ContainsKey(family))
+                    _reserves[family] = AmmoReserve.Get(family);
+                Put(family, count);
+            }
+
+            private static void Put(WeaponAmmoType family, int count)
+            {
+                int now = AmmoReserve.Get(family);
+                if (now > count)
+                    AmmoReserve.TryConsume(family, now - count);
+                else
+                    AmmoReserve.ReturnUnspent(family, count - now);
+            }
+
+            public void Dispose()
+            {
+                Mouse.current.Release(Mouse.current.leftButton);
+                foreach (GameObject go in _spawned)
+                {
+                    if (go == null)
+                        continue;
+                    GrabbableObject item = go.GetComponent<GrabbableObject>();
+                    if (item != null && item.playerHeldBy != null)
+                        item.playerHeldBy.DropHeldItem(item);
+                    Object.Destroy(go);
+                }
+                foreach (KeyValuePair<WeaponAmmoType, int> reserve in _reserves)
+                    Put(reserve.Key, reserve.Value);
+                if (_connected)
+                    NetworkManager.Singleton.DisconnectClient(1);
+                Local.isPlayerDead = false;
+                Local.isPlayerControlled = true;
+                Local.health = _health;
+                EngineHost.Run(0.1f);
+            }
+        }
+    }
+}
