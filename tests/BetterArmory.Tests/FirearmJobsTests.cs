@@ -22,7 +22,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            bool connected = scene.ConnectRemoteClient();
+            scene.ConnectRemoteClient();
             CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
             EnemyAI enemy = scene.SpawnEnemy(5f, 3);
             int sent = Messages.Count;
@@ -30,11 +30,8 @@ namespace BetterArmory.Tests
             Click();
             Assert.Equal(5, revolver.Magazine);
             Assert.Equal(1, enemy.enemyHP);
-            if (connected)
-            {
-                Assert.Contains(Messages.Skip(sent), m => m.Name == ShotMessage && m.TargetClientId == 1);
-                Assert.Contains(Messages.Skip(sent), m => m.Name == StateMessage && m.TargetClientId == 1);
-            }
+            Assert.Contains(Messages.Skip(sent), m => m.Name == ShotMessage && m.TargetClientId == 1);
+            Assert.Contains(Messages.Skip(sent), m => m.Name == StateMessage && m.TargetClientId == 1);
             Click();                                    // inside the revolver's fire window: nothing
             Assert.Equal(5, revolver.Magazine);
             EngineHost.Run(0.8f);
@@ -96,8 +93,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            if (!scene.ConnectRemoteClient())
-                return;
+            scene.ConnectRemoteClient();
             PlayerControllerB shooter = StartOfRound.Instance.allPlayerScripts[1];
             shooter.transform.position = new Vector3(0f, 0f, 5f);
             shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
@@ -162,7 +158,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            bool connected = scene.ConnectRemoteClient();
+            scene.ConnectRemoteClient();
             CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
             Click();
             Assert.Equal(5, revolver.Magazine);
@@ -182,13 +178,10 @@ namespace BetterArmory.Tests
 
             int sent = Messages.Count;
             scene.Grab(loaded);
-            if (connected)
-            {
-                byte[] state = Messages.Skip(sent).First(m => m.Name == StateMessage && m.TargetClientId == 1).Bytes;
-                Assert.Equal(loaded.NetworkObjectId, System.BitConverter.ToUInt64(state, 0));
-                Assert.Equal(5, System.BitConverter.ToInt32(state, 8));
-                Assert.Equal(1, state[14]);              // authoritative
-            }
+            byte[] state = Messages.Skip(sent).First(m => m.Name == StateMessage && m.TargetClientId == 1).Bytes;
+            Assert.Equal(loaded.NetworkObjectId, System.BitConverter.ToUInt64(state, 0));
+            Assert.Equal(5, System.BitConverter.ToInt32(state, 8));
+            Assert.Equal(1, state[14]);                  // authoritative
             scene.Drop(loaded, destroy: false);
             Object.Destroy(loaded.gameObject);
             EngineHost.Run(0.1f);
@@ -214,6 +207,10 @@ namespace BetterArmory.Tests
             Assert.Equal(health, Local.health);
 
             scene.SetReserve(WeaponAmmoType.Rockets, 2);
+            Click();                                     // empty: the launcher clicks dry and does not reload on the trigger
+            Assert.False(launcher.IsReloading);
+            Assert.Equal(2, AmmoReserve.Get(WeaponAmmoType.Rockets));
+            EngineHost.Run(1f);
             Tap(Key.R);
             EngineHost.Run(6f);
             Assert.Equal(1, launcher.Magazine);
@@ -294,12 +291,12 @@ namespace BetterArmory.Tests
                 Local.gameplayCamera.transform.localRotation = Quaternion.identity;
             }
 
-            internal bool ConnectRemoteClient()
+            internal void ConnectRemoteClient()
             {
                 if (NetworkManager.Singleton.ConnectedClients.ContainsKey(1))
-                    return true;
+                    return;
                 NetworkManager.Singleton.ConnectClient(1);
-                return _connected = true;
+                _connected = true;
             }
 
             internal CyviMexBase SpawnHeld(string weaponId, PlayerControllerB holder = null)
