@@ -45,6 +45,15 @@ namespace BetterArmory.Tests
             Click();
             Assert.Equal(3, revolver.Magazine);
             Assert.Equal(3, behindWall.enemyHP);
+
+            // Empty, with nothing in the reserve to reload from: the trigger clicks dry.
+            revolver.Magazine = 0;
+            scene.SetReserve(WeaponAmmoType.SmallCaliberRounds, 0);
+            EngineHost.Run(0.8f);
+            Click();
+            Assert.NotNull(revolver.DryFireClip);
+            Assert.Contains(revolver.DryFireClip, revolver.GetComponentsInChildren<AudioSource>(true).SelectMany(a => a.PlayedClips));
+            Assert.False(revolver.IsReloading);
         }
 
         [Fact]
