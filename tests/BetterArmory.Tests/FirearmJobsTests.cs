@@ -111,15 +111,7 @@ namespace BetterArmory.Tests
             int health = Local.health;
 
             Transform eye = shooter.gameplayCamera.transform;
-            byte[] shot = Payload(w =>
-            {
-                w.WriteValueSafe(pistol.NetworkObjectId);
-                w.WriteValueSafe(1u);
-                w.WriteValueSafe(eye.position.x); w.WriteValueSafe(eye.position.y); w.WriteValueSafe(eye.position.z);
-                w.WriteValueSafe(eye.forward.x); w.WriteValueSafe(eye.forward.y); w.WriteValueSafe(eye.forward.z);
-                w.WriteValueSafe(0f);
-                w.WriteValueSafe(1f); w.WriteValueSafe(1f); w.WriteValueSafe((byte)0);
-            });
+            byte[] shot = ShotPayload(pistol, eye);
             NetworkManager.Singleton.CustomMessagingManager.DeliverNamedMessage(ShotMessage, 1, shot);
 
             Assert.Equal(16, pistol.Magazine);
@@ -245,6 +237,29 @@ namespace BetterArmory.Tests
             }
         }
 
+        [Fact]
+        public void ARocketAnotherPlayerLaunchesIsSpawnedByTheHostAndItsBlastHurtsTheLocalPlayerInRange()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.ConnectRemoteClient();
+            PlayerControllerB shooter = StartOfRound.Instance.allPlayerScripts[1];
+            shooter.transform.position = new Vector3(0f, 0f, 10f);
+            shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
+            CyviMexBase launcher = scene.SpawnHeld(WeaponCatalog.Rpg7Id, shooter);
+            launcher.NetworkObject.ChangeOwnership(1);
+            scene.SpawnWall(5f);                          // the blast lands 5 m off: inside the damage range, outside the kill range
+            int health = Local.health;
+
+            Transform eye = shooter.gameplayCamera.transform;
+            NetworkManager.Singleton.CustomMessagingManager.DeliverNamedMessage(ShotMessage, 1, ShotPayload(launcher, eye));
+            Assert.Equal(0, launcher.Magazine);
+            EngineHost.Run(1f);
+
+            Assert.False(Local.isPlayerDead);
+            Assert.Equal(health - WeaponCatalog.Rpg7.Rocket.PlayerDamage, Local.health);
+        }
+
         // ------------------------------------------------------------------ host's part helpers
 
         private static PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
@@ -276,11 +291,17 @@ namespace BetterArmory.Tests
             EngineHost.Step(1f / 60f);
         }
 
-        private static byte[] Payload(System.Action<FastBufferWriter> write)
+        // A shot as the weapon's owner on another client publishes it: straight down that player's view.
+        private static byte[] ShotPayload(CyviMexBase weapon, Transform eye)
         {
-            using var writer = new FastBufferWriter(64, Allocator.Temp);
-            write(writer);
-            return writer.ToArray();
+            using var w = new FastBufferWriter(64, Allocator.Temp);
+            w.WriteValueSafe(weapon.NetworkObjectId);
+            w.WriteValueSafe(1u);
+            w.WriteValueSafe(eye.position.x); w.WriteValueSafe(eye.position.y); w.WriteValueSafe(eye.position.z);
+            w.WriteValueSafe(eye.forward.x); w.WriteValueSafe(eye.forward.y); w.WriteValueSafe(eye.forward.z);
+            w.WriteValueSafe(0f);
+            w.WriteValueSafe(1f); w.WriteValueSafe(1f); w.WriteValueSafe((byte)0);
+            return w.ToArray();
         }
 
         // What one test put in the world, taken away again at its end.
