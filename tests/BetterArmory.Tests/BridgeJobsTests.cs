@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using MelvoDex.Weapons;
+using Xunit;
+
+namespace BetterArmory.Tests
+{
+    // Issue 18: the optional plug-in bridges. The in-process host runs without the optional plug-ins (absent case);
+    // one child run of the example with every optional stand-in beside the plug-in serves the present case.
+    public class BridgeJobsTests
+    {
+        private static readonly Lazy<string> PresentLog = new Lazy<string>(RunWithOptionalPlugins);
+
+        [Fact]
+        public void LguFirearmBridgeTurnsOnWithLguAndRenamesItsTerminalText()
+        {
+            ArmoryHost.EnsureStarted();
+            Assert.Contains("Late Game Upgrades is not installed; the firearm upgrade bridge is off.", ArmoryHost.Log);
+
+            string log = PresentLog.Value;
+            Assert.Contains("Late Game Upgrades firearm bridge active.", log);
+            Assert.DoesNotContain("[BetterArmory] LGU ", log);
+            // Hollow Point adds 2 force per level: +2 on a vanilla hit of 5 is 40%.
+            Assert.Contains("LVL 1 - $500: Firearm damage is increased by 40% (+2 per vanilla shotgun hit)", log);
+            Assert.Contains("LVL 2 - $300: Firearm range and effective damage ranges are increased by 50%", log);
+            Assert.Contains("Firearm reload speed is increased by 15%", log);
+            Assert.Contains("Rounds from your firearms are replaced with silver", log);
+            Assert.DoesNotContain("shotgun is increased", log);
+        }
+
+        [Fact]
+        public void LguModifiersStayWithinTheirBoundsAndNeverRaiseIncomingDamage()
+        {
+            Assert.Equal(1.4f, LguFirearmMath.HollowPointMultiplier(7), 4);
+            Assert.Equal(1f, LguFirearmMath.HollowPointMultiplier(3));
+            Assert.Equal(4f, LguFirearmMath.HollowPointMultiplier(25));
+            Assert.Equal(1f, LguFirearmMath.SanitizeMultiplier(float.PositiveInfinity));
+            Assert.Equal(30f, LguFirearmMath.ScaleRange(20f, 1.5f));
+            Assert.Equal(0.2f, LguFirearmMath.SanitizeDurationScale(0.05f));
+            Assert.Equal(1f, LguFirearmMath.SanitizeDurationScale(float.NaN));
+            Assert.Equal(2f, LguFirearmMath.ReloadPlaybackSpeed(0.5f), 4);
+            Assert.Equal(10, LguFirearmMath.BoundIncomingDamage(10, 14));
+            Assert.Equal(0, LguFirearmMath.BoundIncomingDamage(10, -3));
+            Assert.Equal(-2, LguFirearmMath.BoundIncomingDamage(-2, 5));
+            Assert.Equal(0, LguFirearmMath.DitherForce(0, 2f, 1, 0));
+            Assert.Equal(10, LguFirearmMath.DitherForce(5, 2f, 1, 0));
+        }
+
+        [Fact]
+        public void UpgradesSaveIdentityAndReservedKeysAreUsedOnlyWhenTheUpgradesPluginIsThere()
+        {
+            ArmoryHost.EnsureStarted();
+            Assert.Contains("MelvoDex is not installed; Better Armory keeps its own save identity", ArmoryHost.Log);
+            Assert.DoesNotContain("Grenade keybind conflicted", ArmoryHost.Log);
+
+            string log = PresentLog.Value;
+            Assert.Contains("MelvoDex found; the ammo reserve is saved under its save identity.", log);
+            Assert.DoesNotContain("MelvoDex is not installed", log);
+            // The Upgrades plug-in reserves B for an ability: the grenade key moves off its default B to M.
+            Assert.Contains("Grenade keybind conflicted with another ability; reassigned to [m].", log);
+        }
+
+        // Copies the test output (the example, the plug-in and its hard dependencies) and the optional stand-ins to a
+        // private folder, writes the optional plug-ins' configs, and runs the example there.
+        private static string RunWithOptionalPlugins()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "BetterArmory-bridges-" + Guid.NewGuid().ToString("N"));
+            string config = Path.Combine(folder, "config");
+            Directory.CreateDirectory(config);
+            try
+            {
+                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+                {
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                }
+                foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "optional")))
+                {
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                }
+                File.WriteAllText(Path.Combine(config, "com.malco.lethalcompany.moreshipupgrades.cfg"),
+                    "[Levels]\nHollow Point = 1\nLong Barrel = 2\nSleight of Hand = 1\nSilver Bullets = 1\nBullet Resistance = 1\n");
+                File.WriteAllText(Path.Combine(config, "com.zenririx.upgrades.cfg"), "[Keybinds]\nReserved Keys = B\n");
+
+                var start = new ProcessStartInfo("dotnet")
+                {
+                    WorkingDirectory = folder,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                };
+                start.ArgumentList.Add("exec");
+                start.ArgumentList.Add(Path.Combine(folder, "example.dll"));
+                start.ArgumentList.Add(config);
+                using Process process = Process.Start(start);
+                var stderr = process.StandardError.ReadToEndAsync();
+                string stdout = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120000), "the example did not quit");
+                Assert.True(process.ExitCode == 0, stdout + stderr.Result);
+                return stdout;
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
