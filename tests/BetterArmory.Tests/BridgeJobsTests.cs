@@ -61,6 +61,36 @@ namespace BetterArmory.Tests
             Assert.Contains("Grenade keybind conflicted with another ability; reassigned to [m].", log);
         }
 
+        [Fact]
+        public void Y4ngzuiHostsTheReticleAndHotbarProvidersAndPollsThem()
+        {
+            ArmoryHost.EnsureStarted();
+            Assert.Contains("Y4NGZUI is not installed; the standalone reticle renderer is used.", ArmoryHost.Log);
+            Assert.Contains("Y4NGZUI's hotbar ammo feed is not loaded", ArmoryHost.Log);
+
+            string log = PresentLog.Value;
+            Assert.DoesNotContain("Y4NGZUI is not installed", log);
+            Assert.DoesNotContain("hotbar ammo feed is not loaded", log);
+            Assert.DoesNotContain("Y4NGZUI has no", log);
+            Assert.DoesNotContain("Y4NGZUI is loaded but", log);
+            Assert.Contains("Combat reticle provider registered: ArmoryCombatReticleProvider", log);
+            // Polled each frame: the empty-handed player gets no weapon reticle, and the hotbar shows the bound keys.
+            Assert.Contains("Combat reticle shape 0, radius", log);
+            Assert.Contains("Hotbar keys: reload [R], throw [M]", log);
+        }
+
+        [Fact]
+        public void AmmoReadoutIsPublishedToZenririxCoreWhenItIsThere()
+        {
+            ArmoryHost.EnsureStarted();
+            Assert.Contains("ZENRIRIXCore not found; the ammo and throwable rows keep their stock layout", ArmoryHost.Log);
+
+            string log = PresentLog.Value;
+            Assert.DoesNotContain("ZENRIRIXCore not found;", log);
+            Assert.DoesNotContain("ZENRIRIXCore's HudAmmoReadout", log);
+            Assert.Contains("[ZENRIRIXCore] HUD ammo readout publisher registered", log);
+        }
+
         // Copies the test output (the example, the plug-in and its hard dependencies) and the optional stand-ins to a
         // private folder, writes the optional plug-ins' configs, and runs the example there.
         private static string RunWithOptionalPlugins()
