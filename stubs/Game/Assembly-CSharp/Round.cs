@@ -319,7 +319,8 @@ public class RoundManager : NetworkBehaviour
             Vector3 position = scrapSpawnPositions.Count > 0 && scrapSpawnPositions[n % scrapSpawnPositions.Count] != null
                 ? scrapSpawnPositions[n % scrapSpawnPositions.Count].position
                 : new Vector3((float)(AnomalyRandom.NextDouble() * 20.0 - 10.0), 0f, (float)(AnomalyRandom.NextDouble() * 20.0 - 10.0));
-            GameObject spawned = Object.Instantiate(chosen.spawnPrefab, position, Quaternion.identity, mapPropsContainer != null ? mapPropsContainer.transform : null);
+            // Scrap spawns at the scene root, in world space; the round keeps it in spawnedScrap.
+            GameObject spawned = Object.Instantiate(chosen.spawnPrefab, position, Quaternion.identity);
             GrabbableObject grabbable = spawned.GetComponent<GrabbableObject>();
             if (grabbable == null)
             {

@@ -1,0 +1,268 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using MelvoDex.Weapons;
+using UnityEngine;
+using Xunit;
+
+namespace BetterArmory.Tests
+{
+    // Content jobs: weapons and ammo in the shop and in the facility, per-weapon config, legacy ship saves.
+    public class ContentJobsTests
+    {
+        [Fact]
+        public void ShopSellsEnabledWeaponsAndAmmoAtTheScaledPriceAndDeliversThem()
+        {
+            ArmoryHost.EnsureStarted();
+            Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+            ConfigEntry<float> multiplier = Entry<float>("Shop", "Shop Price Multiplier");
+            ConfigEntry<AcquisitionMode> mode = Entry<AcquisitionMode>("Acquisition", "Mode");
+            ConfigEntry<bool> heavyEnabled = Entry<bool>("Weapon: Heavy Shotgun", "Enabled");
+            int credits = terminal.groupCredits;
+            GrabbableObject bought = null;
+            try
+            {
+                multiplier.Value = 1.5f;
+                mode.Value = AcquisitionMode.Shop;
+                heavyEnabled.Value = false;
+                string list = terminal.ListShopItems();
+                Assert.Contains("* Revolver  //  Price: $120\n", list);       // 80 x 1.5
+                Assert.Contains("* Shotgun Shells  //  Price: $30\n", list);  // 20 x 1.5
+                Assert.DoesNotContain("Heavy Shotgun", list);
+
+                terminal.groupCredits = 1000;
+                bought = terminal.BuyItem(terminal.buyableItemsList.FindIndex(i => i.itemName == "Revolver"));
+                Assert.Equal("revolver", bought.GetComponent<CyviMexBase>().ConfigId);
+                Assert.True(bought.isInShipRoom);
+                Assert.Equal(880, terminal.groupCredits);
+
+                mode.Value = AcquisitionMode.Found;
+                Assert.DoesNotContain("Revolver", terminal.ListShopItems());
+                mode.Value = AcquisitionMode.Both;
+                ArmoryContentConfig.WaitingForHostSettings = true;
+                string waiting = terminal.ListShopItems();
+                Assert.DoesNotContain("Revolver", waiting);
+                Assert.DoesNotContain("Shotgun Shells", waiting);
+            }
+            finally
+            {
+                ArmoryContentConfig.WaitingForHostSettings = false;
+                multiplier.Value = 1f;
+                mode.Value = AcquisitionMode.Both;
+                heavyEnabled.Value = true;
+                terminal.groupCredits = credits;
+                if (bought != null) UnityEngine.Object.Destroy(bought.gameObject);
+                terminal.ListShopItems();
+                EngineHost.Step(0.02f);
+            }
+        }
+
+        [Fact]
+        public void FacilityScrapPassSpawnsWeaponsAndAmmoWithTheirWeightsAndValues()
+        {
+            ArmoryHost.EnsureStarted();
+            RoundManager round = RoundManager.Instance;
+            SelectableLevel level = StartOfRound.Instance.currentLevel;
+            try
+            {
+                round.LoadNewLevel(1234, level);
+
+                Item revolver = NativeWeaponRegistry.ItemFor("revolver");
+                Item shells = AmmoPickupRegistry.ItemFor(AmmoPickupCatalog.ShotgunShellsBoxId);
+                Assert.Equal(8, level.spawnableScrap.Single(e => e.spawnableItem == revolver).rarity);
+                Assert.Equal(18, level.spawnableScrap.Single(e => e.spawnableItem == shells).rarity);
+                Assert.Equal(19, level.spawnableScrap.Count);
+
+                Assert.InRange(round.spawnedScrap.Count, level.minScrap, level.maxScrap);
+                GrabbableObject weapon = round.spawnedScrap.First(g => g.GetComponent<CyviMexBase>() != null);
+                Assert.Equal(WeaponCatalog.ById(weapon.GetComponent<CyviMexBase>().ConfigId).CreditsWorth, weapon.scrapValue);
+                GrabbableObject ammo = round.spawnedScrap.First(g => g.GetComponent<AmmoPickupItem>() != null);
+                Assert.InRange(ammo.scrapValue, ammo.itemProperties.minValue, ammo.itemProperties.maxValue);
+                Assert.True(ammo.itemProperties.isScrap);
+            }
+            finally
+            {
+                round.DespawnPropsAtEndOfRound();
+                EngineHost.Step(0.02f);
+            }
+        }
+
+        [Fact]
+        public void ChangedWeaponAndAmmoSectionsReachTheLiveItems()
+        {
+            ArmoryHost.EnsureStarted();
+            WeaponConfig revolver = WeaponCatalog.ById("revolver");
+            Item item = NativeWeaponRegistry.ItemFor("revolver");
+            var changed = new List<(ConfigEntryBase Entry, object Old)>();
+            void Set<T>(string section, string key, T value)
+            {
+                ConfigEntry<T> entry = Entry<T>(section, key);
+                changed.Add((entry, entry.Value));
+                entry.Value = value;
+            }
+            var applied = new List<string>();
+            Action<WeaponConfig> onApplied = w => applied.Add(w.Id);
+            ArmoryContentConfig.WeaponApplied += onApplied;
+            try
+            {
+                Set("Weapon: Revolver", "Enemy Damage Near", 7);
+                Set("Weapon: Revolver", "Magazine Size", 9);
+                Set("Weapon: Revolver", "Weight", 1.3f);
+                Set("Weapon: Revolver", "Shop Price", 111);
+                Set("Ammo: Shotgun Shells", "Rounds Per Box", 11);
+                ArmoryContentConfig.ApplyToCatalogs();
+
+                Assert.Contains("revolver", applied);
+                Assert.Equal(7, revolver.EnemyDamageClose);
+                Assert.Equal(9, revolver.MagazineSize);
+                Assert.Equal(9, item.spawnPrefab.GetComponent<CyviMexBase>().Magazine);
+                Assert.Equal(1.3f, item.weight);
+                Assert.Contains("* Revolver  //  Price: $111\n", UnityEngine.Object.FindObjectOfType<Terminal>().ListShopItems());
+                Assert.Equal(11, AmmoPickupCatalog.ShotgunShellsBox.RoundsGranted);
+            }
+            finally
+            {
+                ArmoryContentConfig.WeaponApplied -= onApplied;
+                foreach (var (entry, old) in changed) entry.BoxedValue = old;
+                ArmoryContentConfig.ApplyToCatalogs();
+                UnityEngine.Object.FindObjectOfType<Terminal>().ListShopItems();
+            }
+        }
+
+        [Fact]
+        public void LegacyShipSaveWithWeaponsSavedAsScrapLoadsEveryItemWithItsSavedValues()
+        {
+            ArmoryHost.EnsureStarted();
+            StartOfRound start = StartOfRound.Instance;
+            GameNetworkManager game = GameNetworkManager.Instance;
+            List<Item> all = start.allItemsList.itemsList;
+            Item revolver = NativeWeaponRegistry.ItemFor("revolver");
+            Item heavy = NativeWeaponRegistry.ItemFor("heavy_shotgun");
+            Item flame = WeaponRegistry.ItemFor("flame_thrower");
+            Item shotgun = all.First(i => i.itemName == "Shotgun");
+            string file = "LegacyShipSave-" + Guid.NewGuid().ToString("N");
+            string saveName = game.currentSaveFileName;
+            var before = new HashSet<GrabbableObject>(UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None));
+            try
+            {
+                // An old save: the weapons were scrap then, so each has a scrap value in the list.
+                int[] ids = { all.IndexOf(revolver), all.IndexOf(shotgun), all.IndexOf(heavy), all.IndexOf(flame) };
+                ES3.Save("shipGrabbableItemIDs", ids, file);
+                ES3.Save("shipGrabbableItemPos", new[] { new Vector3(1f, 0f, 0f), new Vector3(2f, 0f, 0f), new Vector3(3f, 0f, 0f), new Vector3(4f, 0f, 0f) }, file);
+                ES3.Save("shipScrapValues", new[] { 999, 47, 998, 997 }, file);
+                ES3.Save("shipItemSaveData", new[] { 3, 1, 2, 5 }, file);
+                game.currentSaveFileName = file;
+
+                start.LoadShipGrabbableItems();
+
+                var loaded = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).Where(g => !before.Contains(g)).ToList();
+                Assert.Equal(4, loaded.Count);
+                Assert.Equal(47, loaded.Single(g => g.itemProperties == shotgun).scrapValue);
+                Assert.Equal(3, ((CyviMexBase)loaded.Single(g => g.itemProperties == revolver)).Magazine);
+                Assert.Equal(2, ((CyviMexBase)loaded.Single(g => g.itemProperties == heavy)).Magazine);
+                Assert.NotEqual(999, loaded.Single(g => g.itemProperties == revolver).scrapValue);
+                Assert.False(revolver.isScrap);
+                Assert.False(heavy.isScrap);
+                Assert.Contains("Treating those weapons as scrap for this load only", ArmoryHost.Log);
+            }
+            finally
+            {
+                game.currentSaveFileName = saveName;
+                ES3.DeleteFile(file);
+                foreach (GrabbableObject g in UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None))
+                {
+                    if (!before.Contains(g)) UnityEngine.Object.Destroy(g.gameObject);
+                }
+                EngineHost.Step(0.02f);
+            }
+        }
+
+        // ---- rules ----
+
+        [Fact]
+        public void AcquisitionModeDecidesShopInteriorWeightAndAmmoAvailability()
+        {
+            var open = new WeaponAcquisitionInput(true, true, false, false, 8);
+            Assert.True(WeaponAcquisition.InShop(AcquisitionMode.Shop, open));
+            Assert.True(WeaponAcquisition.InShop(AcquisitionMode.Both, open));
+            Assert.False(WeaponAcquisition.InShop(AcquisitionMode.Found, open));
+            Assert.False(WeaponAcquisition.InShop(AcquisitionMode.Custom, open));
+            Assert.Equal(0, WeaponAcquisition.InteriorWeight(AcquisitionMode.Shop, open));
+            Assert.Equal(8, WeaponAcquisition.InteriorWeight(AcquisitionMode.Found, open));
+            Assert.Equal(8, WeaponAcquisition.InteriorWeight(AcquisitionMode.Both, open));
+            Assert.Equal(0, WeaponAcquisition.InteriorWeight(AcquisitionMode.Custom, open));
+            Assert.Equal(0, WeaponAcquisition.InteriorWeight(AcquisitionMode.Found, new WeaponAcquisitionInput(true, true, true, true, 0)));
+
+            var disabled = new WeaponAcquisitionInput(false, true, true, true, 8);
+            var noBundle = new WeaponAcquisitionInput(true, false, true, true, 8);
+            Assert.False(WeaponAcquisition.Obtainable(AcquisitionMode.Both, disabled));
+            Assert.False(WeaponAcquisition.Obtainable(AcquisitionMode.Custom, noBundle));
+            Assert.True(WeaponAcquisition.InShop(AcquisitionMode.Custom, new WeaponAcquisitionInput(true, true, true, false, 8)));
+
+            var rifle = new List<WeaponConfig> { WeaponCatalog.ById("mx16a4") };
+            Func<WeaponConfig, WeaponAcquisitionInput> off = w => disabled;
+            Func<WeaponConfig, WeaponAcquisitionInput> on = w => open;
+            WeaponAmmoType family = rifle[0].AmmoType;
+            Assert.True(WeaponAcquisition.AmmoFamilyAvailable(family, false, AcquisitionMode.Found, rifle, on));
+            Assert.False(WeaponAcquisition.AmmoFamilyAvailable(family, false, AcquisitionMode.Both, rifle, off));
+            Assert.True(WeaponAcquisition.AmmoFamilyAvailable(WeaponAmmoType.Grenades, false, AcquisitionMode.Both, rifle, off));
+            Assert.True(WeaponAcquisition.AmmoFamilyAvailable(WeaponAmmoType.ShotgunShells, true, AcquisitionMode.Both, null, null));
+            Assert.False(WeaponAcquisition.AmmoFamilyAvailable(WeaponAmmoType.ShotgunShells, false, AcquisitionMode.Both, null, null));
+        }
+
+        [Fact]
+        public void ShopPriceIsScaledRoundedToEvenAndNeverNegative()
+        {
+            ArmoryHost.EnsureStarted();
+            ConfigEntry<float> multiplier = Entry<float>("Shop", "Shop Price Multiplier");
+            try
+            {
+                multiplier.Value = 1.25f;
+                Assert.Equal(25, ArmoryContentConfig.WeaponShopPrice("no_such_weapon", 20));
+                multiplier.Value = 0.75f;
+                Assert.Equal(22, ArmoryContentConfig.WeaponShopPrice("no_such_weapon", 30));
+                Assert.Equal(0, ArmoryContentConfig.WeaponShopPrice("no_such_weapon", -30));
+                multiplier.Value = -2f;
+                Assert.Equal(0, ArmoryContentConfig.AmmoShopPrice(WeaponAmmoType.Rockets));
+            }
+            finally
+            {
+                multiplier.Value = 1f;
+            }
+        }
+
+        [Fact]
+        public void LegacySaveShimOnlyWhenTheLegacyWeaponsFillTheWholeGap()
+        {
+            Assert.Equal(LegacyScrapSaveDecision.None, LegacyScrapSaveCompat.Decide(3, 3, 2));
+            Assert.Equal(LegacyScrapSaveDecision.Shim, LegacyScrapSaveCompat.Decide(5, 3, 2));
+            Assert.Equal(LegacyScrapSaveDecision.Mismatch, LegacyScrapSaveCompat.Decide(6, 3, 2));
+            Assert.Equal(LegacyScrapSaveDecision.Mismatch, LegacyScrapSaveCompat.Decide(2, 3, 0));
+
+            // 0 scrap, 1 legacy, 2 plain; 9 is past the list and skipped; -1 ends the walk.
+            LegacyScrapSaveEntry Classify(int id) => id == 0 ? LegacyScrapSaveEntry.Scrap
+                : id == 1 ? LegacyScrapSaveEntry.LegacyWeapon
+                : id == 3 ? LegacyScrapSaveEntry.Aborts : LegacyScrapSaveEntry.Plain;
+            LegacyScrapSaveCompat.CountEntries(new[] { 0, 9, 1, 2, 1, -1, 0 }, 7, 4, Classify, out int scrap, out int legacy);
+            Assert.Equal((1, 2), (scrap, legacy));
+            LegacyScrapSaveCompat.CountEntries(new[] { 0, 3, 1 }, 3, 4, Classify, out scrap, out legacy);
+            Assert.Equal((1, 0), (scrap, legacy));
+            LegacyScrapSaveCompat.CountEntries(new[] { 1, 1, 1 }, 2, 4, Classify, out scrap, out legacy);
+            Assert.Equal((0, 2), (scrap, legacy));
+
+            Assert.True(LegacyScrapSaveCompat.IsLegacyScrapWeapon("grenade_launcher"));
+            Assert.False(LegacyScrapSaveCompat.IsLegacyScrapWeapon("Revolver"));
+            Assert.False(LegacyScrapSaveCompat.IsLegacyScrapWeapon(null));
+        }
+
+        // ---- helpers ----
+
+        private static ConfigEntry<T> Entry<T>(string section, string key)
+        {
+            return (ConfigEntry<T>)Plugin.Instance.Config
+                .First(pair => pair.Key.Section == section && pair.Key.Key == key).Value;
+        }
+    }
+}
