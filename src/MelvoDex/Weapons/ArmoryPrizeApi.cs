@@ -41,7 +41,7 @@ namespace MelvoDex.Weapons
         /// </summary>
         public static string GetWeaponDisplayName(string weaponId)
         {
-            try { WeaponConfig cfg = WeaponCatalog.ById(weaponId); return cfg != null && !string.IsNullOrWhiteSpace(cfg.DisplayName) ? cfg.DisplayName : weaponId; }
+            try { WeaponConfig cfg = WeaponCatalog.ById(weaponId); return cfg != null && cfg.Id == weaponId && !string.IsNullOrWhiteSpace(cfg.DisplayName) ? cfg.DisplayName : weaponId; }
             catch (Exception ex) { Warn("weapon display name", ex); return weaponId; }
         }
 
@@ -67,7 +67,7 @@ namespace MelvoDex.Weapons
             try
             {
                 WeaponConfig cfg = WeaponCatalog.ById(weaponId);
-                if (cfg == null) return;
+                if (cfg == null || cfg.Id != weaponId) return;
                 ShotgunItem auto = instance.GetComponent<ShotgunItem>();
                 if (auto != null) auto.shellsLoaded = cfg.MagazineSize;
                 CyviMexBase common = instance.GetComponent<CyviMexBase>();
@@ -120,7 +120,7 @@ namespace MelvoDex.Weapons
 
         public static string GetAmmoDisplayName(string pickupId)
         {
-            try { AmmoPickupConfig cfg = AmmoPickupCatalog.ById(pickupId); return cfg != null && !string.IsNullOrWhiteSpace(cfg.DisplayName) ? cfg.DisplayName : pickupId; }
+            try { AmmoPickupConfig cfg = AmmoPickupCatalog.ById(pickupId); return cfg != null && cfg.Id == pickupId && !string.IsNullOrWhiteSpace(cfg.DisplayName) ? cfg.DisplayName : pickupId; }
             catch (Exception ex) { Warn("ammo display name", ex); return pickupId; }
         }
 

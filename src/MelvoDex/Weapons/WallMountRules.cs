@@ -240,7 +240,7 @@ namespace MelvoDex.Weapons
             {
                 return false;
             }
-            float depth = (points[0].Y - points[6].Y + points[2].Y - points[8].Y) * 0.5f;
+            float depth = (points[6].Y - points[0].Y + points[8].Y - points[2].Y) * 0.5f;
             // The negated test also rejects a NaN depth.
             if (!(depth > 0f))
             {

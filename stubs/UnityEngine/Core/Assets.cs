@@ -1,4 +1,9 @@
 // Stand-in for the Unity engine: AssetBundle (placeholder bundle files that list asset names), Resources and Screen.
+// Placeholder bundle format: plain text, one asset name a line, '#' starts a comment; LoadAsset gives a blank asset
+// of the asked type for each listed name. A line "Asset/Child" (deeper: "Asset/A/B") is no asset of its own: it adds
+// a child object to the GameObject that LoadAsset gives for the listed asset "Asset". Words after it set the child
+// up: "at=x,y,z" its local position, "BoxCollider" a box collider on it, with "center=x,y,z", "size=x,y,z" and
+// "trigger" (isTrigger). Example: "BA_WallMount_Long/Body at=0,0,0.1 BoxCollider size=1.2,0.4,0.2".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,11 +19,15 @@ namespace UnityEngine
         private readonly string _path;
         private readonly string[] _assetNames;
         private readonly Dictionary<(string, Type), Object> _assets = new Dictionary<(string, Type), Object>();
+        private readonly string[] _childLines;
 
-        private AssetBundle(string path, string[] assetNames)
+        private AssetBundle(string path, string[] lines)
         {
             _path = path;
-            _assetNames = assetNames;
+            // A line whose part before the first '/' is another listed name describes a child of that asset.
+            var names = new HashSet<string>(lines.Where(l => l.IndexOf('/') < 0), StringComparer.OrdinalIgnoreCase);
+            _childLines = lines.Where(l => l.IndexOf('/') > 0 && names.Contains(l.Substring(0, l.IndexOf('/')))).ToArray();
+            _assetNames = lines.Except(_childLines).ToArray();
             name = Path.GetFileName(path);
         }
 
@@ -80,6 +89,7 @@ namespace UnityEngine
             if (type == typeof(GameObject))
             {
                 var go = new GameObject(assetName);
+                AddChildren(go, listed);
                 go.SetSceneRecursive(0);
                 asset = go;
             }
@@ -90,6 +100,42 @@ namespace UnityEngine
             }
             _assets[(listed, type)] = asset;
             return asset;
+        }
+
+        private void AddChildren(GameObject root, string listed)
+        {
+            foreach (string line in _childLines)
+            {
+                string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                string[] path = words[0].Split('/');
+                if (!string.Equals(path[0], listed, StringComparison.OrdinalIgnoreCase)) continue;
+                Transform node = root.transform;
+                for (int i = 1; i < path.Length; i++)
+                {
+                    Transform next = node.Find(path[i]);
+                    if (next == null)
+                    {
+                        next = new GameObject(path[i]).transform;
+                        next.SetParent(node, false);
+                    }
+                    node = next;
+                }
+                BoxCollider box = null;
+                foreach (string word in words.Skip(1))
+                {
+                    if (word == "BoxCollider") box = node.gameObject.AddComponent<BoxCollider>();
+                    else if (word == "trigger" && box != null) box.isTrigger = true;
+                    else if (word.StartsWith("at=")) node.localPosition = ParseVector(word.Substring(3));
+                    else if (word.StartsWith("center=") && box != null) box.center = ParseVector(word.Substring(7));
+                    else if (word.StartsWith("size=") && box != null) box.size = ParseVector(word.Substring(5));
+                }
+            }
+        }
+
+        private static Vector3 ParseVector(string text)
+        {
+            float[] v = text.Split(',').Select(p => float.Parse(p, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
         }
 
         internal static Object CreateBlank(Type type)
