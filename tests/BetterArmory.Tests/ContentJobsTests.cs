@@ -5,6 +5,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using MelvoDex.Weapons;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace BetterArmory.Tests
@@ -179,6 +180,72 @@ namespace BetterArmory.Tests
             }
         }
 
+        [Fact]
+        public void HostScrapPassHangsAWeaponInACaseThatOpensOnHoldingInteract()
+        {
+            ArmoryHost.EnsureStarted();
+            RoundManager round = RoundManager.Instance;
+            GameNetcodeStuff.PlayerControllerB player = StartOfRound.Instance.localPlayerController;
+            Vector3 home = player.transform.position;
+            Quaternion view = player.gameplayCamera.transform.rotation;
+            var messages = Unity.Netcode.NetworkManager.Singleton.CustomMessagingManager;
+            var bag = new GameObject("BeltBag").AddComponent<BeltBagItem>();
+            int logStart = ArmoryHost.Log.Length;
+            // Five rooms in a row from the entrance room; only the far one is a dead end 30 m or more away.
+            DunGen.DungeonHost.BuildRooms(round, new Vector3(0f, -40f, 0f), 5);
+            try
+            {
+                round.LoadNewLevel(1234, StartOfRound.Instance.currentLevel);
+
+                Assert.Contains("room='Room4'", ArmoryHost.Log.Substring(logStart));
+                WallMountCase mount = Assert.Single(UnityEngine.Object.FindObjectsOfType<WallMountCase>());
+                GrabbableObject weapon = round.spawnedScrap.Single(g => g.NetworkObjectId == mount.WeaponId);
+                Assert.NotNull(weapon.GetComponent<CyviMexBase>());
+                Assert.False(weapon.grabbable);
+                bag.TryAddObjectToBag(weapon);
+                Assert.Empty(bag.objectsInBag);
+
+                // A joining client asks for the cases and gets this one, closed.
+                messages.DeliverNamedMessage("ZENRIRIX_Armory_WallMountSnapshot_v1", 5, new byte[] { 0 });
+                var sent = messages.SentMessages.Last(m => m.Name == "ZENRIRIX_Armory_WallMountState_v1" && m.TargetClientId == 5);
+                Assert.True(WallMountRules.TryDecodeState(sent.Bytes, out WallMountState state));
+                Assert.Equal(mount.WeaponId, state.WeaponNetworkId);
+                Assert.Equal(WallMountFlags.Snapshot, state.Flags);
+
+                // Stand in front of the case, look at its lower part and hold interact.
+                Vector3 centre = mount.transform.position + mount.transform.forward * 0.1f;
+                player.transform.position = new Vector3(centre.x, -40f, centre.z) + mount.transform.forward * 1.2f;
+                Transform eye = player.gameplayCamera.transform;
+                eye.rotation = Quaternion.LookRotation(centre - Vector3.up * 0.15f - eye.position); // the case below the weapon
+                Keyboard.current.Press(Key.E);
+                EngineHost.Run(2.5f);
+                Keyboard.current.Release(Key.E);
+                EngineHost.Run(0.1f);
+                Assert.True(weapon.grabbable);
+                Assert.Contains("[WallMount] opened id=" + mount.WeaponId, ArmoryHost.Log.Substring(logStart));
+
+                GameSession.Grab(player, weapon);
+                EngineHost.Run(1f);
+                Assert.Same(weapon, player.currentlyHeldObjectServer);
+                messages.DeliverNamedMessage("ZENRIRIX_Armory_WallMountSnapshot_v1", 6, new byte[] { 0 });
+                sent = messages.SentMessages.Last(m => m.Name == "ZENRIRIX_Armory_WallMountState_v1" && m.TargetClientId == 6);
+                Assert.True(WallMountRules.TryDecodeState(sent.Bytes, out state));
+                Assert.Equal(WallMountFlags.Snapshot | WallMountFlags.Opened | WallMountFlags.Empty, state.Flags);
+            }
+            finally
+            {
+                Keyboard.current.Release(Key.E);
+                if (player.currentlyHeldObjectServer != null) player.DiscardHeldObject();
+                player.transform.position = home;
+                player.gameplayCamera.transform.rotation = view;
+                MelvoDex.Weapons.Patches.WallMountPatches.OnShipLeft();
+                round.DespawnPropsAtEndOfRound();
+                DunGen.DungeonHost.Clear(round);
+                UnityEngine.Object.Destroy(bag.gameObject);
+                EngineHost.Step(0.02f);
+            }
+        }
+
         // ---- rules ----
 
         [Fact]
@@ -255,6 +322,118 @@ namespace BetterArmory.Tests
             Assert.True(LegacyScrapSaveCompat.IsLegacyScrapWeapon("grenade_launcher"));
             Assert.False(LegacyScrapSaveCompat.IsLegacyScrapWeapon("Revolver"));
             Assert.False(LegacyScrapSaveCompat.IsLegacyScrapWeapon(null));
+        }
+
+        [Fact]
+        public void OnlyDeadEndRoomsAwayFromTheStartAndEntranceAreCandidates()
+        {
+            Assert.Equal(RoomTileVerdict.StartTile, FacilityRoomRules.EntryVerdict(true, 0, false));
+            Assert.Equal(RoomTileVerdict.EntranceTile, FacilityRoomRules.EntryVerdict(false, 0, true));
+            Assert.Equal(RoomTileVerdict.Candidate, FacilityRoomRules.EntryVerdict(true, 3, false));
+
+            Assert.True(FacilityRoomRules.Classify(1, "StorageRoom", 8f, 8f).Preferred);
+            Assert.False(FacilityRoomRules.Classify(2, "StorageRoom", 8f, 8f).DeadEnd);
+            Assert.False(FacilityRoomRules.Classify(0, "StorageRoom", 8f, 8f).DeadEnd);
+            Assert.True(FacilityRoomRules.Classify(1, "LongCorridor", 8f, 8f).HallLike);
+            Assert.True(FacilityRoomRules.Classify(1, "Tile", 12f, 4f).HallLike);
+            Assert.False(FacilityRoomRules.Classify(1, "Tile", 8f, 4f).HallLike);
+            Assert.False(FacilityRoomRules.Classify(1, "RoomHall", 12f, 4f).HallLike);
+            Assert.False(FacilityRoomRules.IsHallName("Cramped"));
+
+            Assert.Equal(RoomTileVerdict.NoPath, FacilityRoomRules.EntranceVerdict(float.NaN, 30f));
+            Assert.Equal(RoomTileVerdict.TooClose, FacilityRoomRules.EntranceVerdict(29.9f, 30f));
+            Assert.Equal(RoomTileVerdict.Candidate, FacilityRoomRules.EntranceVerdict(30f, 30f));
+        }
+
+        [Fact]
+        public void RoomPassClaimsEachRoomOnceAndNamesWhyNoneWasFound()
+        {
+            var pass = new WallMountRoomPass();
+            Func<RoomCandidateScore, bool> wall = r => true;
+            Assert.Equal("no-dead-end", pass.Next(false, false, null, null, wall, out _, out _, out _));
+            Assert.False(pass.AddTile(0, 1, "Room0", 8f, 8f, true, 0, false, 1));
+            Assert.True(pass.AddTile(1, 1, "Room1", 8f, 8f, false, 2, false, 1));
+            Assert.True(pass.AddTile(2, 1, "Room2", 8f, 8f, false, 5, false, 1));
+            Assert.True(pass.AddTile(3, 1, "Hall3", 8f, 8f, false, 9, false, 1));
+
+            // Preferred rooms first, the deeper one ahead; a reserved room is never chosen.
+            pass.Reserve(2);
+            Assert.Null(pass.Next(false, false, null, null, wall, out RoomCandidateScore room, out RoomAnchor anchor, out _));
+            Assert.Equal((1, RoomAnchor.None), (room.Order, anchor));
+            Assert.Equal("no-wall-spot", pass.Next(false, false, null, null, r => false, out _, out _, out _));
+            Assert.Equal("rooms-used-up", OneRoomPass().Next(false, false, null, null, wall, out _, out _, out _));
+            var gated = new WallMountRoomPass();
+            gated.AddTile(5, 1, "Room5", 8f, 8f, false, 1, false, 1);
+            Assert.Equal("too-close", gated.Next(true, false, r => 29f, null, wall, out _, out _, out _));
+
+            WallMountRoomPass OneRoomPass()
+            {
+                var one = new WallMountRoomPass();
+                one.AddTile(5, 1, "Room5", 8f, 8f, false, 1, false, 1);
+                one.Next(false, false, null, null, wall, out _, out _, out _);
+                return one;
+            }
+        }
+
+        [Fact]
+        public void MountSpotKeepsClearOfDoorsAndVentsFacesTheDoorAndSitsOnAFlatWall()
+        {
+            var spot = new System.Numerics.Vector3(0f, 1.7f, 0f);
+            // 1 m doorway and 0.8 m case need 0.5 + 0.4 + 0.75 = 1.65 m between centres, height ignored.
+            Assert.True(WallMountRules.DoorwayClear(spot, new System.Numerics.Vector3(1.65f, 0f, 0f), 1f, 0.8f));
+            Assert.False(WallMountRules.DoorwayClear(spot, new System.Numerics.Vector3(1.6f, 0f, 0f), 1f, 0.8f));
+            Assert.True(WallMountRules.VentClear(spot, new System.Numerics.Vector3(0f, 9f, 1.5f)));
+            Assert.False(WallMountRules.VentClear(spot, new System.Numerics.Vector3(1f, 1.7f, 1f)));
+
+            var door = new System.Numerics.Vector3(0f, 0f, 10f);
+            var spots = new List<WallMountSpot>
+            {
+                new WallMountSpot(new System.Numerics.Vector3(3f, 1.7f, 0f), new System.Numerics.Vector3(-1f, 0f, 0f), 0),
+                new WallMountSpot(new System.Numerics.Vector3(0f, 1.7f, 2f), new System.Numerics.Vector3(0f, 0f, 1f), 1),
+                new WallMountSpot(new System.Numerics.Vector3(0f, 1.7f, 0f), new System.Numerics.Vector3(0f, 0f, 1f), 2),
+            };
+            Assert.Equal(2, WallMountRules.BestSpot(spots, door));   // faces the door squarely, farthest from it
+            Assert.Equal(-1, WallMountRules.BestSpot(new List<WallMountSpot>(), door));
+
+            var points = new System.Numerics.Vector3[9];
+            var normals = new System.Numerics.Vector3[9];
+            for (int i = 0; i < 9; i++)
+            {
+                points[i] = new System.Numerics.Vector3(i % 3 - 1f, i / 3 * 0.4f, 0f);
+                normals[i] = System.Numerics.Vector3.UnitZ;
+            }
+            Assert.True(WallMountRules.FlatPatch(points, normals));
+            points[7].Z = -1f;   // a recess behind the case, deeper than the patch is high
+            Assert.False(WallMountRules.FlatPatch(points, normals));
+            Assert.False(WallMountRules.FlatPatch(points.AsSpan(0, 8), normals));
+
+            Assert.Equal(WallMountSize.Long, WallMountRules.SizeFor(WallMountRules.Poses[WallMountRules.PoseIndexOf("heavy_shotgun")]));
+            Assert.Equal(WallMountSize.Short, WallMountRules.SizeFor(WallMountRules.Poses[WallMountRules.PoseIndexOf("crowbar")]));
+            Assert.Equal(-1, WallMountRules.PoseIndexOf("Revolver"));
+        }
+
+        [Fact]
+        public void HostOpensOnlyAKnownClosedCaseWithinReachAndClientsFollowItsState()
+        {
+            Assert.Equal(WallMountOpenVerdict.Open, WallMountRules.DecideOpen(true, false, true, WallMountRules.OpenReach));
+            Assert.Equal(WallMountOpenVerdict.TooFar, WallMountRules.DecideOpen(true, false, true, float.NaN));
+            Assert.Equal(WallMountOpenVerdict.RequesterDead, WallMountRules.DecideOpen(true, false, false, 1f));
+            Assert.Equal(WallMountOpenVerdict.AlreadyOpen, WallMountRules.DecideOpen(true, true, true, 1f));
+            Assert.Equal(WallMountOpenVerdict.UnknownMount, WallMountRules.DecideOpen(false, true, false, 99f));
+
+            Assert.Equal(WallMountApply.Park, WallMountRules.DecideApply(false, WallMountFlags.None, true));
+            Assert.Equal(WallMountApply.ClosedEmpty, WallMountRules.DecideApply(false, WallMountFlags.Empty, false));
+            Assert.Equal(WallMountApply.OpenLive, WallMountRules.DecideApply(false, WallMountFlags.Opened, false));
+            Assert.Equal(WallMountApply.OpenInstant, WallMountRules.DecideApply(false, WallMountFlags.Opened | WallMountFlags.Snapshot, false));
+            Assert.Equal(WallMountApply.OpenEmpty, WallMountRules.DecideApply(false, WallMountFlags.Opened | WallMountFlags.Empty, true));
+            Assert.Equal(WallMountApply.None, WallMountRules.DecideApply(true, WallMountFlags.Opened, false));
+
+            var state = new WallMountState(42UL, WallMountFlags.Opened, WallMountSize.Long, 1, new System.Numerics.Vector3(1f, 2f, 3f), -90f);
+            var bytes = new byte[WallMountRules.StatePayloadBytes];
+            WallMountRules.EncodeState(in state, bytes);
+            Assert.True(WallMountRules.TryDecodeState(bytes, out WallMountState back));
+            Assert.Equal((42UL, WallMountFlags.Opened, 1, -90f), (back.WeaponNetworkId, back.Flags, (int)back.PoseIndex, back.YawDegrees));
+            Assert.False(WallMountRules.TryDecodeState(bytes.AsSpan(0, 26), out _));
         }
 
         // ---- helpers ----
