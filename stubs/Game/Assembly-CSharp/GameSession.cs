@@ -47,6 +47,7 @@ public static class GameSession
         systems.AddComponent<NetworkObject>();
         StartOfRound round = systems.AddComponent<StartOfRound>();
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        VanillaItems.AddTo(round.allItemsList);
         SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.PlanetName = "Level";
         round.levels = new[] { level };
@@ -140,6 +141,7 @@ public static class GameSession
     private static PlayerControllerB CreatePlayer(int index, bool hostObject)
     {
         GameObject body = new GameObject("Player" + index);
+        body.layer = 3;                                  // the players' layer (StartOfRound.playersMask)
         body.AddComponent<NetworkObject>();
         PlayerControllerB player = body.AddComponent<PlayerControllerB>();
         player.playerClientId = (ulong)index;
