@@ -1,3 +1,6 @@
+using System;
+using Object = UnityEngine.Object;
+using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
 using MelvoDex.Weapons;
@@ -158,6 +161,52 @@ namespace BetterArmory.Tests
             EngineHost.Run(0.1f);
             Assert.True(WallMountDebugApi.TryList(out string none));
             Assert.Equal("no wall cases on this peer", none);
+        }
+
+        [Fact]
+        public void WallMountDebugRulesRefuseInOrderAndMatchAndOrderTheirTargets()
+        {
+            var at = System.Numerics.Vector3.Zero;
+            Assert.Equal(WallMountDebugRules.HostOnly, WallMountDebugRules.BuildRefusal(false, false, true, true, false, at));
+            Assert.Equal(WallMountDebugRules.ShipLeaving, WallMountDebugRules.BuildRefusal(true, true, true, true, false, at));
+            Assert.Equal(WallMountDebugRules.NoBundle, WallMountDebugRules.BuildRefusal(true, true, false, false, false, at));
+            Assert.Equal(WallMountDebugRules.PointNotFinite, WallMountDebugRules.BuildRefusal(true, true, false, false, true, new System.Numerics.Vector3(0f, float.NaN, 0f)));
+            Assert.Null(WallMountDebugRules.BuildRefusal(true, true, false, false, true, at));
+
+            var weapons = new List<(string Id, string DisplayName)> { ("fireaxe", "Fire Axe"), ("x18", "X18 Pistol"), ("mx16a4", "Assault Rifle") };
+            Assert.Null(WallMountDebugRules.MatchWeapon(" x18 ", weapons, out int index));
+            Assert.Equal(1, index);
+            Assert.Null(WallMountDebugRules.MatchWeapon("RIFLE", weapons, out index));
+            Assert.Equal(2, index);
+            Assert.StartsWith("weapon name 'i' is ambiguous, it matches 3", WallMountDebugRules.MatchWeapon("i", weapons, out index));
+            Assert.Equal(-1, index);
+            Assert.StartsWith("no weapon matches 'mx16'", WallMountDebugRules.MatchWeapon("mx16", weapons, out _));
+            Assert.StartsWith("no weapon was named", WallMountDebugRules.MatchWeapon("  ", weapons, out _));
+
+            var far = new WallMountDebugTile(0, true, new System.Numerics.Vector3(10f, 0f, 0f), new System.Numerics.Vector3(12f, 2f, 2f));
+            var gone = new WallMountDebugTile(1, false, at, at);
+            var near = new WallMountDebugTile(2, true, new System.Numerics.Vector3(-1f, 0f, -1f), new System.Numerics.Vector3(1f, 2f, 1f));
+            var twin = new WallMountDebugTile(3, true, new System.Numerics.Vector3(-1f, 0f, -1f), new System.Numerics.Vector3(1f, 2f, 1f));
+            Assert.Equal(new[] { 2, 3, 0 }, WallMountDebugRules.TileOrder(new[] { far, gone, twin, near }, at));
+            Assert.True(WallMountDebugRules.Spaced(new System.Numerics.Vector3(2f, 0f, 0f), new[] { at }));
+            Assert.False(WallMountDebugRules.Spaced(new System.Numerics.Vector3(1.9f, 0f, 0f), new[] { at }));
+        }
+
+        [Fact]
+        public void WallPatchRuleTakesAFlatWallAndRefusesABentOne()
+        {
+            // The probe's 3 x 3 grid: rows from the lowest height up, each row from one side to the other.
+            var points = new System.Numerics.Vector3[9];
+            var normals = new System.Numerics.Vector3[9];
+            for (int i = 0; i < 9; i++)
+            {
+                points[i] = new System.Numerics.Vector3(-0.75f + 0.75f * (i % 3), 1.35f + 0.35f * (i / 3), 0f);
+                normals[i] = System.Numerics.Vector3.UnitZ;
+            }
+            Assert.True(WallMountRules.FlatPatch(points, normals));
+            Assert.False(WallMountRules.FlatPatch(points.AsSpan(0, 8), normals));
+            normals[8] = System.Numerics.Vector3.Normalize(new System.Numerics.Vector3(0.3f, 0f, 1f));
+            Assert.False(WallMountRules.FlatPatch(points, normals));
         }
     }
 }
