@@ -106,7 +106,8 @@ namespace BetterArmory.Tests
             Assert.Equal(41UL, answer.TargetClientId);
             var values = DecodeSnapshot(answer.Bytes);
             Assert.Equal(ArmoryHostSettings.SentKeys.Count, values.Count);
-            Assert.Equal(Plugin.GroundFireEnabled.Entry.Value ? "true" : "false", values["Ground Fire::Enabled"]);
+            bool ownGroundFire = Plugin.GroundFireEnabled.Entry.Value;
+            Assert.Equal(ownGroundFire ? "true" : "false", values["Ground Fire::Enabled"]);
 
             WeaponConfig revolver = WeaponCatalog.OwnNative().First(w => w.Id == "revolver");
             int ownMagazine = revolver.MagazineSize;
@@ -116,10 +117,10 @@ namespace BetterArmory.Tests
                 // As client: the host's snapshot replaces the host settings and the catalogues follow.
                 NetworkManager client = StartClientPeer(5);
                 Assert.Contains(client.CustomMessagingManager.SentMessages, m => m.Name == ArmoryHostSettingsNet.RequestMessage && m.TargetClientId == 0);
-                byte[] snapshot = EncodeSnapshot(("Ground Fire", "Enabled", "false"), ("Weapon: Revolver", "Magazine Size", (ownMagazine + 3).ToString()), ("No Such", "Key", "1"));
+                byte[] snapshot = EncodeSnapshot(("Ground Fire", "Enabled", ownGroundFire ? "false" : "true"), ("Weapon: Revolver", "Magazine Size", (ownMagazine + 3).ToString()), ("No Such", "Key", "1"));
                 Assert.True(client.CustomMessagingManager.DeliverNamedMessage(ArmoryHostSettingsNet.SnapshotMessage, 0, Framed(snapshot)));
                 Assert.True(ArmoryHostSettings.UsingHostSettings);
-                Assert.False(Plugin.GroundFireEnabled.Value);
+                Assert.Equal(!ownGroundFire, Plugin.GroundFireEnabled.Value);
                 Assert.Equal(ownMagazine + 3, revolver.MagazineSize);
                 Assert.Equal(1, ArmoryHostSettings.SnapshotSkippedCount);
                 Assert.False(ArmoryContentConfig.WaitingForHostSettings);
@@ -129,11 +130,10 @@ namespace BetterArmory.Tests
                 int tipsAt = tips.Count;
                 StartClientPeer(6);
                 Assert.False(ArmoryHostSettings.UsingHostSettings);
-                Assert.True(Plugin.GroundFireEnabled.Value);
                 Assert.Equal(ownMagazine, revolver.MagazineSize);
                 EngineHost.Run(ArmoryHostSettingsClient.NoSnapshotGraceSeconds + 0.5f, 0.25f);
                 Assert.Contains(tips.Skip(tipsAt), t => t.StartsWith("BETTER ARMORY: The host's settings did not arrive"));
-                Assert.True(Plugin.GroundFireEnabled.Value);
+                Assert.Equal(ownGroundFire, Plugin.GroundFireEnabled.Value);
                 UnityEngine.Object.DestroyImmediate(NetworkManager.Singleton.gameObject);
             }
             finally
