@@ -52,6 +52,7 @@ public static class GameSession
         round.levels = new[] { level };
         round.currentLevel = level;
         round.elevatorTransform = new GameObject("Ship").transform;
+        round.explosionPrefab = ExplosionPrefab.Build();
         RoundManager roundManager = systems.AddComponent<RoundManager>();
         roundManager.mapPropsContainer = new GameObject("mapPropsContainer");
         HUDManager hud = systems.AddComponent<HUDManager>();
@@ -61,6 +62,9 @@ public static class GameSession
             hud.itemSlotIcons[i] = new GameObject("ItemSlotIcon" + i).AddComponent<Image>();
         }
         hud.itemOnlySlotIcon = new GameObject("ItemOnlySlotIcon").AddComponent<Image>();
+        Canvas hudCanvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+        hud.HUDContainer = new GameObject("IngamePlayerHUD", typeof(RectTransform));
+        hud.HUDContainer.transform.SetParent(hudCanvas.transform, false);
         hud.UIAudio = systems.AddComponent<AudioSource>();
         systems.AddComponent<SoundManager>();
         systems.AddComponent<Terminal>();

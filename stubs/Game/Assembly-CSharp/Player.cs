@@ -63,7 +63,8 @@ namespace GameNetcodeStuff
         public bool equippedUsableItemQE;
         public float timeSinceSwitchingSlots = 1f;
         public float grabDistance = 3f;
-        public int interactableObjectsMask = ~0;
+        // Default, Props, Room, InteractableObject and Colliders: scan nodes, players and enemies are not interactable.
+        public int interactableObjectsMask = 1 | 1 << 6 | 1 << 8 | 1 << 9 | 1 << 11;
         public bool disableInteract;
         public InteractTrigger hoveringOverTrigger;
         public TextMeshProUGUI cursorTip;
