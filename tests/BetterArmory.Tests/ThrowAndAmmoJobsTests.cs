@@ -154,6 +154,50 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
+        public void VanillaShotgunReloadsFromTheSharedShellReserveAndVanillaShellsAreBankedIntoIt()
+        {
+            using var world = new World();
+            PlayerControllerB player = world.Player;
+            world.SetReserve(WeaponAmmoType.ShotgunShells, 0);
+            GrabbableObject pocketed = world.SpawnVanilla("Ammo", new Vector3(2f, 0f, 2f));
+            GameSession.Grab(player, pocketed);
+            EngineHost.Run(0.5f);
+            ShotgunItem shotgun = (ShotgunItem)world.SpawnVanilla("Shotgun", new Vector3(-2f, 0f, 2f));
+            GameSession.Grab(player, shotgun);
+            EngineHost.Run(1f);
+            Assert.Same(shotgun, player.currentlyHeldObjectServer);
+            Assert.True(pocketed == null);
+            Assert.DoesNotContain(player.ItemSlots, item => item is GunAmmo);
+            Assert.Equal(1, AmmoReserve.Get(WeaponAmmoType.ShotgunShells));
+
+            GrabbableObject lying = world.SpawnVanilla("Ammo", new Vector3(0f, 0f, 1.2f));
+            world.LookAt(lying);
+            world.Tap(Key.E);
+            EngineHost.Run(0.3f);
+            Assert.True(lying == null);
+            Assert.Equal(2, AmmoReserve.Get(WeaponAmmoType.ShotgunShells));
+            Assert.DoesNotContain(player.ItemSlots, item => item is GunAmmo);
+
+            player.gameplayCamera.transform.localRotation = Quaternion.Euler(-60f, 0f, 0f);
+            world.Tap(Key.Q);
+            world.Click();
+            world.Click();
+            Assert.Equal(0, shotgun.shellsLoaded);
+            world.Tap(Key.E);
+            EngineHost.Run(1.2f);
+            Assert.Equal((1, 1), (shotgun.shellsLoaded, AmmoReserve.Get(WeaponAmmoType.ShotgunShells)));
+            world.Tap(Key.E);
+            EngineHost.Run(1.2f);
+            world.Tap(Key.E);
+            EngineHost.Run(1.2f);
+            Assert.Equal((2, 0), (shotgun.shellsLoaded, AmmoReserve.Get(WeaponAmmoType.ShotgunShells)));
+            world.Click();
+            world.Tap(Key.E);
+            EngineHost.Run(1.2f);
+            Assert.Equal((1, 0), (shotgun.shellsLoaded, AmmoReserve.Get(WeaponAmmoType.ShotgunShells)));
+        }
+
+        [Fact]
         public void ThrowHoldMachineStowsWindsUpHoldsWhileTheKeyIsDownAndReleasesOnce()
         {
             ThrowTiming t = ThrowHoldRules.DefaultTiming();
@@ -295,6 +339,7 @@ namespace BetterArmory.Tests
         {
             private readonly List<GameObject> _spawned = new List<GameObject>();
             private readonly Dictionary<WeaponAmmoType, int> _reserve = new Dictionary<WeaponAmmoType, int>();
+            private readonly bool _gameHadStarted;
             internal readonly PlayerControllerB Player;
 
             internal World()
@@ -302,6 +347,8 @@ namespace BetterArmory.Tests
                 ArmoryHost.EnsureStarted();
                 Player = GameNetworkManager.Instance.localPlayerController;
                 StartOfRound.Instance.inShipPhase = false;
+                _gameHadStarted = GameNetworkManager.Instance.gameHasStarted;
+                GameNetworkManager.Instance.gameHasStarted = true;
                 GameObject floor = new GameObject("Floor");
                 floor.transform.position = new Vector3(0f, -0.5f, 0f);
                 floor.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
@@ -335,6 +382,16 @@ namespace BetterArmory.Tests
                 _spawned.Add(box);
                 EngineHost.Run(0.5f);
                 return box.GetComponent<GrabbableObject>();
+            }
+
+            internal GrabbableObject SpawnVanilla(string itemName, Vector3 at)
+            {
+                Item item = StartOfRound.Instance.allItemsList.itemsList.Find(candidate => candidate.itemName == itemName);
+                GameObject spawned = UnityEngine.Object.Instantiate(item.spawnPrefab, at, Quaternion.identity);
+                spawned.GetComponent<NetworkObject>().Spawn();
+                _spawned.Add(spawned);
+                EngineHost.Run(0.5f);
+                return spawned.GetComponent<GrabbableObject>();
             }
 
             internal void SetReserve(WeaponAmmoType type, int count)
@@ -373,6 +430,7 @@ namespace BetterArmory.Tests
                 Keyboard.current.Release(Key.E);
                 Mouse.current.Release(Mouse.current.leftButton);
                 StartOfRound.Instance.inShipPhase = true;
+                GameNetworkManager.Instance.gameHasStarted = _gameHadStarted;
                 EngineHost.Run(0.5f);
                 for (int i = 0; i < Player.ItemSlots.Length; i++)
                 {

@@ -89,6 +89,10 @@ public class StartOfRound : NetworkBehaviour
             return;
         }
         inShipPhase = false;
+        if (GameNetworkManager.Instance != null)
+        {
+            GameNetworkManager.Instance.gameHasStarted = true;
+        }
         currentLevel = currentLevel != null ? currentLevel : levels.Length > 0 ? levels[0] : null;
         randomMapSeed = new System.Random().Next(1, 100000000);
         if (RoundManager.Instance != null)

@@ -50,6 +50,9 @@ public static class VanillaItems
         where T : GrabbableObject
     {
         GameObject prefab = GameData.CreatePrefabAsset(name);
+        // The game's grabbable props are tagged PhysicsProp on the Props layer (6).
+        prefab.tag = "PhysicsProp";
+        prefab.layer = 6;
         prefab.AddComponent<NetworkObject>();
         prefab.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 1f);
         GameObject scanNode = new GameObject("ScanNode");
