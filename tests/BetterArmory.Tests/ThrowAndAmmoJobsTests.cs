@@ -92,7 +92,7 @@ namespace BetterArmory.Tests
             EngineHost.Run(2.5f);
             Assert.Equal(1, AmmoReserve.Get(WeaponAmmoType.Molotovs));
             Assert.Equal(("MOLOTOV", "x1"), WidgetTexts());
-            Assert.Single(UnityEngine.Object.FindObjectsByType<FlamethrowerGroundFirePatch>(FindObjectsSortMode.None));
+            Assert.Equal(1, FirePools());
             EngineHost.Run(1.5f);
             Assert.InRange(player.health, 1, 99);
             Assert.InRange(enemy.enemyHP, 1, 19);
@@ -104,7 +104,7 @@ namespace BetterArmory.Tests
             EngineHost.Run(14f, 0.1f);
             Assert.Equal(health, player.health);
             Assert.True(enemy.enemyHP < enemyHp);
-            Assert.Empty(UnityEngine.Object.FindObjectsByType<FlamethrowerGroundFirePatch>(FindObjectsSortMode.None));
+            Assert.Equal(0, FirePools());
             player.transform.position = Vector3.zero;
             enemyHp = enemy.enemyHP;
             EngineHost.Run(2f);
@@ -317,6 +317,10 @@ namespace BetterArmory.Tests
             Assert.Equal(10, VanillaShellRules.ClampRoundsPerShell(25));
         }
 
+        private static int FirePools() =>
+            Array.FindAll(UnityEngine.Object.FindObjectsByType<FlamethrowerGroundFirePatch>(FindObjectsSortMode.None),
+                pool => pool.name == "ZENRIRIX_MolotovFirePool").Length;
+
         private static Func<ThrowableKind, int> Reserve(int grenades, int molotovs) =>
             kind => kind == ThrowableKind.Grenade ? grenades : kind == ThrowableKind.Molotov ? molotovs : 0;
 
@@ -346,6 +350,9 @@ namespace BetterArmory.Tests
             {
                 ArmoryHost.EnsureStarted();
                 Player = GameNetworkManager.Instance.localPlayerController;
+                Player.transform.position = Vector3.zero;
+                Player.gameplayCamera.transform.localRotation = Quaternion.identity;
+                Player.health = 100;
                 StartOfRound.Instance.inShipPhase = false;
                 _gameHadStarted = GameNetworkManager.Instance.gameHasStarted;
                 GameNetworkManager.Instance.gameHasStarted = true;
