@@ -66,8 +66,11 @@ namespace BetterArmory.Tests
             ArmoryHost.EnsureStarted();
             RoundManager round = RoundManager.Instance;
             SelectableLevel level = StartOfRound.Instance.currentLevel;
+            ConfigEntry<AcquisitionMode> mode = Entry<AcquisitionMode>("Acquisition", "Mode");
             try
             {
+                mode.Value = AcquisitionMode.Found;
+                Assert.DoesNotContain("Revolver", UnityEngine.Object.FindObjectOfType<Terminal>().ListShopItems());
                 round.LoadNewLevel(1234, level);
 
                 Item revolver = NativeWeaponRegistry.ItemFor("revolver");
@@ -85,6 +88,8 @@ namespace BetterArmory.Tests
             }
             finally
             {
+                mode.Value = AcquisitionMode.Both;
+                UnityEngine.Object.FindObjectOfType<Terminal>().ListShopItems();
                 round.DespawnPropsAtEndOfRound();
                 EngineHost.Step(0.02f);
             }
