@@ -117,6 +117,7 @@ namespace BetterArmory.Tests
                 Set("Weapon: Revolver", "Magazine Size", 9);
                 Set("Weapon: Revolver", "Weight", 1.3f);
                 Set("Weapon: Revolver", "Shop Price", 111);
+                Set("Weapon: Revolver", "Scrap Value", 77);
                 Set("Ammo: Shotgun Shells", "Rounds Per Box", 11);
                 ArmoryContentConfig.ApplyToCatalogs();
 
@@ -125,6 +126,7 @@ namespace BetterArmory.Tests
                 Assert.Equal(9, revolver.MagazineSize);
                 Assert.Equal(9, item.spawnPrefab.GetComponent<CyviMexBase>().Magazine);
                 Assert.Equal(1.3f, item.weight);
+                Assert.Equal((77, 77), (item.minValue, item.maxValue));
                 Assert.Contains("* Revolver  //  Price: $111\n", UnityEngine.Object.FindObjectOfType<Terminal>().ListShopItems());
                 Assert.Equal(11, AmmoPickupCatalog.ShotgunShellsBox.RoundsGranted);
             }
