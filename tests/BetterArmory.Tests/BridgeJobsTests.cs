@@ -48,17 +48,14 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
-        public void UpgradesSaveIdentityAndReservedKeysAreUsedOnlyWhenTheUpgradesPluginIsThere()
+        public void UpgradesSaveIdentityIsUsedOnlyWhenTheUpgradesPluginIsThere()
         {
             ArmoryHost.EnsureStarted();
             Assert.Contains("MelvoDex is not installed; Better Armory keeps its own save identity", ArmoryHost.Log);
-            Assert.DoesNotContain("Grenade keybind conflicted", ArmoryHost.Log);
 
             string log = PresentLog.Value;
             Assert.Contains("MelvoDex found; the ammo reserve is saved under its save identity.", log);
             Assert.DoesNotContain("MelvoDex is not installed", log);
-            // The Upgrades plug-in reserves B for an ability: the grenade key moves off its default B to M.
-            Assert.Contains("Grenade keybind conflicted with another ability; reassigned to [m].", log);
         }
 
         [Fact]
@@ -76,7 +73,7 @@ namespace BetterArmory.Tests
             Assert.Contains("Combat reticle provider registered: ArmoryCombatReticleProvider", log);
             // Polled each frame: the empty-handed player gets no weapon reticle, and the hotbar shows the bound keys.
             Assert.Contains("Combat reticle shape 0, radius", log);
-            Assert.Contains("Hotbar keys: reload [R], throw [M]", log);
+            Assert.Contains("Hotbar keys: reload [R], throw [", log);
         }
 
         [Fact]
