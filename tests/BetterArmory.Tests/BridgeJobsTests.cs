@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using MelvoDex.Weapons;
 using Xunit;
 
@@ -48,7 +49,7 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
-        public void UpgradesSaveIdentityIsUsedOnlyWhenTheUpgradesPluginIsThere()
+        public void UpgradesSaveIdentityAndReservedKeysAreUsedOnlyWhenTheUpgradesPluginIsThere()
         {
             ArmoryHost.EnsureStarted();
             Assert.Contains("MelvoDex is not installed; Better Armory keeps its own save identity", ArmoryHost.Log);
@@ -56,6 +57,8 @@ namespace BetterArmory.Tests
             string log = PresentLog.Value;
             Assert.Contains("MelvoDex found; the ammo reserve is saved under its save identity.", log);
             Assert.DoesNotContain("MelvoDex is not installed", log);
+            // The Upgrades plug-in reserves B for an ability: the grenade key moves off its default B to M.
+            Assert.Contains("Grenade keybind conflicted with another ability; reassigned to [m].", log);
         }
 
         [Fact]
@@ -73,7 +76,7 @@ namespace BetterArmory.Tests
             Assert.Contains("Combat reticle provider registered: ArmoryCombatReticleProvider", log);
             // Polled each frame: the empty-handed player gets no weapon reticle, and the hotbar shows the bound keys.
             Assert.Contains("Combat reticle shape 0, radius", log);
-            Assert.Contains("Hotbar keys: reload [R], throw [", log);
+            Assert.Contains("Hotbar keys: reload [R], throw [M]", log);
         }
 
         [Fact]
@@ -97,7 +100,8 @@ namespace BetterArmory.Tests
             Directory.CreateDirectory(config);
             try
             {
-                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+                // The tests' own assembly stays out: its host-part helpers would shadow the optional plug-ins' types.
+                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*").Where(f => !Path.GetFileName(f).StartsWith("BetterArmory.Tests")))
                 {
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
                 }
