@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using MelvoDex.Weapons;
+using UnityEngine;
 using Xunit;
 
 namespace BetterArmory.Tests
@@ -89,6 +90,29 @@ namespace BetterArmory.Tests
             Assert.DoesNotContain("ZENRIRIXCore not found;", log);
             Assert.DoesNotContain("ZENRIRIXCore's HudAmmoReadout", log);
             Assert.Contains("[ZENRIRIXCore] HUD ammo readout publisher registered", log);
+        }
+
+        [Fact]
+        public void CreatureHitsBleedThroughBloodFxOnlyWhenItIsThere()
+        {
+            ArmoryHost.EnsureStarted();
+            var body = new GameObject("BleedTarget");
+            try
+            {
+                EnemyAI enemy = body.AddComponent<EnemyAI>();
+                Assert.False(WeaponCreatureBlood.PlayAt(enemy, ImpactMaterial.Flesh, new Color(0.5f, 0f, 0f, 1f), Vector3.zero, Vector3.forward));
+                Assert.Contains("ZENRIRIXBloodFX (com.zenririx.bloodfx) is not installed; flesh and insect creatures draw no blood", ArmoryHost.Log);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(body);
+            }
+
+            string log = PresentLog.Value;
+            Assert.DoesNotContain("ZENRIRIXBloodFX (com.zenririx.bloodfx) is not installed", log);
+            Assert.DoesNotContain("[BetterArmory.BloodFx]", log);
+            // BloodFX is asked to warm its creature blood at round start, and is warm.
+            Assert.Contains("BloodVFX creature-blood prewarm requested and bound, warm", log);
         }
 
         // Copies the test output (the example, the plug-in and its hard dependencies) and the optional stand-ins to a
