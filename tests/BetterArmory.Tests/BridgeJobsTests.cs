@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using GameNetcodeStuff;
 using MelvoDex.Weapons;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -81,15 +83,34 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
-        public void AmmoReadoutIsPublishedToZenririxCoreWhenItIsThere()
+        public void AmmoReadoutAndHudSurfaceSlotAreBoundToZenririxCoreWhenItIsThere()
         {
             ArmoryHost.EnsureStarted();
             Assert.Contains("ZENRIRIXCore not found; the ammo and throwable rows keep their stock layout", ArmoryHost.Log);
+            // Holding a firearm shows the ammo counter, whose row asks Core for its HUD surface slot.
+            PlayerControllerB local = GameNetworkManager.Instance.localPlayerController;
+            GameObject go = UnityEngine.Object.Instantiate(NativeWeaponRegistry.PrefabFor(WeaponCatalog.RevolverId),
+                local.transform.position + local.transform.forward, Quaternion.identity);
+            try
+            {
+                go.GetComponent<NetworkObject>().Spawn();
+                GameSession.Grab(local, go.GetComponent<CyviMexBase>());
+                EngineHost.Run(0.5f);
+                Assert.Contains("ZENRIRIXCore not found (HudSurfaceSlot unresolved); HUD themes are off", ArmoryHost.Log);
+            }
+            finally
+            {
+                local.DropHeldItem(go.GetComponent<CyviMexBase>());
+                UnityEngine.Object.Destroy(go);
+                EngineHost.Step(1f / 60f);
+            }
 
             string log = PresentLog.Value;
             Assert.DoesNotContain("ZENRIRIXCore not found;", log);
             Assert.DoesNotContain("ZENRIRIXCore's HudAmmoReadout", log);
             Assert.Contains("[ZENRIRIXCore] HUD ammo readout publisher registered", log);
+            Assert.DoesNotContain("HUD theme slot for surface", log);
+            Assert.DoesNotContain("ZENRIRIXCore has no", log);
         }
 
         [Fact]
@@ -135,6 +156,7 @@ namespace BetterArmory.Tests
                 }
                 File.WriteAllText(Path.Combine(config, "com.malco.lethalcompany.moreshipupgrades.cfg"),
                     "[Levels]\nHollow Point = 1\nLong Barrel = 2\nSleight of Hand = 1\nSilver Bullets = 1\nBullet Resistance = 1\n");
+                File.WriteAllText(Path.Combine(config, "com.zenririx.core.cfg"), "[HUD Themes]\nAmmoRow = 40C0A0\n");
                 File.WriteAllText(Path.Combine(config, "com.zenririx.upgrades.cfg"), "[Keybinds]\nReserved Keys = B\n");
 
                 var start = new ProcessStartInfo("dotnet")
