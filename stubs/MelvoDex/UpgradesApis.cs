@@ -175,10 +175,10 @@ namespace MelvoDex.Effects
 
 namespace MelvoDex.Patches
 {
+    // The debug camera is ZENRIRIXDebugTools' third-person toggle, when that plug-in is loaded.
     public static class LedgeMantlePatch
     {
-        internal static bool DebugThirdPersonCam;
-
-        public static bool IsDebugThirdPersonCamActive() => DebugThirdPersonCam;
+        public static bool IsDebugThirdPersonCamActive() =>
+            Type.GetType("ZENRIRIXDebugTools.DebugGUI, ZENRIRIXDebugTools", false)?.GetField("ThirdPersonCam")?.GetValue(null) is bool active && active;
     }
 }

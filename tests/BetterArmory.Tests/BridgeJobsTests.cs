@@ -136,6 +136,21 @@ namespace BetterArmory.Tests
             Assert.Contains("BloodVFX creature-blood prewarm requested and bound, warm", log);
         }
 
+        [Fact]
+        public void ArmDecisionFollowsFirstPersonViewAndTheDebugCameraWhenTheyAreThere()
+        {
+            ArmoryHost.EnsureStarted();
+            Assert.Contains("debug-tools third-person toggle not present; local third-person presentation stays disabled.", ArmoryHost.Log);
+            Assert.Contains("view=FirstPerson fpv=off", ArmoryHost.Log);
+
+            string log = PresentLog.Value;
+            Assert.Contains("debug-tools third-person toggle resolved; it is authoritative for local third person.", log);
+            Assert.Contains("First-Person View arm steer installed (FirstPersonBody.ApplyBodyRendering, HideHead).", log);
+            Assert.DoesNotContain("[BetterArmory.Arms]", log);
+            // The debug camera is on and First-Person View draws the body: the decision reads both.
+            Assert.Contains("view=DebugThirdPerson fpv=shown held=None", log);
+        }
+
         // Copies the test output (the example, the plug-in and its hard dependencies) and the optional stand-ins to a
         // private folder, writes the optional plug-ins' configs, and runs the example there.
         private static string RunWithOptionalPlugins()
@@ -156,6 +171,7 @@ namespace BetterArmory.Tests
                 }
                 File.WriteAllText(Path.Combine(config, "com.malco.lethalcompany.moreshipupgrades.cfg"),
                     "[Levels]\nHollow Point = 1\nLong Barrel = 2\nSleight of Hand = 1\nSilver Bullets = 1\nBullet Resistance = 1\n");
+                File.WriteAllText(Path.Combine(config, "com.zenririx.debugtools.cfg"), "[Camera]\nThird Person Cam = true\n");
                 File.WriteAllText(Path.Combine(config, "com.zenririx.core.cfg"), "[HUD Themes]\nAmmoRow = 40C0A0\n");
                 File.WriteAllText(Path.Combine(config, "com.zenririx.upgrades.cfg"), "[Keybinds]\nReserved Keys = B\n");
 
