@@ -14,7 +14,7 @@ namespace BetterArmory.Tests
     // one child run of the example with every optional stand-in beside the plug-in serves the present case.
     public class BridgeJobsTests
     {
-        private static readonly Lazy<string> PresentLog = new Lazy<string>(RunWithOptionalPlugins);
+        private static readonly Lazy<string> PresentLog = new Lazy<string>(() => RunWithOptionalPlugins(null));
 
         [Fact]
         public void LguFirearmBridgeTurnsOnWithLguAndRenamesItsTerminalText()
@@ -31,6 +31,12 @@ namespace BetterArmory.Tests
             Assert.Contains("Firearm reload speed is increased by 15%", log);
             Assert.Contains("Rounds from your firearms are replaced with silver", log);
             Assert.DoesNotContain("shotgun is increased", log);
+
+            // With the host's 'Rename Terminal Text' off, LGU's own wording stays.
+            string kept = RunWithOptionalPlugins("[Late Game Upgrades]\nRename Terminal Text = false\n");
+            Assert.Contains("Late Game Upgrades firearm bridge active.", kept);
+            Assert.Contains("LVL 1 - $500: Damage dealt by the shotgun is increased by 2", kept);
+            Assert.DoesNotContain("Firearm damage is increased", kept);
         }
 
         [Fact]
@@ -153,7 +159,7 @@ namespace BetterArmory.Tests
 
         // Copies the test output (the example, the plug-in and its hard dependencies) and the optional stand-ins to a
         // private folder, writes the optional plug-ins' configs, and runs the example there.
-        private static string RunWithOptionalPlugins()
+        private static string RunWithOptionalPlugins(string armoryConfig)
         {
             string folder = Path.Combine(Path.GetTempPath(), "BetterArmory-bridges-" + Guid.NewGuid().ToString("N"));
             string config = Path.Combine(folder, "config");
@@ -171,6 +177,10 @@ namespace BetterArmory.Tests
                 }
                 File.WriteAllText(Path.Combine(config, "com.malco.lethalcompany.moreshipupgrades.cfg"),
                     "[Levels]\nHollow Point = 1\nLong Barrel = 2\nSleight of Hand = 1\nSilver Bullets = 1\nBullet Resistance = 1\n");
+                if (armoryConfig != null)
+                {
+                    File.WriteAllText(Path.Combine(config, "com.zenririx.betterarmory.cfg"), armoryConfig);
+                }
                 File.WriteAllText(Path.Combine(config, "com.zenririx.debugtools.cfg"), "[Camera]\nThird Person Cam = true\n");
                 File.WriteAllText(Path.Combine(config, "com.zenririx.core.cfg"), "[HUD Themes]\nAmmoRow = 40C0A0\n");
                 File.WriteAllText(Path.Combine(config, "com.zenririx.upgrades.cfg"), "[Keybinds]\nReserved Keys = B\n");
