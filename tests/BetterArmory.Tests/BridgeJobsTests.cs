@@ -40,6 +40,31 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
+        public void WithoutLguFirearmValuesStayNeutralAndEachUpgradeIsGatedByItsHostSetting()
+        {
+            ArmoryHost.EnsureStarted();
+            PlayerControllerB local = GameNetworkManager.Instance.localPlayerController;
+            Assert.Equal(LguShotModifiers.Neutral, LguFirearmBridge.ResolveShotModifiers(local, false));
+            Assert.Equal(1f, LguFirearmBridge.ResolveReloadDurationScale(local, false));
+            Assert.Equal(10, LguFirearmBridge.ResolveIncomingFirearmDamage(10));
+
+            Assert.True(LguFirearmBridge.HostAppliesHollowPoint);
+            try
+            {
+                Plugin.LguHollowPoint.Entry.Value = false;
+                Assert.False(LguFirearmBridge.HostAppliesHollowPoint);
+                Assert.True(LguFirearmBridge.HostAppliesLongBarrel);
+                Plugin.LguApplyFirearmUpgrades.Entry.Value = false;
+                Assert.False(LguFirearmBridge.HostAppliesLongBarrel);
+            }
+            finally
+            {
+                Plugin.LguHollowPoint.Entry.Value = true;
+                Plugin.LguApplyFirearmUpgrades.Entry.Value = true;
+            }
+        }
+
+        [Fact]
         public void LguModifiersStayWithinTheirBoundsAndNeverRaiseIncomingDamage()
         {
             Assert.Equal(1.4f, LguFirearmMath.HollowPointMultiplier(7), 4);
