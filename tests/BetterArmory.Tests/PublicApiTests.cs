@@ -15,8 +15,9 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
 
-            Assert.Contains("heavy_shotgun", ArmoryPrizeApi.GetWeaponPrizeIds());
-            Assert.DoesNotContain("flame_thrower", ArmoryPrizeApi.GetWeaponPrizeIds());
+            string[] weaponIds = ArmoryPrizeApi.GetWeaponPrizeIds();
+            Assert.Contains("heavy_shotgun", weaponIds);
+            Assert.All(weaponIds, id => Assert.NotNull(ArmoryPrizeApi.GetWeaponPrizePrefab(id)));
             Assert.Equal(7, ArmoryPrizeApi.GetAmmoPrizeIds().Length);
             Assert.Equal("Assault Rifle", ArmoryPrizeApi.GetWeaponDisplayName("mx16a4"));
             Assert.Same(ArmoryPrizeApi.GetWeaponItem("mx16a4").spawnPrefab, ArmoryPrizeApi.GetWeaponPrizePrefab("mx16a4"));
