@@ -3,7 +3,7 @@
 // of the asked type for each listed name. A line "Asset/Child" (deeper: "Asset/A/B") is no asset of its own: it adds
 // a child object to the GameObject that LoadAsset gives for the listed asset "Asset". Words after it set the child
 // up: "at=x,y,z" its local position, "BoxCollider" a box collider on it, with "center=x,y,z", "size=x,y,z" and
-// "trigger" (isTrigger). Example: "BA_WallMount_Long/Body at=0,0,0.1 BoxCollider size=1.2,0.4,0.2".
+// "trigger" (isTrigger), "MeshRenderer" a mesh renderer on it. Example: "BA_WallMount_Long/Body at=0,0,0.1 BoxCollider size=1.2,0.4,0.2".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -124,6 +124,7 @@ namespace UnityEngine
                 foreach (string word in words.Skip(1))
                 {
                     if (word == "BoxCollider") box = node.gameObject.AddComponent<BoxCollider>();
+                    else if (word == "MeshRenderer") node.gameObject.AddComponent<MeshRenderer>();
                     else if (word == "trigger" && box != null) box.isTrigger = true;
                     else if (word.StartsWith("at=")) node.localPosition = ParseVector(word.Substring(3));
                     else if (word.StartsWith("center=") && box != null) box.center = ParseVector(word.Substring(7));
