@@ -66,20 +66,67 @@ namespace BetterArmory.Tests
             }
         }
 
+        [Fact]
+        public void VanillaShovelMarksTheWallItHitsOnlyWhileTheSettingIsOn()
+        {
+            ArmoryHost.EnsureStarted();
+            PlayerControllerB player = LocalPlayer();
+            NetworkManager network = NetworkManager.Singleton;
+            Item shovelItem = StartOfRound.Instance.allItemsList.itemsList.First(i => i.spawnPrefab.GetComponent<Shovel>() != null);
+            network.ConnectClient(7);
+            bool marks = Plugin.WeaponsVanillaShovelMarks.Value;
+            Vector3 home = player.transform.position;
+            player.transform.position = home + new Vector3(30f, 0f, 30f);   // clear of the other players' bodies
+            try
+            {
+                SpawnIntoHands(player, shovelItem.spawnPrefab);
+                GameObject wall = PlaceWall(player, 1f);
+                wall.layer = ShovelMarkRules.RoomLayer;
+                network.CustomMessagingManager.SentMessages.Clear();
+
+                Plugin.WeaponsVanillaShovelMarks.Value = true;
+                Click();
+                Assert.Equal(1, wall.transform.childCount);
+                Assert.Contains(network.CustomMessagingManager.SentMessages, m => m.Name == "Y4NGZ_Shovel_Hit_v1" && m.TargetClientId == 7);
+
+                Object.Destroy(wall);
+                wall = PlaceWall(player, 1f);
+                wall.layer = ShovelMarkRules.RoomLayer;
+                network.CustomMessagingManager.SentMessages.Clear();
+                Plugin.WeaponsVanillaShovelMarks.Value = false;
+                EngineHost.Run(1f);
+                Click();
+                Assert.Equal(0, wall.transform.childCount);
+                Assert.Empty(network.CustomMessagingManager.SentMessages);
+                Object.Destroy(wall);
+            }
+            finally
+            {
+                Plugin.WeaponsVanillaShovelMarks.Value = marks;
+                DropAndDestroy(player);
+                player.transform.position = home;
+                network.DisconnectClient(7);
+                EngineHost.Run(0.1f);
+            }
+        }
+
         // ---------------------------------------------------------------- host's part
 
         private static PlayerControllerB LocalPlayer() => GameNetworkManager.Instance.localPlayerController;
 
-        private static CyviMexBase SpawnIntoHands(PlayerControllerB player, string id)
+        private static CyviMexBase SpawnIntoHands(PlayerControllerB player, string id) =>
+            (CyviMexBase)SpawnIntoHands(player, NativeWeaponRegistry.PrefabFor(id));
+
+        private static GrabbableObject SpawnIntoHands(PlayerControllerB player, GameObject prefab)
         {
-            GameObject item = Object.Instantiate(NativeWeaponRegistry.PrefabFor(id));
+            GameObject item = Object.Instantiate(prefab);
             item.GetComponent<NetworkObject>().Spawn();
-            CyviMexBase weapon = item.GetComponent<CyviMexBase>();
+            GrabbableObject grabbable = item.GetComponent<GrabbableObject>();
             EngineHost.Run(0.1f);
-            GameSession.Grab(player, weapon);
+            GameSession.Grab(player, grabbable);
             EngineHost.Run(0.5f);
-            Assert.Same(weapon, player.currentlyHeldObjectServer);
-            return weapon;
+            Assert.Same(grabbable, player.currentlyHeldObjectServer);
+            return grabbable;
         }
 
         private static void DropAndDestroy(PlayerControllerB player)
