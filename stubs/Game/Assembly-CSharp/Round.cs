@@ -90,6 +90,10 @@ public class StartOfRound : NetworkBehaviour
             return;
         }
         inShipPhase = false;
+        if (GameNetworkManager.Instance != null)
+        {
+            GameNetworkManager.Instance.gameHasStarted = true;
+        }
         currentLevel = currentLevel != null ? currentLevel : levels.Length > 0 ? levels[0] : null;
         randomMapSeed = new System.Random().Next(1, 100000000);
         if (RoundManager.Instance != null)
@@ -320,7 +324,8 @@ public class RoundManager : NetworkBehaviour
             Vector3 position = scrapSpawnPositions.Count > 0 && scrapSpawnPositions[n % scrapSpawnPositions.Count] != null
                 ? scrapSpawnPositions[n % scrapSpawnPositions.Count].position
                 : new Vector3((float)(AnomalyRandom.NextDouble() * 20.0 - 10.0), 0f, (float)(AnomalyRandom.NextDouble() * 20.0 - 10.0));
-            GameObject spawned = Object.Instantiate(chosen.spawnPrefab, position, Quaternion.identity, mapPropsContainer != null ? mapPropsContainer.transform : null);
+            // Scrap spawns at the scene root, in world space; the round keeps it in spawnedScrap.
+            GameObject spawned = Object.Instantiate(chosen.spawnPrefab, position, Quaternion.identity);
             GrabbableObject grabbable = spawned.GetComponent<GrabbableObject>();
             if (grabbable == null)
             {
