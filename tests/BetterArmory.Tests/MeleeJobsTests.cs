@@ -1,6 +1,7 @@
 using System.Linq;
 using GameNetcodeStuff;
 using MelvoDex.Weapons;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -18,6 +19,7 @@ namespace BetterArmory.Tests
             NetworkManager network = NetworkManager.Singleton;
             network.ConnectClient(7);
             PlayerControllerB victim = StartOfRound.Instance.allPlayerScripts.First(p => p.actualClientId == 7);
+            Vector3 victimHome = victim.transform.position;
             try
             {
                 foreach (string id in new[] { WeaponCatalog.FireAxeId, WeaponCatalog.CrowbarId, WeaponCatalog.MacheteId })
@@ -61,6 +63,7 @@ namespace BetterArmory.Tests
             finally
             {
                 victim.health = 100;
+                victim.transform.position = victimHome;
                 network.DisconnectClient(7);
                 EngineHost.Run(0.1f);
             }
@@ -110,6 +113,102 @@ namespace BetterArmory.Tests
             }
         }
 
+        [Fact]
+        public void ChainsawPullStartsRevsOnItsBudgetAndCutsTheEnemyOnEachTick()
+        {
+            ArmoryHost.EnsureStarted();
+            PlayerControllerB player = LocalPlayer();
+            NetworkManager network = NetworkManager.Singleton;
+            network.ConnectClient(7);
+            PlayerControllerB victim = StartOfRound.Instance.allPlayerScripts.First(p => p.actualClientId == 7);
+            Vector3 victimHome = victim.transform.position;
+            var failChance = Plugin.Instance.Config.Bind(ArmoryContentConfig.WeaponSection(WeaponCatalog.Chainsaw), "Pull Fail Chance", 0f, "");
+            float ownFailChance = failChance.Value;
+            Vector3 home = player.transform.position;
+            player.transform.position = home + new Vector3(-30f, 0f, 30f);
+            EnemyAI enemy = null;
+            try
+            {
+                CyviMexBase saw = SpawnIntoHands(player, WeaponCatalog.ChainsawId);
+                ChainsawTuning tuning = saw.Config.Chainsaw;
+                network.CustomMessagingManager.SentMessages.Clear();
+
+                // With the fail chance set to its top, the pull fails and counts for nothing.
+                SetPullFailChance(failChance, 0.95f);
+                Random.InitState(7);
+                Tap(Key.R);
+                Assert.True(saw.Chainsaw.TryGetHudReadout(out ChainsawHudReadout readout));
+                Assert.Equal(ChainsawHudState.Pulling, readout.State);
+                EngineHost.Run(tuning.PullDurationSeconds + 0.1f);
+                saw.Chainsaw.TryGetHudReadout(out readout);
+                Assert.Equal(0, readout.StartPulls);
+                SetPullFailChance(failChance, 0f);
+
+                // Each pull lands after its duration; the engine starts on the last one with a full meter.
+                for (int pull = 1; pull < tuning.PullsToStart; pull++)
+                {
+                    Tap(Key.R);
+                    EngineHost.Run(tuning.PullDurationSeconds + 0.1f);
+                }
+                saw.Chainsaw.TryGetHudReadout(out readout);
+                Assert.Equal(ChainsawHudState.Starting, readout.State);
+                Assert.Equal(tuning.PullsToStart - 1, readout.StartPulls);
+                Assert.Equal("REV", HudCounter("Header").GetComponent<TextMeshProUGUI>().text);
+                Assert.EndsWith("  " + (tuning.PullsToStart - 1) + "/" + tuning.PullsToStart, HudCounter("Rounds").GetComponent<TextMeshProUGUI>().text);
+                Assert.True(HudCounter("RevBar").gameObject.activeSelf);
+                Tap(Key.R);
+                EngineHost.Run(tuning.PullDurationSeconds + 0.1f);
+                saw.Chainsaw.TryGetHudReadout(out readout);
+                Assert.Equal(ChainsawHudState.Running, readout.State);
+                Assert.Equal(100, readout.Percent);
+
+                // Revving with the bar against an enemy and another player cuts each once on each damage tick.
+                Transform eye = player.gameplayCamera.transform;
+                enemy = PlaceEnemy(player, 1.1f);
+                enemy.transform.position -= eye.right * 0.35f;
+                int health = victim.health;
+                PlaceInFront(player, victim.transform, 1.1f, -0.5f);
+                victim.transform.position += eye.right * 0.55f;
+                Mouse.current.Press(Mouse.current.leftButton);
+                EngineHost.Run(tuning.DamageTickInterval * 2.5f);
+                Mouse.current.Release(Mouse.current.leftButton);
+                EngineHost.Run(0.1f);
+                Assert.Equal(10 - 3 * tuning.EnemyDamagePerTick, enemy.enemyHP);
+                Assert.Equal(health - 3 * tuning.PlayerDamagePerTick, victim.health);
+                saw.Chainsaw.TryGetHudReadout(out readout);
+                Assert.InRange(readout.Percent, 70, 80);
+                Assert.Equal(readout.Percent + "%", HudCounter("Rounds").GetComponent<TextMeshProUGUI>().text);
+                Assert.Equal(readout.Fill01, ((RectTransform)HudCounter("RevBar").Find("Fill")).anchorMax.x, 3);
+
+                // Held past its budget the saw stalls and loses its start.
+                enemy.NetworkObject.Despawn();
+                enemy = null;
+                Mouse.current.Press(Mouse.current.leftButton);
+                EngineHost.Run(tuning.RevBudgetSeconds);
+                Mouse.current.Release(Mouse.current.leftButton);
+                EngineHost.Run(0.1f);
+                saw.Chainsaw.TryGetHudReadout(out readout);
+                Assert.Equal(ChainsawHudState.Empty, readout.State);
+                Assert.Equal(0, readout.StartPulls);
+
+                string[] sent = network.CustomMessagingManager.SentMessages.Where(m => m.TargetClientId == 7).Select(m => m.Name).ToArray();
+                Assert.Contains("ZENRIRIX_Chainsaw_State_v3", sent);
+                Assert.Contains("ZENRIRIX_Chainsaw_ContactEvent_v1", sent);
+            }
+            finally
+            {
+                Mouse.current.Release(Mouse.current.leftButton);
+                SetPullFailChance(failChance, ownFailChance);
+                if (enemy != null) enemy.NetworkObject.Despawn();
+                victim.health = 100;
+                victim.transform.position = victimHome;
+                DropAndDestroy(player);
+                player.transform.position = home;
+                network.DisconnectClient(7);
+                EngineHost.Run(0.1f);
+            }
+        }
+
         // ---------------------------------------------------------------- host's part
 
         private static PlayerControllerB LocalPlayer() => GameNetworkManager.Instance.localPlayerController;
@@ -124,8 +223,9 @@ namespace BetterArmory.Tests
             GrabbableObject grabbable = item.GetComponent<GrabbableObject>();
             EngineHost.Run(0.1f);
             GameSession.Grab(player, grabbable);
-            EngineHost.Run(0.5f);
+            for (int frame = 0; frame < 120 && player.currentlyHeldObjectServer != grabbable; frame++) EngineHost.Step(1f / 60f);
             Assert.Same(grabbable, player.currentlyHeldObjectServer);
+            EngineHost.Run(0.3f);                                   // past the slot-switch guard
             return grabbable;
         }
 
@@ -163,6 +263,24 @@ namespace BetterArmory.Tests
             wall.AddComponent<BoxCollider>().size = new Vector3(3f, 3f, 0.2f);
             PlaceInFront(player, wall.transform, distance + 0.1f);
             return wall;
+        }
+
+        // The ammo counter's parts, as the plug-in builds them under the game's HUD canvas.
+        private static Transform HudCounter(string part) =>
+            Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None).First(t => t.name == "AmmoCounter").Find(part);
+
+        private static void SetPullFailChance(BepInEx.Configuration.ConfigEntry<float> setting, float chance)
+        {
+            setting.Value = chance;
+            ArmoryContentConfig.ApplyToCatalogs();
+        }
+
+        private static void Tap(Key key)
+        {
+            Keyboard.current.Press(key);
+            EngineHost.Step(1f / 60f);
+            Keyboard.current.Release(key);
+            EngineHost.Step(1f / 60f);
         }
 
         private static void Click()

@@ -85,7 +85,7 @@ namespace UnityEngine
     {
         private static System.Random _random = new System.Random(12345);
 
-        internal static void InitState(int seed) => _random = new System.Random(seed);
+        public static void InitState(int seed) => _random = new System.Random(seed);
 
         public static float value => (float)_random.NextDouble();
 
