@@ -290,4 +290,268 @@ namespace BetterArmory.Tests
             Mouse.current.Release(Mouse.current.leftButton);
         }
     }
+
+    // The rules the melee jobs rest on: swing timing and reach, cancel reasons, contact classification, and the
+    // chainsaw's engine state machine and damage cadence.
+    public class MeleeRulesTests
+    {
+        private static MeleeSwingProfile Profile() => new MeleeSwingProfile
+        {
+            SwingClipSeconds = 0.6f, ContactSeconds = 0.4f, CadenceSeconds = 0.3f, ReachMetres = 1.2f, RadiusMetres = 0.5f,
+        };
+
+        [Fact]
+        public void SwingRequestIsJudgedInOrderAndItsHitFallsDueAtTheContactTime()
+        {
+            MeleeSwingProfile p = Profile();
+            var s = new MeleeSwingServerState();
+            Assert.Equal(0.45f, MeleeSwingRules.EffectiveCadence(p), 4);   // never shorter than contact + 0.05
+            Assert.Equal(MeleeSwingVerdict.NotHolder, MeleeSwingRules.EvaluateRequest(s, p, 0f, false, false, false));
+            Assert.Equal(MeleeSwingVerdict.HolderInvalid, MeleeSwingRules.EvaluateRequest(s, p, 0f, true, false, false));
+            Assert.Equal(MeleeSwingVerdict.BadAim, MeleeSwingRules.EvaluateRequest(s, p, 0f, true, true, false));
+            Assert.Equal(MeleeSwingVerdict.Accepted, MeleeSwingRules.EvaluateRequest(s, p, 0f, true, true, true));
+
+            MeleeSwingRules.Accept(s, p, 10f, 5, 3, 2);
+            Assert.Equal(MeleeSwingRules.VariantA, s.PendingVariant);      // no alternate clips: always A
+            Assert.False(MeleeSwingRules.IsHitDue(s, 10.39f));
+            Assert.True(MeleeSwingRules.IsHitDue(s, 10.4f));
+            Assert.Equal(MeleeSwingVerdict.Busy, MeleeSwingRules.EvaluateRequest(s, p, 20f, true, true, true));
+            MeleeSwingRules.CompleteHit(s);
+            Assert.False(MeleeSwingRules.IsHitDue(s, 20f));
+            // The server forgives 0.1 s of early arrival; the owner keeps the full cadence.
+            Assert.Equal(MeleeSwingVerdict.Cadence, MeleeSwingRules.EvaluateRequest(s, p, 10.34f, true, true, true));
+            Assert.Equal(MeleeSwingVerdict.Accepted, MeleeSwingRules.EvaluateRequest(s, p, 10.36f, true, true, true));
+
+            var owner = new MeleeSwingOwnerState();
+            p.AlternateClips = 2;
+            Assert.True(MeleeSwingRules.OwnerTryStart(owner, p, 0f, out ushort first, out byte a));
+            Assert.False(MeleeSwingRules.OwnerTryStart(owner, p, 0.44f, out _, out _));
+            Assert.True(MeleeSwingRules.OwnerTryStart(owner, p, 0.46f, out ushort second, out byte b));
+            Assert.Equal((ushort)(first + 1), second);
+            Assert.Equal(MeleeSwingRules.VariantA, a);
+            Assert.Equal(MeleeSwingRules.VariantB, b);                      // forehand then backhand
+        }
+
+        [Fact]
+        public void SwingAimMustStartNearTheServersEyeAndTheProfileStaysInItsReachBounds()
+        {
+            var eye = new MeleeVec3(0f, 1.6f, 0f);
+            var forward = new MeleeVec3(0f, 0f, 1f);
+            Assert.True(MeleeSwingRules.ValidateAim(eye, forward, new MeleeVec3(0f, 1.6f, 2.9f)));
+            Assert.False(MeleeSwingRules.ValidateAim(eye, forward, new MeleeVec3(0f, 1.6f, 3.1f)));
+            Assert.False(MeleeSwingRules.ValidateAim(eye, new MeleeVec3(0f, 0f, 0.5f), eye));
+            Assert.False(MeleeSwingRules.ValidateAim(new MeleeVec3(float.NaN, 0f, 0f), forward, eye));
+
+            var wild = new MeleeSwingProfile
+            {
+                ReachMetres = 9f, RadiusMetres = float.NaN, ContactSeconds = 2f, SwingClipSeconds = 1f,
+                CadenceSeconds = 0f, EnemyForce = 7.3f, PlayerDamage = 250, AlternateClips = 1,
+            };
+            MeleeSwingRules.ClampProfile(wild);
+            Assert.Equal(MeleeSwingRules.MaxReachMetres, wild.ReachMetres);
+            Assert.Equal(MeleeSwingRules.MinRadiusMetres, wild.RadiusMetres);
+            Assert.Equal(2f, wild.SwingClipSeconds);                        // the clip never ends before contact
+            Assert.Equal(MeleeSwingRules.MinCadenceSeconds, wild.CadenceSeconds);
+            Assert.Equal(7.5f, wild.EnemyForce);
+            Assert.Equal(MeleeSwingRules.MaxPlayerDamage, wild.PlayerDamage);
+            Assert.Equal(0, wild.AlternateClips);
+        }
+
+        [Fact]
+        public void CancelDropsThePendingHitAndOnlyAHandOverReasonClearsTheCadence()
+        {
+            MeleeSwingProfile p = Profile();
+            var clearing = new[] { MeleeCancelReason.Despawn, MeleeCancelReason.HolderRevoked, MeleeCancelReason.HostStop, MeleeCancelReason.Reload };
+            foreach (MeleeCancelReason reason in System.Enum.GetValues<MeleeCancelReason>())
+            {
+                var s = new MeleeSwingServerState { EnemyForceCarry = 0.5f };
+                MeleeSwingRules.Accept(s, p, 1f, 1, 0, 0);
+                Assert.True(MeleeSwingRules.Cancel(s, reason));
+                Assert.False(s.HitPending);
+                Assert.False(MeleeSwingRules.Cancel(s, reason));            // nothing left to cancel
+                bool clears = clearing.Contains(reason);
+                Assert.Equal(!clears, s.HasAccepted);
+                Assert.Equal(clears ? 0f : 0.5f, s.EnemyForceCarry);
+                Assert.Equal(clears ? MeleeSwingVerdict.Accepted : MeleeSwingVerdict.Cadence,
+                    MeleeSwingRules.EvaluateRequest(s, p, 1.1f, true, true, true));
+            }
+
+            // A round reset frees the owner at once; equipping again only resets the variant.
+            var owner = new MeleeSwingOwnerState();
+            Assert.True(MeleeSwingRules.OwnerTryStart(owner, p, 0f, out _, out _));
+            MeleeSwingRules.OwnerEquipped(owner);
+            Assert.False(MeleeSwingRules.OwnerTryStart(owner, p, 0.1f, out _, out _));
+            MeleeSwingRules.OwnerReset(owner);
+            Assert.True(MeleeSwingRules.OwnerTryStart(owner, p, 0.1f, out _, out _));
+        }
+
+        [Fact]
+        public void SwingContactTakesTheNearestClearEnemyAndPlayerButNeverTheHolder()
+        {
+            var c = new System.Collections.Generic.List<MeleeCandidate>
+            {
+                new MeleeCandidate { Kind = MeleeHitKind.Enemy, Distance = 1.0f, Eligible = true },
+                new MeleeCandidate { Kind = MeleeHitKind.Enemy, Distance = 0.5f, Eligible = true, Occluded = true },
+                new MeleeCandidate { Kind = MeleeHitKind.Enemy, Distance = 0.6f, Eligible = false },
+                new MeleeCandidate { Kind = MeleeHitKind.Enemy, Distance = 1.0f, Eligible = true },      // a tie keeps the first
+                new MeleeCandidate { Kind = MeleeHitKind.Player, Distance = 0.1f, Eligible = true, IsHolder = true },
+                new MeleeCandidate { Kind = MeleeHitKind.Player, Distance = float.NaN, Eligible = true },
+                new MeleeCandidate { Kind = MeleeHitKind.Player, Distance = 0.9f, Eligible = true },
+                new MeleeCandidate { Kind = MeleeHitKind.World, Distance = 0.05f, Eligible = true },
+            };
+            MeleeSelection both = MeleeSwingRules.SelectTargets(c, true);
+            Assert.Equal(0, both.EnemyIndex);
+            Assert.Equal(6, both.PlayerIndex);
+            Assert.Equal(-1, MeleeSwingRules.SelectTargets(c, false).PlayerIndex);   // a profile without player damage
+            Assert.Equal(-1, MeleeSwingRules.SelectTargets(null, true).EnemyIndex);
+
+            // A mark needs a static impact surface; bodies, props, hazards never take one.
+            Assert.True(MeleeMarkRules.IsStaticWorldAnchor(MarkAnchorTraits.ImpactSurface));
+            Assert.False(MeleeMarkRules.IsStaticWorldAnchor(MarkAnchorTraits.ImpactSurface | MarkAnchorTraits.Grabbable));
+            Assert.False(MeleeMarkRules.IsStaticWorldAnchor(MarkAnchorTraits.None));
+        }
+
+        [Fact]
+        public void ShovelMarksOnlyTheNearestRoomSurfaceAndNeverWhatVanillaWouldHit()
+        {
+            var hits = new[]
+            {
+                new ShovelHitCandidate { Layer = ShovelMarkRules.RoomLayer, Distance = 0f },              // cast started inside
+                new ShovelHitCandidate { Layer = 0, Distance = 0.2f },                                      // not level geometry
+                new ShovelHitCandidate { Layer = ShovelMarkRules.CollidersLayer, Distance = 0.3f, IsTrigger = true },
+                new ShovelHitCandidate { Layer = ShovelMarkRules.CollidersLayer, Distance = 0.9f },
+                new ShovelHitCandidate { Layer = ShovelMarkRules.RoomLayer, Distance = 0.6f },
+            };
+            Assert.Equal(4, ShovelMarkRules.SelectNearest(hits, hits.Length));
+            hits[4].Rejected = true;                                                                      // e.g. out of sight
+            Assert.Equal(3, ShovelMarkRules.SelectNearest(hits, hits.Length));
+            Assert.Equal(-1, ShovelMarkRules.SelectNearest(hits, 3));
+
+            Assert.False(ShovelMarkRules.IsLineOfSightBlocked(true, true, 0.1f, 2f));                    // its own collider
+            Assert.False(ShovelMarkRules.IsLineOfSightBlocked(true, false, 1.96f, 2f));
+            Assert.True(ShovelMarkRules.IsLineOfSightBlocked(true, false, 1.94f, 2f));
+
+            Assert.True(ShovelMarkRules.IsVanillaHittable(19, true, false, false, false));              // an enemy in sight
+            Assert.True(ShovelMarkRules.IsVanillaHittable(3, true, false, true, true));                 // overlapped at the start
+            Assert.False(ShovelMarkRules.IsVanillaHittable(19, true, false, false, true));              // behind cover
+            Assert.False(ShovelMarkRules.IsVanillaHittable(3, true, true, true, false));                 // the holder
+            Assert.False(ShovelMarkRules.IsVanillaHittable(ShovelMarkRules.RoomLayer, true, false, false, false));
+            Assert.True(ShovelMarkRules.ShouldMarkWorld(true, false));
+            Assert.False(ShovelMarkRules.ShouldMarkWorld(true, true));
+        }
+
+        // ---------------------------------------------------------------- chainsaw
+
+        private static ChainsawState Fresh(int pullsToStart = 3) => ChainsawRules.CreateUnstarted(8f, 1f, false, pullsToStart);
+
+        // One host-side pull request, run to its end.
+        private static ChainsawEvents Pull(ref ChainsawState s, ref ushort seq, float failChance = 0f, float roll = 1f)
+        {
+            Assert.Equal(ChainsawVerdict.Accepted, ChainsawRules.ServerApplyPull(ref s, true, true, ++seq, 1f, failChance, roll, s.PullsToStart));
+            return ChainsawRules.Advance(ref s, 0.6f, true) | ChainsawRules.Advance(ref s, 0.6f, true);
+        }
+
+        [Fact]
+        public void EngineStartsOnTheLastOfTheSetPullsAndAFailedPullCountsForNothing()
+        {
+            ChainsawState s = Fresh();
+            ushort seq = 0;
+            Assert.Equal(ChainsawEvents.PullSucceeded, Pull(ref s, ref seq));
+            Assert.Equal(ChainsawEvents.PullFailed, Pull(ref s, ref seq, 0.5f, 0.4f));                 // the host's roll under the chance
+            Assert.True(s.FailPossible);
+            Assert.Equal(1, s.StartPulls);
+            Assert.Equal(ChainsawEvents.PullSucceeded, Pull(ref s, ref seq, 0.5f, 0.6f));
+            Assert.Equal(ChainsawHudState.Starting, ChainsawRules.ResolveHud(in s, true).State);
+            Assert.Equal(ChainsawEvents.PullSucceeded | ChainsawEvents.EngineStarted, Pull(ref s, ref seq));
+            Assert.Equal(8f, s.MeterSeconds);
+            Assert.Equal(ChainsawHudState.Running, ChainsawRules.ResolveHud(in s, true).State);
+            // A full running saw takes no pull; the pull is busy while it runs.
+            Assert.Equal(ChainsawVerdict.NoChange, ChainsawRules.ServerApplyPull(ref s, true, true, ++seq, 1f, 0f, 1f, 3));
+            ChainsawState busy = Fresh();
+            ChainsawRules.ServerApplyPull(ref busy, true, true, 1, 1f, 0f, 1f, 3);
+            Assert.Equal(ChainsawVerdict.Pulling, ChainsawRules.ServerApplyPull(ref busy, true, true, 2, 1f, 0f, 1f, 3));
+
+            // A client cannot know the host's roll: it holds a possibly failing pull open for the snapshot.
+            ChainsawState client = Fresh();
+            client.FailPossible = true;
+            ushort local = 0;
+            Assert.Equal(ChainsawEvents.PullStarted, ChainsawRules.OwnerPredictPull(ref client, ref local));
+            Assert.Equal(ChainsawEvents.None, ChainsawRules.Advance(ref client, 2f, false));
+            Assert.True(client.Pulling);
+            Assert.Equal(ChainsawHudState.Pulling, ChainsawRules.ResolveHud(in client, false).State);
+        }
+
+        [Fact]
+        public void RevDrainsTheBudgetAndAnEmptyMeterStallsTheSawAndLosesItsStart()
+        {
+            ChainsawState s = Fresh(1);
+            ushort seq = 0;
+            Assert.Equal(ChainsawVerdict.Stalled, ChainsawRules.ServerApplyRev(ref s, true, true, true, ++seq));   // not started
+            Pull(ref s, ref seq);
+            Assert.Equal(ChainsawVerdict.Accepted, ChainsawRules.ServerApplyRev(ref s, true, true, true, ++seq));
+            Assert.Equal(ChainsawEvents.None, ChainsawRules.Advance(ref s, 5f, true));
+            Assert.Equal(3f, s.MeterSeconds, 4);
+            Assert.Equal(38, ChainsawRules.ResolveHud(in s, true).Percent);
+            Assert.Equal(ChainsawEvents.RevStopped | ChainsawEvents.Stalled, ChainsawRules.Advance(ref s, 3.5f, true));
+            Assert.False(s.Revving);
+            Assert.Equal(0f, s.MeterSeconds);
+            Assert.Equal(0, s.StartPulls);
+            Assert.Equal(ChainsawHudState.Empty, ChainsawRules.ResolveHud(in s, true).State);
+            Assert.Equal(ChainsawVerdict.Stalled, ChainsawRules.ServerApplyRev(ref s, true, true, true, ++seq));
+            ushort local = seq;
+            Assert.Equal(ChainsawEvents.None, ChainsawRules.OwnerPredictRev(ref s, true, ref local));
+        }
+
+        [Fact]
+        public void DamageTickIsRefusedInsideItsIntervalAfterABiteAndReprobesSoonAfterAMiss()
+        {
+            var gate = new ChainsawDamageGate();
+            Assert.False(ChainsawRules.TryBeginDamageTick(ref gate, 0f, false));                        // not revving
+            Assert.True(ChainsawRules.TryBeginDamageTick(ref gate, 0f, true));
+            ChainsawRules.EndDamageTick(ref gate, 0f, 0.75f, true);
+            Assert.False(ChainsawRules.TryBeginDamageTick(ref gate, 0.74f, true));
+            Assert.True(ChainsawRules.TryBeginDamageTick(ref gate, 0.75f, true));
+            ChainsawRules.EndDamageTick(ref gate, 0.75f, 0.75f, false);                                 // bit nothing
+            Assert.False(ChainsawRules.TryBeginDamageTick(ref gate, 0.77f, true));
+            Assert.True(ChainsawRules.TryBeginDamageTick(ref gate, 0.8f, true));
+
+            Assert.True(ChainsawRules.IsFirstContact(false, 0f, 5f, 0.75f));
+            Assert.False(ChainsawRules.IsFirstContact(true, 4.5f, 5f, 0.75f));
+            Assert.True(ChainsawRules.IsFirstContact(true, 1f, 5f, 0.75f));
+            Assert.Equal(ChainsawVerdict.Applied, ChainsawRules.ClassifyPlayer(true, false, true, false, false, false, false));
+            Assert.Equal(ChainsawVerdict.NoChange, ChainsawRules.ClassifyPlayer(true, true, true, false, false, false, false));
+            Assert.Equal(ChainsawVerdict.NoChange, ChainsawRules.ClassifyEnemy(true, false, false, true, false));   // once per tick
+        }
+
+        [Fact]
+        public void ServerRefusesAStaleSequenceAndTheOwnerKeepsItsPredictionUntilAcknowledged()
+        {
+            ChainsawState s = Fresh();
+            Assert.Equal(ChainsawVerdict.NotHolder, ChainsawRules.ServerApplyPull(ref s, false, true, 1, 1f, 0f, 1f, 3));
+            Assert.Equal(ChainsawVerdict.Accepted, ChainsawRules.ServerApplyPull(ref s, true, true, 5, 1f, 0f, 1f, 3));
+            Assert.Equal(5, s.AckSeq);
+            ChainsawRules.Advance(ref s, 1f, true);
+            Assert.Equal(ChainsawVerdict.NoChange, ChainsawRules.ServerApplyPull(ref s, true, true, 5, 1f, 0f, 1f, 3));
+            Assert.Equal(ChainsawVerdict.NoChange, ChainsawRules.ServerApplyRev(ref s, true, true, true, 4));
+            Assert.Equal(1, s.StartPulls);
+            Assert.Equal(ChainsawVerdict.HolderInvalid, ChainsawRules.ServerApplyPull(ref s, true, false, 6, 1f, 0f, 1f, 3));
+            Assert.Equal(6, s.AckSeq);
+
+            // Wrap-around: 2 comes after 65534.
+            s.AckSeq = 65534;
+            Assert.Equal(ChainsawVerdict.Accepted, ChainsawRules.ServerApplyPull(ref s, true, true, 2, 1f, 0f, 1f, 3));
+
+            Assert.False(ChainsawRules.OwnerAcceptsServer(7, 6, 0.5f));
+            Assert.True(ChainsawRules.OwnerAcceptsServer(7, 7, 0.5f));
+            Assert.True(ChainsawRules.OwnerAcceptsServer(7, 6, 1f));                                    // the prediction timed out
+            ChainsawState owner = Fresh();
+            owner.Pulling = true;
+            var snapshot = new ChainsawState { PullsToStart = 4, AckSeq = 6, BudgetSeconds = 9f };
+            ChainsawRules.ApplySnapshot(ref owner, in snapshot, true, false);
+            Assert.True(owner.Pulling);
+            Assert.Equal(4, owner.PullsToStart);
+            ChainsawRules.ApplySnapshot(ref owner, in snapshot, true, true);
+            Assert.False(owner.Pulling);
+        }
+    }
 }
