@@ -32,6 +32,7 @@ namespace UnityEngine
             }
             Broadcast("Update");
             ResumeCoroutines(CoroutinePhase.Update);
+            AI.NavMeshAgent.StepAgents(Time.deltaTime);
             Broadcast("LateUpdate");
             Application.RaiseBeforeRender();
             ResumeCoroutines(CoroutinePhase.EndOfFrame);
