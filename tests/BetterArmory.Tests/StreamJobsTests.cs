@@ -6,6 +6,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering.HighDefinition;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -25,7 +26,7 @@ namespace BetterArmory.Tests
             var spawned = new List<GameObject>();
             try
             {
-                CyviMexBase weapon = SpawnWeapon(WeaponCatalog.ExtinguisherId, spawned);
+                CyviMexBase weapon = SpawnWeapon(NativeWeaponRegistry.PrefabFor(WeaponCatalog.ExtinguisherId), spawned).GetComponent<CyviMexBase>();
                 HoldInHands(local, weapon);
                 PlayerControllerB other = ConnectRemotePlayer(1, local, 1.5f);
                 EnemyAI enemy = SpawnEnemy(local, 3f, spawned);
@@ -71,18 +72,106 @@ namespace BetterArmory.Tests
             }
         }
 
+        [Fact]
+        public void FlamethrowerStreamBurnsFuelEnemiesPlayersAndGroundAndReloadsFromReserve()
+        {
+            ArmoryHost.EnsureStarted();
+            PlayerControllerB local = StartOfRound.Instance.localPlayerController;
+            var spawned = new List<GameObject>();
+            try
+            {
+                var floor = new GameObject("TestFloor");
+                spawned.Add(floor);
+                floor.AddComponent<BoxCollider>().center = new Vector3(0f, -0.5f, 0f);
+                floor.GetComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
+                floor.AddComponent<MeshRenderer>();
+                ShotgunItem gun = SpawnWeapon(WeaponRegistry.PrefabFor(WeaponCatalog.FlameThrowerId), spawned).GetComponent<ShotgunItem>();
+                HoldInHands(local, gun);
+                EnemyAI enemy = SpawnEnemy(local, 4f, spawned);
+                var messages = NetworkManager.Singleton.CustomMessagingManager.SentMessages;
+                messages.Clear();
+
+                // Aimed at the enemy: fuel burns at 10 a second and the stream lands one point of damage (0.5/s).
+                Look(local, enemy.transform.position + Vector3.up);
+                Mouse.current.Press(Mouse.current.leftButton);
+                EngineHost.Run(1f);
+                _out.WriteLine($"fuel {gun.shellsLoaded} hp {enemy.enemyHP}");
+                Assert.InRange(gun.shellsLoaded, 90, 91);
+                Assert.Equal(99, enemy.enemyHP);
+                Assert.Empty(gun.gunShootAudio.PlayedClips);
+
+                // Turned onto another player: the burn goes to the victim's client.
+                PlayerControllerB other = ConnectRemotePlayer(1, local, 0f);
+                other.transform.position = local.transform.position + Vector3.right * 2f;
+                Look(local, other.transform.position + Vector3.up * 0.9f);
+                EngineHost.Run(0.6f);
+                Assert.Contains(messages, m => m.Name == "ZENRIRIX_Molotov_Burn_v1" && m.TargetClientId == 1UL
+                    && BitConverter.ToInt32(m.Bytes, 0) == FlamethrowerStreamDriver.PlayerDamage);
+
+                // Down at the floor: the dwelling stream lights a patch and leaves a scorch mark.
+                Vector3 spot = local.transform.position + new Vector3(-2.5f, 0f, 0f);
+                Look(local, spot);
+                EngineHost.Run(1.5f);
+                Mouse.current.Release(Mouse.current.leftButton);
+                EngineHost.Run(0.1f);
+                Assert.True(FlamethrowerGroundFire.HasPatchNear(spot, 1f));
+                Assert.Contains(messages, m => m.Name == "ZENRIRIX_Flamethrower_GroundFire");
+                var scorch = Array.Find(UnityEngine.Object.FindObjectsByType<DecalProjector>(FindObjectsSortMode.None),
+                    d => d.name.StartsWith("BlastMark") && Vector3.Distance(d.transform.position, spot) < 1.5f);
+                Assert.NotNull(scorch);
+
+                // The patch burns an enemy that walks into it.
+                EnemyAI walker = SpawnEnemy(local, 0f, spawned);
+                walker.transform.position = spot;
+                EngineHost.Run(0.6f);
+                Assert.Equal(99, walker.enemyHP);
+
+                // Reload draws the missing fuel from the reserve.
+                int fuel = gun.shellsLoaded;
+                AmmoReserve.Add(WeaponAmmoType.Fuel, 20);
+                int reserve = AmmoReserve.Get(WeaponAmmoType.Fuel);
+                Keyboard.current.Press(Key.R);
+                EngineHost.Run(0.1f);
+                Keyboard.current.Release(Key.R);
+                EngineHost.Run(FlamethrowerStreamDriver.ReloadDuration + 0.3f);
+                _out.WriteLine($"fuel {fuel} -> {gun.shellsLoaded}, reserve {reserve} -> {AmmoReserve.Get(WeaponAmmoType.Fuel)}");
+                int added = Math.Min(100 - fuel, reserve);
+                Assert.Equal(fuel + added, gun.shellsLoaded);
+                Assert.Equal(reserve - added, AmmoReserve.Get(WeaponAmmoType.Fuel));
+            }
+            finally
+            {
+                Mouse.current.Release(Mouse.current.leftButton);
+                Keyboard.current.Release(Key.R);
+                Look(local, local.transform.position + Vector3.forward * 10f + Vector3.up * 1.6f);
+                Cleanup(local, spawned);
+                DisconnectRemotePlayer(1);
+            }
+        }
+
         // ---- host-part helpers ----
 
-        private static CyviMexBase SpawnWeapon(string configId, List<GameObject> spawned)
+        private static GameObject SpawnWeapon(GameObject prefab, List<GameObject> spawned)
         {
-            GameObject prefab = NativeWeaponRegistry.PrefabFor(configId);
             Assert.NotNull(prefab);
             GameObject instance = UnityEngine.Object.Instantiate(prefab);
             spawned.Add(instance);
             instance.SetActive(true);
             instance.GetComponent<NetworkObject>().Spawn();
             EngineHost.Run(0.1f);
-            return instance.GetComponent<CyviMexBase>();
+            return instance;
+        }
+
+        // The player turns the body toward the point and tilts the view onto it.
+        private static void Look(PlayerControllerB player, Vector3 point)
+        {
+            Vector3 flat = point - player.transform.position;
+            flat.y = 0f;
+            if (flat.sqrMagnitude > 0.0001f) player.transform.rotation = Quaternion.LookRotation(flat.normalized, Vector3.up);
+            Transform view = player.gameplayCamera.transform;
+            Vector3 toPoint = point - view.position;
+            float pitch = Mathf.Atan2(-toPoint.y, new Vector2(toPoint.x, toPoint.z).magnitude) * Mathf.Rad2Deg;
+            view.localRotation = Quaternion.Euler(pitch, 0f, 0f);
         }
 
         private static void HoldInHands(PlayerControllerB player, GrabbableObject item)

@@ -26,11 +26,19 @@ public class EnemyAI : NetworkBehaviour
 
     public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
+        // The hit lands here at once; the RPC carries it to the other peers.
+        HitEnemy(force, playerWhoHit, playHitSFX, hitID);
         HitEnemyClientRpc(force, playerWhoHit != null ? (int)playerWhoHit.playerClientId : -1, playHitSFX, hitID);
     }
 
     public void HitEnemyClientRpc(int force, int playerWhoHit, bool playHitSFX, int hitID)
     {
+        // The peer of the player who hit has already applied the hit locally.
+        PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (local != null && playerWhoHit == (int)local.playerClientId)
+        {
+            return;
+        }
         PlayerControllerB[] players = StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts : null;
         PlayerControllerB hitter = players != null && playerWhoHit >= 0 && playerWhoHit < players.Length ? players[playerWhoHit] : null;
         HitEnemy(force, hitter, playHitSFX, hitID);

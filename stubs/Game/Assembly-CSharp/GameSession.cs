@@ -50,9 +50,11 @@ public static class GameSession
         VanillaItems.AddTo(round.allItemsList);
         SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.PlanetName = "Level";
+        VanillaEnemies.AddTo(level);
         round.levels = new[] { level };
         round.currentLevel = level;
         round.elevatorTransform = new GameObject("Ship").transform;
+        round.explosionPrefab = ExplosionPrefab.Build();
         RoundManager roundManager = systems.AddComponent<RoundManager>();
         roundManager.mapPropsContainer = new GameObject("mapPropsContainer");
         HUDManager hud = systems.AddComponent<HUDManager>();
@@ -141,6 +143,7 @@ public static class GameSession
     private static PlayerControllerB CreatePlayer(int index, bool hostObject)
     {
         GameObject body = new GameObject("Player" + index);
+        body.layer = 3;
         body.AddComponent<NetworkObject>();
         PlayerControllerB player = body.AddComponent<PlayerControllerB>();
         player.playerClientId = (ulong)index;

@@ -44,7 +44,7 @@ public class StartOfRound : NetworkBehaviour
     public bool shipIsLeaving;
     public bool hangarDoorsClosed = true;
     public bool localPlayerUsingController;
-    public int collidersAndRoomMaskAndDefault = ~0;
+    public int collidersAndRoomMaskAndDefault = (1 << 0) | (1 << 8) | (1 << 11);
     public int playersMask = 1 << 3;
     public Transform elevatorTransform;
     public Collider shipInnerRoomBounds;
