@@ -62,6 +62,28 @@ namespace BetterArmory.Tests
                 EngineHost.Run(2f);
                 Assert.Equal(charge, weapon.Magazine);
                 Assert.False(weapon.IsReloading);
+
+                // The joined player sprays this host's player: douse, then the veil and the status tip here.
+                CyviMexBase remote = SpawnWeapon(NativeWeaponRegistry.PrefabFor(WeaponCatalog.ExtinguisherId), spawned).GetComponent<CyviMexBase>();
+                GameSession.Grab(other, remote);
+                EngineHost.Run(0.5f);
+                Vector3 eye = other.gameplayCamera.transform.position;
+                Vector3 aim = (local.transform.position + Vector3.up - eye).normalized;
+                var net = NetworkManager.Singleton.CustomMessagingManager;
+                Assert.True(net.DeliverNamedMessage(ExtinguisherRules.UseMessage, 1UL, SprayPayload(remote.NetworkObjectId, 1, eye, aim)));
+                for (int i = 0; i < 6; i++)
+                {
+                    EngineHost.Run(0.1f);
+                    net.DeliverNamedMessage(ExtinguisherRules.AimMessage, 1UL, SprayPayload(remote.NetworkObjectId, null, eye, aim));
+                }
+                Assert.True(ExtinguisherDouse.IsPlayerDoused(local));
+                Assert.Contains(ExtinguisherRules.BlindStatusText, HUDManager.Instance.statusEffectsShown);
+                Assert.True(HUDManager.Instance.increaseHelmetCondensation);
+                Assert.Contains(local.gameplayCamera.GetComponentsInChildren<ParticleSystem>(), p => p.isPlaying);
+                net.DeliverNamedMessage(ExtinguisherRules.UseMessage, 1UL, SprayPayload(remote.NetworkObjectId, 0, eye, aim));
+                EngineHost.Run(3.1f);
+                Assert.False(ExtinguisherDouse.IsPlayerDoused(local));
+                Assert.DoesNotContain(local.gameplayCamera.GetComponentsInChildren<ParticleSystem>(), p => p.isPlaying);
             }
             finally
             {
@@ -98,7 +120,9 @@ namespace BetterArmory.Tests
                 _out.WriteLine($"fuel {gun.shellsLoaded} hp {enemy.enemyHP}");
                 Assert.InRange(gun.shellsLoaded, 90, 91);
                 Assert.Equal(99, enemy.enemyHP);
+                // The shotgun's own use (shot, safety click, dry click) stays off the clone.
                 Assert.Empty(gun.gunShootAudio.PlayedClips);
+                Assert.DoesNotContain(gun.gunAudio.PlayedClips, c => c == gun.gunSafetySFX || c == gun.noAmmoSFX);
 
                 // Turned onto another player: the burn goes to the victim's client.
                 PlayerControllerB other = ConnectRemotePlayer(1, local, 0f);
@@ -147,6 +171,179 @@ namespace BetterArmory.Tests
                 Cleanup(local, spawned);
                 DisconnectRemotePlayer(1);
             }
+        }
+
+        // ---- rules the stream jobs rest on ----
+
+        [Fact]
+        public void ExtinguisherTankDrainsOverItsChargeAndReadsEmptyOnlyAtZero()
+        {
+            Assert.Equal(1000f - 1000f / 12f * 0.25f, ExtinguisherRules.Drain(1000f, 0.25f, 12f), 3);
+            Assert.Equal(500f, ExtinguisherRules.Drain(500f, float.NaN, 12f));
+            Assert.Equal(500f, ExtinguisherRules.Drain(500f, -1f, 12f));
+            Assert.Equal(0f, ExtinguisherRules.Drain(10f, 1f, 0f)); // charge seconds clamp to 1: 1000 a second
+            Assert.Equal(0f, ExtinguisherRules.Drain(-3f, 0.1f, 12f));
+            Assert.Equal(1, ExtinguisherRules.ToMagazine(0.01f));
+            Assert.Equal(0, ExtinguisherRules.ToMagazine(0f));
+            Assert.Equal(1000, ExtinguisherRules.ToMagazine(1200f));
+            Assert.Equal(1, ExtinguisherRules.Percent(1));
+            Assert.Equal(99, ExtinguisherRules.Percent(990));
+            Assert.Equal(100, ExtinguisherRules.Percent(991));
+            Assert.Equal(0, ExtinguisherRules.Percent(0));
+            Assert.Equal(0.5f, ExtinguisherRules.Fill01(500));
+        }
+
+        [Fact]
+        public void FlameStrengthSetsTheHitCadenceAndEachPlayerBurnsOncePerInterval()
+        {
+            float configured = FlamethrowerStreamDriver.DamagePerSecond;
+            try
+            {
+                FlamethrowerStreamDriver.SetDamagePerSecond(0.5f);
+                Assert.Equal((2f, 1), (FlamethrowerStreamDriver.DamageInterval, FlamethrowerStreamDriver.DirectDamage));
+                FlamethrowerStreamDriver.SetDamagePerSecond(30f);
+                Assert.Equal((0.1f, 3), (FlamethrowerStreamDriver.DamageInterval, FlamethrowerStreamDriver.DirectDamage));
+                FlamethrowerStreamDriver.SetDamagePerSecond(0.05f);
+                Assert.Equal((10f, 1), (FlamethrowerStreamDriver.DamageInterval, FlamethrowerStreamDriver.DirectDamage));
+                FlamethrowerStreamDriver.SetDamagePerSecond(-1f);
+                Assert.Equal(0, FlamethrowerStreamDriver.DirectDamage);
+            }
+            finally
+            {
+                FlamethrowerStreamDriver.SetDamagePerSecond(configured);
+            }
+
+            var clock = new FlamethrowerPlayerBurnRules.PlayerBurnClock();
+            Assert.True(clock.TryConsume(1, 0f, 0.5f));
+            Assert.False(clock.TryConsume(1, 0.3f, 0.5f));
+            Assert.True(clock.TryConsume(2, 0.3f, 0.5f));
+            Assert.True(clock.TryConsume(1, 0.5f, 0.5f));
+            Assert.True(FlamethrowerPlayerBurnRules.IsBurnable(false, true, false, false, 8));
+            Assert.False(FlamethrowerPlayerBurnRules.IsBurnable(false, true, false, true, 8)); // doused
+            Assert.False(FlamethrowerPlayerBurnRules.IsBurnable(true, true, false, false, 8)); // the holder
+            Assert.Equal(0.5f, FlamethrowerPlayerBurnRules.ClampInterval(float.NaN));
+        }
+
+        [Fact]
+        public void FlameStreamRefiresFromTheFadedLevelAndAZeroReleaseEndsAtOnce()
+        {
+            var envelope = new FlamethrowerStreamEnvelope();
+            envelope.Start();
+            envelope.Tick(1f, 0.25f);
+            Assert.Equal(1f, envelope.Intensity);
+            envelope.Release(1f, 0.4f);
+            envelope.Tick(0.5f, 0.25f);
+            float faded = envelope.Intensity;
+            Assert.InRange(faded, 0.01f, 0.99f);
+            envelope.Start();
+            Assert.Equal(faded, envelope.Emission);
+            envelope.Tick(float.NaN, 0.25f);
+            Assert.Equal(faded, envelope.Intensity);
+
+            var cold = new FlamethrowerStreamEnvelope();
+            cold.Start();
+            Assert.True(cold.Release(1f, 0.4f));
+            Assert.False(cold.Active);
+            Assert.False(cold.ShouldEmit);
+            Assert.Equal(2f, FlamethrowerStreamEnvelope.Bounded(float.PositiveInfinity, 3f, 0f, 2f));
+        }
+
+        [Fact]
+        public void SprayConeWidensWithRangeAndAcceptsOnlyUncoveredTargetsAndPlausibleAims()
+        {
+            var origin = new ExtinguisherVec3(0f, 0f, 0f);
+            var ahead = new ExtinguisherVec3(0f, 0f, 2f); // any length: normalised inside
+            Assert.True(ExtinguisherRules.IsInsideCone(origin, ahead, new ExtinguisherVec3(0.5f, 0f, 4f), 8f));  // 0.55 m at 4 m
+            Assert.False(ExtinguisherRules.IsInsideCone(origin, ahead, new ExtinguisherVec3(0.6f, 0f, 4f), 8f));
+            Assert.False(ExtinguisherRules.IsInsideCone(origin, ahead, new ExtinguisherVec3(0f, 0f, -0.1f), 8f));
+            Assert.False(ExtinguisherRules.IsInsideCone(origin, ahead, new ExtinguisherVec3(0f, 0f, 12.5f), 20f)); // range clamps to 12
+            Assert.False(ExtinguisherRules.IsInsideCone(origin, new ExtinguisherVec3(0f, 0f, 0f), new ExtinguisherVec3(0f, 0f, 1f), 8f));
+            Assert.Equal(0.45f, ExtinguisherRules.EndRadiusFor(4f), 4);
+            Assert.False(ExtinguisherRules.AcceptsTarget(true, true, true));
+            Assert.True(ExtinguisherRules.AcceptsTarget(true, false, true));
+
+            var eye = new ExtinguisherVec3(0f, 1.6f, 0f);
+            Assert.True(ExtinguisherRules.ValidateAim(new ExtinguisherVec3(0.3f, 1.3f, 0.5f), new ExtinguisherVec3(0f, 0f, 1f), eye));
+            Assert.False(ExtinguisherRules.ValidateAim(new ExtinguisherVec3(0f, 1.6f, 3f), new ExtinguisherVec3(0f, 0f, 1f), eye));
+            Assert.False(ExtinguisherRules.ValidateAim(eye, new ExtinguisherVec3(0f, 0f, 1.3f), eye));
+            Assert.Equal(ExtinguisherUseVerdict.Accepted, ExtinguisherRules.EvaluateUse(true, true, false, false, 0, 1f, 1f)); // a stop always passes
+            Assert.Equal(ExtinguisherUseVerdict.Empty, ExtinguisherRules.EvaluateUse(true, true, true, true, 0, 1f, 0f));
+            Assert.Equal(ExtinguisherUseVerdict.RateLimited, ExtinguisherRules.EvaluateUse(true, true, true, true, 5, 1f, 0.96f));
+            Assert.Equal(ExtinguisherUseVerdict.NotHolder, ExtinguisherRules.EvaluateUse(false, false, false, true, 5, 1f, 0f));
+            Assert.Equal(ExtinguisherStopReason.Drop, ExtinguisherRules.ServerTickStop(true, 0, false, ExtinguisherStopReason.Drop, 1f, 1f));
+            Assert.Equal(ExtinguisherStopReason.Empty, ExtinguisherRules.ServerTickStop(true, 0, true, ExtinguisherStopReason.None, 1f, 1f));
+            Assert.Equal(ExtinguisherStopReason.None, ExtinguisherRules.ServerTickStop(true, 5, true, ExtinguisherStopReason.None, 1.25f, 1f));
+            Assert.Equal(ExtinguisherStopReason.AimTimeout, ExtinguisherRules.ServerTickStop(true, 5, true, ExtinguisherStopReason.None, 1.26f, 1f));
+        }
+
+        [Fact]
+        public void SlowHoldsHalfSpeedUntilItsWindowEndsAndRestoresOnlyItsOwnWrite()
+        {
+            var host = new HostSlowTable();
+            Assert.True(host.Mark(7, 5f, 3f));
+            Assert.False(host.Mark(7, 4f, 3f)); // never shortens
+            Assert.Equal(HostSlowVerdict.Send, host.Evaluate(7, true, 0, 7.9f));
+            host.MarkSent(7, 0);
+            Assert.Equal(HostSlowVerdict.Keep, host.Evaluate(7, true, 0, 7.9f));
+            Assert.Equal(HostSlowVerdict.Send, host.Evaluate(7, true, 2, 7.9f)); // owner changed
+            host.MarkSent(7, 2);
+            Assert.True(host.Mark(7, 5.25f, 3f));
+            Assert.Equal(HostSlowVerdict.Send, host.Evaluate(7, true, 2, 8f)); // window grew by 0.25 s
+            Assert.Equal(HostSlowVerdict.RemoveExpired, host.Evaluate(7, true, 2, 8.25f));
+            Assert.Equal(HostSlowVerdict.RemoveDead, host.Evaluate(7, false, 2, 6f));
+
+            var owner = new OwnerSlowTable();
+            Assert.False(owner.Apply(7, 0.5f, 4f, 4f)); // already over
+            Assert.True(owner.Apply(7, 0.5f, 8f, 5f));
+            Assert.Equal(OwnerSlowVerdict.Enforce, owner.Evaluate(7, true, true, true, 7.99f));
+            Assert.Equal(OwnerSlowVerdict.RemoveExpired, owner.Evaluate(7, true, true, true, 8f));
+            Assert.Equal(OwnerSlowVerdict.RemoveNotOwner, owner.Evaluate(7, true, false, false, 6f));
+
+            var speed = new SlowSpeedState();
+            Assert.Equal(2f, ExtinguisherRules.EnforceSpeed(ref speed, 4f, 0.5f));
+            Assert.Equal(2f, ExtinguisherRules.EnforceSpeed(ref speed, 2f, 0.5f)); // our own write: raw stays 4
+            Assert.Equal(4f, ExtinguisherRules.EnforceSpeed(ref speed, 8f, 0.5f)); // someone else set 8: rebased
+            Assert.True(ExtinguisherRules.TryRestoreSpeed(ref speed, 4f, out float restored));
+            Assert.Equal(8f, restored);
+            speed = new SlowSpeedState();
+            ExtinguisherRules.EnforceSpeed(ref speed, 4f, 0.5f);
+            Assert.False(ExtinguisherRules.TryRestoreSpeed(ref speed, 6f, out restored));
+            Assert.Equal(6f, restored);
+            Assert.Equal(0.1f, ExtinguisherRules.ClampSlowMultiplier(0f));
+        }
+
+        [Fact]
+        public void DouseAndBlindWindowsOnlyExtendAndEndAtTheirExpiry()
+        {
+            var douse = new DouseTable();
+            douse.Mark(3, 10f, 3f);
+            douse.Mark(3, 9f, 3f); // an earlier end never shortens
+            Assert.True(douse.IsDoused(3, 12.99f));
+            Assert.False(douse.IsDoused(3, 13f));
+            douse.Mark(4, 10f, 0f); // no window
+            Assert.False(douse.IsDoused(4, 10f));
+            douse.Mark(5, 10f, 3f);
+            douse.Prune(11f, id => id != 5); // a dead enemy goes at once
+            douse.Prune(13f, null);
+            Assert.Equal(0, douse.Count);
+
+            var blindHost = new HostBlindTable();
+            Assert.True(blindHost.Mark(1, 10f, 1f, out float expiry));
+            Assert.Equal(11f, expiry);
+            Assert.False(blindHost.Mark(1, 10.1f, 1f, out _)); // grew 0.1 s: not resent
+            Assert.True(blindHost.Mark(1, 10.3f, 1f, out expiry));
+            Assert.Equal(11.3f, expiry, 4);
+
+            var victim = new VictimBlindState();
+            Assert.Equal(BlindApplyResult.IgnoredPast, victim.Apply(9f, 10f));
+            Assert.Equal(BlindApplyResult.Started, victim.Apply(11f, 10f));
+            Assert.Equal(BlindApplyResult.Refreshed, victim.Apply(10.5f, 10.2f));
+            Assert.Equal(11f, victim.Expiry); // a refresh never shortens
+            Assert.False(victim.Tick(10.99f));
+            Assert.True(victim.Tick(11f));
+            Assert.False(victim.Tick(11.5f));
+            Assert.Equal(BlindApplyResult.Started, victim.Apply(100f, 20f));
+            Assert.Equal(31f, victim.Expiry); // capped at the longest blind plus leeway
         }
 
         // ---- host-part helpers ----
@@ -204,6 +401,15 @@ namespace BetterArmory.Tests
             body.GetComponent<NetworkObject>().Spawn();
             RoundManager.Instance.SpawnedEnemies.Add(enemy);
             return enemy;
+        }
+
+        // The extinguisher's use (with a flag byte) or aim payload as a client writes it.
+        private static byte[] SprayPayload(ulong weaponId, byte? useFlag, Vector3 origin, Vector3 direction)
+        {
+            var bytes = new List<byte>(BitConverter.GetBytes(weaponId));
+            if (useFlag.HasValue) bytes.Add(useFlag.Value);
+            foreach (float f in new[] { origin.x, origin.y, origin.z, direction.x, direction.y, direction.z }) bytes.AddRange(BitConverter.GetBytes(f));
+            return bytes.ToArray();
         }
 
         private static float WalkedOver(EnemyAI enemy, float seconds)
