@@ -26,9 +26,8 @@ public class EnemyAI : NetworkBehaviour
 
     public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
-        // The hit lands here at once; the RPC carries it to the other peers.
+        // The hit lands on this peer once; there are no other peers in the process to carry it to.
         HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        HitEnemyClientRpc(force, playerWhoHit != null ? (int)playerWhoHit.playerClientId : -1, playHitSFX, hitID);
     }
 
     public void HitEnemyClientRpc(int force, int playerWhoHit, bool playHitSFX, int hitID)
