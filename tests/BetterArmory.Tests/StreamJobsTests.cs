@@ -8,16 +8,11 @@ using UnityEngine.AI;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering.HighDefinition;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace BetterArmory.Tests
 {
     public class StreamJobsTests
     {
-        private readonly ITestOutputHelper _out;
-
-        public StreamJobsTests(ITestOutputHelper output) => _out = output;
-
         [Fact]
         public void ExtinguisherSpraySlowsDousesAndBlinds()
         {
@@ -38,30 +33,40 @@ namespace BetterArmory.Tests
                 EngineHost.Run(1f);
                 Mouse.current.Release(Mouse.current.leftButton);
                 float released = Time.time;
-                _out.WriteLine($"charge {weapon.Magazine} enemy at {enemy.transform.position}");
                 Assert.InRange(weapon.Magazine, 900, 930); // 1000 units over 12 s: about 83 burned in 1 s
                 Assert.True(ExtinguisherDouse.IsEnemyDoused(enemy));
                 Assert.True(ExtinguisherDouse.IsPlayerDoused(other));
                 Assert.Contains(messages, m => m.Name == ExtinguisherRules.BlindMessage && m.TargetClientId == 1UL);
 
-                EngineHost.Run(1f);
-                float walked = WalkedOver(enemy, 1f);
-                _out.WriteLine($"slowed walk {walked}");
-                Assert.InRange(walked, 1.9f, 2.1f); // half of 4 m/s
-                EngineHost.Run(released + 3.1f - Time.time);
-                Assert.False(ExtinguisherDouse.IsEnemyDoused(enemy));
-                Assert.False(ExtinguisherDouse.IsPlayerDoused(other));
-                walked = WalkedOver(enemy, 0.5f);
-                _out.WriteLine($"free walk {walked}");
-                Assert.InRange(walked, 1.9f, 2.1f); // full 4 m/s again
-
+                // It cannot be refilled.
                 int charge = weapon.Magazine;
                 Keyboard.current.Press(Key.R);
                 EngineHost.Run(0.2f);
                 Keyboard.current.Release(Key.R);
-                EngineHost.Run(2f);
-                Assert.Equal(charge, weapon.Magazine);
                 Assert.False(weapon.IsReloading);
+                Assert.Equal(charge, weapon.Magazine);
+
+                // The doused player does not burn in a flame stream until the douse runs out.
+                ShotgunItem flamer = SpawnWeapon(WeaponRegistry.PrefabFor(WeaponCatalog.FlameThrowerId), spawned).GetComponent<ShotgunItem>();
+                HoldInHands(local, flamer);
+                Look(local, other.transform.position + Vector3.up * 0.9f);
+                Mouse.current.Press(Mouse.current.leftButton);
+                EngineHost.Run(0.4f);
+                Mouse.current.Release(Mouse.current.leftButton);
+                Assert.DoesNotContain(messages, m => m.Name == "ZENRIRIX_Molotov_Burn_v1");
+
+                float walked = WalkedOver(enemy, 0.8f);
+                Assert.InRange(walked, 1.5f, 1.7f); // half of 4 m/s
+                EngineHost.Run(released + 3.1f - Time.time);
+                Assert.False(ExtinguisherDouse.IsEnemyDoused(enemy));
+                Assert.False(ExtinguisherDouse.IsPlayerDoused(other));
+                walked = WalkedOver(enemy, 0.5f);
+                Assert.InRange(walked, 1.9f, 2.1f); // full 4 m/s again
+                Mouse.current.Press(Mouse.current.leftButton);
+                EngineHost.Run(0.4f);
+                Mouse.current.Release(Mouse.current.leftButton);
+                Assert.Contains(messages, m => m.Name == "ZENRIRIX_Molotov_Burn_v1" && m.TargetClientId == 1UL);
+                Look(local, local.gameplayCamera.transform.position + Vector3.forward);
 
                 // The joined player sprays this host's player: douse, then the veil and the status tip here.
                 CyviMexBase remote = SpawnWeapon(NativeWeaponRegistry.PrefabFor(WeaponCatalog.ExtinguisherId), spawned).GetComponent<CyviMexBase>();
@@ -79,16 +84,17 @@ namespace BetterArmory.Tests
                 Assert.True(ExtinguisherDouse.IsPlayerDoused(local));
                 Assert.Contains(ExtinguisherRules.BlindStatusText, HUDManager.Instance.statusEffectsShown);
                 Assert.True(HUDManager.Instance.increaseHelmetCondensation);
-                Assert.Contains(local.gameplayCamera.GetComponentsInChildren<ParticleSystem>(), p => p.isPlaying);
+                Assert.True(VeilPlaying(local));
                 net.DeliverNamedMessage(ExtinguisherRules.UseMessage, 1UL, SprayPayload(remote.NetworkObjectId, 0, eye, aim));
                 EngineHost.Run(3.1f);
                 Assert.False(ExtinguisherDouse.IsPlayerDoused(local));
-                Assert.DoesNotContain(local.gameplayCamera.GetComponentsInChildren<ParticleSystem>(), p => p.isPlaying);
+                Assert.False(VeilPlaying(local));
             }
             finally
             {
                 Mouse.current.Release(Mouse.current.leftButton);
                 Keyboard.current.Release(Key.R);
+                Look(local, local.gameplayCamera.transform.position + Vector3.forward);
                 Cleanup(local, spawned);
                 DisconnectRemotePlayer(1);
             }
@@ -117,7 +123,6 @@ namespace BetterArmory.Tests
                 Look(local, enemy.transform.position + Vector3.up);
                 Mouse.current.Press(Mouse.current.leftButton);
                 EngineHost.Run(1f);
-                _out.WriteLine($"fuel {gun.shellsLoaded} hp {enemy.enemyHP}");
                 Assert.InRange(gun.shellsLoaded, 90, 91);
                 Assert.Equal(99, enemy.enemyHP);
                 // The shotgun's own use (shot, safety click, dry click) stays off the clone.
@@ -158,7 +163,6 @@ namespace BetterArmory.Tests
                 EngineHost.Run(0.1f);
                 Keyboard.current.Release(Key.R);
                 EngineHost.Run(FlamethrowerStreamDriver.ReloadDuration + 0.3f);
-                _out.WriteLine($"fuel {fuel} -> {gun.shellsLoaded}, reserve {reserve} -> {AmmoReserve.Get(WeaponAmmoType.Fuel)}");
                 int added = Math.Min(100 - fuel, reserve);
                 Assert.Equal(fuel + added, gun.shellsLoaded);
                 Assert.Equal(reserve - added, AmmoReserve.Get(WeaponAmmoType.Fuel));
@@ -410,6 +414,14 @@ namespace BetterArmory.Tests
             if (useFlag.HasValue) bytes.Add(useFlag.Value);
             foreach (float f in new[] { origin.x, origin.y, origin.z, direction.x, direction.y, direction.z }) bytes.AddRange(BitConverter.GetBytes(f));
             return bytes.ToArray();
+        }
+
+        // The blind veil the plug-in parents under the player's camera, emitting.
+        private static bool VeilPlaying(PlayerControllerB player)
+        {
+            Transform veil = player.gameplayCamera.transform.Find("Y4NGZ_ExtinguisherVeil");
+            return veil != null && veil.gameObject.activeInHierarchy
+                && Array.Exists(veil.GetComponentsInChildren<ParticleSystem>(), p => p.isPlaying);
         }
 
         private static float WalkedOver(EnemyAI enemy, float seconds)
