@@ -64,6 +64,9 @@ public static class GameSession
             hud.itemSlotIcons[i] = new GameObject("ItemSlotIcon" + i).AddComponent<Image>();
         }
         hud.itemOnlySlotIcon = new GameObject("ItemOnlySlotIcon").AddComponent<Image>();
+        Canvas hudCanvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+        hud.HUDContainer = new GameObject("IngamePlayerHUD", typeof(RectTransform));
+        hud.HUDContainer.transform.SetParent(hudCanvas.transform, false);
         hud.UIAudio = systems.AddComponent<AudioSource>();
         systems.AddComponent<SoundManager>();
         systems.AddComponent<Terminal>();
