@@ -106,6 +106,7 @@ namespace BetterArmory.Tests
             ArmoryHost.EnsureStarted();
             PlayerControllerB local = StartOfRound.Instance.localPlayerController;
             var spawned = new List<GameObject>();
+            int fuelReserve = AmmoReserve.Get(WeaponAmmoType.Fuel);
             try
             {
                 var floor = new GameObject("TestFloor");
@@ -173,6 +174,9 @@ namespace BetterArmory.Tests
                 Keyboard.current.Release(Key.R);
                 Look(local, local.transform.position + Vector3.forward * 10f + Vector3.up * 1.6f);
                 Cleanup(local, spawned);
+                int surplus = AmmoReserve.Get(WeaponAmmoType.Fuel) - fuelReserve;
+                if (surplus > 0) AmmoReserve.TryConsume(WeaponAmmoType.Fuel, surplus);
+                else AmmoReserve.Add(WeaponAmmoType.Fuel, -surplus);
                 DisconnectRemotePlayer(1);
             }
         }
