@@ -95,7 +95,7 @@ namespace BetterArmory.Tests
                 Mouse.current.Release(Mouse.current.leftButton);
                 Keyboard.current.Release(Key.R);
                 Look(local, local.gameplayCamera.transform.position + Vector3.forward);
-                Cleanup(local, spawned);
+                Cleanup(spawned);
                 DisconnectRemotePlayer(1);
             }
         }
@@ -173,7 +173,7 @@ namespace BetterArmory.Tests
                 Mouse.current.Release(Mouse.current.leftButton);
                 Keyboard.current.Release(Key.R);
                 Look(local, local.transform.position + Vector3.forward * 10f + Vector3.up * 1.6f);
-                Cleanup(local, spawned);
+                Cleanup(spawned);
                 int surplus = AmmoReserve.Get(WeaponAmmoType.Fuel) - fuelReserve;
                 if (surplus > 0) AmmoReserve.TryConsume(WeaponAmmoType.Fuel, surplus);
                 else AmmoReserve.Add(WeaponAmmoType.Fuel, -surplus);
@@ -456,13 +456,16 @@ namespace BetterArmory.Tests
             EngineHost.Run(0.1f);
         }
 
-        private static void Cleanup(PlayerControllerB local, List<GameObject> spawned)
+        private static void Cleanup(List<GameObject> spawned)
         {
-            for (int i = 0; i < local.ItemSlots.Length; i++)
+            foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
             {
-                if (local.ItemSlots[i] != null && spawned.Contains(local.ItemSlots[i].gameObject))
+                for (int i = 0; i < player.ItemSlots.Length; i++)
                 {
-                    local.DestroyItemInSlotAndSync(i);
+                    if (player.ItemSlots[i] != null && spawned.Contains(player.ItemSlots[i].gameObject))
+                    {
+                        player.DestroyItemInSlotAndSync(i);
+                    }
                 }
             }
             foreach (GameObject go in spawned)
