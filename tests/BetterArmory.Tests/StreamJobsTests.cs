@@ -107,6 +107,7 @@ namespace BetterArmory.Tests
             PlayerControllerB local = StartOfRound.Instance.localPlayerController;
             var spawned = new List<GameObject>();
             int fuelReserve = AmmoReserve.Get(WeaponAmmoType.Fuel);
+            int health = local.health;
             try
             {
                 var floor = new GameObject("TestFloor");
@@ -137,6 +138,20 @@ namespace BetterArmory.Tests
                 EngineHost.Run(0.6f);
                 Assert.Contains(messages, m => m.Name == "ZENRIRIX_Molotov_Burn_v1" && m.TargetClientId == 1UL
                     && BitConverter.ToInt32(m.Bytes, 0) == FlamethrowerStreamDriver.PlayerDamage);
+
+                // That player's own flamethrower turned on this player: the burn lands on this player's health.
+                ShotgunItem theirs = SpawnWeapon(WeaponRegistry.PrefabFor(WeaponCatalog.FlameThrowerId), spawned).GetComponent<ShotgunItem>();
+                GameSession.Grab(other, theirs);
+                EngineHost.Run(0.5f);
+                Look(other, local.transform.position + Vector3.up * 0.9f);
+                Vector3 eye = other.gameplayCamera.transform.position;
+                Vector3 aim = other.gameplayCamera.transform.forward;
+                var net = NetworkManager.Singleton.CustomMessagingManager;
+                int before = local.health;
+                Assert.True(net.DeliverNamedMessage("ZENRIRIX_Flamethrower_Use", 1UL, SprayPayload(theirs.NetworkObjectId, 1, eye, aim)));
+                EngineHost.Run(0.1f);
+                net.DeliverNamedMessage("ZENRIRIX_Flamethrower_Use", 1UL, SprayPayload(theirs.NetworkObjectId, 0, eye, aim));
+                Assert.Equal(before - FlamethrowerStreamDriver.PlayerDamage, local.health);
 
                 // Down at the floor: the dwelling stream lights a patch and leaves a scorch mark.
                 Vector3 spot = local.transform.position + new Vector3(-2.5f, 0f, 0f);
@@ -174,6 +189,7 @@ namespace BetterArmory.Tests
                 Keyboard.current.Release(Key.R);
                 Look(local, local.transform.position + Vector3.forward * 10f + Vector3.up * 1.6f);
                 Cleanup(spawned);
+                local.health = health;
                 int surplus = AmmoReserve.Get(WeaponAmmoType.Fuel) - fuelReserve;
                 if (surplus > 0) AmmoReserve.TryConsume(WeaponAmmoType.Fuel, surplus);
                 else AmmoReserve.Add(WeaponAmmoType.Fuel, -surplus);
@@ -449,6 +465,13 @@ namespace BetterArmory.Tests
 
         private static void DisconnectRemotePlayer(ulong clientId)
         {
+            PlayerControllerB other = Array.Find(StartOfRound.Instance.allPlayerScripts, p => p.actualClientId == clientId);
+            if (other != null)
+            {
+                other.transform.position = Vector3.zero;
+                other.transform.rotation = Quaternion.identity;
+                other.gameplayCamera.transform.localRotation = Quaternion.identity;
+            }
             if (NetworkManager.Singleton.ConnectedClients.ContainsKey(clientId))
             {
                 NetworkManager.Singleton.DisconnectClient(clientId);
