@@ -26,7 +26,7 @@ public class EnemyAI : NetworkBehaviour
 
     public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
-        // The hit lands here at once; the RPC would carry it to the other peers, and this process is one peer.
+        // The hit lands on this peer once; there are no other peers in the process to carry it to.
         HitEnemy(force, playerWhoHit, playHitSFX, hitID);
     }
 

@@ -50,6 +50,7 @@ public static class GameSession
         VanillaItems.AddTo(round.allItemsList);
         SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.PlanetName = "Level";
+        VanillaEnemies.AddTo(level);
         round.levels = new[] { level };
         round.currentLevel = level;
         round.elevatorTransform = new GameObject("Ship").transform;
