@@ -154,7 +154,7 @@ namespace BetterArmory.Tests
                 Assert.Equal(ChainsawHudState.Starting, readout.State);
                 Assert.Equal(tuning.PullsToStart - 1, readout.StartPulls);
                 Assert.Equal("REV", HudCounter("Header").GetComponent<TextMeshProUGUI>().text);
-                Assert.EndsWith("  " + (tuning.PullsToStart - 1) + "/" + tuning.PullsToStart, HudCounter("Rounds").GetComponent<TextMeshProUGUI>().text);
+                Assert.Equal("PULL [R]  " + (tuning.PullsToStart - 1) + "/" + tuning.PullsToStart, HudCounter("Rounds").GetComponent<TextMeshProUGUI>().text);
                 Assert.True(HudCounter("RevBar").gameObject.activeSelf);
                 Tap(Key.R);
                 EngineHost.Run(tuning.PullDurationSeconds + 0.1f);
