@@ -503,6 +503,44 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
+        public void ChainsawCancelKeepsOrLosesTheStartAndThePullCountAsItsReasonSays()
+        {
+            // A running saw keeps its start and meter through a pocket, a drop or a death; a round end, ship
+            // leave, despawn or disconnect loses both. A half-done pull count survives only a pocket or unequip.
+            foreach (ChainsawCancelReason reason in System.Enum.GetValues<ChainsawCancelReason>())
+            {
+                bool losesStart = reason == ChainsawCancelReason.RoundReset || reason == ChainsawCancelReason.ShipLeave
+                    || reason == ChainsawCancelReason.Despawn || reason == ChainsawCancelReason.Disconnect;
+                bool losesCount = losesStart || reason == ChainsawCancelReason.Drop || reason == ChainsawCancelReason.Death;
+
+                ChainsawState running = Fresh(1);
+                ushort seq = 0;
+                Pull(ref running, ref seq);
+                Assert.Equal(losesStart, ChainsawRules.CancelChanges(in running, reason));       // an idle running saw
+                ChainsawRules.ServerApplyRev(ref running, true, true, true, ++seq);
+                Assert.Equal(ChainsawEvents.RevStopped, ChainsawRules.Cancel(ref running, reason));
+                Assert.False(running.Revving);
+                Assert.Equal(losesStart ? 0 : 1, running.StartPulls);
+                Assert.Equal(losesStart ? 0f : 8f, running.MeterSeconds);
+
+                ChainsawState starting = Fresh();
+                seq = 0;
+                Pull(ref starting, ref seq);
+                ChainsawRules.ServerApplyPull(ref starting, true, true, ++seq, 1f, 0f, 1f, 3);
+                Assert.Equal(ChainsawEvents.PullInterrupted, ChainsawRules.Cancel(ref starting, reason));
+                Assert.False(starting.Pulling);
+                Assert.Equal(losesCount ? 0 : 1, starting.StartPulls);
+            }
+
+            ChainsawState idle = Fresh();
+            Assert.False(ChainsawRules.CancelChanges(in idle, ChainsawCancelReason.Drop));             // nothing to cancel, nothing to send
+            Assert.Equal(ChainsawCancelReason.Drop, ChainsawRules.DiscardReason(false, false, false));
+            Assert.Equal(ChainsawCancelReason.Death, ChainsawRules.DiscardReason(true, false, true));
+            Assert.Equal(ChainsawCancelReason.Disconnect, ChainsawRules.DiscardReason(true, false, false));
+            Assert.Equal(ChainsawCancelReason.Drop, ChainsawRules.DiscardReason(true, true, false));
+        }
+
+        [Fact]
         public void DamageTickIsRefusedInsideItsIntervalAfterABiteAndReprobesSoonAfterAMiss()
         {
             var gate = new ChainsawDamageGate();
