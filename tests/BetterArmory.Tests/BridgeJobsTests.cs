@@ -87,6 +87,8 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             Assert.Contains("MelvoDex is not installed; Better Armory keeps its own save identity", ArmoryHost.Log);
+            Assert.Equal(1f, UpgradesBridge.GetAmmoMultiplier());
+            Assert.False(UpgradesBridge.IsDebugThirdPersonCamActive());
 
             string log = PresentLog.Value;
             Assert.Contains("MelvoDex found; the ammo reserve is saved under its save identity.", log);
