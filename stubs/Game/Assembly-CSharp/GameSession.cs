@@ -66,6 +66,10 @@ public static class GameSession
         Canvas hudCanvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
         hud.HUDContainer = new GameObject("IngamePlayerHUD", typeof(RectTransform));
         hud.HUDContainer.transform.SetParent(hudCanvas.transform, false);
+        // The player's screen (the rendered view) sits under the HUD canvas; HUD overlays parent to its canvas.
+        hud.playerScreenTexture = new GameObject("PlayerScreen", typeof(RectTransform)).AddComponent<RawImage>();
+        hud.playerScreenTexture.transform.SetParent(hudCanvas.transform, false);
+        hud.playerScreenTexture.rectTransform.sizeDelta = new Vector2(860f, 520f);
         hud.UIAudio = systems.AddComponent<AudioSource>();
         systems.AddComponent<SoundManager>();
         systems.AddComponent<Terminal>();
@@ -166,6 +170,8 @@ public static class GameSession
         player.localArmsTransform = view.transform;
         player.cursorTip = new GameObject("CursorTip").AddComponent<TextMeshProUGUI>();
         player.cursorIcon = new GameObject("CursorIcon").AddComponent<Image>();
+        // The game's hand icon shown over a grabbable item.
+        player.grabItemIcon = Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
         SpawnOnNetwork(body);
         return player;
     }

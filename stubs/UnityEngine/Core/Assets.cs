@@ -14,6 +14,7 @@ namespace UnityEngine
         private readonly string _path;
         private readonly string[] _assetNames;
         private readonly Dictionary<(string, Type), Object> _assets = new Dictionary<(string, Type), Object>();
+        private readonly Dictionary<string, string[]> _components = new Dictionary<string, string[]>();
 
         private AssetBundle(string path, string[] assetNames)
         {
@@ -37,11 +38,15 @@ namespace UnityEngine
                 Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded.");
                 return null;
             }
-            string[] names = File.ReadAllLines(path)
+            string[] lines = File.ReadAllLines(path)
                 .Select(line => line.Trim())
                 .Where(line => line.Length > 0 && !line.StartsWith("#"))
                 .ToArray();
+            // "Name : ParticleSystem, Light" lists the engine components a placeholder prefab carries (still no art).
+            string[] names = lines.Select(line => line.Split(':')[0].Trim()).ToArray();
             var bundle = new AssetBundle(fullPath, names);
+            foreach (string line in lines.Where(l => l.Contains(':')))
+                bundle._components[line.Split(':')[0].Trim()] = line.Split(':')[1].Split(',').Select(c => c.Trim()).Where(c => c.Length > 0).ToArray();
             s_loaded.Add(bundle);
             return bundle;
         }
@@ -80,6 +85,14 @@ namespace UnityEngine
             if (type == typeof(GameObject))
             {
                 var go = new GameObject(assetName);
+                if (_components.TryGetValue(listed, out string[] components))
+                {
+                    foreach (string component in components)
+                    {
+                        Type componentType = typeof(GameObject).Assembly.GetTypes().FirstOrDefault(t => t.Name == component && typeof(Component).IsAssignableFrom(t));
+                        if (componentType != null) go.AddComponent(componentType);
+                    }
+                }
                 go.SetSceneRecursive(0);
                 asset = go;
             }

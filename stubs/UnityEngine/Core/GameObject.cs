@@ -101,11 +101,38 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
+            // As in Unity, adding a RectTransform turns the object's Transform into one (same place in the
+            // hierarchy, same local pose); an object that already has one gets none.
+            if (componentType == typeof(RectTransform))
+                return transform is RectTransform ? null : ReplaceTransformWithRect();
             var component = (Component)Activator.CreateInstance(componentType, true);
             Attach(component);
             if (component is MonoBehaviour mb) EngineHost.RegisterBehaviour(mb);
             if (activeInHierarchy && component is Behaviour behaviour) behaviour.Activate();
             return component;
+        }
+
+        private RectTransform ReplaceTransformWithRect()
+        {
+            Transform old = transform;
+            var rect = new RectTransform();
+            rect._gameObject = this;
+            rect._parent = old._parent;
+            rect._children = old._children;
+            old._children = new List<Transform>();
+            foreach (Transform child in rect._children) child._parent = rect;
+            if ((object)old._parent != null)
+            {
+                int index = old._parent._children.IndexOf(old);
+                old._parent._children[index] = rect;
+            }
+            rect.localPosition = old.localPosition;
+            rect.localRotation = old.localRotation;
+            rect.localScale = old.localScale;
+            old._parent = null;
+            old.MarkDestroyed();
+            _components[0] = rect;
+            return rect;
         }
 
         public T GetComponent<T>()

@@ -1,0 +1,333 @@
+using System.Collections.Generic;
+using System.Linq;
+using GameNetcodeStuff;
+using MelvoDex.Weapons;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Xunit;
+
+namespace BetterArmory.Tests
+{
+    // The presentation jobs (HUD ammo counter, throwable widget, reticle, hit marker, recoil and effects,
+    // first/third person) driven as a player would; results read from the stand-in's objects (nothing is drawn).
+    public class PresentationJobsTests
+    {
+        [Fact]
+        public void AmmoCounterShowsMagazineAndReserveFollowsShotAndReloadShowsMetersAndHidesEmptyHanded()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.SetReserve(WeaponAmmoType.SmallCaliberRounds, 9);
+            CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
+            EngineHost.Run(0.2f);
+            Assert.Equal("AMMO", HudText("Header").text);
+            Assert.Equal("6 / 9", HudText("Rounds").text);
+            Assert.True(HudText("Rounds").gameObject.activeInHierarchy);
+
+            Click();
+            EngineHost.Run(0.2f);
+            Assert.Equal("5 / 9", HudText("Rounds").text);
+            Tap(Key.R);
+            EngineHost.Run(9f);
+            Assert.Equal("6 / 8", HudText("Rounds").text);
+
+            scene.Drop(revolver);
+            EngineHost.Run(0.2f);
+            Assert.False(HudText("Rounds").gameObject.activeInHierarchy);
+
+            CyviMexBase chainsaw = scene.SpawnHeld(WeaponCatalog.ChainsawId);
+            EngineHost.Run(0.2f);
+            Assert.Equal("REV", HudText("Header").text);
+            Assert.Contains("PULL", HudText("Rounds").text);
+            Assert.NotEqual(BetterArmory.Ui.ArmoryUiStyle.DangerColor, HudText("Rounds").color);   // neither locked nor venting
+            scene.Drop(chainsaw);
+
+            scene.SpawnHeld(WeaponCatalog.ExtinguisherId);
+            EngineHost.Run(0.2f);
+            Assert.Equal("TANK", HudText("Header").text);
+            Assert.Equal("100%", HudText("Rounds").text);
+        }
+
+        [Fact]
+        public void ReticleDrawsTheWeaponsCrosshairSizedBySpreadAndViewWidensOnAShotAndCuesAPickup()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            Camera camera = Local.gameplayCamera;
+            float fov = camera.fieldOfView;
+            VanillaCursorIconMode cursorMode = Plugin.CrosshairVanillaCursorIcon.Value;
+            CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
+            try
+            {
+                EngineHost.Run(1f);
+                Assert.Equal(5, ActiveSegments().Length);          // four ticks and a centre dot
+                float wide = ReticleGap();
+                camera.fieldOfView = fov / 2f;                      // a narrower view shows the same cone larger
+                EngineHost.Run(0.2f);
+                float narrow = ReticleGap();
+                Assert.True(narrow > wide * 1.5f, $"{narrow} vs {wide}");
+
+                Click();
+                float pulsed = ReticleGap();
+                Assert.True(pulsed > narrow, $"{pulsed} vs {narrow}");
+                EngineHost.Run(2f);
+                Assert.InRange(ReticleGap(), narrow - 0.5f, narrow + 0.5f);
+
+                // Honest Sizing Only: a weapon whose spread is decorative gets its family's fixed size, whatever the view.
+                revolver.Config.SpreadIsCosmetic = true;
+                EngineHost.Run(0.2f);
+                float cosmetic = ReticleGap();
+                camera.fieldOfView = fov;
+                EngineHost.Run(0.2f);
+                Assert.InRange(ReticleGap(), cosmetic - 0.01f, cosmetic + 0.01f);
+                revolver.Config.SpreadIsCosmetic = false;
+
+                // A pickup in view: the interaction cue joins the crosshair, the vanilla hand icon per the setting.
+                scene.SpawnPickup(1.5f);
+                Plugin.CrosshairVanillaCursorIcon.Value = VanillaCursorIconMode.Hide;
+                EngineHost.Run(0.3f);
+                Assert.True(ActiveSegments().Length > 5);
+                Assert.False(Local.cursorIcon.enabled);
+                Plugin.CrosshairVanillaCursorIcon.Value = VanillaCursorIconMode.Fade;
+                EngineHost.Run(0.1f);
+                Assert.True(Local.cursorIcon.enabled);
+                Assert.Equal(0f, Local.cursorIcon.color.a);
+                Plugin.CrosshairVanillaCursorIcon.Value = VanillaCursorIconMode.Show;
+                EngineHost.Run(0.1f);
+                Assert.True(Local.cursorIcon.enabled);
+                Assert.Equal(1f, Local.cursorIcon.color.a);
+            }
+            finally
+            {
+                revolver.Config.SpreadIsCosmetic = false;
+                camera.fieldOfView = fov;
+                Plugin.CrosshairVanillaCursorIcon.Value = cursorMode;
+            }
+        }
+
+        [Fact]
+        public void ALocalHitOnAnEnemyShowsTheHitMarkerAndPlaysTheGeneratedTick()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.SpawnHeld(WeaponCatalog.RevolverId);
+            EnemyAI enemy = scene.SpawnEnemy(5f, 30);
+            AudioSource ui = HUDManager.Instance.UIAudio;
+            int played = ui.PlayedClips.Count;
+            CanvasGroup marker = ReticleChild("HitMarker").GetComponent<CanvasGroup>();
+            Assert.Equal(0f, marker.alpha);
+
+            Press();
+            Assert.True(enemy.enemyHP < 30);
+            Assert.True(marker.alpha > 0.5f);
+            AudioClip tick = Assert.Single(ui.PlayedClips.Skip(played));
+            Assert.Equal("ZENRIRIX_CombatHitTick", tick.name);
+            Assert.True(tick.samples > 0);
+            Release();
+            EngineHost.Run(0.3f);
+            Assert.Equal(0f, marker.alpha);
+        }
+
+        [Fact]
+        public void AShotKicksTheCameraByRecoilStrengthAndLeavesAFlashAnImpactAndAHoleThatRetireAndPlaysItsSound()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            float strength = Plugin.WeaponsRecoilStrength.Value;
+            CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
+            GameObject wall = scene.SpawnWall(6f);
+            Transform view = Local.gameplayCamera.transform;
+            var played = Object.FindObjectsOfType<AudioSource>().ToDictionary(a => a, a => a.PlayedClips.Count);
+            try
+            {
+                Press();
+                float kick = Mathf.DeltaAngle(0f, view.localEulerAngles.x);
+                Assert.True(kick < -0.5f, "pitch " + kick);         // the view kicks up
+                Transform flash = revolver.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name.StartsWith("ZENRIRIX_MuzzleFlash"));
+                Assert.NotNull(flash);
+                Assert.True(flash.GetComponent<ParticleSystem>().isPlaying);
+                Transform hole = wall.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name.StartsWith("ZENRIRIX_BulletHole"));
+                Assert.NotNull(hole);
+                Assert.InRange(Vector3.Distance(hole.position, view.position), 5.5f, 6.5f);
+                Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name.StartsWith("ZENRIRIX_HitImpact") && p.isPlaying
+                    && Vector3.Distance(p.transform.position, hole.position) < 0.5f);
+                Assert.Contains(revolver.GetComponentsInChildren<AudioSource>(true)
+                    .SelectMany(a => a.PlayedClips.Skip(played.TryGetValue(a, out int n) ? n : 0)), c => c != null);
+                Release();
+
+                EngineHost.Run(3.5f);                                 // flash 1.5 s, impact 3 s
+                Assert.DoesNotContain(revolver.GetComponentsInChildren<Transform>(), t => t.name.StartsWith("ZENRIRIX_MuzzleFlash"));
+                Assert.DoesNotContain(Object.FindObjectsOfType<ParticleSystem>(), p => p.name.StartsWith("ZENRIRIX_HitImpact") && p.isPlaying
+                    && Vector3.Distance(p.transform.position, hole.position) < 0.5f);
+
+                // Recoil Strength 0: no kick at all.
+                Plugin.WeaponsRecoilStrength.Value = 0f;
+                EngineHost.Run(2f);
+                float rest = view.localEulerAngles.x;
+                Click();
+                Assert.Equal(rest, view.localEulerAngles.x, 3);
+            }
+            finally
+            {
+                Plugin.WeaponsRecoilStrength.Value = strength;
+            }
+        }
+
+        // ------------------------------------------------------------------ host's part helpers
+
+        private static PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
+
+        private static TMP_Text HudText(string name) =>
+            Resources.FindObjectsOfTypeAll<TMP_Text>().Single(t => t.name == name && t.transform.parent?.name == "AmmoCounter");
+
+        private static Transform ReticleChild(string name) =>
+            Object.FindObjectsOfType<Transform>().Single(t => t.name == name && t.parent?.name == "ZENRIRIX_CombatReticleHud");
+
+        private static RectTransform[] ActiveSegments() =>
+            Object.FindObjectsOfType<RectTransform>()
+                .Where(t => t.name.StartsWith("ReticleSegment_") && t.gameObject.activeInHierarchy).ToArray();
+
+        // The crosshair's gap: how far its upper tick sits above the centre.
+        private static float ReticleGap() =>
+            ActiveSegments().Max(t => t.anchoredPosition.y);
+
+        private static void Press()
+        {
+            Mouse.current.Press(Mouse.current.leftButton);
+            EngineHost.Step(1f / 60f);
+        }
+
+        private static void Release()
+        {
+            Mouse.current.Release(Mouse.current.leftButton);
+            EngineHost.Step(1f / 60f);
+        }
+
+        private static void Click()
+        {
+            Press();
+            Release();
+        }
+
+        private static void Tap(Key key)
+        {
+            Keyboard.current.Press(key);
+            EngineHost.Step(1f / 60f);
+            Keyboard.current.Release(key);
+            EngineHost.Step(1f / 60f);
+        }
+
+        // What one test put in the world, taken away again at its end.
+        private sealed class Scene : System.IDisposable
+        {
+            private readonly List<GameObject> _spawned = new List<GameObject>();
+            private readonly Dictionary<WeaponAmmoType, int> _reserves = new Dictionary<WeaponAmmoType, int>();
+            private readonly int _health;
+
+            internal Scene()
+            {
+                _health = Local.health;
+                Local.transform.position = Vector3.zero;
+                Local.transform.rotation = Quaternion.identity;
+                Local.gameplayCamera.transform.localRotation = Quaternion.identity;
+            }
+
+            internal CyviMexBase SpawnHeld(string weaponId)
+            {
+                GameObject go = Object.Instantiate(NativeWeaponRegistry.PrefabFor(weaponId),
+                    Local.transform.position + Local.transform.forward, Quaternion.identity);
+                go.GetComponent<NetworkObject>().Spawn();
+                _spawned.Add(go);
+                CyviMexBase weapon = go.GetComponent<CyviMexBase>();
+                GameSession.Grab(Local, weapon);
+                EngineHost.Run(0.4f);
+                Assert.Same(weapon, Local.currentlyHeldObjectServer);
+                return weapon;
+            }
+
+            internal void Drop(GrabbableObject item)
+            {
+                item.playerHeldBy?.DropHeldItem(item);
+                Object.Destroy(item.gameObject);
+                EngineHost.Step(1f / 60f);
+            }
+
+            internal EnemyAI SpawnEnemy(float distance, int hp)
+            {
+                Transform eye = Local.gameplayCamera.transform;
+                GameObject go = new GameObject("PresentationTestEnemy");
+                go.layer = 19;
+                go.transform.position = eye.position + eye.forward * distance;
+                EnemyAI enemy = go.AddComponent<EnemyAI>();
+                enemy.enemyHP = hp;
+                go.AddComponent<NetworkObject>().Spawn();
+                go.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 1f);
+                go.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+                _spawned.Add(go);
+                return enemy;
+            }
+
+            internal GameObject SpawnWall(float distance)
+            {
+                Transform eye = Local.gameplayCamera.transform;
+                GameObject go = new GameObject("PresentationTestWall");
+                go.transform.position = eye.position + eye.forward * distance;
+                go.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.2f);
+                _spawned.Add(go);
+                return go;
+            }
+
+            // An item lying in view, on the game's props layer.
+            internal void SpawnPickup(float distance)
+            {
+                Transform eye = Local.gameplayCamera.transform;
+                GameObject go = new GameObject("PresentationTestPickup");
+                go.layer = 6;
+                go.transform.position = eye.position + eye.forward * distance;
+                go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+                go.AddComponent<GrabbableObject>();
+                _spawned.Add(go);
+            }
+
+            internal void SetReserve(WeaponAmmoType family, int count)
+            {
+                if (!_reserves.ContainsKey(family))
+                    _reserves[family] = AmmoReserve.Get(family);
+                Put(family, count);
+            }
+
+            private static void Put(WeaponAmmoType family, int count)
+            {
+                int now = AmmoReserve.Get(family);
+                if (now > count)
+                    AmmoReserve.TryConsume(family, now - count);
+                else
+                    AmmoReserve.ReturnUnspent(family, count - now);
+            }
+
+            public void Dispose()
+            {
+                Mouse.current.Release(Mouse.current.leftButton);
+                foreach (GameObject go in _spawned)
+                {
+                    if (go == null)
+                        continue;
+                    GrabbableObject item = go.GetComponent<GrabbableObject>();
+                    if (item != null && item.playerHeldBy != null)
+                        item.playerHeldBy.DropHeldItem(item);
+                    Object.Destroy(go);
+                }
+                foreach (KeyValuePair<WeaponAmmoType, int> reserve in _reserves)
+                    Put(reserve.Key, reserve.Value);
+                Local.isPlayerDead = false;
+                Local.isPlayerControlled = true;
+                Local.health = _health;
+                Local.gameplayCamera.transform.localRotation = Quaternion.identity;
+                EngineHost.Run(0.1f);
+            }
+        }
+    }
+}
