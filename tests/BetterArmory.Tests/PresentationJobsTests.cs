@@ -169,6 +169,25 @@ namespace BetterArmory.Tests
                 float rest = view.localEulerAngles.x;
                 Click();
                 Assert.Equal(rest, view.localEulerAngles.x, 3);
+                scene.Drop(revolver);
+
+                // Weapon sounds: the grab, reload and pocket clips the plug-in gives the rifle play as it is handled.
+                int heard = Local.itemAudio.PlayedClips.Count;
+                CyviMexBase rifle = scene.SpawnHeld(WeaponCatalog.MX16A4Id);
+                Item props = rifle.itemProperties;
+                Assert.Contains(props.grabSFX, Local.itemAudio.PlayedClips.Skip(heard));
+                rifle.Magazine = 10;
+                scene.SetReserve(WeaponAmmoType.HeavyCaliberRounds, 30);
+                var before = Object.FindObjectsOfType<AudioSource>().ToDictionary(a => a, a => a.PlayedClips.Count);
+                EngineHost.Run(0.3f);                                 // past the slot-switch guard
+                Tap(Key.R);
+                EngineHost.Run(0.5f);
+                Assert.True(rifle.IsReloading);
+                Assert.Contains(rifle.ReloadTacClip, Object.FindObjectsOfType<AudioSource>()
+                    .SelectMany(a => a.PlayedClips.Skip(before.TryGetValue(a, out int n) ? n : 0)));
+                EngineHost.Run(5f);
+                Local.SwitchToItemSlot((Local.currentItemSlot + 1) % Local.ItemSlots.Length);
+                Assert.Contains(props.pocketSFX, Local.itemAudio.PlayedClips.Skip(heard));
             }
             finally
             {

@@ -341,6 +341,10 @@ namespace GameNetcodeStuff
             carryWeight = Mathf.Clamp(carryWeight + ((item.itemProperties != null ? item.itemProperties.weight : 1f) - 1f), 1f, 10f);
             SwitchToItemSlot(slot, item);
             item.GrabItemOnClient();
+            if (itemAudio != null && item.itemProperties != null && item.itemProperties.grabSFX != null)
+            {
+                itemAudio.PlayOneShot(item.itemProperties.grabSFX);
+            }
             isGrabbingObjectAnimation = false;
             currentlyGrabbingObject = null;
         }
@@ -383,6 +387,10 @@ namespace GameNetcodeStuff
             if (previous != null && previous != next)
             {
                 previous.PocketItem();
+                if (itemAudio != null && previous.itemProperties != null && previous.itemProperties.pocketSFX != null)
+                {
+                    itemAudio.PlayOneShot(previous.itemProperties.pocketSFX);
+                }
             }
             currentlyHeldObjectServer = next;
             isHoldingObject = next != null;
