@@ -52,6 +52,49 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
+        public void ThrowableWidgetShowsTheKindCountAndKeysFadesInFlashesOnASwapAndFadesOut()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.SetReserve(WeaponAmmoType.Grenades, 0);
+            scene.SetReserve(WeaponAmmoType.Molotovs, 0);
+            EngineHost.Run(1f);
+            Assert.Null(WidgetGroup());
+
+            scene.SetReserve(WeaponAmmoType.Grenades, 1);
+            scene.SetReserve(WeaponAmmoType.Molotovs, 2);
+            EngineHost.Run(0.15f);
+            CanvasGroup group = WidgetGroup();
+            Assert.NotNull(group);
+            Assert.InRange(group.alpha, 0.01f, 0.99f);               // fading in
+            EngineHost.Run(1f);
+            Assert.Equal(1f, group.alpha);
+            Assert.Equal("[N]", WidgetText("SwapHint").text.Trim());
+            Assert.False(string.IsNullOrWhiteSpace(WidgetText("ThrowKey").text));
+
+            ThrowableKind before = ThrowableSelector.Active;
+            Color ink = WidgetText("SwapHint").color;
+            bool inShip = StartOfRound.Instance.inShipPhase;
+            StartOfRound.Instance.inShipPhase = false;              // throwables switch on a moon
+            Tap(Key.N);
+            StartOfRound.Instance.inShipPhase = inShip;
+            Assert.NotEqual(before, ThrowableSelector.Active);
+            EngineHost.Run(0.15f);
+            string count = ThrowableSelector.Active == ThrowableKind.Molotov ? "x2" : "x1";
+            Assert.Equal(count, WidgetText("Count").text);
+            Assert.NotEqual(ink, WidgetText("SwapHint").color);      // the swap flash
+            EngineHost.Run(1f);
+            Assert.Equal(ink, WidgetText("SwapHint").color);
+
+            scene.SetReserve(WeaponAmmoType.Grenades, 0);
+            scene.SetReserve(WeaponAmmoType.Molotovs, 0);
+            EngineHost.Run(0.15f);
+            Assert.InRange(group.alpha, 0.01f, 0.99f);               // fading out
+            EngineHost.Run(1.5f);
+            Assert.False(group.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
         public void ReticleDrawsTheWeaponsCrosshairSizedBySpreadAndViewWidensOnAShotAndCuesAPickup()
         {
             ArmoryHost.EnsureStarted();
@@ -201,6 +244,12 @@ namespace BetterArmory.Tests
 
         private static TMP_Text HudText(string name) =>
             Resources.FindObjectsOfTypeAll<TMP_Text>().Single(t => t.name == name && t.transform.parent?.name == "AmmoCounter");
+
+        private static CanvasGroup WidgetGroup() =>
+            Object.FindObjectsOfType<CanvasGroup>().SingleOrDefault(g => g.name == "ThrowableWidget");
+
+        private static TMP_Text WidgetText(string name) =>
+            Resources.FindObjectsOfTypeAll<TMP_Text>().Single(t => t.name == name && t.transform.parent?.name == "ThrowableWidget");
 
         private static Transform ReticleChild(string name) =>
             Object.FindObjectsOfType<Transform>().Single(t => t.name == name && t.parent?.name == "ZENRIRIX_CombatReticleHud");
