@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
+using MelvoDex.HUD;
+using MelvoDex.Interactive.Feedback;
 using MelvoDex.Weapons;
 using TMPro;
 using Unity.Netcode;
@@ -236,6 +238,76 @@ namespace BetterArmory.Tests
             {
                 Plugin.WeaponsRecoilStrength.Value = strength;
             }
+        }
+
+        // ------------------------------------------------------------------ rules the jobs rest on
+
+        [Fact]
+        public void AmmoReadoutKindFollowsTheFireModeAndTheHotbarScalesMagazinesAndChargeMeters()
+        {
+            Assert.Equal(AmmoReadoutKind.None, AmmoReadoutRules.OfNative(null));
+            Assert.Equal(AmmoReadoutKind.Magazine, AmmoReadoutRules.OfNative(WeaponCatalog.ById(WeaponCatalog.RevolverId)));
+            Assert.Equal(AmmoReadoutKind.RevMeter, AmmoReadoutRules.OfNative(WeaponCatalog.ById(WeaponCatalog.ChainsawId)));
+            Assert.Equal(AmmoReadoutKind.ChargeMeter, AmmoReadoutRules.OfNative(WeaponCatalog.ById(WeaponCatalog.ExtinguisherId)));
+            Assert.Equal(AmmoReadoutKind.None, AmmoReadoutRules.OfNative(WeaponCatalog.ById(WeaponCatalog.FireAxeId)));
+            Assert.Equal(AmmoReadoutKind.None, AmmoReadoutRules.OfNative(new WeaponConfig { FireMode = WeaponFireMode.HitscanSingle, HidesMagazineHud = true }));
+
+            Assert.True(AmmoReadoutRules.TryHotbarAmmo(AmmoReadoutKind.Magazine, 4, 6, out int rounds, out int capacity));
+            Assert.Equal((4, 6), (rounds, capacity));
+            Assert.True(AmmoReadoutRules.TryHotbarAmmo(AmmoReadoutKind.ChargeMeter, 0, 1000, out rounds, out capacity));
+            Assert.Equal((0, 100), (rounds, capacity));
+            Assert.False(AmmoReadoutRules.TryHotbarAmmo(AmmoReadoutKind.Magazine, 4, 0, out rounds, out capacity));
+            Assert.False(AmmoReadoutRules.TryHotbarAmmo(AmmoReadoutKind.RevMeter, 50, 100, out _, out _));
+
+            Assert.True(AmmoReadoutRules.TryHotbarSpareFamily(AmmoReadoutKind.FuelTank, false, WeaponAmmoType.Fuel, out WeaponAmmoType family));
+            Assert.Equal(WeaponAmmoType.Fuel, family);
+            Assert.True(AmmoReadoutRules.TryHotbarSpareFamily(AmmoReadoutKind.StockShotgun, true, WeaponAmmoType.None, out family));
+            Assert.Equal(WeaponAmmoType.ShotgunShells, family);
+            Assert.False(AmmoReadoutRules.TryHotbarSpareFamily(AmmoReadoutKind.StockShotgun, false, WeaponAmmoType.None, out _));
+            Assert.False(AmmoReadoutRules.TryHotbarSpareFamily(AmmoReadoutKind.ChargeMeter, true, WeaponAmmoType.None, out _));
+            Assert.Equal(0, AmmoReadoutRules.HotbarSpareCount(-3));
+
+            Assert.Equal("R", AmmoReadoutRules.HotbarReloadLabel(null));
+            Assert.Equal("", AmmoReadoutRules.HotbarReloadLabel(""));
+            Assert.Equal("F", AmmoReadoutRules.HotbarReloadLabel("<Keyboard>/f"));
+            Assert.Equal("<KEYBOARD>/", AmmoReadoutRules.KeyLeaf("<Keyboard>/"));
+        }
+
+        [Fact]
+        public void ReticleShapesSitOutsideTheGapAndTheTargetFitsInsideIt()
+        {
+            var segments = new ReticleSegment[16];
+            Assert.Equal(5, ReticleGeometry.BuildWeapon(ReticleShape.Pistol, 10f, segments, 0));
+            Assert.Equal(14f, segments[0].Y);                        // an 8 long tick from 10 to 18
+            Assert.Equal((0f, 0f, 3f), (segments[4].X, segments[4].Y, segments[4].Width));
+            Assert.Equal(4, ReticleGeometry.BuildWeapon(ReticleShape.Pistol, -1f, segments, 0, reserveCentreForTarget: true));
+            Assert.Equal(4f, segments[0].Y);                         // no size: the ticks start at the centre
+            Assert.Equal(4, ReticleGeometry.BuildWeapon(ReticleShape.Rifle, 0f, segments, 0));
+            Assert.Equal(9.5f, segments[0].Y);                       // rifle ticks keep 3 clear even at 0
+            Assert.Equal(3, ReticleGeometry.BuildWeapon(ReticleShape.Marksman, 5f, segments, 0, reserveCentreForTarget: true));
+            Assert.Equal(6, ReticleGeometry.BuildWeapon(ReticleShape.Shotgun, 30f, segments, 0));
+            Assert.Equal(-35f, segments[0].X);
+            Assert.Equal(1, ReticleGeometry.BuildWeapon(ReticleShape.Projectile, 0f, segments, 0, reserveCentreForTarget: true));
+            Assert.Equal(-8.5f, segments[0].Y);
+            Assert.Equal(0, ReticleGeometry.BuildWeapon(ReticleShape.None, 10f, segments, 0));
+            Assert.Throws<System.ArgumentOutOfRangeException>(() => ReticleGeometry.BuildWeapon(ReticleShape.Shotgun, 10f, segments, 12));
+
+            Assert.Equal(4, ReticleGeometry.BuildTarget(ReticleShape.Pickup, 1f, 20f, segments, 0));
+            Assert.Equal(1, ReticleGeometry.BuildTarget(ReticleShape.Interactable, 0f, 5f, segments, 0));
+            Assert.Equal(4.5f, segments[0].Width);                   // scale 0 reads as 1; 2.25 fits in 2.5
+            Assert.Equal(1, ReticleGeometry.BuildTarget(ReticleShape.DisabledInteractable, 1f, 20f, segments, 0));
+            Assert.Equal(3f, segments[0].Width);
+            Assert.Equal(0, ReticleGeometry.BuildTarget(ReticleShape.Rifle, 1f, 20f, segments, 0));
+        }
+
+        [Fact]
+        public void SpreadProjectsToAViewRadiusThatGrowsAsTheFieldOfViewNarrows()
+        {
+            Assert.InRange(WeaponAccuracy.HalfAngleToViewRadius(5f, 1080f, 60f), 81f, 83f);
+            Assert.True(WeaponAccuracy.HalfAngleToViewRadius(5f, 1080f, 30f) > WeaponAccuracy.HalfAngleToViewRadius(5f, 1080f, 60f) * 1.9f);
+            Assert.Equal(0f, WeaponAccuracy.HalfAngleToViewRadius(0f, 1080f, 60f));
+            Assert.Equal(0f, WeaponAccuracy.HalfAngleToViewRadius(5f, 0f, 60f));
+            Assert.True(float.IsFinite(WeaponAccuracy.HalfAngleToViewRadius(5f, 1080f, 0f)));   // the view is kept at 1 degree or more
         }
 
         // ------------------------------------------------------------------ host's part helpers
