@@ -65,7 +65,7 @@ namespace BetterArmory.Tests
 
             scene.SetReserve(WeaponAmmoType.Grenades, 1);
             scene.SetReserve(WeaponAmmoType.Molotovs, 2);
-            EngineHost.Run(0.15f);
+            EngineHost.Run(0.25f);                                   // the selector and the HUD refresh at 10 Hz
             CanvasGroup group = WidgetGroup();
             Assert.NotNull(group);
             Assert.InRange(group.alpha, 0.01f, 0.99f);               // fading in
@@ -90,7 +90,7 @@ namespace BetterArmory.Tests
 
             scene.SetReserve(WeaponAmmoType.Grenades, 0);
             scene.SetReserve(WeaponAmmoType.Molotovs, 0);
-            EngineHost.Run(0.15f);
+            EngineHost.Run(0.25f);
             Assert.InRange(group.alpha, 0.01f, 0.99f);               // fading out
             EngineHost.Run(1.5f);
             Assert.False(group.gameObject.activeInHierarchy);

@@ -50,7 +50,6 @@ namespace MelvoDex.Weapons {
             WeaponFirstPersonAnimation.TickLocalPlayer,
             AmmoPickupPatches.TickLocalPlayer,
             GrenadeThrowPatches.TickLocalPlayer,
-            AmmoCounterHud.TickLocalPlayer,
         };
     }
 }
