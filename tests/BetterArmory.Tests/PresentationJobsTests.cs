@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using ZENRIRIXInteractions.InteractionAnimationApi;
 
 namespace BetterArmory.Tests
 {
@@ -310,6 +311,33 @@ namespace BetterArmory.Tests
             Assert.True(float.IsFinite(WeaponAccuracy.HalfAngleToViewRadius(5f, 1080f, 0f)));   // the view is kept at 1 degree or more
         }
 
+        [Fact]
+        public void EquippingStartsTheFirstPersonArmsPocketingStopsThemAndAnotherPlayerCarriesItSeatedInHisHands()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.SpawnHeld(WeaponCatalog.RevolverId);
+            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, InteractionAnimationPresentationKind.Live, out _));
+            Local.SwitchToItemSlot((Local.currentItemSlot + 1) % Local.ItemSlots.Length);
+            EngineHost.Run(1f);
+            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, out _));
+
+            // Another player grabs a revolver the host still owns: the host hands him its ownership, and he is
+            // seen carrying it, its model seated at his right hand, until he pockets it.
+            PlayerControllerB other = scene.ConnectRemotePlayer();
+            CyviMexBase carried = scene.SpawnHeld(WeaponCatalog.RevolverId, other);
+            Assert.Equal(1ul, carried.NetworkObject.OwnerClientId);
+            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(other, InteractionAnimationPresentationKind.Replica, out _));
+            Transform hand = other.transform.Find("spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper/arm.R_lower/hand.R");
+            Transform model = carried.transform.Find(carried.Landmarks.VisualRootName);
+            Assert.InRange(Vector3.Distance(model.position, hand.position), 0f, 0.12f);
+            Assert.True(Vector3.Distance(carried.transform.position, hand.position) > 0.2f);   // seated, not left where the item sits
+            other.SwitchToItemSlot((other.currentItemSlot + 1) % other.ItemSlots.Length);
+            EngineHost.Run(1f);
+            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(other, out _));
+            Assert.Null(carried.GetComponent<WeaponThirdPersonVisualCarrier>());
+        }
+
         // ------------------------------------------------------------------ host's part helpers
 
         private static PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
@@ -366,6 +394,7 @@ namespace BetterArmory.Tests
             private readonly List<GameObject> _spawned = new List<GameObject>();
             private readonly Dictionary<WeaponAmmoType, int> _reserves = new Dictionary<WeaponAmmoType, int>();
             private readonly int _health;
+            private PlayerControllerB _remote;
 
             internal Scene()
             {
@@ -375,17 +404,28 @@ namespace BetterArmory.Tests
                 Local.gameplayCamera.transform.localRotation = Quaternion.identity;
             }
 
-            internal CyviMexBase SpawnHeld(string weaponId)
+            internal CyviMexBase SpawnHeld(string weaponId, PlayerControllerB holder = null)
             {
+                holder = holder ?? Local;
                 GameObject go = Object.Instantiate(NativeWeaponRegistry.PrefabFor(weaponId),
-                    Local.transform.position + Local.transform.forward, Quaternion.identity);
+                    holder.transform.position + holder.transform.forward, Quaternion.identity);
                 go.GetComponent<NetworkObject>().Spawn();
                 _spawned.Add(go);
                 CyviMexBase weapon = go.GetComponent<CyviMexBase>();
-                GameSession.Grab(Local, weapon);
+                GameSession.Grab(holder, weapon);
                 EngineHost.Run(0.4f);
-                Assert.Same(weapon, Local.currentlyHeldObjectServer);
+                Assert.Same(weapon, holder.currentlyHeldObjectServer);
                 return weapon;
+            }
+
+            // Client 1 joins and controls player 1, standing a few metres off.
+            internal PlayerControllerB ConnectRemotePlayer()
+            {
+                _remote = StartOfRound.Instance.allPlayerScripts[1];
+                NetworkManager.Singleton.ConnectClient(1);
+                _remote.isPlayerControlled = true;
+                _remote.transform.position = new Vector3(3f, 0f, 3f);
+                return _remote;
             }
 
             internal void Drop(GrabbableObject item)
@@ -462,6 +502,12 @@ namespace BetterArmory.Tests
                 }
                 foreach (KeyValuePair<WeaponAmmoType, int> reserve in _reserves)
                     Put(reserve.Key, reserve.Value);
+                if (_remote != null)
+                {
+                    NetworkManager.Singleton.DisconnectClient(1);
+                    _remote.isPlayerControlled = false;
+                    _remote.transform.position = Vector3.zero;
+                }
                 Local.isPlayerDead = false;
                 Local.isPlayerControlled = true;
                 Local.health = _health;

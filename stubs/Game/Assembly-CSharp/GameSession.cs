@@ -146,6 +146,29 @@ public static class GameSession
         }
     }
 
+    // The player model's rig under its body animator: spine chain, shoulders, arms and hands (metres, standing pose,
+    // arms hanging a little forward), so what is seated in the hands has bones to sit on.
+    private static void AddBodyRig(Transform animatorRoot)
+    {
+        Transform Bone(Transform parent, string name, Vector3 local)
+        {
+            Transform bone = new GameObject(name).transform;
+            bone.SetParent(parent, false);
+            bone.localPosition = local;
+            return bone;
+        }
+        Transform spine = Bone(animatorRoot, "spine", new Vector3(0f, 0.95f, 0f));
+        Transform chest = Bone(Bone(Bone(spine, "spine.001", new Vector3(0f, 0.15f, 0f)), "spine.002", new Vector3(0f, 0.15f, 0f)), "spine.003", new Vector3(0f, 0.15f, 0f));
+        foreach (string side in new[] { "L", "R" })
+        {
+            float x = side == "L" ? -1f : 1f;
+            Transform shoulder = Bone(chest, "shoulder." + side, new Vector3(0.08f * x, 0.12f, 0f));
+            Transform upper = Bone(shoulder, "arm." + side + "_upper", new Vector3(0.12f * x, 0f, 0f));
+            Transform lower = Bone(upper, "arm." + side + "_lower", new Vector3(0f, -0.27f, 0.05f));
+            Bone(lower, "hand." + side, new Vector3(0f, -0.05f, 0.25f));
+        }
+    }
+
     private static PlayerControllerB CreatePlayer(int index, bool hostObject)
     {
         GameObject body = new GameObject("Player" + index);
@@ -157,6 +180,7 @@ public static class GameSession
         player.isHostPlayerObject = hostObject;
         player.thisPlayerBody = body.transform;
         player.playerBodyAnimator = body.AddComponent<Animator>();
+        AddBodyRig(body.transform);
         player.itemAudio = body.AddComponent<AudioSource>();
         player.playerCollider = body.AddComponent<CapsuleCollider>();
         player.quickMenuManager = body.AddComponent<QuickMenuManager>();
