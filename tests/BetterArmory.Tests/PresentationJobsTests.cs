@@ -178,7 +178,7 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
-        public void AShotKicksTheCameraByRecoilStrengthAndLeavesAFlashAnImpactAndAHoleThatRetireAndPlaysItsSound()
+        public void AShotKicksByRecoilStrengthLeavesAFlashImpactAndHoleThatRetireWeaponSoundsPlayAndAnAxeMarksAWall()
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
@@ -234,11 +234,46 @@ namespace BetterArmory.Tests
                 EngineHost.Run(5f);
                 Local.SwitchToItemSlot((Local.currentItemSlot + 1) % Local.ItemSlots.Length);
                 Assert.Contains(props.pocketSFX, Local.itemAudio.PlayedClips.Skip(heard));
+
+                // A fire axe swung into a wall leaves its mark there.
+                scene.SpawnHeld(WeaponCatalog.FireAxeId);
+                GameObject near = scene.SpawnWall(1.2f);
+                EngineHost.Run(0.5f);
+                Click();
+                EngineHost.Run(1.5f);
+                Assert.Contains(near.GetComponentsInChildren<MeshRenderer>(), r => r.transform != near.transform);
             }
             finally
             {
                 Plugin.WeaponsRecoilStrength.Value = strength;
             }
+        }
+
+        [Fact]
+        public void EquippingStartsTheFirstPersonArmsPocketingStopsThemAndAnotherPlayerCarriesItSeatedInHisHands()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.SpawnHeld(WeaponCatalog.RevolverId);
+            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, InteractionAnimationPresentationKind.Live, out _));
+            Local.SwitchToItemSlot((Local.currentItemSlot + 1) % Local.ItemSlots.Length);
+            EngineHost.Run(1f);
+            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, out _));
+
+            // Another player grabs a revolver the host still owns: the host hands him its ownership, and he is
+            // seen carrying it, its model seated at his right hand, until he pockets it.
+            PlayerControllerB other = scene.ConnectRemotePlayer();
+            CyviMexBase carried = scene.SpawnHeld(WeaponCatalog.RevolverId, other);
+            Assert.Equal(1ul, carried.NetworkObject.OwnerClientId);
+            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(other, InteractionAnimationPresentationKind.Replica, out _));
+            Transform hand = other.transform.Find("spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper/arm.R_lower/hand.R");
+            Transform model = carried.transform.Find(carried.Landmarks.VisualRootName);
+            Assert.InRange(Vector3.Distance(model.position, hand.position), 0f, 0.12f);
+            Assert.True(Vector3.Distance(carried.transform.position, hand.position) > 0.2f);   // seated, not left where the item sits
+            other.SwitchToItemSlot((other.currentItemSlot + 1) % other.ItemSlots.Length);
+            EngineHost.Run(1f);
+            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(other, out _));
+            Assert.Null(carried.GetComponent<WeaponThirdPersonVisualCarrier>());
         }
 
         // ------------------------------------------------------------------ rules the jobs rest on
@@ -309,33 +344,6 @@ namespace BetterArmory.Tests
             Assert.Equal(0f, WeaponAccuracy.HalfAngleToViewRadius(0f, 1080f, 60f));
             Assert.Equal(0f, WeaponAccuracy.HalfAngleToViewRadius(5f, 0f, 60f));
             Assert.True(float.IsFinite(WeaponAccuracy.HalfAngleToViewRadius(5f, 1080f, 0f)));   // the view is kept at 1 degree or more
-        }
-
-        [Fact]
-        public void EquippingStartsTheFirstPersonArmsPocketingStopsThemAndAnotherPlayerCarriesItSeatedInHisHands()
-        {
-            ArmoryHost.EnsureStarted();
-            using var scene = new Scene();
-            scene.SpawnHeld(WeaponCatalog.RevolverId);
-            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, InteractionAnimationPresentationKind.Live, out _));
-            Local.SwitchToItemSlot((Local.currentItemSlot + 1) % Local.ItemSlots.Length);
-            EngineHost.Run(1f);
-            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, out _));
-
-            // Another player grabs a revolver the host still owns: the host hands him its ownership, and he is
-            // seen carrying it, its model seated at his right hand, until he pockets it.
-            PlayerControllerB other = scene.ConnectRemotePlayer();
-            CyviMexBase carried = scene.SpawnHeld(WeaponCatalog.RevolverId, other);
-            Assert.Equal(1ul, carried.NetworkObject.OwnerClientId);
-            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(other, InteractionAnimationPresentationKind.Replica, out _));
-            Transform hand = other.transform.Find("spine/spine.001/spine.002/spine.003/shoulder.R/arm.R_upper/arm.R_lower/hand.R");
-            Transform model = carried.transform.Find(carried.Landmarks.VisualRootName);
-            Assert.InRange(Vector3.Distance(model.position, hand.position), 0f, 0.12f);
-            Assert.True(Vector3.Distance(carried.transform.position, hand.position) > 0.2f);   // seated, not left where the item sits
-            other.SwitchToItemSlot((other.currentItemSlot + 1) % other.ItemSlots.Length);
-            EngineHost.Run(1f);
-            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(other, out _));
-            Assert.Null(carried.GetComponent<WeaponThirdPersonVisualCarrier>());
         }
 
         // ------------------------------------------------------------------ host's part helpers
