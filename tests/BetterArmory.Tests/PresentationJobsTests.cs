@@ -346,6 +346,44 @@ namespace BetterArmory.Tests
             Assert.True(float.IsFinite(WeaponAccuracy.HalfAngleToViewRadius(5f, 1080f, 0f)));   // the view is kept at 1 degree or more
         }
 
+        [Fact]
+        public void EffectInstancesRetireOldestFirstAtTheirCapsAreBankedWhileThePoolHasRoomAndRecycledPerKey()
+        {
+            var cache = new VfxInstanceCache(maxLive: 3, maxPooled: 1);
+            var made = new List<GameObject>();
+            VfxInstanceCache.Entry Track(string key)
+            {
+                var entry = new VfxInstanceCache.Entry { Instance = new GameObject("fx-" + key), PoolKey = key };
+                made.Add(entry.Instance);
+                cache.Track(entry, 5f);
+                return entry;
+            }
+            VfxInstanceCache.Entry a1 = Track("a"), a2 = Track("a"), b1 = Track("b");
+
+            // A key at its own cap reuses its oldest instance, which becomes the newest.
+            Assert.True(cache.TryRecycleOldest("a", 2, 5f, out VfxInstanceCache.Entry recycled));
+            Assert.Same(a1, recycled);
+            Assert.Same(a1, cache.LiveEntryAt(2));
+            Assert.False(cache.TryRecycleOldest("b", 2, 5f, out _));
+
+            // At the overall cap the oldest retires: banked (inactive) while the pool has room, destroyed after.
+            cache.EnforceCapacityForNewInstance();
+            Assert.Equal(2, cache.LiveCount);
+            Assert.Equal(1, cache.PooledCount("a"));
+            Assert.False(a2.Instance.activeSelf);
+            Track("b");
+            cache.EnforceCapacityForNewInstance();
+            EngineHost.Step(1f / 60f);
+            Assert.True(b1.Instance == null);
+            Assert.Equal(0, cache.PooledCount("b"));
+
+            Assert.True(cache.TryRent("a", out VfxInstanceCache.Entry rented));
+            Assert.Same(a2, rented);
+            Assert.False(cache.TryRent("a", out _));
+            foreach (GameObject go in made)
+                if (go != null) Object.Destroy(go);
+        }
+
         // ------------------------------------------------------------------ host's part helpers
 
         private static PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
