@@ -250,11 +250,18 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
-        public void EquippingStartsTheFirstPersonArmsPocketingStopsThemAndAnotherPlayerCarriesItSeatedInHisHands()
+        public void EquipStartsTheArmsALadderTakesThemPocketingStopsThemAndAnotherPlayerCarriesItSeatedInHisHands()
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
             scene.SpawnHeld(WeaponCatalog.RevolverId);
+            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, InteractionAnimationPresentationKind.Live, out _));
+            // A ladder takes the body: the arms yield, and come back once it is let go.
+            Local.isClimbingLadder = true;
+            EngineHost.Run(0.5f);
+            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, out _));
+            Local.isClimbingLadder = false;
+            EngineHost.Run(1.5f);
             Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, InteractionAnimationPresentationKind.Live, out _));
             Local.SwitchToItemSlot((Local.currentItemSlot + 1) % Local.ItemSlots.Length);
             EngineHost.Run(1f);
@@ -556,6 +563,7 @@ namespace BetterArmory.Tests
                 }
                 Local.isPlayerDead = false;
                 Local.isPlayerControlled = true;
+                Local.isClimbingLadder = false;
                 Local.health = _health;
                 Local.gameplayCamera.transform.localRotation = Quaternion.identity;
                 EngineHost.Run(0.1f);
