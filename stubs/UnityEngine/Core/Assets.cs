@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: AssetBundle (placeholder bundle files that list asset names), Resources and Screen.
+// Stand-in for the Unity engine: AssetBundle (placeholder bundle files that list asset names, each optionally followed by
+// ": Component, ..." naming the engine components a placeholder prefab carries), Resources and Screen.
 using System;
 using System.Collections.Generic;
 using System.IO;
