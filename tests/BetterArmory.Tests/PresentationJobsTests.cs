@@ -45,6 +45,8 @@ namespace BetterArmory.Tests
             EngineHost.Run(0.2f);
             Assert.Equal("REV", HudText("Header").text);
             Assert.Contains("PULL", HudText("Rounds").text);
+            Assert.True(RevFill().gameObject.activeInHierarchy);
+            Assert.Equal(0f, RevFill().anchorMax.x);                    // not pulled yet
             Assert.NotEqual(BetterArmory.Ui.ArmoryUiStyle.DangerColor, HudText("Rounds").color);   // neither locked nor venting
             scene.Drop(chainsaw);
 
@@ -52,6 +54,7 @@ namespace BetterArmory.Tests
             EngineHost.Run(0.2f);
             Assert.Equal("TANK", HudText("Header").text);
             Assert.Equal("100%", HudText("Rounds").text);
+            Assert.Equal(1f, RevFill().anchorMax.x);                    // a full tank
         }
 
         [Fact]
@@ -397,6 +400,9 @@ namespace BetterArmory.Tests
 
         private static TMP_Text HudText(string name) =>
             Resources.FindObjectsOfTypeAll<TMP_Text>().Single(t => t.name == name && t.transform.parent?.name == "AmmoCounter");
+
+        private static RectTransform RevFill() =>
+            Resources.FindObjectsOfTypeAll<RectTransform>().Single(t => t.name == "Fill" && t.parent?.name == "RevBar");
 
         private static CanvasGroup WidgetGroup() =>
             Object.FindObjectsOfType<CanvasGroup>().SingleOrDefault(g => g.name == "ThrowableWidget");
