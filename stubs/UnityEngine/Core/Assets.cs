@@ -1,9 +1,10 @@
 // Stand-in for the Unity engine: AssetBundle (placeholder bundle files that list asset names), Resources and Screen.
 // Placeholder bundle format: plain text, one asset name a line, '#' starts a comment; LoadAsset gives a blank asset
 // of the asked type for each listed name. A line "Asset/Child" (deeper: "Asset/A/B") is no asset of its own: it adds
-// a child object to the GameObject that LoadAsset gives for the listed asset "Asset". Words after it set the child
-// up: "at=x,y,z" its local position, "BoxCollider" a box collider on it, with "center=x,y,z", "size=x,y,z" and
-// "trigger" (isTrigger), "MeshRenderer" a mesh renderer on it. Example: "BA_WallMount_Long/Body at=0,0,0.1 BoxCollider size=1.2,0.4,0.2".
+// a child object to the GameObject that LoadAsset gives for the listed asset "Asset". Words after a name set that
+// object up: "at=x,y,z" its local position, the name of an engine component (e.g. "MeshRenderer", "ParticleSystem")
+// adds that component, and "BoxCollider" a box collider with "center=x,y,z", "size=x,y,z" and "trigger" (isTrigger).
+// Example: "BA_WallMount_Long/Body at=0,0,0.1 BoxCollider size=1.2,0.4,0.2".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,10 +25,12 @@ namespace UnityEngine
         private AssetBundle(string path, string[] lines)
         {
             _path = path;
-            // A line whose part before the first '/' is another listed name describes a child of that asset.
-            var names = new HashSet<string>(lines.Where(l => l.IndexOf('/') < 0), StringComparer.OrdinalIgnoreCase);
-            _childLines = lines.Where(l => l.IndexOf('/') > 0 && names.Contains(l.Substring(0, l.IndexOf('/')))).ToArray();
-            _assetNames = lines.Except(_childLines).ToArray();
+            // A line whose first word holds a '/' after another listed name describes a child of that asset; the
+            // words after a name set that object up.
+            string First(string line) => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)[0];
+            var roots = new HashSet<string>(lines.Select(First).Where(n => n.IndexOf('/') < 0), StringComparer.OrdinalIgnoreCase);
+            _childLines = lines.Where(l => roots.Contains(First(l).Split('/')[0])).ToArray();
+            _assetNames = lines.Select(First).Where(n => n.IndexOf('/') < 0 || !roots.Contains(n.Split('/')[0])).ToArray();
             name = Path.GetFileName(path);
         }
 
@@ -109,6 +112,7 @@ namespace UnityEngine
                 string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 string[] path = words[0].Split('/');
                 if (!string.Equals(path[0], listed, StringComparison.OrdinalIgnoreCase)) continue;
+                // The name's own line sets the asset itself up.
                 Transform node = root.transform;
                 for (int i = 1; i < path.Length; i++)
                 {
@@ -123,8 +127,9 @@ namespace UnityEngine
                 BoxCollider box = null;
                 foreach (string word in words.Skip(1))
                 {
+                    Type component = typeof(Component).Assembly.GetType("UnityEngine." + word);
                     if (word == "BoxCollider") box = node.gameObject.AddComponent<BoxCollider>();
-                    else if (word == "MeshRenderer") node.gameObject.AddComponent<MeshRenderer>();
+                    else if (component != null && typeof(Component).IsAssignableFrom(component)) node.gameObject.AddComponent(component);
                     else if (word == "trigger" && box != null) box.isTrigger = true;
                     else if (word.StartsWith("at=")) node.localPosition = ParseVector(word.Substring(3));
                     else if (word.StartsWith("center=") && box != null) box.center = ParseVector(word.Substring(7));
