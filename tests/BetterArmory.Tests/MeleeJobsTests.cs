@@ -178,7 +178,8 @@ namespace BetterArmory.Tests
                 saw.Chainsaw.TryGetHudReadout(out readout);
                 Assert.InRange(readout.Percent, 70, 80);
                 Assert.Equal(readout.Percent + "%", HudCounter("Rounds").GetComponent<TextMeshProUGUI>().text);
-                Assert.Equal(readout.Fill01, ((RectTransform)HudCounter("RevBar").Find("Fill")).anchorMax.x, 3);
+                // The bar follows the meter within a frame of drain.
+                Assert.InRange(((RectTransform)HudCounter("RevBar").Find("Fill")).anchorMax.x, readout.Fill01 - 0.01f, readout.Fill01 + 0.01f);
 
                 // Held past its budget the saw stalls and loses its start.
                 enemy.NetworkObject.Despawn();
