@@ -1,6 +1,6 @@
-// The host's part of a run: the stand-in chainloader loads the plug-ins from this program's folder, the stand-in
-// game loads its own items and opens a session as host with one local player, frames run for a few seconds, then the
-// application quits.
+// The host's part of a run: the stand-in game loads its own items, the stand-in chainloader loads the plug-ins from
+// this program's folder, the main menu runs for half a second, the game opens a session as host with one local
+// player, frames run for a few seconds, then the application quits.
 using System;
 using System.IO;
 using BepInEx;
@@ -14,6 +14,7 @@ Console.WriteLine("Config folder: " + configFolder);
 
 VanillaItems.Load();
 Chainloader.LoadPlugins(AppContext.BaseDirectory);
+EngineHost.Run(0.5f);
 GameSession.StartHost();
 EngineHost.Run(5f);
 EngineHost.Quit();

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace BetterArmory.Tests
 {
     // The host's part for the tests, as in example/: the chainloader loads the plug-ins from the test output folder,
-    // the stand-in game opens a session as host with one local player, and frames run. Once per test process:
+    // the main menu runs, the stand-in game opens a session as host with one local player, and frames run. Once per test process:
     // the plug-in's state is static.
     internal static class ArmoryHost
     {
@@ -30,6 +30,7 @@ namespace BetterArmory.Tests
             Console.SetOut(new TeeWriter(Console.Out));
             VanillaItems.Load();
             Chainloader.LoadPlugins(AppContext.BaseDirectory);
+            EngineHost.Run(0.5f);
             GameSession.StartHost();
             EngineHost.Run(1f);
         }

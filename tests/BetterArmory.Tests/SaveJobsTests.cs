@@ -62,6 +62,10 @@ namespace BetterArmory.Tests
             Assert.True(ArmoryHostSaveIdentity.TryExtractIdentity(hostKey, out string hostGuid));
 
             NetworkManager host = NetworkManager.Singleton;
+            // The host answers a joining client's request with a reply addressed to that client.
+            Assert.True(host.CustomMessagingManager.DeliverNamedMessage(ArmoryHostSaveIdentityNet.RequestMessage, 1, new byte[0]));
+            Assert.Contains(host.CustomMessagingManager.SentMessages,
+                m => m.Name == ArmoryHostSaveIdentityNet.ReplyMessage && m.TargetClientId == 1UL);
             NetworkManager client = new GameObject("JoinedClientPeer").AddComponent<NetworkManager>();
             string hostReserveFile = ReservePath("HOST#" + hostGuid);
             int logStart = ArmoryHost.Log.Length;
