@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using Xunit;
 
 namespace BetterArmory.Tests
 {
@@ -33,6 +36,32 @@ namespace BetterArmory.Tests
             EngineHost.Run(0.5f);
             GameSession.StartHost();
             EngineHost.Run(1f);
+        }
+
+        // A start of the example program in `programFolder` (the plug-ins beside it) on a prepared config folder, as a
+        // child process, for a job that needs another start than this process's; gives its console output.
+        internal static string RunExample(string programFolder, string configFolder, IDictionary<string, string> environment = null)
+        {
+            var start = new ProcessStartInfo("dotnet")
+            {
+                WorkingDirectory = programFolder,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            start.ArgumentList.Add("exec");
+            start.ArgumentList.Add(Path.Combine(programFolder, "example.dll"));
+            start.ArgumentList.Add(configFolder);
+            if (environment != null)
+            {
+                foreach (KeyValuePair<string, string> variable in environment) start.Environment[variable.Key] = variable.Value;
+            }
+            using Process process = Process.Start(start);
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(120000), "the example did not quit");
+            Assert.True(process.ExitCode == 0, output + error.Result);
+            return output + error.Result;
         }
 
         private sealed class TeeWriter : StringWriter

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using GameNetcodeStuff;
@@ -212,22 +211,7 @@ namespace BetterArmory.Tests
                 File.WriteAllText(Path.Combine(config, "com.zenririx.core.cfg"), "[HUD Themes]\nAmmoRow = 40C0A0\n");
                 File.WriteAllText(Path.Combine(config, "com.zenririx.upgrades.cfg"), "[Keybinds]\nReserved Keys = B\n");
 
-                var start = new ProcessStartInfo("dotnet")
-                {
-                    WorkingDirectory = folder,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    UseShellExecute = false,
-                };
-                start.ArgumentList.Add("exec");
-                start.ArgumentList.Add(Path.Combine(folder, "example.dll"));
-                start.ArgumentList.Add(config);
-                using Process process = Process.Start(start);
-                var stderr = process.StandardError.ReadToEndAsync();
-                string stdout = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(120000), "the example did not quit");
-                Assert.True(process.ExitCode == 0, stdout + stderr.Result);
-                return stdout;
+                return ArmoryHost.RunExample(folder, config);
             }
             finally
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -443,25 +442,9 @@ namespace BetterArmory.Tests
 
         // A start of the example program (the plug-ins beside the tests) on a prepared config folder, as a child
         // process; `reservedKeys` are the keys the Upgrades plug-in's keybind API names in that start.
-        private static string RunStart(string folder, string reservedKeys = null)
-        {
-            var start = new ProcessStartInfo("dotnet")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-            };
-            start.ArgumentList.Add("exec");
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
-            start.ArgumentList.Add(folder);
-            if (reservedKeys != null) start.Environment[KeybindReservationApi.Variable] = reservedKeys;
-            using Process process = Process.Start(start);
-            var error = process.StandardError.ReadToEndAsync();
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(60000), "the start did not end");
-            Assert.True(process.ExitCode == 0, output + error.Result);
-            return output + error.Result;
-        }
+        private static string RunStart(string folder, string reservedKeys = null) =>
+            ArmoryHost.RunExample(AppContext.BaseDirectory, folder,
+                reservedKeys == null ? null : new Dictionary<string, string> { [KeybindReservationApi.Variable] = reservedKeys });
 
         private static Dictionary<string, string> ReadCfg(string path)
         {

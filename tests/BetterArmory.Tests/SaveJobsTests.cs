@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -186,7 +185,7 @@ namespace BetterArmory.Tests
                 string save = Path.Combine(folder, "Saves", "LCSaveFile1");
                 ES3.Save("groupCredits", 60, save);
 
-                string log1 = RunExample(folder, config);
+                string log1 = ArmoryHost.RunExample(folder, config);
                 Assert.Contains("MelvoDex is not installed", log1);
                 string guid = (string)ES3.Load(IdentityKey, save, "");
                 Assert.Contains("Created save identity for 'LCSaveFile1': " + guid, log1);
@@ -207,7 +206,7 @@ namespace BetterArmory.Tests
                     File.Copy(reserve, path);
                 }
 
-                string log2 = RunExample(folder, config);
+                string log2 = ArmoryHost.RunExample(folder, config);
                 Assert.Equal(guid, (string)ES3.Load(IdentityKey, save, ""));
                 Assert.DoesNotContain("Created save identity", log2);
                 Assert.DoesNotContain("Reserved pending save identity", log2);
@@ -407,26 +406,6 @@ namespace BetterArmory.Tests
         {
             using JsonDocument json = JsonDocument.Parse(File.ReadAllText(path));
             return json.RootElement.GetProperty(field).GetInt32();
-        }
-
-        private static string RunExample(string folder, string config)
-        {
-            var start = new ProcessStartInfo("dotnet")
-            {
-                WorkingDirectory = folder,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-            };
-            start.ArgumentList.Add("exec");
-            start.ArgumentList.Add(Path.Combine(folder, "example.dll"));
-            start.ArgumentList.Add(config);
-            using Process process = Process.Start(start);
-            var stderr = process.StandardError.ReadToEndAsync();
-            string stdout = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(120000), "the example did not quit");
-            Assert.True(process.ExitCode == 0, stdout + stderr.Result);
-            return stdout;
         }
     }
 }
