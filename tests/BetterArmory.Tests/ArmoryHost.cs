@@ -24,11 +24,14 @@ namespace BetterArmory.Tests
             get { lock (LogText) return LogText.ToString(); }
         }
 
-        internal static void EnsureStarted()
+        // `configs`: plug-in config files (file name, text) put in the config folder before the plug-ins load.
+        internal static void EnsureStarted(IDictionary<string, string> configs = null)
         {
             if (ConfigFolder != null) return;
             ConfigFolder = Path.Combine(Path.GetTempPath(), "BetterArmory-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(ConfigFolder);
+            foreach (KeyValuePair<string, string> config in configs ?? new Dictionary<string, string>())
+                File.WriteAllText(Path.Combine(ConfigFolder, config.Key), config.Value);
             Paths.ConfigPath = ConfigFolder;
             Console.SetOut(new TeeWriter(Console.Out));
             VanillaItems.Load();

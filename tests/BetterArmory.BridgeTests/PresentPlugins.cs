@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using Xunit;
+
+namespace BetterArmory.Tests
+{
+    // The host's part with every optional plug-in beside the plug-in: their configs (bought LGU levels, the
+    // Upgrades plug-in's reserved keys, the debug camera on, a Core HUD theme), then the shared start.
+    internal static class PresentPlugins
+    {
+        internal static readonly Dictionary<string, string> Configs = new Dictionary<string, string>
+        {
+            ["com.malco.lethalcompany.moreshipupgrades.cfg"] =
+                "[Levels]\nHollow Point = 1\nLong Barrel = 2\nSleight of Hand = 1\nSilver Bullets = 1\nBullet Resistance = 1\n",
+            ["com.zenririx.debugtools.cfg"] = "[Camera]\nThird Person Cam = true\n",
+            ["com.zenririx.core.cfg"] = "[HUD Themes]\nAmmoRow = 40C0A0\n",
+            ["com.zenririx.upgrades.cfg"] = "[Keybinds]\nReserved Keys = B\n",
+        };
+
+        internal static void Start() => ArmoryHost.EnsureStarted(Configs);
+    }
+
+    public class PresentPluginsTests
+    {
+        [Fact]
+        public void EveryOptionalPluginIsFoundInProcess()
+        {
+            PresentPlugins.Start();
+            Assert.Contains("Late Game Upgrades firearm bridge active.", ArmoryHost.Log);
+            Assert.Contains("MelvoDex found; the ammo reserve is saved under its save identity.", ArmoryHost.Log);
+            Assert.Contains("Combat reticle provider registered: ArmoryCombatReticleProvider", ArmoryHost.Log);
+            Assert.Contains("[ZENRIRIXCore] HUD ammo readout publisher registered", ArmoryHost.Log);
+        }
+    }
+}

@@ -1,0 +1,172 @@
+using System.Collections.Generic;
+using GameNetcodeStuff;
+using MelvoDex.Weapons;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using static BetterArmory.Tests.Controls;
+
+namespace BetterArmory.Tests
+{
+    // The host's part of a job test: a player's input, and what one test puts in the world.
+    internal static class Controls
+    {
+        internal static PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
+
+        internal static void Press()
+        {
+            Mouse.current.Press(Mouse.current.leftButton);
+            EngineHost.Step(1f / 60f);
+        }
+
+        internal static void Release()
+        {
+            Mouse.current.Release(Mouse.current.leftButton);
+            EngineHost.Step(1f / 60f);
+        }
+
+        internal static void Click()
+        {
+            Press();
+            Release();
+        }
+
+        internal static void Tap(Key key)
+        {
+            Keyboard.current.Press(key);
+            EngineHost.Step(1f / 60f);
+            Keyboard.current.Release(key);
+            EngineHost.Step(1f / 60f);
+        }
+    }
+
+    // What one test put in the world, taken away again at its end.
+    internal sealed class Scene : System.IDisposable
+    {
+        private readonly List<GameObject> _spawned = new List<GameObject>();
+        private readonly Dictionary<WeaponAmmoType, int> _reserves = new Dictionary<WeaponAmmoType, int>();
+        private readonly int _health;
+        private PlayerControllerB _remote;
+
+        internal Scene()
+        {
+            _health = Local.health;
+            Local.transform.position = Vector3.zero;
+            Local.transform.rotation = Quaternion.identity;
+            Local.gameplayCamera.transform.localRotation = Quaternion.identity;
+        }
+
+        internal CyviMexBase SpawnHeld(string weaponId, PlayerControllerB holder = null)
+        {
+            holder = holder ?? Local;
+            GameObject go = Object.Instantiate(NativeWeaponRegistry.PrefabFor(weaponId),
+                holder.transform.position + holder.transform.forward, Quaternion.identity);
+            go.GetComponent<NetworkObject>().Spawn();
+            _spawned.Add(go);
+            CyviMexBase weapon = go.GetComponent<CyviMexBase>();
+            GameSession.Grab(holder, weapon);
+            EngineHost.Run(0.4f);
+            Assert.Same(weapon, holder.currentlyHeldObjectServer);
+            return weapon;
+        }
+
+        // Client 1 joins and controls player 1, standing a few metres off.
+        internal PlayerControllerB ConnectRemotePlayer()
+        {
+            _remote = StartOfRound.Instance.allPlayerScripts[1];
+            NetworkManager.Singleton.ConnectClient(1);
+            _remote.isPlayerControlled = true;
+            _remote.transform.position = new Vector3(3f, 0f, 3f);
+            return _remote;
+        }
+
+        internal void Drop(GrabbableObject item)
+        {
+            item.playerHeldBy?.DropHeldItem(item);
+            Object.Destroy(item.gameObject);
+            EngineHost.Step(1f / 60f);
+        }
+
+        internal EnemyAI SpawnEnemy(float distance, int hp)
+        {
+            Transform eye = Local.gameplayCamera.transform;
+            GameObject go = new GameObject("PresentationTestEnemy");
+            go.layer = 19;
+            go.transform.position = eye.position + eye.forward * distance;
+            EnemyAI enemy = go.AddComponent<EnemyAI>();
+            enemy.enemyHP = hp;
+            go.AddComponent<NetworkObject>().Spawn();
+            go.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 1f);
+            go.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+            _spawned.Add(go);
+            return enemy;
+        }
+
+        internal GameObject SpawnWall(float distance)
+        {
+            Transform eye = Local.gameplayCamera.transform;
+            GameObject go = new GameObject("PresentationTestWall");
+            go.transform.position = eye.position + eye.forward * distance;
+            go.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.2f);
+            _spawned.Add(go);
+            return go;
+        }
+
+        // An item lying in view, on the game's props layer.
+        internal void SpawnPickup(float distance)
+        {
+            Transform eye = Local.gameplayCamera.transform;
+            GameObject go = new GameObject("PresentationTestPickup");
+            go.layer = 6;
+            go.transform.position = eye.position + eye.forward * distance;
+            go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+            go.AddComponent<GrabbableObject>();
+            _spawned.Add(go);
+        }
+
+        internal void SetReserve(WeaponAmmoType family, int count)
+        {
+            if (!_reserves.ContainsKey(family))
+                _reserves[family] = AmmoReserve.Get(family);
+            Put(family, count);
+        }
+
+        private static void Put(WeaponAmmoType family, int count)
+        {
+            int now = AmmoReserve.Get(family);
+            if (now > count)
+                AmmoReserve.TryConsume(family, now - count);
+            else
+                AmmoReserve.ReturnUnspent(family, count - now);
+        }
+
+        public void Dispose()
+        {
+            Mouse.current.Release(Mouse.current.leftButton);
+            foreach (GameObject go in _spawned)
+            {
+                if (go == null)
+                    continue;
+                GrabbableObject item = go.GetComponent<GrabbableObject>();
+                if (item != null && item.playerHeldBy != null)
+                    item.playerHeldBy.DropHeldItem(item);
+                Object.Destroy(go);
+            }
+            foreach (KeyValuePair<WeaponAmmoType, int> reserve in _reserves)
+                Put(reserve.Key, reserve.Value);
+            if (_remote != null)
+            {
+                NetworkManager.Singleton.DisconnectClient(1);
+                _remote.isPlayerControlled = false;
+                _remote.transform.position = Vector3.zero;
+            }
+            Local.isPlayerDead = false;
+            Local.isPlayerControlled = true;
+            Local.isClimbingLadder = false;
+            Local.health = _health;
+            Local.gameplayCamera.transform.localRotation = Quaternion.identity;
+            EngineHost.Run(0.1f);
+        }
+    }
+}
