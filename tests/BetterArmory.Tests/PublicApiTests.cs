@@ -7,6 +7,7 @@ using MelvoDex.Weapons;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
+using ZENRIRIXInteractions.InteractionAnimationApi;
 
 namespace BetterArmory.Tests
 {
@@ -117,8 +118,10 @@ namespace BetterArmory.Tests
             GameSession.Grab(player, weapon.GetComponent<GrabbableObject>());
             EngineHost.Run(0.5f);
             Assert.Equal(ArmOverride.Show, ArmVisibilityOwner.DecideFor(player).VanillaFirstPersonArms);
+            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(player, InteractionAnimationPresentationKind.Live, out _));
 
             ArmoryPresentationApi.StopPresentationForHeldItemStow(player);
+            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(player, out _));
             ArmoryPresentationApi.ClaimPlayerBody(player, "other.plugin");
             EngineHost.Run(0.2f);
             Assert.Equal(ArmOverride.Leave, ArmVisibilityOwner.DecideFor(player).VanillaFirstPersonArms);
