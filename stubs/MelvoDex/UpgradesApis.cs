@@ -34,7 +34,8 @@ namespace MelvoDex
 
     public static class ProgressionApi
     {
-        internal static float ScavengerAmmoMultiplier = 1f;
+        // From the config; the host's part may set it too.
+        public static float ScavengerAmmoMultiplier = 1f;
 
         public static float GetScavengerAmmoMultiplier() => ScavengerAmmoMultiplier;
     }
@@ -119,6 +120,9 @@ namespace MelvoDex.Effects
             Burning[enemy] = new Burn { Source = sourcePlayer, Remaining = duration, DamagePerTick = damagePerTick, TickInterval = tickInterval, UntilTick = tickInterval };
         }
 
+        // The burning player, or null when the enemy is not alight.
+        public static PlayerControllerB BurningSource(EnemyAI enemy) => Burning.TryGetValue(enemy, out var burn) ? burn.Source : null;
+
         internal static void Tick(float dt)
         {
             foreach (var pair in new List<KeyValuePair<EnemyAI, Burn>>(Burning))
@@ -141,7 +145,8 @@ namespace MelvoDex.Effects
 
     public static class SlideAnimationBridge
     {
-        internal static readonly HashSet<PlayerControllerB> Sliding = new HashSet<PlayerControllerB>();
+        // The players in a slide; the host's part puts a player in and takes it out.
+        public static readonly HashSet<PlayerControllerB> Sliding = new HashSet<PlayerControllerB>();
 
         public static bool IsActive(PlayerControllerB player) => player != null && Sliding.Contains(player);
     }
