@@ -287,6 +287,67 @@ namespace BetterArmory.Tests
             Assert.Null(carried.GetComponent<WeaponThirdPersonVisualCarrier>());
         }
 
+        [Theory]
+        [InlineData(WeaponCatalog.FireAxeId)]
+        [InlineData(WeaponCatalog.ChainsawId)]
+        [InlineData(WeaponCatalog.FlameThrowerId)]
+        public void EquipStartsTheArmsOfAMeleeChainsawOrStreamWeaponAndAnotherPlayersReplicaPocketingStopsThem(string weaponId)
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.SpawnHeld(weaponId);
+            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, InteractionAnimationPresentationKind.Live, out _));
+            Local.SwitchToItemSlot((Local.currentItemSlot + 1) % Local.ItemSlots.Length);
+            EngineHost.Run(1f);
+            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, out _));
+
+            PlayerControllerB other = scene.ConnectRemotePlayer();
+            scene.SpawnHeld(weaponId, other);
+            Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(other, InteractionAnimationPresentationKind.Replica, out _));
+            other.SwitchToItemSlot((other.currentItemSlot + 1) % other.ItemSlots.Length);
+            EngineHost.Run(1f);
+            Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(other, out _));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AThrowPlaysTheArmsUntilItIsOverAndAnotherPlayersThrowIsSeenUntilHeCancelsIt(bool molotov)
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.SetReserve(WeaponAmmoType.Grenades, molotov ? 0 : 1);
+            scene.SetReserve(WeaponAmmoType.Molotovs, molotov ? 1 : 0);
+            bool inShip = StartOfRound.Instance.inShipPhase;
+            StartOfRound.Instance.inShipPhase = false;                  // throwables are thrown on a moon
+            try
+            {
+                EngineHost.Run(0.3f);
+                Keyboard.current.Press(Key.B);
+                EngineHost.Run(0.5f);
+                Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, InteractionAnimationPresentationKind.HandItem, out _));
+                Keyboard.current.Release(Key.B);
+                EngineHost.Run(4f);
+                Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(Local, out _));
+
+                // Client 1 asks the host to start a throw (player object id, throw id, kind), then cancels it.
+                PlayerControllerB other = scene.ConnectRemotePlayer();
+                byte[] request = System.BitConverter.GetBytes(other.NetworkObjectId)
+                    .Concat(System.BitConverter.GetBytes(7u)).Append((byte)(molotov ? 1 : 0)).ToArray();
+                var net = NetworkManager.Singleton.CustomMessagingManager;
+                Assert.True(net.DeliverNamedMessage("ZENRIRIX_HandGrenade_StartRequest_v2", 1UL, request));
+                EngineHost.Run(0.5f);
+                Assert.True(LCInteractionAnimationAPI.TryGetActiveInteraction(other, InteractionAnimationPresentationKind.Replica, out _));
+                Assert.True(net.DeliverNamedMessage("ZENRIRIX_HandGrenade_CancelRequest_v2", 1UL, request));
+                EngineHost.Run(1f);
+                Assert.False(LCInteractionAnimationAPI.TryGetActiveInteraction(other, out _));
+            }
+            finally
+            {
+                StartOfRound.Instance.inShipPhase = inShip;
+            }
+        }
+
         // ------------------------------------------------------------------ rules the jobs rest on
 
         [Fact]

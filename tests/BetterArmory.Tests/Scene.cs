@@ -60,15 +60,15 @@ namespace BetterArmory.Tests
         internal CyviMexBase SpawnHeld(string weaponId, PlayerControllerB holder = null)
         {
             holder = holder ?? Local;
-            GameObject go = Object.Instantiate(NativeWeaponRegistry.PrefabFor(weaponId),
+            GameObject go = Object.Instantiate(NativeWeaponRegistry.PrefabFor(weaponId) ?? WeaponRegistry.PrefabFor(weaponId),
                 holder.transform.position + holder.transform.forward, Quaternion.identity);
             go.GetComponent<NetworkObject>().Spawn();
             _spawned.Add(go);
-            CyviMexBase weapon = go.GetComponent<CyviMexBase>();
+            GrabbableObject weapon = go.GetComponent<GrabbableObject>();   // the flamethrower clone is no CyviMexBase
             GameSession.Grab(holder, weapon);
             EngineHost.Run(0.4f);
             Assert.Same(weapon, holder.currentlyHeldObjectServer);
-            return weapon;
+            return weapon as CyviMexBase;
         }
 
         // Client 1 joins and controls player 1, standing a few metres off.
