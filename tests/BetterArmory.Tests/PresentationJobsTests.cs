@@ -37,6 +37,8 @@ namespace BetterArmory.Tests
             Tap(Key.R);
             EngineHost.Run(9f);
             Assert.Equal("6 / 8", HudText("Rounds").text);
+            Assert.Contains(revolver.GetComponentsInChildren<AudioSource>(true).SelectMany(a => a.PlayedClips),
+                c => c.name == "ZENRIRIX_revolver_reload_barrel_out");     // the loose reload clip
 
             scene.Drop(revolver);
             EngineHost.Run(0.2f);
@@ -82,11 +84,13 @@ namespace BetterArmory.Tests
             ThrowableKind before = ThrowableSelector.Active;
             Color ink = WidgetText("SwapHint").color;
             bool inShip = StartOfRound.Instance.inShipPhase;
+            int heard = HUDManager.Instance.UIAudio.PlayedClips.Count;
             StartOfRound.Instance.inShipPhase = false;              // throwables switch on a moon
             Tap(Key.N);
             StartOfRound.Instance.inShipPhase = inShip;
             Assert.NotEqual(before, ThrowableSelector.Active);
             EngineHost.Run(0.15f);
+            Assert.Contains(HUDManager.Instance.UIAudio.PlayedClips.Skip(heard), c => c.name == "ZENRIRIX_ThrowableSwap");
             string count = ThrowableSelector.Active == ThrowableKind.Molotov ? "x2" : "x1";
             Assert.Equal(count, WidgetText("Count").text);
             Assert.NotEqual(ink, WidgetText("SwapHint").color);      // the swap flash
@@ -205,7 +209,7 @@ namespace BetterArmory.Tests
                 Assert.Contains(Object.FindObjectsOfType<ParticleSystem>(), p => p.name.StartsWith("ZENRIRIX_HitImpact") && p.isPlaying
                     && Vector3.Distance(p.transform.position, hole.position) < 0.5f);
                 Assert.Contains(revolver.GetComponentsInChildren<AudioSource>(true)
-                    .SelectMany(a => a.PlayedClips.Skip(played.TryGetValue(a, out int n) ? n : 0)), c => c != null);
+                    .SelectMany(a => a.PlayedClips.Skip(played.TryGetValue(a, out int n) ? n : 0)), c => c.name == "ZENRIRIX_revolver_fire_ufx_1");
                 Release();
 
                 EngineHost.Run(3.5f);                                 // flash 1.5 s, impact 3 s
@@ -219,9 +223,11 @@ namespace BetterArmory.Tests
                 float rest = view.localEulerAngles.x;
                 Click();
                 Assert.Equal(rest, view.localEulerAngles.x, 3);
-                scene.Drop(revolver);
+                Local.DiscardHeldObject();                            // the revolver lands with its drop clip
+                EngineHost.Run(0.5f);
+                Assert.Contains(revolver.GetComponent<AudioSource>().PlayedClips, c => c.name == "ZENRIRIX_firearm_drop_ufx_5");
 
-                // Weapon sounds: the grab, reload and pocket clips the plug-in gives the rifle play as it is handled.
+                // Weapon sounds: the grab, reload and pocket (holster) clips the plug-in gives the rifle play as it is handled.
                 int heard = Local.itemAudio.PlayedClips.Count;
                 CyviMexBase rifle = scene.SpawnHeld(WeaponCatalog.MX16A4Id);
                 Item props = rifle.itemProperties;
@@ -238,6 +244,7 @@ namespace BetterArmory.Tests
                 EngineHost.Run(5f);
                 Local.SwitchToItemSlot((Local.currentItemSlot + 1) % Local.ItemSlots.Length);
                 Assert.Contains(props.pocketSFX, Local.itemAudio.PlayedClips.Skip(heard));
+                Assert.Equal("ZENRIRIX_firearm_holster_longgun", props.pocketSFX.name);
 
                 // A fire axe swung into a wall leaves its mark there.
                 scene.SpawnHeld(WeaponCatalog.FireAxeId);

@@ -120,6 +120,11 @@ public class GrabbableObject : NetworkBehaviour
                 if (!hasHitGround)
                 {
                     hasHitGround = true;
+                    AudioSource audio = GetComponent<AudioSource>();
+                    if (audio != null && itemProperties != null && itemProperties.dropSFX != null)
+                    {
+                        audio.PlayOneShot(itemProperties.dropSFX);
+                    }
                     OnHitGround();
                 }
             }
