@@ -2,6 +2,7 @@
 using System;
 using System.Reflection;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -20,6 +21,7 @@ namespace Y4NGZUI
             UiTheme.GlobalUiOverhaulEnabled = Config.Bind("Theme", "Global UI Overhaul", true, "Theme every HUD").Value;
             uint rgb = Convert.ToUInt32(Config.Bind("Theme", "Accent", "3AA0FF", "Accent colour, RRGGBB").Value, 16);
             UiTheme.Accent = new Color((rgb >> 16 & 0xFF) / 255f, (rgb >> 8 & 0xFF) / 255f, (rgb & 0xFF) / 255f, 1f);
+            HotbarAmmoProvider.AmmoBars = Config.Bind("Hotbar", "Ammo Bars", true, "The hotbar draws the held items' ammo");
         }
 
         // Each frame: the gameplay UI shows while the local player is alive and out of the terminal, the HUD sways
@@ -138,7 +140,8 @@ namespace Y4NGZUI
     {
         private static object _provider;
         private static string _keys;
-        private static readonly int[] Rounds = new int[16];
+        internal static ConfigEntry<bool> AmmoBars;
+        internal static readonly int[] Rounds = new int[16];
 
         public static bool RegisterProvider(object provider)
         {
@@ -158,8 +161,8 @@ namespace Y4NGZUI
             }
         }
 
-        // While a provider is registered the hotbar draws the ammo.
-        public static bool OwnsAmmoReadout() => _provider != null;
+        // While a provider is registered and the ammo bars are on, the hotbar draws the ammo.
+        public static bool OwnsAmmoReadout() => _provider != null && AmmoBars.Value;
 
         internal static void Poll(PlayerControllerB player)
         {

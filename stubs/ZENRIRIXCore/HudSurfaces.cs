@@ -55,6 +55,14 @@ namespace ZENRIRIXCompany.Experience.UITheme
             Changed?.Invoke();
         }
 
+        internal static void Remove(HudSurface surface)
+        {
+            if (Packages.Remove(surface))
+            {
+                Changed?.Invoke();
+            }
+        }
+
         internal static bool TryGet(HudSurface surface, out Color tint) => Packages.TryGetValue(surface, out tint);
     }
 
@@ -66,12 +74,14 @@ namespace ZENRIRIXCompany.Experience.UITheme
         public float Play(HudMotionCue cue) => cue == HudMotionCue.Pulse ? PulseSeconds : 0f;
     }
 
-    // Paints the surface's installed package onto every graphic under the bound root.
+    // Paints the surface's installed package onto every graphic under the bound root; the view's own colours come
+    // back when the package is cleared or the slot unbound.
     public class HudSurfaceSlot
     {
         private readonly HudSurface _surface;
         private Transform _root;
         private Color? _painted;
+        private readonly Dictionary<Graphic, (Color Stock, Color Ink)> _looks = new Dictionary<Graphic, (Color, Color)>();
 
         public HudSurfaceSlot(HudSurface surface) => _surface = surface;
 
@@ -81,6 +91,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
 
         public void Bind(Transform root)
         {
+            Restore();
             _root = root;
             _painted = null;
             SyncIfChanged();
@@ -102,11 +113,15 @@ namespace ZENRIRIXCompany.Experience.UITheme
             Attachment = _root != null && _painted.HasValue ? Attachment ?? new HudSurfaceAttachment() : null;
             if (_root == null || !_painted.HasValue)
             {
+                Restore();
                 return;
             }
             foreach (Graphic graphic in _root.GetComponentsInChildren<Graphic>(true))
             {
-                graphic.color = new Color(tint.r, tint.g, tint.b, graphic.color.a);
+                // A colour the view painted since the last pass is its new own colour.
+                Color stock = _looks.TryGetValue(graphic, out var look) && graphic.color == look.Ink ? look.Stock : graphic.color;
+                _looks[graphic] = (stock, new Color(tint.r, tint.g, tint.b, stock.a));
+                graphic.color = _looks[graphic].Ink;
             }
             if (before != _painted)
             {
@@ -116,9 +131,22 @@ namespace ZENRIRIXCompany.Experience.UITheme
 
         public void Unbind()
         {
+            Restore();
             _root = null;
             _painted = null;
             Attachment = null;
+        }
+
+        private void Restore()
+        {
+            foreach (var look in _looks)
+            {
+                if (look.Key != null && look.Key.color == look.Value.Ink)
+                {
+                    look.Key.color = look.Value.Stock;
+                }
+            }
+            _looks.Clear();
         }
     }
 }
