@@ -203,6 +203,7 @@ namespace BetterArmory.Tests
             Click();
             Assert.Equal(0, launcher.Magazine);
             Assert.Equal(20, enemy.enemyHP);             // the rocket is still in flight
+            Assert.Contains(Object.FindObjectsOfType<AudioSource>(), a => a.isPlaying && a.clip?.name == "ZENRIRIX_rpg7_rocket_flight_loop");
             EngineHost.Run(1f);
             Assert.Equal(20 - 8 - 6, enemy.enemyHP);     // direct hit, then the blast
             Assert.Equal(health, Local.health);

@@ -132,6 +132,7 @@ namespace BetterArmory.Tests
             world.Tap(Key.E);
             EngineHost.Run(0.4f);
             Assert.Same(grabbed, player.currentlyHeldObjectServer);
+            Assert.Equal("ZENRIRIX_AmmoPickup", grabbed.itemProperties.grabSFX.name);
             Assert.Equal(10, AmmoReserve.Get(WeaponAmmoType.HeavyCaliberRounds));
             world.Click();
             Assert.Equal(20, AmmoReserve.Get(WeaponAmmoType.HeavyCaliberRounds));
