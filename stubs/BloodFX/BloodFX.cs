@@ -33,7 +33,7 @@ namespace ZENRIRIXCompany.Experience.BloodFX
 
         internal static bool Enabled;
         internal static bool Warm;
-        internal static readonly List<Bleed> Bleeds = new List<Bleed>();
+        public static readonly List<Bleed> Bleeds = new List<Bleed>();
 
         public static bool IsAvailable => Enabled;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using MelvoDex.Weapons;
+using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -38,6 +39,20 @@ namespace BetterArmory.Tests
             EngineHost.Step(1f / 60f);
             Keyboard.current.Release(key);
             EngineHost.Step(1f / 60f);
+        }
+
+        // Client 1, the weapon's owner, fires it on its own client: the shot arrives straight down its holder's view.
+        internal static void RemoteFire(CyviMexBase weapon)
+        {
+            Transform eye = weapon.playerHeldBy.gameplayCamera.transform;
+            using var w = new FastBufferWriter(64, Allocator.Temp);
+            w.WriteValueSafe(weapon.NetworkObjectId);
+            w.WriteValueSafe(1u);
+            w.WriteValueSafe(eye.position.x); w.WriteValueSafe(eye.position.y); w.WriteValueSafe(eye.position.z);
+            w.WriteValueSafe(eye.forward.x); w.WriteValueSafe(eye.forward.y); w.WriteValueSafe(eye.forward.z);
+            w.WriteValueSafe(0f);
+            w.WriteValueSafe(1f); w.WriteValueSafe(1f); w.WriteValueSafe((byte)0);
+            NetworkManager.Singleton.CustomMessagingManager.DeliverNamedMessage("ZENRIRIX_Weapon_Shot_v3", 1, w.ToArray());
         }
     }
 
@@ -88,13 +103,15 @@ namespace BetterArmory.Tests
             EngineHost.Step(1f / 60f);
         }
 
-        internal EnemyAI SpawnEnemy(float distance, int hp)
+        internal EnemyAI SpawnEnemy(float distance, int hp) => SpawnEnemy<EnemyAI>(distance, hp);
+
+        internal T SpawnEnemy<T>(float distance, int hp) where T : EnemyAI
         {
             Transform eye = Local.gameplayCamera.transform;
             GameObject go = new GameObject("PresentationTestEnemy");
             go.layer = 19;
             go.transform.position = eye.position + eye.forward * distance;
-            EnemyAI enemy = go.AddComponent<EnemyAI>();
+            T enemy = go.AddComponent<T>();
             enemy.enemyHP = hp;
             go.AddComponent<NetworkObject>().Spawn();
             go.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 1f);
