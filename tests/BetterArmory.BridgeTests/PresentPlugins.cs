@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Xunit;
 
 namespace BetterArmory.Tests
 {
@@ -17,18 +16,5 @@ namespace BetterArmory.Tests
         };
 
         internal static void Start() => ArmoryHost.EnsureStarted(Configs);
-    }
-
-    public class PresentPluginsTests
-    {
-        [Fact]
-        public void EveryOptionalPluginIsFoundInProcess()
-        {
-            PresentPlugins.Start();
-            Assert.Contains("Late Game Upgrades firearm bridge active.", ArmoryHost.Log);
-            Assert.Contains("MelvoDex found; the ammo reserve is saved under its save identity.", ArmoryHost.Log);
-            Assert.Contains("Combat reticle provider registered: ArmoryCombatReticleProvider", ArmoryHost.Log);
-            Assert.Contains("[ZENRIRIXCore] HUD ammo readout publisher registered", ArmoryHost.Log);
-        }
     }
 }

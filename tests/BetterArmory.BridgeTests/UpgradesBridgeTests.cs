@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using MelvoDex.Weapons;
 using Unity.Netcode;
 using UnityEngine;
@@ -148,6 +149,65 @@ namespace BetterArmory.Tests
                 ZENRIRIXDebugTools.DebugGUI.ThirdPersonCam = debugCam;
                 Upgrades.Effects.SlideAnimationBridge.Sliding.Remove(Local);
             }
+        }
+
+        [Fact]
+        public void KeyConflictsResolveInOrderReloadUpgradesSwitchThrowableThenGrenade()
+        {
+            PresentPlugins.Start();
+            string[] reserved = Upgrades.KeybindReservationApi.Reserved;
+            InputAction switchThrowable = Plugin.Keybinds.SwitchThrowable;
+            InputAction reload = Plugin.Keybinds.ReloadWeapon;
+            try
+            {
+                // A grenade on Switch Throwable's N moves to its fallback B, and the config says so.
+                Upgrades.KeybindReservationApi.Reserved = Array.Empty<string>();
+                Resolve("n");
+                Assert.Equal(Key.B, Plugin.GetGrenadeKey());
+                Assert.Equal("b", Plugin.GrenadeKeybind.Value);
+
+                // Upgrades' N pushes Switch Throwable to H; the grenade's own free key stays.
+                Upgrades.KeybindReservationApi.Reserved = new[] { "N", "NotAKey" };
+                Resolve("g");
+                Assert.Equal("<Keyboard>/h", switchThrowable.bindings[0].effectivePath);
+                Assert.Equal(Key.G, Plugin.GetGrenadeKey());
+
+                // Reload rebound to B takes B first, so the default grenade key moves to M.
+                switchThrowable.ApplyBindingOverride(0, null);
+                Upgrades.KeybindReservationApi.Reserved = Array.Empty<string>();
+                reload.ApplyBindingOverride(0, "<Keyboard>/b");
+                Resolve("b");
+                Assert.Equal(Key.M, Plugin.GetGrenadeKey());
+                reload.ApplyBindingOverride(0, null);
+
+                // Both fallbacks taken: disabled, and the config text is left as it was.
+                Upgrades.KeybindReservationApi.Reserved = new[] { "B", "M" };
+                Resolve("r");
+                Assert.Null(Plugin.GetGrenadeKey());
+                Assert.Equal("r", Plugin.GrenadeKeybind.Value);
+
+                // Unparseable: disabled.
+                Upgrades.KeybindReservationApi.Reserved = Array.Empty<string>();
+                Resolve("not a key");
+                Assert.Null(Plugin.GetGrenadeKey());
+                Resolve("caps");
+                Assert.Equal(Key.CapsLock, Plugin.GetGrenadeKey());
+            }
+            finally
+            {
+                Upgrades.KeybindReservationApi.Reserved = reserved;
+                switchThrowable.ApplyBindingOverride(0, null);
+                reload.ApplyBindingOverride(0, null);
+                Resolve("b");
+            }
+            Assert.Equal(Key.M, Plugin.GetGrenadeKey());
+        }
+
+
+        private static void Resolve(string grenadeKey)
+        {
+            Plugin.GrenadeKeybind.Value = grenadeKey;
+            typeof(Plugin).GetMethod("ResolveKeybindConflicts", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         }
     }
 }

@@ -192,8 +192,7 @@ namespace BetterArmory.Tests
             Directory.CreateDirectory(config);
             try
             {
-                // The tests' own assembly stays out: its host-part helpers would shadow the optional plug-ins' types.
-                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*").Where(f => !Path.GetFileName(f).StartsWith("BetterArmory.Tests")))
+                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*"))
                 {
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
                 }

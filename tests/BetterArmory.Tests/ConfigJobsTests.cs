@@ -7,7 +7,6 @@ using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
-using MelvoDex;
 using MelvoDex.Weapons;
 using Unity.Netcode;
 using UnityEngine;
@@ -183,12 +182,12 @@ namespace BetterArmory.Tests
                 AmmoReserve.TryConsume(weapon.Config.AmmoType, Math.Max(0, AmmoReserve.Get(weapon.Config.AmmoType) - reserve));
             }
 
-            // At start: a grenade key on the reload key moves off it, past B that the Upgrades reserve, to M.
+            // At start: a grenade key on the reload key moves off it to B, and the config says so.
             string folder = NewFolder();
             File.WriteAllText(Path.Combine(folder, OwnCfg), "[Keybinds]\nGrenade Key = r\n");
-            string log = RunStart(folder, "B");
-            Assert.Equal("m", ReadCfg(Path.Combine(folder, OwnCfg))["Keybinds::Grenade Key"]);
-            Assert.Contains("Grenade keybind conflicted with another ability; reassigned to [m].", log);
+            string log = RunStart(folder);
+            Assert.Equal("b", ReadCfg(Path.Combine(folder, OwnCfg))["Keybinds::Grenade Key"]);
+            Assert.Contains("Grenade keybind conflicted with another ability; reassigned to [b].", log);
         }
 
         // ---------------------------------------------------------------- rules
@@ -330,63 +329,7 @@ namespace BetterArmory.Tests
             Assert.True(Plugin.LguHollowPoint.Value);
         }
 
-        [Fact]
-        public void KeyConflictsResolveInOrderReloadUpgradesSwitchThrowableThenGrenade()
-        {
-            ArmoryHost.EnsureStarted();
-            InputAction switchThrowable = Plugin.Keybinds.SwitchThrowable;
-            InputAction reload = Plugin.Keybinds.ReloadWeapon;
-            try
-            {
-                // A grenade on Switch Throwable's N moves to its fallback B, and the config says so.
-                Resolve("n");
-                Assert.Equal(Key.B, Plugin.GetGrenadeKey());
-                Assert.Equal("b", Plugin.GrenadeKeybind.Value);
-
-                // Upgrades' N pushes Switch Throwable to H; the grenade's own free key stays.
-                KeybindReservationApi.Names = new[] { "N", "NotAKey" };
-                Resolve("g");
-                Assert.Equal("<Keyboard>/h", switchThrowable.bindings[0].effectivePath);
-                Assert.Equal(Key.G, Plugin.GetGrenadeKey());
-
-                // Reload rebound to B takes B first, so the default grenade key moves to M.
-                switchThrowable.ApplyBindingOverride(0, null);
-                KeybindReservationApi.Names = null;
-                reload.ApplyBindingOverride(0, "<Keyboard>/b");
-                Resolve("b");
-                Assert.Equal(Key.M, Plugin.GetGrenadeKey());
-                reload.ApplyBindingOverride(0, null);
-
-                // Both fallbacks taken: disabled, and the config text is left as it was.
-                KeybindReservationApi.Names = new[] { "B", "M" };
-                Resolve("r");
-                Assert.Null(Plugin.GetGrenadeKey());
-                Assert.Equal("r", Plugin.GrenadeKeybind.Value);
-
-                // Unparseable: disabled.
-                KeybindReservationApi.Names = null;
-                Resolve("not a key");
-                Assert.Null(Plugin.GetGrenadeKey());
-                Resolve("caps");
-                Assert.Equal(Key.CapsLock, Plugin.GetGrenadeKey());
-            }
-            finally
-            {
-                KeybindReservationApi.Names = null;
-                switchThrowable.ApplyBindingOverride(0, null);
-                reload.ApplyBindingOverride(0, null);
-                Resolve("b");
-            }
-            Assert.Equal(Key.B, Plugin.GetGrenadeKey());
-        }
-
         // ---------------------------------------------------------------- host's part helpers
-
-        private static void Resolve(string grenadeKey)
-        {
-            Plugin.GrenadeKeybind.Value = grenadeKey;
-            typeof(Plugin).GetMethod("ResolveKeybindConflicts", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-        }
 
         // A second peer in this process, joined as a client; the host's session stays as it is.
         private static NetworkManager StartClientPeer(ulong clientId)
@@ -441,10 +384,8 @@ namespace BetterArmory.Tests
         }
 
         // A start of the example program (the plug-ins beside the tests) on a prepared config folder, as a child
-        // process; `reservedKeys` are the keys the Upgrades plug-in's keybind API names in that start.
-        private static string RunStart(string folder, string reservedKeys = null) =>
-            ArmoryHost.RunExample(AppContext.BaseDirectory, folder,
-                reservedKeys == null ? null : new Dictionary<string, string> { [KeybindReservationApi.Variable] = reservedKeys });
+        // process.
+        private static string RunStart(string folder) => ArmoryHost.RunExample(AppContext.BaseDirectory, folder);
 
         private static Dictionary<string, string> ReadCfg(string path)
         {
@@ -473,20 +414,5 @@ namespace BetterArmory.Tests
             }
             return null;
         }
-    }
-}
-
-namespace MelvoDex
-{
-    // The host's part standing in for the Upgrades plug-in's keybind reservation API, which the plug-in looks up by
-    // name in the loaded assemblies: names set by a test, or in a child start from an environment variable.
-    internal static class KeybindReservationApi
-    {
-        internal const string Variable = "BETTERARMORY_TEST_UPGRADES_RESERVED_KEYS";
-
-        internal static string[] Names;
-
-        internal static string[] GetReservedKeyNames() =>
-            Names ?? (Environment.GetEnvironmentVariable(Variable) ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries);
     }
 }
