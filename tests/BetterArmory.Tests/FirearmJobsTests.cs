@@ -2,11 +2,11 @@ using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
 using MelvoDex.Weapons;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static BetterArmory.Tests.Controls;
 
 namespace BetterArmory.Tests
 {
@@ -22,7 +22,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            scene.ConnectRemoteClient();
+            scene.ConnectRemotePlayer();
             CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
             EnemyAI enemy = scene.SpawnEnemy(5f, 3);
             int sent = Messages.Count;
@@ -102,7 +102,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            scene.ConnectRemoteClient();
+            scene.ConnectRemotePlayer();
             PlayerControllerB shooter = StartOfRound.Instance.allPlayerScripts[1];
             shooter.transform.position = new Vector3(0f, 0f, 5f);
             shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
@@ -110,9 +110,7 @@ namespace BetterArmory.Tests
             pistol.NetworkObject.ChangeOwnership(1);
             int health = Local.health;
 
-            Transform eye = shooter.gameplayCamera.transform;
-            byte[] shot = ShotPayload(pistol, eye);
-            NetworkManager.Singleton.CustomMessagingManager.DeliverNamedMessage(ShotMessage, 1, shot);
+            RemoteFire(pistol);
 
             Assert.Equal(16, pistol.Magazine);
             Assert.InRange(Local.health, health - 22, health - 12);   // the pistol's 22 close, 12 far
@@ -159,7 +157,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            scene.ConnectRemoteClient();
+            scene.ConnectRemotePlayer();
             CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
             Click();
             Assert.Equal(5, revolver.Magazine);
@@ -243,7 +241,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            scene.ConnectRemoteClient();
+            scene.ConnectRemotePlayer();
             PlayerControllerB shooter = StartOfRound.Instance.allPlayerScripts[1];
             shooter.transform.position = new Vector3(0f, 0f, 10f);
             shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
@@ -252,8 +250,7 @@ namespace BetterArmory.Tests
             scene.SpawnWall(5f);                          // the blast lands 5 m off: inside the damage range, outside the kill range
             int health = Local.health;
 
-            Transform eye = shooter.gameplayCamera.transform;
-            NetworkManager.Singleton.CustomMessagingManager.DeliverNamedMessage(ShotMessage, 1, ShotPayload(launcher, eye));
+            RemoteFire(launcher);
             Assert.Equal(0, launcher.Magazine);
             EngineHost.Run(1f);
 
@@ -263,18 +260,8 @@ namespace BetterArmory.Tests
 
         // ------------------------------------------------------------------ host's part helpers
 
-        private static PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
-
         private static List<CustomMessagingManager.SentMessage> Messages =>
             NetworkManager.Singleton.CustomMessagingManager.SentMessages;
-
-        private static void Click()
-        {
-            Mouse.current.Press(Mouse.current.leftButton);
-            EngineHost.Step(1f / 60f);
-            Mouse.current.Release(Mouse.current.leftButton);
-            EngineHost.Step(1f / 60f);
-        }
 
         private static void Hold(float seconds)
         {
@@ -282,145 +269,6 @@ namespace BetterArmory.Tests
             EngineHost.Run(seconds);
             Mouse.current.Release(Mouse.current.leftButton);
             EngineHost.Step(1f / 60f);
-        }
-
-        private static void Tap(Key key)
-        {
-            Keyboard.current.Press(key);
-            EngineHost.Step(1f / 60f);
-            Keyboard.current.Release(key);
-            EngineHost.Step(1f / 60f);
-        }
-
-        // A shot as the weapon's owner on another client publishes it: straight down that player's view.
-        private static byte[] ShotPayload(CyviMexBase weapon, Transform eye)
-        {
-            using var w = new FastBufferWriter(64, Allocator.Temp);
-            w.WriteValueSafe(weapon.NetworkObjectId);
-            w.WriteValueSafe(1u);
-            w.WriteValueSafe(eye.position.x); w.WriteValueSafe(eye.position.y); w.WriteValueSafe(eye.position.z);
-            w.WriteValueSafe(eye.forward.x); w.WriteValueSafe(eye.forward.y); w.WriteValueSafe(eye.forward.z);
-            w.WriteValueSafe(0f);
-            w.WriteValueSafe(1f); w.WriteValueSafe(1f); w.WriteValueSafe((byte)0);
-            return w.ToArray();
-        }
-
-        // What one test put in the world, taken away again at its end.
-        private sealed class Scene : System.IDisposable
-        {
-            private readonly List<GameObject> _spawned = new List<GameObject>();
-            private readonly Dictionary<WeaponAmmoType, int> _reserves = new Dictionary<WeaponAmmoType, int>();
-            private bool _connected;
-
-            private readonly int _health;
-
-            internal Scene()
-            {
-                _health = Local.health;
-                Local.transform.position = Vector3.zero;
-                Local.transform.rotation = Quaternion.identity;
-                Local.gameplayCamera.transform.localRotation = Quaternion.identity;
-            }
-
-            internal void ConnectRemoteClient()
-            {
-                if (NetworkManager.Singleton.ConnectedClients.ContainsKey(1))
-                    return;
-                NetworkManager.Singleton.ConnectClient(1);
-                _connected = true;
-            }
-
-            internal CyviMexBase SpawnHeld(string weaponId, PlayerControllerB holder = null)
-            {
-                holder = holder ?? Local;
-                GameObject go = Object.Instantiate(NativeWeaponRegistry.PrefabFor(weaponId),
-                    holder.transform.position + holder.transform.forward, Quaternion.identity);
-                go.GetComponent<NetworkObject>().Spawn();
-                _spawned.Add(go);
-                CyviMexBase weapon = go.GetComponent<CyviMexBase>();
-                Grab(weapon, holder);
-                return weapon;
-            }
-
-            internal void Grab(CyviMexBase weapon, PlayerControllerB holder = null)
-            {
-                holder = holder ?? Local;
-                GameSession.Grab(holder, weapon);
-                EngineHost.Run(0.4f);
-                Assert.Same(weapon, holder.currentlyHeldObjectServer);
-            }
-
-            internal void Drop(CyviMexBase weapon, bool destroy = true)
-            {
-                weapon.playerHeldBy?.DropHeldItem(weapon);
-                if (destroy)
-                    Object.Destroy(weapon.gameObject);
-                EngineHost.Step(1f / 60f);
-            }
-
-            internal void Track(GameObject go) => _spawned.Add(go);
-
-            internal EnemyAI SpawnEnemy(float distance, int hp)
-            {
-                Transform eye = Local.gameplayCamera.transform;
-                GameObject go = new GameObject("FirearmTestEnemy");
-                go.layer = 19;
-                go.transform.position = eye.position + eye.forward * distance;
-                EnemyAI enemy = go.AddComponent<EnemyAI>();
-                enemy.enemyHP = hp;
-                go.AddComponent<NetworkObject>().Spawn();
-                go.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 1f);
-                go.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
-                _spawned.Add(go);
-                return enemy;
-            }
-
-            internal void SpawnWall(float distance)
-            {
-                Transform eye = Local.gameplayCamera.transform;
-                GameObject go = new GameObject("FirearmTestWall");
-                go.transform.position = eye.position + eye.forward * distance;
-                go.AddComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.2f);
-                _spawned.Add(go);
-            }
-
-            internal void SetReserve(WeaponAmmoType family, int count)
-            {
-                if (!_reserves.ContainsKey(family))
-                    _reserves[family] = AmmoReserve.Get(family);
-                Put(family, count);
-            }
-
-            private static void Put(WeaponAmmoType family, int count)
-            {
-                int now = AmmoReserve.Get(family);
-                if (now > count)
-                    AmmoReserve.TryConsume(family, now - count);
-                else
-                    AmmoReserve.ReturnUnspent(family, count - now);
-            }
-
-            public void Dispose()
-            {
-                Mouse.current.Release(Mouse.current.leftButton);
-                foreach (GameObject go in _spawned)
-                {
-                    if (go == null)
-                        continue;
-                    GrabbableObject item = go.GetComponent<GrabbableObject>();
-                    if (item != null && item.playerHeldBy != null)
-                        item.playerHeldBy.DropHeldItem(item);
-                    Object.Destroy(go);
-                }
-                foreach (KeyValuePair<WeaponAmmoType, int> reserve in _reserves)
-                    Put(reserve.Key, reserve.Value);
-                if (_connected)
-                    NetworkManager.Singleton.DisconnectClient(1);
-                Local.isPlayerDead = false;
-                Local.isPlayerControlled = true;
-                Local.health = _health;
-                EngineHost.Run(0.1f);
-            }
         }
     }
 }

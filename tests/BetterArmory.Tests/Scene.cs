@@ -80,11 +80,19 @@ namespace BetterArmory.Tests
             go.GetComponent<NetworkObject>().Spawn();
             _spawned.Add(go);
             GrabbableObject weapon = go.GetComponent<GrabbableObject>();   // the flamethrower clone is no CyviMexBase
-            GameSession.Grab(holder, weapon);
-            EngineHost.Run(0.4f);
-            Assert.Same(weapon, holder.currentlyHeldObjectServer);
+            Grab(weapon, holder);
             return weapon as CyviMexBase;
         }
+
+        internal void Grab(GrabbableObject item, PlayerControllerB holder = null)
+        {
+            holder = holder ?? Local;
+            GameSession.Grab(holder, item);
+            EngineHost.Run(0.4f);
+            Assert.Same(item, holder.currentlyHeldObjectServer);
+        }
+
+        internal void Track(GameObject go) => _spawned.Add(go);
 
         // Client 1 joins and controls player 1, standing a few metres off.
         internal PlayerControllerB ConnectRemotePlayer()
@@ -96,10 +104,11 @@ namespace BetterArmory.Tests
             return _remote;
         }
 
-        internal void Drop(GrabbableObject item)
+        internal void Drop(GrabbableObject item, bool destroy = true)
         {
             item.playerHeldBy?.DropHeldItem(item);
-            Object.Destroy(item.gameObject);
+            if (destroy)
+                Object.Destroy(item.gameObject);
             EngineHost.Step(1f / 60f);
         }
 
