@@ -96,6 +96,8 @@ namespace BetterArmory.Tests
             EngineHost.Run(1.5f);
             Assert.InRange(player.health, 1, 99);
             Assert.InRange(enemy.enemyHP, 1, 19);
+            // Without the Upgrades plug-in the pool deals its direct damage and sets nothing alight.
+            Assert.Contains("[BetterArmory.EnemyStatusEffects] MelvoDex is not installed; flamethrower and ground fire deal", ArmoryHost.Log);
 
             player.transform.position = new Vector3(10f, 0f, 0f);
             EngineHost.Run(1f);
