@@ -157,6 +157,9 @@ namespace BetterArmory.Tests
                 Vector3 spot = local.transform.position + new Vector3(-2.5f, 0f, 0f);
                 Look(local, spot);
                 EngineHost.Run(1.5f);
+                // The flame plays from the muzzle of the flamethrower's model.
+                Assert.Contains(UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None),
+                    p => p.isPlaying && p.transform.parent?.name == "ZENRIRIX_FlamethrowerMuzzle");
                 Mouse.current.Release(Mouse.current.leftButton);
                 EngineHost.Run(0.1f);
                 Assert.True(FlamethrowerGroundFire.HasPatchNear(spot, 1f));

@@ -26,6 +26,7 @@ public static class VanillaItems
         shotgun.gunShootAudio = shotgun.gameObject.AddComponent<AudioSource>();
         shotgun.gunShootParticle = new GameObject("GunShootParticle").AddComponent<ParticleSystem>();
         shotgun.gunShootParticle.transform.SetParent(shotgun.transform, false);
+        new GameObject("BulletParticleFlare").AddComponent<ParticleSystem>().transform.SetParent(shotgun.gunShootParticle.transform, false);
         shotgun.shotgunRayPoint = new GameObject("ShotgunRayPoint").transform;
         shotgun.shotgunRayPoint.SetParent(shotgun.transform, false);
         shotgun.shotgunRayPoint.localPosition = new Vector3(0f, 0.1f, 0.6f);

@@ -107,6 +107,8 @@ namespace UnityEngine
                 return transform is RectTransform ? null : ReplaceTransformWithRect();
             var component = (Component)Activator.CreateInstance(componentType, true);
             Attach(component);
+            // As in Unity, a particle system brings the renderer it requires.
+            if (component is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent(typeof(ParticleSystemRenderer));
             if (component is MonoBehaviour mb) EngineHost.RegisterBehaviour(mb);
             if (activeInHierarchy && component is Behaviour behaviour) behaviour.Activate();
             return component;
