@@ -184,7 +184,7 @@ namespace BetterArmory.Tests
         }
 
         // Copies the test output (the example, the plug-in and its hard dependencies) and the optional stand-ins to a
-        // private folder, writes the optional plug-ins' configs, and runs the example there.
+        // private folder, writes the optional plug-ins' configs (as the bridge tests' start does), and runs the example there.
         private static string RunWithOptionalPlugins(string armoryConfig)
         {
             string folder = Path.Combine(Path.GetTempPath(), "BetterArmory-bridges-" + Guid.NewGuid().ToString("N"));
@@ -200,15 +200,14 @@ namespace BetterArmory.Tests
                 {
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
                 }
-                File.WriteAllText(Path.Combine(config, "com.malco.lethalcompany.moreshipupgrades.cfg"),
-                    "[Levels]\nHollow Point = 1\nLong Barrel = 2\nSleight of Hand = 1\nSilver Bullets = 1\nBullet Resistance = 1\n");
+                foreach (System.Collections.Generic.KeyValuePair<string, string> cfg in PresentPlugins.Configs)
+                {
+                    File.WriteAllText(Path.Combine(config, cfg.Key), cfg.Value);
+                }
                 if (armoryConfig != null)
                 {
                     File.WriteAllText(Path.Combine(config, "com.zenririx.betterarmory.cfg"), armoryConfig);
                 }
-                File.WriteAllText(Path.Combine(config, "com.zenririx.debugtools.cfg"), "[Camera]\nThird Person Cam = true\n");
-                File.WriteAllText(Path.Combine(config, "com.zenririx.core.cfg"), "[HUD Themes]\nAmmoRow = 40C0A0\n");
-                File.WriteAllText(Path.Combine(config, "com.zenririx.upgrades.cfg"), "[Keybinds]\nReserved Keys = B\n");
 
                 return ArmoryHost.RunExample(folder, config);
             }
