@@ -102,8 +102,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            scene.ConnectRemotePlayer();
-            PlayerControllerB shooter = StartOfRound.Instance.allPlayerScripts[1];
+            PlayerControllerB shooter = scene.ConnectRemotePlayer();
             shooter.transform.position = new Vector3(0f, 0f, 5f);
             shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
             CyviMexBase pistol = scene.SpawnHeld(WeaponCatalog.X18Id, shooter);
@@ -241,8 +240,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            scene.ConnectRemotePlayer();
-            PlayerControllerB shooter = StartOfRound.Instance.allPlayerScripts[1];
+            PlayerControllerB shooter = scene.ConnectRemotePlayer();
             shooter.transform.position = new Vector3(0f, 0f, 10f);
             shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
             CyviMexBase launcher = scene.SpawnHeld(WeaponCatalog.Rpg7Id, shooter);
