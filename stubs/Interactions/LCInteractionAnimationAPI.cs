@@ -119,9 +119,10 @@ namespace ZENRIRIXInteractions.InteractionAnimationApi
             {
                 return false;
             }
+            // A new interaction interrupts the player's running one of the same presentation kind; other kinds run beside it.
             foreach (var running in Active.ToArray())
             {
-                if (running.Player == request.Player)
+                if (running.Player == request.Player && running.Clip.Kind == clip.Kind)
                 {
                     End(running, InteractionAnimationStopReason.Interrupted);
                 }

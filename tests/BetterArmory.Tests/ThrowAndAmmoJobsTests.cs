@@ -21,10 +21,11 @@ namespace BetterArmory.Tests
             PlayerControllerB player = world.Player;
             world.Wall(6.5f);
             EnemyAI enemy = world.Enemy(new Vector3(0f, 0f, 5f));
-            GrabbableObject box = world.SpawnBox(AmmoPickupCatalog.HeavyRoundsBoxId, new Vector3(0f, 0.12f, 1.2f));
-            GameSession.Grab(player, box);
+            // A weapon with a first-person presentation in hand: the throw runs beside it.
+            GrabbableObject revolver = world.SpawnWeapon(WeaponCatalog.RevolverId, new Vector3(0f, 0.12f, 1.2f));
+            GameSession.Grab(player, revolver);
             EngineHost.Run(0.5f);
-            Assert.Same(box, player.currentlyHeldObjectServer);
+            Assert.Same(revolver, player.currentlyHeldObjectServer);
             world.SetReserve(WeaponAmmoType.Grenades, 1);
             world.SetReserve(WeaponAmmoType.Molotovs, 0);
             InputAction use = IngamePlayerSettings.Instance.playerInput.actions.FindAction("ActivateItem");
@@ -36,7 +37,7 @@ namespace BetterArmory.Tests
             Keyboard.current.Release(Key.B);
             EngineHost.Run(2.5f);
             Assert.True(use.enabled);
-            Assert.Same(box, player.currentlyHeldObjectServer);
+            Assert.Same(revolver, player.currentlyHeldObjectServer);
             Assert.Single(UnityEngine.Object.FindObjectsByType<HandGrenadeProjectile>(FindObjectsSortMode.None));
             Assert.Equal(20, enemy.enemyHP);
 
@@ -87,6 +88,8 @@ namespace BetterArmory.Tests
             Assert.Equal(ThrowableKind.Molotov, ThrowableSelector.Active);
 
             EnemyAI enemy = world.Enemy(new Vector3(0f, 0f, 2.5f));
+            GameSession.Grab(player, world.SpawnWeapon(WeaponCatalog.X18Id, new Vector3(0f, 0.12f, 1.2f)));
+            EngineHost.Run(0.5f);
             player.gameplayCamera.transform.localRotation = Quaternion.Euler(50f, 0f, 0f);
             world.Tap(Key.B);
             EngineHost.Run(2.5f);
@@ -385,19 +388,16 @@ namespace BetterArmory.Tests
                 return enemy;
             }
 
-            internal GrabbableObject SpawnBox(string configId, Vector3 at)
-            {
-                GameObject box = UnityEngine.Object.Instantiate(AmmoPickupRegistry.PrefabFor(configId), at, Quaternion.identity);
-                box.GetComponent<NetworkObject>().Spawn();
-                _spawned.Add(box);
-                EngineHost.Run(0.5f);
-                return box.GetComponent<GrabbableObject>();
-            }
+            internal GrabbableObject SpawnBox(string configId, Vector3 at) => Spawn(AmmoPickupRegistry.PrefabFor(configId), at);
 
-            internal GrabbableObject SpawnVanilla(string itemName, Vector3 at)
+            internal GrabbableObject SpawnWeapon(string weaponId, Vector3 at) => Spawn(NativeWeaponRegistry.PrefabFor(weaponId), at);
+
+            internal GrabbableObject SpawnVanilla(string itemName, Vector3 at) =>
+                Spawn(StartOfRound.Instance.allItemsList.itemsList.Find(candidate => candidate.itemName == itemName).spawnPrefab, at);
+
+            private GrabbableObject Spawn(GameObject prefab, Vector3 at)
             {
-                Item item = StartOfRound.Instance.allItemsList.itemsList.Find(candidate => candidate.itemName == itemName);
-                GameObject spawned = UnityEngine.Object.Instantiate(item.spawnPrefab, at, Quaternion.identity);
+                GameObject spawned = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
                 spawned.GetComponent<NetworkObject>().Spawn();
                 _spawned.Add(spawned);
                 EngineHost.Run(0.5f);
