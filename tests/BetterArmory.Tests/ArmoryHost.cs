@@ -33,9 +33,22 @@ namespace BetterArmory.Tests
             foreach (KeyValuePair<string, string> config in configs ?? new Dictionary<string, string>())
                 File.WriteAllText(Path.Combine(ConfigFolder, config.Key), config.Value);
             Paths.ConfigPath = ConfigFolder;
+            ES3.SaveFolder = Path.Combine(ConfigFolder, "Saves");       // a new game's saves: none from an earlier run
             Console.SetOut(new TeeWriter(Console.Out));
             VanillaItems.Load();
             Chainloader.LoadPlugins(AppContext.BaseDirectory);
+            HostSession();
+        }
+
+        // The host quits to the main menu and hosts its save again, as a player does for a second start on a save.
+        internal static void HostAgain()
+        {
+            GameNetworkManager.Instance.Disconnect();
+            HostSession();
+        }
+
+        private static void HostSession()
+        {
             EngineHost.Run(0.5f);
             GameSession.StartHost();
             EngineHost.Run(1f);

@@ -139,33 +139,28 @@ namespace BetterArmory.Tests
             }
         }
 
+        // A second start on an old ship save, which holds the weapons as scrap: the host's ship load converts it.
         [Fact]
         public void LegacyShipSaveWithWeaponsSavedAsScrapLoadsEveryItemWithItsSavedValues()
         {
             ArmoryHost.EnsureStarted();
-            StartOfRound start = StartOfRound.Instance;
-            GameNetworkManager game = GameNetworkManager.Instance;
-            List<Item> all = start.allItemsList.itemsList;
+            List<Item> all = StartOfRound.Instance.allItemsList.itemsList;
             Item revolver = NativeWeaponRegistry.ItemFor("revolver");
             Item heavy = NativeWeaponRegistry.ItemFor("heavy_shotgun");
             Item flame = WeaponRegistry.ItemFor("flame_thrower");
             Item shotgun = all.First(i => i.itemName == "Shotgun");
-            string file = "LegacyShipSave-" + Guid.NewGuid().ToString("N");
-            string saveName = game.currentSaveFileName;
-            var before = new HashSet<GrabbableObject>(UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None));
+            string file = GameNetworkManager.Instance.currentSaveFileName;
+            // An old save: the weapons were scrap then, so each has a scrap value in the list.
+            int[] ids = { all.IndexOf(revolver), all.IndexOf(shotgun), all.IndexOf(heavy), all.IndexOf(flame) };
+            ES3.Save("shipGrabbableItemIDs", ids, file);
+            ES3.Save("shipGrabbableItemPos", new[] { new Vector3(1f, 0f, 0f), new Vector3(2f, 0f, 0f), new Vector3(3f, 0f, 0f), new Vector3(4f, 0f, 0f) }, file);
+            ES3.Save("shipScrapValues", new[] { 999, 47, 998, 997 }, file);
+            ES3.Save("shipItemSaveData", new[] { 3, 1, 2, 5 }, file);
             try
             {
-                // An old save: the weapons were scrap then, so each has a scrap value in the list.
-                int[] ids = { all.IndexOf(revolver), all.IndexOf(shotgun), all.IndexOf(heavy), all.IndexOf(flame) };
-                ES3.Save("shipGrabbableItemIDs", ids, file);
-                ES3.Save("shipGrabbableItemPos", new[] { new Vector3(1f, 0f, 0f), new Vector3(2f, 0f, 0f), new Vector3(3f, 0f, 0f), new Vector3(4f, 0f, 0f) }, file);
-                ES3.Save("shipScrapValues", new[] { 999, 47, 998, 997 }, file);
-                ES3.Save("shipItemSaveData", new[] { 3, 1, 2, 5 }, file);
-                game.currentSaveFileName = file;
+                ArmoryHost.HostAgain();
 
-                start.LoadShipGrabbableItems();
-
-                var loaded = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).Where(g => !before.Contains(g)).ToList();
+                var loaded = UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).Where(g => g.isInShipRoom).ToList();
                 Assert.Equal(4, loaded.Count);
                 Assert.Equal(47, loaded.Single(g => g.itemProperties == shotgun).scrapValue);
                 Assert.Equal(3, ((CyviMexBase)loaded.Single(g => g.itemProperties == revolver)).Magazine);
@@ -177,13 +172,12 @@ namespace BetterArmory.Tests
             }
             finally
             {
-                game.currentSaveFileName = saveName;
-                ES3.DeleteFile(file);
                 foreach (GrabbableObject g in UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None))
                 {
-                    if (!before.Contains(g)) UnityEngine.Object.Destroy(g.gameObject);
+                    if (g.isInShipRoom) UnityEngine.Object.Destroy(g.gameObject);
                 }
                 EngineHost.Step(0.02f);
+                GameNetworkManager.Instance.SaveGame();
             }
         }
 

@@ -151,37 +151,53 @@ namespace BetterArmory.Tests
             Assert.Equal(8, AmmoReserve.Get(WeaponAmmoType.ShotgunShells));
         }
 
+        // The ship's items are saved; the host quits and hosts the save again: the ship load brings each back loaded as
+        // it was (the flamethrower clone keeps its fuel, and the vanilla shotgun its shells, in the loaded shells).
         [Fact]
-        public void MagazineSurvivesAShipSaveAndLoadAndAGrabPublishesIt()
+        public void MagazineFuelAndShellsSurviveAShipSaveAndTheNextStartAndAGrabPublishesTheMagazine()
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            scene.ConnectRemotePlayer();
             CyviMexBase revolver = scene.SpawnHeld(WeaponCatalog.RevolverId);
             Click();
             Assert.Equal(5, revolver.Magazine);
             scene.Drop(revolver, destroy: false);
-            revolver.isInShipRoom = true;
+            scene.SpawnHeld(WeaponCatalog.FlameThrowerId);
+            ShotgunItem flame = (ShotgunItem)Local.currentlyHeldObjectServer;
+            Press();
+            EngineHost.Run(0.5f);
+            Release();
+            int fuel = flame.shellsLoaded;
+            Assert.InRange(fuel, 1, 99);
+            scene.Drop(flame, destroy: false);
+            Item vanilla = StartOfRound.Instance.allItemsList.itemsList.Single(i => i.itemName == "Shotgun");
+            GameObject shotgun = Object.Instantiate(vanilla.spawnPrefab, Local.transform.position + Local.transform.forward, Quaternion.identity);
+            shotgun.GetComponent<NetworkObject>().Spawn();
+            scene.Grab(shotgun.GetComponent<ShotgunItem>());
+            Tap(Key.Q);
+            Click();
+            Assert.Equal(1, shotgun.GetComponent<ShotgunItem>().shellsLoaded);
+            scene.Drop(shotgun.GetComponent<ShotgunItem>(), destroy: false);
+            foreach (GrabbableObject item in new GrabbableObject[] { revolver, flame, shotgun.GetComponent<ShotgunItem>() }) item.isInShipRoom = true;
             GameNetworkManager.Instance.SaveGame();
-            Object.Destroy(revolver.gameObject);
-            EngineHost.Run(0.1f);
 
-            var before = new HashSet<CyviMexBase>(Object.FindObjectsByType<CyviMexBase>(FindObjectsSortMode.None));
-            StartOfRound.Instance.LoadShipGrabbableItems();
-            CyviMexBase loaded = Object.FindObjectsByType<CyviMexBase>(FindObjectsSortMode.None)
-                .Single(w => !before.Contains(w) && w.ConfigId == WeaponCatalog.RevolverId);
-            scene.Track(loaded.gameObject);
-            EngineHost.Run(0.1f);
-            Assert.Equal(5, loaded.Magazine);
+            ArmoryHost.HostAgain();
+            GrabbableObject[] loaded = Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None);
+            foreach (GrabbableObject item in loaded) scene.Track(item.gameObject);
+            CyviMexBase loadedRevolver = loaded.OfType<CyviMexBase>().Single(w => w.ConfigId == WeaponCatalog.RevolverId);
+            Assert.Equal(5, loadedRevolver.Magazine);
+            Assert.Equal(fuel, ((ShotgunItem)loaded.Single(i => i.itemProperties == WeaponRegistry.ItemFor(WeaponCatalog.FlameThrowerId))).shellsLoaded);
+            Assert.Equal(1, ((ShotgunItem)loaded.Single(i => i.itemProperties == vanilla)).shellsLoaded);
 
+            scene.ConnectRemotePlayer();
             int sent = Messages.Count;
-            scene.Grab(loaded);
+            scene.Grab(loadedRevolver);
             byte[] state = Messages.Skip(sent).First(m => m.Name == StateMessage && m.TargetClientId == 1).Bytes;
-            Assert.Equal(loaded.NetworkObjectId, System.BitConverter.ToUInt64(state, 0));
+            Assert.Equal(loadedRevolver.NetworkObjectId, System.BitConverter.ToUInt64(state, 0));
             Assert.Equal(5, System.BitConverter.ToInt32(state, 8));
             Assert.Equal(1, state[14]);                  // authoritative
-            scene.Drop(loaded, destroy: false);
-            Object.Destroy(loaded.gameObject);
+            scene.Drop(loadedRevolver, destroy: false);
+            foreach (GrabbableObject item in loaded) Object.Destroy(item.gameObject);
             EngineHost.Run(0.1f);
             GameNetworkManager.Instance.SaveGame();
         }

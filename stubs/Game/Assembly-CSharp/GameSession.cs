@@ -116,7 +116,6 @@ public static class GameSession
         {
             network.OnClientConnectedCallback += id => OnClientConnected(round, id);
             network.OnClientDisconnectCallback += id => OnClientDisconnected(round, id);
-            round.LoadShipGrabbableItems();
         }
         return local;
     }

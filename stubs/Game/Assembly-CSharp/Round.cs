@@ -6,6 +6,7 @@ using DunGen;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 public class SpawnableItemWithRarity
 {
@@ -70,6 +71,17 @@ public class StartOfRound : NetworkBehaviour
         {
             elevatorTransform = transform;
         }
+        if (IsServer)
+        {
+            StartCoroutine(LoadShipAfterStart());
+        }
+    }
+
+    // The host loads the saved ship items once the round has started, when the items added at its start are listed.
+    private IEnumerator LoadShipAfterStart()
+    {
+        yield return null;
+        LoadShipGrabbableItems();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -460,6 +472,7 @@ public class GameNetworkManager : MonoBehaviour
             NetworkManager.Singleton.Shutdown();
         }
         localPlayerController = null;
+        SceneManager.LoadScene("MainMenu");
     }
 }
 

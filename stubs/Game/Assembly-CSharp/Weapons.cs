@@ -222,6 +222,18 @@ public class ShotgunItem : GrabbableObject
         isReloading = false;
         base.DiscardItem();
     }
+
+    // The ship save keeps the loaded shells.
+    public override int GetItemDataToSave()
+    {
+        return shellsLoaded;
+    }
+
+    public override void LoadItemSaveData(int saveData)
+    {
+        base.LoadItemSaveData(saveData);
+        shellsLoaded = saveData;
+    }
 }
 
 public class Shovel : GrabbableObject

@@ -37,6 +37,17 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
 
+        // The named scene replaces the active one: every object of the active scene is destroyed at the end of the
+        // frame (DontDestroyOnLoad objects stay); what the new scene holds, the host's part builds.
+        public static void LoadScene(string sceneName)
+        {
+            foreach (Object o in Object.LiveObjects())
+            {
+                if (o is GameObject go && go.SceneHandle == ActiveHandle && (object)go.transform._parent == null) Object.Destroy(go);
+            }
+            ActiveSceneName = sceneName;
+        }
+
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (!go || !scene.IsValid()) throw new ArgumentException("A valid GameObject and a valid, loaded scene are required.");
