@@ -34,11 +34,6 @@ namespace Unity.Netcode
             _handlers[name ?? throw new ArgumentNullException(nameof(name))] = callback;
         }
 
-        public void UnregisterNamedMessageHandler(string name)
-        {
-            _handlers.Remove(name);
-        }
-
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
             NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {

@@ -12,8 +12,6 @@ namespace Unity.Netcode
 
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
 
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-
         public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
 
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;

@@ -27,8 +27,6 @@ namespace Unity.Netcode
 
         public bool IsClient { get; private set; }
 
-        public bool IsHost => IsServer && IsClient;
-
         public bool IsListening { get; private set; }
 
         public bool IsConnectedClient { get; private set; }
@@ -147,16 +145,6 @@ namespace Unity.Netcode
             }
             _connectedIds.Remove(clientId);
             OnClientDisconnectCallback?.Invoke(clientId);
-        }
-
-        // Host's part, on a client peer: the object appears as the absent server spawned it, owned by the given client.
-        public void SpawnFromServer(NetworkObject networkObject, ulong ownerClientId = ServerClientId)
-        {
-            if (!IsListening || IsServer)
-            {
-                throw new InvalidOperationException("Only a running client peer receives the server's spawns.");
-            }
-            networkObject.BeginSpawn(this, ownerClientId);
         }
 
         public void AddNetworkPrefab(GameObject prefab)

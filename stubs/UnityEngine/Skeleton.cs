@@ -10,13 +10,3 @@ namespace UnityEngine
     public partial class Transform : Component { }
     public partial class RectTransform : Transform { }
 }
-
-namespace UnityEngine.UI { internal static class NamespaceAnchor { } }
-namespace UnityEngine.AI { internal static class NamespaceAnchor { } }
-namespace UnityEngine.Audio { internal static class NamespaceAnchor { } }
-namespace UnityEngine.Rendering { internal static class NamespaceAnchor { } }
-namespace UnityEngine.Rendering.HighDefinition { internal static class NamespaceAnchor { } }
-namespace UnityEngine.InputSystem { internal static class NamespaceAnchor { } }
-namespace UnityEngine.InputSystem.Utilities { internal static class NamespaceAnchor { } }
-namespace Unity.Collections { internal static class NamespaceAnchor { } }
-namespace TMPro { internal static class NamespaceAnchor { } }

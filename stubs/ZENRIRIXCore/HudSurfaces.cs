@@ -27,7 +27,6 @@ namespace ZENRIRIXCompany.Experience.UITheme
 
     public static class UiThemeState
     {
-        public static bool Themed => HudThemePackages.Count > 0;
     }
 
     public enum HudSurface
@@ -46,8 +45,6 @@ namespace ZENRIRIXCompany.Experience.UITheme
         private static readonly Dictionary<HudSurface, Color> Packages = new Dictionary<HudSurface, Color>();
 
         public static event Action Changed;
-
-        internal static int Count => Packages.Count;
 
         internal static void Install(HudSurface surface, Color tint)
         {

@@ -96,8 +96,6 @@ namespace UnityEngine
             get => _direction;
             set => _direction = value.normalized;
         }
-
-        internal Vector3 GetPoint(float distance) => _origin + _direction * distance;
     }
 
     [Serializable]
