@@ -869,7 +869,7 @@ namespace MelvoDex.Weapons
             ChainsawContactKind releaseKind, ulong releaseTargetId,
             ChainsawContactKind openKind, ulong openTargetId)
         {
-            // Wall releases match on kind alone; other kinds must also match the target id.
+            // World releases match on kind alone; other kinds must also match the target id.
             return releaseKind == openKind &&
                 (releaseKind == ChainsawContactKind.World || releaseTargetId == openTargetId);
         }

@@ -6,11 +6,11 @@ namespace MelvoDex.Weapons
         /// <summary>A vanilla impact bank slot.</summary>
         Impact = 0,
 
-        /// <summary>A vanilla knife hit clip resolved by name.</summary>
-        VanillaKnifeHit = 1,
+        /// <summary>A modded clip resolved by name.</summary>
+        ModdedCatalog = 1,
 
-        /// <summary>A vanilla knife swing clip resolved by name.</summary>
-        VanillaKnifeSwing = 2
+        /// <summary>A vanilla clip resolved by name.</summary>
+        VanillaClip = 2
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ namespace MelvoDex.Weapons
         public static MeleeClipRef KnifeHit(string clipName)
         {
             return new MeleeClipRef(
-                MeleeClipSource.VanillaKnifeHit,
+                MeleeClipSource.ModdedCatalog,
                 WeaponImpactSoundFamily.Concrete,
                 0,
                 clipName,
@@ -70,12 +70,12 @@ namespace MelvoDex.Weapons
         }
 
         /// <summary>
-        /// Same shape as KnifeHit, but resolved from the knife's swing clips instead of its hit clips.
+        /// Same shape as KnifeHit, but resolved as a vanilla clip instead of a modded one.
         /// </summary>
         public static MeleeClipRef KnifeSwing(string clipName)
         {
             return new MeleeClipRef(
-                MeleeClipSource.VanillaKnifeSwing,
+                MeleeClipSource.VanillaClip,
                 WeaponImpactSoundFamily.Concrete,
                 0,
                 clipName,

@@ -951,8 +951,8 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
                 case MeleeClipSource.Impact:
                     clips[i] = WeaponImpactAudioRuntimeAssets.ClipFor(r.Family, r.Variant);
                     break;
-                case MeleeClipSource.VanillaKnifeSwing:
-                case MeleeClipSource.VanillaKnifeHit:
+                case MeleeClipSource.VanillaClip:
+                case MeleeClipSource.ModdedCatalog:
                 {
                     if (!knifeReady)
                     {
@@ -961,7 +961,7 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
                         complete = false;
                         break;
                     }
-                    AudioClip[] pool = r.Source == MeleeClipSource.VanillaKnifeHit
+                    AudioClip[] pool = r.Source == MeleeClipSource.ModdedCatalog
                         ? _knifeHitClips : _knifeSwingClips;
                     clips[i] = FindKnifeClip(pool, r.VanillaName);
                     break;

@@ -237,8 +237,10 @@ namespace MelvoDex.Weapons
             return cached;
         }
 
-        // An ammo family is hidden only when it has weapons and every one of them is hidden for a
-        // missing bundle; a family no weapon fires (throwables) is never hidden.
+        /// <summary>
+        /// An ammo family is hidden only when it has weapons and every one of them is hidden for a
+        /// missing bundle; a family no weapon fires (throwables) is never hidden.
+        /// </summary>
         internal static bool IsAmmoFamilyHiddenForMissingBundle(WeaponAmmoType family)
         {
             bool any = false;

@@ -7,7 +7,9 @@ namespace MelvoDex.Weapons
     /// </summary>
     internal static class WeaponRuntimeRegistry
     {
-        // Runs the registration pass of both registries; each returns at once when already done.
+        /// <summary>
+        /// Runs the registration pass of both registries; each returns at once when already done.
+        /// </summary>
         internal static void TryRegisterAll()
         {
             WeaponRegistry.TryRegisterAll();

@@ -901,7 +901,7 @@ namespace MelvoDex.Weapons.Patches
 
         private static void ResetSession(bool disconnect)
         {
-            // A disconnect stops streams as lost authority; every other hook stops them as a round
+            // A disconnect stops streams as a disconnect; every other hook stops them as a round
             // reset.
             ExtinguisherStreamDriver.CancelAll(disconnect
                 ? ExtinguisherStopReason.Disconnect
