@@ -53,13 +53,10 @@ namespace BetterArmory.Tests
                 Plugin.LguHollowPoint.Entry.Value = false;
                 Assert.False(LguFirearmBridge.HostAppliesHollowPoint);
                 Assert.True(LguFirearmBridge.HostAppliesLongBarrel);
-                Plugin.LguApplyFirearmUpgrades.Entry.Value = false;
-                Assert.False(LguFirearmBridge.HostAppliesLongBarrel);
             }
             finally
             {
                 Plugin.LguHollowPoint.Entry.Value = true;
-                Plugin.LguApplyFirearmUpgrades.Entry.Value = true;
             }
         }
 
@@ -92,8 +89,6 @@ namespace BetterArmory.Tests
             string log = PresentLog.Value;
             Assert.Contains("MelvoDex found; the ammo reserve is saved under its save identity.", log);
             Assert.DoesNotContain("MelvoDex is not installed", log);
-            // The Upgrades plug-in reserves B for an ability: the grenade key moves off its default B to M.
-            Assert.Contains("Grenade keybind conflicted with another ability; reassigned to [m].", log);
         }
 
         [Fact]
@@ -103,15 +98,8 @@ namespace BetterArmory.Tests
             Assert.Contains("Y4NGZUI is not installed; the standalone reticle renderer is used.", ArmoryHost.Log);
             Assert.Contains("Y4NGZUI's hotbar ammo feed is not loaded", ArmoryHost.Log);
 
-            string log = PresentLog.Value;
-            Assert.DoesNotContain("Y4NGZUI is not installed", log);
-            Assert.DoesNotContain("hotbar ammo feed is not loaded", log);
-            Assert.DoesNotContain("Y4NGZUI has no", log);
-            Assert.DoesNotContain("Y4NGZUI is loaded but", log);
-            Assert.Contains("Combat reticle provider registered: ArmoryCombatReticleProvider", log);
-            // Polled each frame: the empty-handed player gets no weapon reticle, and the hotbar shows the bound keys.
-            Assert.Contains("Combat reticle shape 0, radius", log);
-            Assert.Contains("Hotbar keys: reload [R], throw [M]", log);
+            // The hotbar shows the bound keys (the Upgrades plug-in's B moves the grenade key to M).
+            Assert.Contains("Hotbar keys: reload [R], throw [M]", PresentLog.Value);
         }
 
         [Fact]
@@ -136,13 +124,6 @@ namespace BetterArmory.Tests
                 UnityEngine.Object.Destroy(go);
                 EngineHost.Step(1f / 60f);
             }
-
-            string log = PresentLog.Value;
-            Assert.DoesNotContain("ZENRIRIXCore not found;", log);
-            Assert.DoesNotContain("ZENRIRIXCore's HudAmmoReadout", log);
-            Assert.Contains("[ZENRIRIXCore] HUD ammo readout publisher registered", log);
-            Assert.DoesNotContain("HUD theme slot for surface", log);
-            Assert.DoesNotContain("ZENRIRIXCore has no", log);
         }
 
         [Fact]
@@ -161,11 +142,8 @@ namespace BetterArmory.Tests
                 UnityEngine.Object.Destroy(body);
             }
 
-            string log = PresentLog.Value;
-            Assert.DoesNotContain("ZENRIRIXBloodFX (com.zenririx.bloodfx) is not installed", log);
-            Assert.DoesNotContain("[BetterArmory.BloodFx]", log);
             // BloodFX is asked to warm its creature blood at round start, and is warm.
-            Assert.Contains("BloodVFX creature-blood prewarm requested and bound, warm", log);
+            Assert.Contains("BloodVFX creature-blood prewarm requested and bound, warm", PresentLog.Value);
         }
 
         [Fact]

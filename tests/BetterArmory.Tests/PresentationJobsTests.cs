@@ -96,6 +96,12 @@ namespace BetterArmory.Tests
             Assert.NotEqual(ink, WidgetText("SwapHint").color);      // the swap flash
             EngineHost.Run(1f);
             Assert.Equal(ink, WidgetText("SwapHint").color);
+            HUDManager.Instance.hudHidden = true;                    // a hidden HUD takes it at once
+            EngineHost.Step(1f / 60f);
+            bool shown = group.gameObject.activeInHierarchy;
+            HUDManager.Instance.hudHidden = false;
+            Assert.False(shown);
+            EngineHost.Run(0.5f);
 
             scene.SetReserve(WeaponAmmoType.Grenades, 0);
             scene.SetReserve(WeaponAmmoType.Molotovs, 0);

@@ -28,35 +28,6 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
-        public void ThrowableWidgetFadesInAndOutAndHidesAtOnceOutsideGameplay()
-        {
-            var fade = new ThrowableWidgetFade();
-            for (int i = 0; i < 10; i++) fade.Step(true, true, 0.035f);
-            Assert.Equal(1f, fade.Alpha);
-            fade.Step(false, true, 0.035f);
-            Assert.True(fade.Visible && fade.Alpha < 1f);
-            fade.Step(true, false, 0.035f);
-            Assert.False(fade.Visible);
-        }
-
-        [Fact]
-        public void FlameStreamRampsUpAndReleasesForAtLeastTheParticleLifetime()
-        {
-            var envelope = new FlamethrowerStreamEnvelope();
-            Assert.False(envelope.Release(1f, 0.4f));
-            envelope.Start();
-            envelope.Tick(0.125f, 0.25f);
-            Assert.Equal(0.5f, envelope.Intensity, 4);
-            Assert.True(envelope.Release(1f, 0.4f));
-            envelope.Tick(0.7f, 0.25f);
-            Assert.True(envelope.Active);
-            Assert.False(envelope.ShouldEmit);
-            envelope.Tick(0.3f, 0.25f);
-            Assert.False(envelope.Active);
-            Assert.Equal(0f, envelope.Intensity);
-        }
-
-        [Fact]
         public void MessageHandlersRegisterOncePerMessagingInstance()
         {
             var latch = new NamedMessageLatch();

@@ -255,7 +255,10 @@ namespace BetterArmory.Tests
         public void FlameStreamRefiresFromTheFadedLevelAndAZeroReleaseEndsAtOnce()
         {
             var envelope = new FlamethrowerStreamEnvelope();
+            Assert.False(envelope.Release(1f, 0.4f));
             envelope.Start();
+            envelope.Tick(0.125f, 0.25f);
+            Assert.Equal(0.5f, envelope.Intensity, 4);
             envelope.Tick(1f, 0.25f);
             Assert.Equal(1f, envelope.Intensity);
             envelope.Release(1f, 0.4f);
@@ -266,6 +269,13 @@ namespace BetterArmory.Tests
             Assert.Equal(faded, envelope.Emission);
             envelope.Tick(float.NaN, 0.25f);
             Assert.Equal(faded, envelope.Intensity);
+            Assert.True(envelope.Release(1f, 0.4f));                 // lasts the particle lifetime past its emission
+            envelope.Tick(0.7f, 0.25f);
+            Assert.True(envelope.Active);
+            Assert.False(envelope.ShouldEmit);
+            envelope.Tick(0.3f, 0.25f);
+            Assert.False(envelope.Active);
+            Assert.Equal(0f, envelope.Intensity);
 
             var cold = new FlamethrowerStreamEnvelope();
             cold.Start();
