@@ -1,5 +1,6 @@
 // Stand-in for the ZENRIRIXCore library: the HUD ammo readout store that HUD themes draw from.
 using System;
+using BepInEx.Configuration;
 
 namespace ZENRIRIXCompany.Experience.UITheme
 {
@@ -11,6 +12,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
         internal static bool Registered;
         internal static string Ammo;
         internal static bool Throwable;
+        internal static ConfigEntry<bool> CompactRows;
 
         public static void Register()
         {
@@ -40,8 +42,8 @@ namespace ZENRIRIXCompany.Experience.UITheme
             Throwable = false;
         }
 
-        // A theme asks for the compact rows; this store has no theme of its own.
-        public static bool IsCompactRequested() => false;
+        // The themes ask for the compact rows through the plug-in's config.
+        public static bool IsCompactRequested() => CompactRows != null && CompactRows.Value;
 
         private static void Show(string ammo)
         {

@@ -7,7 +7,8 @@ using UnityEngine.UI;
 
 namespace ZENRIRIXCompany.Experience.UITheme
 {
-    // The installed theme packages come from this plug-in's config file: one RRGGBB tint a surface, empty for none.
+    // The installed theme packages come from this plug-in's config file: one RRGGBB tint a surface, empty for none, and
+    // whether the themes ask for the compact ammo rows.
     [BepInPlugin("com.zenririx.core", "ZENRIRIXCore", "1.0.0")]
     public class CorePlugin : BaseUnityPlugin
     {
@@ -22,6 +23,7 @@ namespace ZENRIRIXCompany.Experience.UITheme
                     HudThemePackages.Install(surface, new Color((rgb >> 16 & 0xFF) / 255f, (rgb >> 8 & 0xFF) / 255f, (rgb & 0xFF) / 255f, 1f));
                 }
             }
+            HudAmmoReadout.CompactRows = Config.Bind("HUD Themes", "Compact Ammo Rows", false, "The themes ask for the compact ammo and throwable rows");
         }
     }
 

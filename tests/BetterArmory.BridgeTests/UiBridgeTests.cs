@@ -12,7 +12,7 @@ namespace BetterArmory.Tests
 {
     // Issue 18 with the UI plug-in (Y4NGZUI) and ZENRIRIXCore present, a weapon in hand: the UI plug-in's reticle and
     // hotbar poll the plug-in's providers, its palette, visibility gate and HUD motion drive the armory's HUD, and
-    // Core's ammo readout and AmmoRow theme (40C0A0, from PresentPlugins) take the ammo row.
+    // Core's ammo readout, AmmoRow theme (40C0A0, from PresentPlugins) and compact rows take the ammo row.
     public class UiBridgeTests
     {
         [Fact]
@@ -64,7 +64,7 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
-        public void CoresAmmoReadoutFollowsTheHeldWeaponAndItsAmmoRowThemePaintsTheRow()
+        public void CoresAmmoReadoutFollowsTheHeldWeaponAndItsThemePaintsAndCompactsTheRow()
         {
             PresentPlugins.Start();
             using var scene = new Scene();
@@ -76,6 +76,11 @@ namespace BetterArmory.Tests
                 EngineHost.Run(0.2f);
                 Assert.Equal("weapon " + revolver.GetInstanceID() + ": 6/6, reserve 9", HudAmmoReadout.Ammo);
                 Assert.Equal(new Color(0x40 / 255f, 0xC0 / 255f, 0xA0 / 255f, 1f), HudText("Rounds").color);
+                var row = (RectTransform)HudText("Rounds").transform.parent;
+                Assert.Equal(new Vector2(174f, 42f), row.sizeDelta);    // Core's config asks for the compact rows
+                HudAmmoReadout.CompactRows.Value = false;
+                EngineHost.Run(0.2f);
+                Assert.Equal(new Vector2(250f, 72f), row.sizeDelta);
                 Click();
                 EngineHost.Run(0.2f);
                 Assert.Equal("weapon " + revolver.GetInstanceID() + ": 5/6, reserve 9", HudAmmoReadout.Ammo);
@@ -86,6 +91,7 @@ namespace BetterArmory.Tests
             }
             finally
             {
+                HudAmmoReadout.CompactRows.Value = true;
                 HotbarAmmoProvider.AmmoBars.Value = true;
             }
         }
