@@ -23,6 +23,7 @@ namespace Dawn
             Patch(typeof(StartOfRound), "Start", nameof(AfterRoundStart), postfix: true);
             Patch(typeof(Terminal), nameof(Terminal.ListShopItems), nameof(BeforeShop), postfix: false);
             Patch(typeof(Terminal), nameof(Terminal.BuyItem), nameof(BeforeShop), postfix: false);
+            Patch(typeof(Terminal), nameof(Terminal.ItemInfo), nameof(BeforeShop), postfix: false);
             Patch(typeof(RoundManager), nameof(RoundManager.SpawnScrapInLevel), nameof(BeforeSpawnScrap), postfix: false);
         }
 
@@ -139,7 +140,8 @@ namespace Dawn
             }
         }
 
-        // Lists every shop item its predicate lets through, at its current price; hidden ones leave the list.
+        // Lists every shop item its predicate lets through, at its current price, with its own info page where it has
+        // one; hidden ones leave the list.
         private static void SyncShop(Terminal terminal)
         {
             foreach (var info in DawnLib.Items.Values)
@@ -147,6 +149,10 @@ namespace Dawn
                 if (!info.InShop)
                 {
                     continue;
+                }
+                if (info.InfoNode != null)
+                {
+                    terminal.itemInfoNodes[info.Item] = info.InfoNode;
                 }
                 bool listed;
                 try

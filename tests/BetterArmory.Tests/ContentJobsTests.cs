@@ -32,6 +32,8 @@ namespace BetterArmory.Tests
                 Assert.Contains("* Revolver  //  Price: $120\n", list);       // 80 x 1.5
                 Assert.Contains("* Shotgun Shells  //  Price: $30\n", list);  // 20 x 1.5
                 Assert.DoesNotContain("Heavy Shotgun", list);
+                Assert.Equal("A cylinder, no magazine, nothing to jam. Deliberate work at short range; the reload is slow "
+                    + "enough that you will want cover for it.\n\n", terminal.ItemInfo("revolver"));
 
                 terminal.groupCredits = 1000;
                 bought = terminal.BuyItem(terminal.buyableItemsList.FindIndex(i => i.itemName == "Revolver"));

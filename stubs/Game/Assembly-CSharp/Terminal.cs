@@ -1,4 +1,4 @@
-// Stand-in for the game: the ship terminal (shop listing and purchases delivered to the ship).
+// Stand-in for the game: the ship terminal (shop listing, the listed items' info pages and purchases delivered to the ship).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -17,6 +17,7 @@ public class Terminal : NetworkBehaviour
     public List<Item> buyableItemsList = new List<Item>();
     public int groupCredits = 60;
     public List<GrabbableObject> deliveredItems = new List<GrabbableObject>();
+    public Dictionary<Item, TerminalNode> itemInfoNodes = new Dictionary<Item, TerminalNode>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string ListShopItems()
@@ -30,6 +31,14 @@ public class Terminal : NetworkBehaviour
             }
         }
         return text.ToString();
+    }
+
+    // What "info <item>" shows: the info page of the listed item of that name, or null when it has none.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string ItemInfo(string itemName)
+    {
+        Item item = buyableItemsList.Find(i => i != null && string.Equals(i.itemName, itemName, System.StringComparison.OrdinalIgnoreCase));
+        return item != null && itemInfoNodes.TryGetValue(item, out TerminalNode node) && node != null ? node.displayText : null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
