@@ -202,12 +202,13 @@ namespace BetterArmory.Tests
             DunGen.DungeonHost.BuildRooms(round, new Vector3(0f, -40f, 0f), 5);
             try
             {
-                round.LoadNewLevel(1234, StartOfRound.Instance.currentLevel);
+                round.LoadNewLevel(12, StartOfRound.Instance.currentLevel);
 
                 Assert.Contains("room='Room4'", ArmoryHost.Log.Substring(logStart));
                 WallMountCase mount = Assert.Single(UnityEngine.Object.FindObjectsOfType<WallMountCase>());
                 GrabbableObject weapon = round.spawnedScrap.Single(g => g.NetworkObjectId == mount.WeaponId);
-                Assert.NotNull(weapon.GetComponent<CyviMexBase>());
+                Assert.Equal("crowbar", weapon.GetComponent<CyviMexBase>().ConfigId);   // a thin weapon, in a short case
+                Assert.Equal("BA_WallMount_Short", mount.name);
                 Assert.False(weapon.grabbable);
                 bag.TryAddObjectToBag(weapon);
                 Assert.Empty(bag.objectsInBag);
@@ -231,7 +232,13 @@ namespace BetterArmory.Tests
                 Assert.True(weapon.grabbable);
                 Assert.Contains("[WallMount] opened id=" + mount.WeaponId, ArmoryHost.Log.Substring(logStart));
 
-                GameSession.Grab(player, weapon);
+                // Then aim at the weapon in the opened case and take it with E.
+                eye.rotation = Quaternion.LookRotation(weapon.GetComponent<BoxCollider>().bounds.center - eye.position);
+                EngineHost.Step(0.02f);
+                Assert.StartsWith("Pick up ", player.cursorTip.text);
+                Keyboard.current.Press(Key.E);
+                EngineHost.Step(0.02f);
+                Keyboard.current.Release(Key.E);
                 EngineHost.Run(1f);
                 Assert.Same(weapon, player.currentlyHeldObjectServer);
                 messages.DeliverNamedMessage("ZENRIRIX_Armory_WallMountSnapshot_v1", 6, new byte[] { 0 });
