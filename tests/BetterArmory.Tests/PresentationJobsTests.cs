@@ -210,6 +210,10 @@ namespace BetterArmory.Tests
                     && Vector3.Distance(p.transform.position, hole.position) < 0.5f);
                 Assert.Contains(revolver.GetComponentsInChildren<AudioSource>(true)
                     .SelectMany(a => a.PlayedClips.Skip(played.TryGetValue(a, out int n) ? n : 0)), c => c.name == "ZENRIRIX_revolver_fire_ufx_1");
+                // The impact sounds a clip from the impact-audio bundle (the wall is untagged: the General family).
+                Assert.Contains(Object.FindObjectsOfType<AudioSource>()
+                    .SelectMany(a => a.PlayedClips.Skip(played.TryGetValue(a, out int n) ? n : 0)), c => c.name.StartsWith("ZENRIRIX_ImpactAudio_General_"));
+                Assert.DoesNotContain("[ZENRIRIXImpactAudio] Bundle not found", ArmoryHost.Log);
                 Release();
 
                 EngineHost.Run(3.5f);                                 // flash 1.5 s, impact 3 s

@@ -93,6 +93,10 @@ namespace BetterArmory.Tests
             Assert.Equal(1, AmmoReserve.Get(WeaponAmmoType.Molotovs));
             Assert.Equal(("MOLOTOV", "x1"), WidgetTexts());
             Assert.Equal(1, FirePools());
+            // The pool burns with the fire loop from the fire-audio bundle.
+            Assert.Contains(UnityEngine.Object.FindObjectsByType<FlamethrowerGroundFirePatch>(FindObjectsSortMode.None),
+                pool => pool.GetComponent<AudioSource>() is AudioSource sound && sound.isPlaying && sound.clip.name == "fire_pool_loop");
+            Assert.DoesNotContain("[FireAudio] bundle", ArmoryHost.Log);
             EngineHost.Run(1.5f);
             Assert.InRange(player.health, 1, 99);
             Assert.InRange(enemy.enemyHP, 1, 19);
