@@ -116,6 +116,40 @@ namespace BetterArmory.Tests
         }
 
         [Fact]
+        public void OnAFloorAStandingShotHasTheBareConeACrouchedOneNarrowerAndAWalkingOneWider()
+        {
+            ArmoryHost.EnsureStarted();
+            using var scene = new Scene();
+            scene.ConnectRemotePlayer();
+            GameObject floor = new GameObject("Floor");
+            floor.transform.position = new Vector3(0f, -0.5f, 0f);
+            floor.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
+            scene.Track(floor);
+            scene.SpawnHeld(WeaponCatalog.Kar98KId);
+            Tap(Key.Q);
+            float Shot()
+            {
+                int sent = Messages.Count;
+                Click();
+                return System.BitConverter.ToSingle(Messages.Skip(sent).First(m => m.Name == ShotMessage && m.TargetClientId == 1).Bytes, 36);
+            }
+
+            EngineHost.Run(1f);
+            Assert.Equal(0.65f, Shot(), 3);                 // grounded and still: no airborne or move bloom
+            Local.isCrouching = true;
+            EngineHost.Run(2f);
+            Assert.Equal(0.65f * 0.5f, Shot(), 3);
+            Local.isCrouching = false;
+            EngineHost.Run(2f);
+            for (int i = 0; i < 30; i++)                    // walking pace, 4.6 m/s, for half a second
+            {
+                Local.transform.position += Vector3.right * (4.6f / 60f);
+                EngineHost.Step(1f / 60f);
+            }
+            Assert.InRange(Shot(), 0.65f + 1f, 0.65f + 1.4f);
+        }
+
+        [Fact]
         public void ReloadKeyDrawsFromTheReserveRevolverReturnsItsRoundsShotgunLoadsShellByShell()
         {
             ArmoryHost.EnsureStarted();

@@ -190,6 +190,7 @@ namespace BetterArmory.Tests
             Local.isPlayerDead = false;
             Local.isPlayerControlled = true;
             Local.isClimbingLadder = false;
+            Local.isCrouching = false;
             Local.health = _health;
             Local.gameplayCamera.transform.localRotation = Quaternion.identity;
             EngineHost.Run(0.1f);

@@ -184,6 +184,8 @@ public static class GameSession
         AddBodyRig(body.transform);
         player.itemAudio = body.AddComponent<AudioSource>();
         player.playerCollider = body.AddComponent<CapsuleCollider>();
+        player.thisController = body.AddComponent<CharacterController>();
+        player.thisController.center = new Vector3(0f, 1f, 0f);   // feet at the body's origin, under the camera
         player.quickMenuManager = body.AddComponent<QuickMenuManager>();
         GameObject view = new GameObject("PlayerCamera");
         view.transform.SetParent(body.transform, false);

@@ -105,6 +105,12 @@ namespace GameNetcodeStuff
         public void Update()
         {
             timeSinceSwitchingSlots += Time.deltaTime;
+            // The body moves as the host's part moves it; the controller's velocity is that motion over the frame.
+            if (thisController != null && Time.deltaTime > 0f)
+            {
+                thisController.velocity = (transform.position - lastPosition) / Time.deltaTime;
+            }
+            lastPosition = transform.position;
             if (IsOwner && isPlayerControlled && !isPlayerDead)
             {
                 SetHoverTipAndCurrentInteractTrigger();
@@ -112,6 +118,7 @@ namespace GameNetcodeStuff
             }
         }
 
+        private Vector3 lastPosition;
         private InputAction interactAction;
         private InteractTrigger holdingTrigger;
         private float holdFill;
