@@ -1,4 +1,4 @@
-// Stand-in for the game: the round (ship, levels, scrap spawn, saving the ship's items) and the network manager.
+// Stand-in for the game: the round (ship, levels, scrap spawn, saving and loading the ship's items) and the network manager (leaving a session returns to the main menu).
 using System.Runtime.CompilerServices;
 using System.Collections;
 using System.Collections.Generic;
