@@ -205,14 +205,15 @@ namespace BetterArmory.Tests
             Assert.InRange(fuel, 1, 99);
             scene.Drop(flame, destroy: false);
             Item vanilla = StartOfRound.Instance.allItemsList.itemsList.Single(i => i.itemName == "Shotgun");
-            GameObject shotgun = Object.Instantiate(vanilla.spawnPrefab, Local.transform.position + Local.transform.forward, Quaternion.identity);
-            shotgun.GetComponent<NetworkObject>().Spawn();
-            scene.Grab(shotgun.GetComponent<ShotgunItem>());
+            ShotgunItem shotgun = Object.Instantiate(vanilla.spawnPrefab, Local.transform.position + Local.transform.forward, Quaternion.identity)
+                .GetComponent<ShotgunItem>();
+            shotgun.NetworkObject.Spawn();
+            scene.Grab(shotgun);
             Tap(Key.Q);
             Click();
-            Assert.Equal(1, shotgun.GetComponent<ShotgunItem>().shellsLoaded);
-            scene.Drop(shotgun.GetComponent<ShotgunItem>(), destroy: false);
-            foreach (GrabbableObject item in new GrabbableObject[] { revolver, flame, shotgun.GetComponent<ShotgunItem>() }) item.isInShipRoom = true;
+            Assert.Equal(1, shotgun.shellsLoaded);
+            scene.Drop(shotgun, destroy: false);
+            foreach (GrabbableObject item in new GrabbableObject[] { revolver, flame, shotgun }) item.isInShipRoom = true;
             GameNetworkManager.Instance.SaveGame();
 
             ArmoryHost.HostAgain();
