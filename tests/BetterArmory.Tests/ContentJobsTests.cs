@@ -448,7 +448,7 @@ namespace BetterArmory.Tests
 
         // ---- helpers ----
 
-        private static ConfigEntry<T> Entry<T>(string section, string key)
+        internal static ConfigEntry<T> Entry<T>(string section, string key)
         {
             return (ConfigEntry<T>)Plugin.Instance.Config
                 .First(pair => pair.Key.Section == section && pair.Key.Key == key).Value;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using BepInEx.Configuration;
 using GameNetcodeStuff;
 using MelvoDex.Weapons;
 using Unity.Netcode;
@@ -267,22 +268,38 @@ namespace BetterArmory.Tests
             Assert.Equal(1, AmmoReserve.Get(WeaponAmmoType.Rockets));
 
             // With the host's self damage off, a blast 3 m away neither kills nor hurts its shooter.
-            RocketTuning tuning = WeaponCatalog.Rpg7.Rocket;
-            bool selfDamage = tuning.SelfDamage;
-            tuning.SelfDamage = false;
+            // It hurts an enemy 2 m past it, until the host turns the blast's ranges down to 1 and 1.5 m.
+            ConfigEntry<bool> selfDamage = ContentJobsTests.Entry<bool>("Weapon: RPG-7", "Self Damage");
+            ConfigEntry<float> kill = ContentJobsTests.Entry<float>("Weapon: RPG-7", "Explosion Kill Range");
+            ConfigEntry<float> range = ContentJobsTests.Entry<float>("Weapon: RPG-7", "Explosion Damage Range");
+            (bool oldSelfDamage, float oldKill, float oldRange) = (selfDamage.Value, kill.Value, range.Value);
             try
             {
+                selfDamage.Value = false;
+                ArmoryContentConfig.ApplyToCatalogs();
                 scene.SpawnWall(3f);
+                EnemyAI pastTheWall = scene.SpawnEnemy(5f, 20);
                 EngineHost.Run(1f);
                 Click();
                 Assert.Equal(0, launcher.Magazine);
                 EngineHost.Run(1f);
                 Assert.False(Local.isPlayerDead);
                 Assert.Equal(health, Local.health);
+                Assert.Equal(14, pastTheWall.enemyHP);
+
+                (kill.Value, range.Value) = (1f, 1.5f);
+                ArmoryContentConfig.ApplyToCatalogs();
+                Tap(Key.R);
+                EngineHost.Run(6f);
+                Click();
+                EngineHost.Run(1f);
+                Assert.Equal(0, launcher.Magazine);
+                Assert.Equal(14, pastTheWall.enemyHP);
             }
             finally
             {
-                tuning.SelfDamage = selfDamage;
+                (selfDamage.Value, kill.Value, range.Value) = (oldSelfDamage, oldKill, oldRange);
+                ArmoryContentConfig.ApplyToCatalogs();
             }
         }
 

@@ -175,9 +175,12 @@ public class Landmine : NetworkBehaviour, IHittable
                 local.DamagePlayer(nonLethalDamage, true, true, CauseOfDeath.Blast, 0, false, away.normalized * physicsForce);
             }
         }
+        // A creature is hit only inside the blast's own reach, and there no farther than 4.5 m and
+        // with a force of 6, as the plug-in's config text describes.
+        float creatureReach = Mathf.Min(Mathf.Max(killRange, damageRange), 4.5f);
         foreach (EnemyAI enemy in Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None))
         {
-            if (enemy.isEnemyDead || Vector3.Distance(enemy.transform.position, explosionPosition) >= 4.5f)
+            if (enemy.isEnemyDead || Vector3.Distance(enemy.transform.position, explosionPosition) >= creatureReach)
             {
                 continue;
             }
