@@ -75,11 +75,7 @@ namespace BetterArmory.Tests
         {
             PresentPlugins.Start();
             using var scene = new Scene();
-            PlayerControllerB shooter = scene.ConnectRemotePlayer();
-            shooter.transform.position = new Vector3(0f, 0f, 5f);
-            shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
-            CyviMexBase pistol = scene.SpawnHeld(WeaponCatalog.X18Id, shooter);
-            pistol.NetworkObject.ChangeOwnership(1);
+            CyviMexBase pistol = scene.SpawnHeldByRemotePlayer(WeaponCatalog.X18Id, 5f);
             int health = Local.health;
             try
             {

@@ -103,11 +103,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            PlayerControllerB shooter = scene.ConnectRemotePlayer();
-            shooter.transform.position = new Vector3(0f, 0f, 5f);
-            shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
-            CyviMexBase pistol = scene.SpawnHeld(WeaponCatalog.X18Id, shooter);
-            pistol.NetworkObject.ChangeOwnership(1);
+            CyviMexBase pistol = scene.SpawnHeldByRemotePlayer(WeaponCatalog.X18Id, 5f);
             int health = Local.health;
 
             RemoteFire(pistol);
@@ -308,11 +304,7 @@ namespace BetterArmory.Tests
         {
             ArmoryHost.EnsureStarted();
             using var scene = new Scene();
-            PlayerControllerB shooter = scene.ConnectRemotePlayer();
-            shooter.transform.position = new Vector3(0f, 0f, 10f);
-            shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
-            CyviMexBase launcher = scene.SpawnHeld(WeaponCatalog.Rpg7Id, shooter);
-            launcher.NetworkObject.ChangeOwnership(1);
+            CyviMexBase launcher = scene.SpawnHeldByRemotePlayer(WeaponCatalog.Rpg7Id, 10f);
             scene.SpawnWall(5f);                          // the blast lands 5 m off: inside the damage range, outside the kill range
             int health = Local.health;
 

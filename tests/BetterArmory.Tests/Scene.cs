@@ -104,6 +104,18 @@ namespace BetterArmory.Tests
             return _remote;
         }
 
+        // The other player stands `distance` m down the local player's line and faces it, holding
+        // the weapon as its owner.
+        internal CyviMexBase SpawnHeldByRemotePlayer(string weaponId, float distance)
+        {
+            PlayerControllerB shooter = ConnectRemotePlayer();
+            shooter.transform.position = new Vector3(0f, 0f, distance);
+            shooter.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
+            CyviMexBase weapon = SpawnHeld(weaponId, shooter);
+            weapon.NetworkObject.ChangeOwnership(1);
+            return weapon;
+        }
+
         internal void Drop(GrabbableObject item, bool destroy = true)
         {
             item.playerHeldBy?.DropHeldItem(item);
