@@ -509,14 +509,26 @@ namespace BetterArmory.Ui
         private static void OnHudMotionSampled(Vector2 offset)
         {
             // Stored before the listeners run, so a throwing listener cannot leave the offset
-            // stale. A multicast call stops at the first exception, so listeners after it miss
-            // this sample.
+            // stale. Each listener is called on its own, so one that throws does not stop the
+            // listeners after it.
             HudMotionOffset = offset;
-            // A listener that throws is logged once per session.
-            try { _motionListeners?.Invoke(offset); }
-            catch (Exception ex)
+            var listeners = _motionListeners;
+            if (listeners == null)
+                return;
+            foreach (Action<Vector2> listener in listeners.GetInvocationList())
             {
-                Failed("HUD motion listener", "that HUD element misses this parallax sample", ex);
+                // A listener whose Unity object has been destroyed is dropped.
+                if (listener.Target is UnityEngine.Object owner && owner == null)
+                {
+                    _motionListeners -= listener;
+                    continue;
+                }
+                // A listener that throws is logged once per session.
+                try { listener(offset); }
+                catch (Exception ex)
+                {
+                    Failed("HUD motion listener", "that HUD element misses this parallax sample", ex);
+                }
             }
         }
 
