@@ -987,9 +987,16 @@ namespace BetterArmory
             {
                 return null;
             }
-            // Enum names are tried first, ignoring case. The switch below handles the "caps" alias
+            // A single digit names the top-row digit key. Other numeric text is never read as an
+            // enum value.
+            string trimmedName = keyName.Trim();
+            if (trimmedName.Length == 1 && trimmedName[0] >= '0' && trimmedName[0] <= '9')
+            {
+                return trimmedName[0] == '0' ? Key.Digit0 : (Key)((int)Key.Digit1 + (trimmedName[0] - '1'));
+            }
+            // Enum names are tried next, ignoring case. The switch below handles the "caps" alias
             // and trimmed input.
-            if (Enum.TryParse<Key>(keyName, ignoreCase: true, out var key))
+            if (!int.TryParse(trimmedName, out _) && Enum.TryParse<Key>(keyName, ignoreCase: true, out var key))
             {
                 return key;
             }

@@ -192,6 +192,9 @@ namespace BetterArmory.Tests
                 Assert.Null(Plugin.GetGrenadeKey());
                 Resolve("caps");
                 Assert.Equal(Key.CapsLock, Plugin.GetGrenadeKey());
+                // A single digit is the top-row digit key.
+                Resolve("5");
+                Assert.Equal(Key.Digit5, Plugin.GetGrenadeKey());
             }
             finally
             {
