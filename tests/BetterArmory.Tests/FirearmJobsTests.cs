@@ -39,6 +39,10 @@ namespace BetterArmory.Tests
             Click();
             Assert.Equal(4, revolver.Magazine);
             Assert.True(enemy.isEnemyDead);
+            // The first shot's echo, landing late after the second shot, is not applied again.
+            byte[] firstShot = Messages.Skip(sent).First(m => m.Name == ShotMessage).Bytes;
+            NetworkManager.Singleton.CustomMessagingManager.DeliverNamedMessage(ShotMessage, NetworkManager.Singleton.LocalClientId, firstShot);
+            Assert.Equal(4, revolver.Magazine);
 
             EnemyAI behindWall = scene.SpawnEnemy(5f, 3);
             scene.SpawnWall(2f);

@@ -679,8 +679,8 @@ namespace MelvoDex.Weapons
             if (_nextShotId == 0)
                 _nextShotId = 1;
             // Recorded before ApplyShot and PublishShot run, so when this shot's echo reaches
-            // OnRemoteShot the owner recognises it and skips it instead of applying it twice. Only
-            // the most recent id is held here.
+            // OnRemoteShot the owner recognises it, and the late echo of any earlier shot, and
+            // skips it instead of applying it twice.
             _lastAppliedShotId = shotId;      // our own echo, when it lands, must not apply the shot again
             LguShotModifiers lgu = BetterArmory.LguFirearmBridge.ResolveShotModifiers(playerHeldBy, HeldByEnemy != null);
 	            ApplyShot(shotId, rayOrigin, aim, spreadDegrees, playerHeldBy, lgu);
@@ -1261,7 +1261,7 @@ namespace MelvoDex.Weapons
         internal void OnRemoteShot(uint shotId, Vector3 origin, Vector3 forward,
                                    float spreadDegrees, LguShotModifiers lgu)
         {
-            if (IsOwner && shotId == _lastAppliedShotId)
+            if (IsOwner && unchecked((int)(_lastAppliedShotId - shotId)) >= 0)
                 return;
 
             if (IsMeleeSwingWeapon)
