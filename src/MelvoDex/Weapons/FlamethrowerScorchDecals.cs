@@ -172,7 +172,7 @@ internal static class FlamethrowerScorchDecals
         }
 
         // Maps the mesh's flat axis onto the surface normal.
-        return Quaternion.FromToRotation(_markSurfaceAxis, normal) * Quaternion.AngleAxis(roll, normal);
+        return Quaternion.FromToRotation(_markSurfaceAxis, normal) * Quaternion.AngleAxis(roll, _markSurfaceAxis);
     }
 
     private static Transform ResolveContainer()
