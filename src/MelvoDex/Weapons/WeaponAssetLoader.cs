@@ -96,6 +96,7 @@ namespace MelvoDex.Weapons
                     if (albedo != null)
                     {
                         if (material.HasProperty("_BaseColorMap")) material.SetTexture("_BaseColorMap", albedo);
+                        if (material.HasProperty("_BaseMap")) material.SetTexture("_BaseMap", albedo);
                         if (material.HasProperty("_MainTex")) material.SetTexture("_MainTex", albedo);
                     }
                     if (normal != null)
@@ -106,7 +107,11 @@ namespace MelvoDex.Weapons
                             // HDRP Lit samples the normal map only with this keyword on.
                             material.EnableKeyword("_NORMALMAP");
                         }
-                        if (material.HasProperty("_BumpMap")) material.SetTexture("_BumpMap", normal);
+                        if (material.HasProperty("_BumpMap"))
+                        {
+                            material.SetTexture("_BumpMap", normal);
+                            material.EnableKeyword("_NORMALMAP");
+                        }
                     }
                 }
 
