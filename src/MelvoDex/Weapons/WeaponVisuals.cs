@@ -140,21 +140,26 @@ namespace MelvoDex.Weapons
             if (spec == null || root == null || spec.Mesh == null)
                 return false;
 
-            Vector3 rootLossyScale;
-            float vanWorldLongest, ourMeshLongest;
-            string referenceBranch;
-            // This must run before the vanilla renderers are removed, because it measures them.
-            float autoScale = ComputeAutoScale(
-                spec.Mesh, root, shotgun,
-                out rootLossyScale, out vanWorldLongest, out ourMeshLongest, out referenceBranch);
-            // With the revolver's 0.4, a model fitted to 0.6 world units ends up 0.24 long.
-            spec.AutoScale = autoScale * spec.WorldSizeFraction;
-            BetterArmory.Plugin.Log?.LogInfo(
-                "[CyviMexs] " + spec.Label + " auto-scale = " + spec.AutoScale.ToString("0.###")
-                + " (x config scale), rootLossy=" + FormatVector(rootLossyScale)
-                + ", vanWorldLongest=" + vanWorldLongest.ToString("0.###")
-                + ", ourMeshLongest=" + ourMeshLongest.ToString("0.###")
-                + ", branch=" + referenceBranch + ".");
+            // A re-apply keeps the fitted scale; the seated custom visual is not a vanilla reference.
+            Transform existing = root.transform.Find(spec.ChildName);
+            if (existing == null)
+            {
+                Vector3 rootLossyScale;
+                float vanWorldLongest, ourMeshLongest;
+                string referenceBranch;
+                // This must run before the vanilla renderers are removed, because it measures them.
+                float autoScale = ComputeAutoScale(
+                    spec.Mesh, root, shotgun,
+                    out rootLossyScale, out vanWorldLongest, out ourMeshLongest, out referenceBranch);
+                // With the revolver's 0.4, a model fitted to 0.6 world units ends up 0.24 long.
+                spec.AutoScale = autoScale * spec.WorldSizeFraction;
+                BetterArmory.Plugin.Log?.LogInfo(
+                    "[CyviMexs] " + spec.Label + " auto-scale = " + spec.AutoScale.ToString("0.###")
+                    + " (x config scale), rootLossy=" + FormatVector(rootLossyScale)
+                    + ", vanWorldLongest=" + vanWorldLongest.ToString("0.###")
+                    + ", ourMeshLongest=" + ourMeshLongest.ToString("0.###")
+                    + ", branch=" + referenceBranch + ".");
+            }
 
             // Remove the vanilla mesh renderers (shells excepted) and hide skinned ones.
             RemoveVanillaRenderComponents(root, shotgun);
@@ -167,7 +172,6 @@ namespace MelvoDex.Weapons
             }
 
             // Idempotent against re-running this per instance.
-            Transform existing = root.transform.Find(spec.ChildName);
             if (existing != null)
                 UnityEngine.Object.DestroyImmediate(existing.gameObject);
             GameObject child = new GameObject(spec.ChildName);
