@@ -90,13 +90,13 @@ namespace MelvoDex.Weapons
             };
 
             // Each texture is read under its HDRP name first and its built-in name second.
-            // SetTexture then writes it to whichever names the chosen shader has, so textures
-            // carry across pipelines.
+            // SetTexture then writes it to whichever names the chosen shader has (URP's _BaseMap
+            // too for the base colour), so textures carry across pipelines.
             Texture baseColor = GetTexture(sourceMaterial, "_BaseColorMap", "_MainTex");
             Texture normalMap = GetTexture(sourceMaterial, "_NormalMap", "_BumpMap");
             Texture mask = GetTexture(sourceMaterial, "_MaskMap", "_MetallicGlossMap");
 
-            SetTexture(_runtimeWeaponMaterial, baseColor, "_BaseColorMap", "_MainTex");
+            SetTexture(_runtimeWeaponMaterial, baseColor, "_BaseColorMap", "_BaseMap", "_MainTex");
             SetTexture(_runtimeWeaponMaterial, normalMap, "_NormalMap", "_BumpMap");
             SetTexture(_runtimeWeaponMaterial, mask, "_MaskMap", "_MetallicGlossMap");
 

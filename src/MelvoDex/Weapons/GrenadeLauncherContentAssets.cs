@@ -58,12 +58,12 @@ namespace MelvoDex.Weapons
                 hideFlags = HideFlags.HideAndDontSave
             };
             // Each map is read under the HDRP name first, then the built-in name, and written
-            // under whichever of those names the new shader has, so textures carry across
-            // pipelines.
+            // under whichever of those names (and URP's _BaseMap for the base colour) the new
+            // shader has, so textures carry across pipelines.
             Texture baseMap = GetTexture(source, "_BaseColorMap", "_MainTex");
             Texture normalMap = GetTexture(source, "_NormalMap", "_BumpMap");
             Texture maskMap = GetTexture(source, "_MaskMap", "_MetallicGlossMap");
-            SetTexture(_runtimeMaterial, baseMap, "_BaseColorMap", "_MainTex");
+            SetTexture(_runtimeMaterial, baseMap, "_BaseColorMap", "_BaseMap", "_MainTex");
             SetTexture(_runtimeMaterial, normalMap, "_NormalMap", "_BumpMap");
             SetTexture(_runtimeMaterial, maskMap, "_MaskMap", "_MetallicGlossMap");
             if (normalMap != null) _runtimeMaterial.EnableKeyword("_NORMALMAP");
