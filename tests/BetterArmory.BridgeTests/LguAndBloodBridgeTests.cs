@@ -8,7 +8,7 @@ using static BetterArmory.Tests.Controls;
 
 namespace BetterArmory.Tests
 {
-    // Issue 18 in play with the optional plug-ins there: the bought LGU levels (PresentPlugins) on the local player's
+    // The optional plug-in bridges in play with those plug-ins there: the bought LGU levels (PresentPlugins) on the local player's
     // firearms and on another player's shot at the local player, and creature blood through BloodFX.
     public class LguAndBloodBridgeTests
     {

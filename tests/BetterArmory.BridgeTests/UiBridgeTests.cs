@@ -10,7 +10,7 @@ using static BetterArmory.Tests.Controls;
 
 namespace BetterArmory.Tests
 {
-    // Issue 18 with the UI plug-in (Y4NGZUI) and ZENRIRIXCore present, a weapon in hand: the UI plug-in's reticle and
+    // The bridges with the UI plug-in (Y4NGZUI) and ZENRIRIXCore present, a weapon in hand: the UI plug-in's reticle and
     // hotbar poll the plug-in's providers, its palette, visibility gate and HUD motion drive the armory's HUD, and
     // Core's ammo readout, AmmoRow theme (40C0A0, from PresentPlugins) and compact rows take the ammo row.
     public class UiBridgeTests

@@ -10,7 +10,7 @@ using Upgrades = global::MelvoDex;
 
 namespace BetterArmory.Tests
 {
-    // Issue 18: the Upgrades plug-in's APIs in play, its stand-in loaded beside the plug-in (grenade key M: it reserves B).
+    // The Upgrades plug-in's APIs in play, its stand-in loaded beside the plug-in (grenade key M: it reserves B).
     public class UpgradesBridgeTests
     {
         [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BetterArmory.Tests
 {
-    // Issue 18: the optional plug-in bridges. The in-process host runs without the optional plug-ins (absent case);
+    // The optional plug-in bridges. The in-process host runs without the optional plug-ins (absent case);
     // one child run of the example with every optional stand-in beside the plug-in serves the present case.
     public class BridgeJobsTests
     {

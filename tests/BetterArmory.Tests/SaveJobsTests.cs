@@ -14,7 +14,7 @@ using Xunit;
 
 namespace BetterArmory.Tests
 {
-    // Issue 11: save identity and the per-save ammo reserve (standalone mode: no MelvoDex, the game's ES3 present).
+    // Save identity and the per-save ammo reserve (standalone mode: no MelvoDex, the game's ES3 present).
     public class SaveJobsTests
     {
         private const string IdentityKey = "MelvoDex_SaveIdentity";

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BetterArmory.Tests
 {
-    // Issue 16: grenade and molotov thrown with the grenade key, the throwable switch and its widget, ammo
+    // Grenade and molotov thrown with the grenade key, the throwable switch and its widget, ammo
     // pickups, and the vanilla shotgun's shared shell reserve; then the rules those rest on.
     public class ThrowAndAmmoJobsTests
     {

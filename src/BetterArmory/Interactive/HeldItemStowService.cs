@@ -25,9 +25,9 @@ internal static class HeldItemStowService {
     private static MethodInfo _endStow;
     private static MethodInfo _isStowed;
 
-    // True when the installed MelvoDex build accepts the silent opt-in flag (the HeldItemStow
-    // build of #608): a silent stow owns the throw hand without its holster pocket sound. Older
-    // builds already stowed throws but always announced them.
+    // True when the installed MelvoDex build accepts the silent opt-in flag of its HeldItemStow:
+    // a silent stow owns the throw hand without its holster pocket sound. Older builds already
+    // stowed throws but always announced them.
     internal static bool SilentStowSupported {
         // Silent support also requires BeginStowToken itself to have resolved; a silent-capable
         // shape is meaningless without it.
