@@ -312,8 +312,8 @@ internal sealed partial class ChainsawDriver
             return;
         }
         bool local = IsLocalHolder();
-        bool inFlight = ChainsawRules.OwnerAcceptsServer(_localSeq, snapshot.AckSeq, Time.time - _predictedAt);
-        ChainsawRules.ApplySnapshot(ref _state, in snapshot, local, inFlight);
+        bool ownerAccepts = ChainsawRules.OwnerAcceptsServer(_localSeq, snapshot.AckSeq, Time.time - _predictedAt);
+        ChainsawRules.ApplySnapshot(ref _state, in snapshot, local, ownerAccepts);
         _hasState = true;
     }
 
