@@ -96,7 +96,7 @@ namespace MelvoDex.HUD
         /// 44 + 70 = 114.
         /// </summary>
         internal const float HeldUnderlineWidth = IconSize + 70f;
-        internal const float DividerAnchorX = 1f;
+        internal const float SwapHintPivotX = 1f;
         internal const float DividerOffsetX = -4f;
         internal const float DividerOffsetY = 4f;
         internal const float DividerWidth = 132f;
@@ -216,7 +216,7 @@ namespace MelvoDex.HUD
                     new RowChildRect(0f, 0f, 0f, 0.5f, IconLeft, ThrowableBandCenterY, IconSize, ThrowBandHeight),
                     new RowChildRect(0f, 0f, 0f, 0.5f, BadgeLeft, ThrowableBandCenterY, BadgeWidth, ThrowBandHeight),
                     new RowChildRect(0f, 0f, 0f, 1f, CountLeft, CountTop, CountWidth, CountHeight),
-                    new RowChildRect(0f, 0f, DividerAnchorX, 0.5f, ContentRight, SwapBandCenterY, badgeWidth, SwapBandHeight),
+                    new RowChildRect(0f, 0f, SwapHintPivotX, 0.5f, ContentRight, SwapBandCenterY, badgeWidth, SwapBandHeight),
                     new RowChildRect(0f, 0f, 0f, 0.5f, SwapIconLeftFor(badgeWidth), SwapBandCenterY,
                         SwapIconSize, SwapIconSize),
                     new RowChildRect(0f, 0f, 0f, 0f, IconLeft, 0f, HeldUnderlineWidth, 2f),

@@ -153,11 +153,11 @@ namespace MelvoDex.Weapons
                     family, config.DefaultScrapRarity);
                 // Shop presence and price are passed as callbacks, so settings are read whenever
                 // they are invoked. The interior weight above is read once, at registration.
-                bool RollValid()
+                bool ShopEnabled()
                     => ArmoryContentConfig.IsAmmoInShop(family);
-                int RollPrice()
+                int ShopPrice()
                     => ArmoryContentConfig.AmmoShopPrice(family);
-                DawnLibCompat.RegisterItem(config.Id, item, RollValid, RollPrice,
+                DawnLibCompat.RegisterItem(config.Id, item, ShopEnabled, ShopPrice,
                     config.ShopDescription, weight, null);
 
                 Prefabs[config.Id] = prefab;
@@ -576,8 +576,8 @@ namespace MelvoDex.Weapons
             {
                 // The molotov prefab is loaded only when its bundle file sits in the plugin
                 // assembly's directory.
-                string assembly = Path.GetDirectoryName(typeof(Plugin).Assembly.Location) ?? string.Empty;
-                GameObject pickupPrefab = File.Exists(Path.Combine(assembly, Bundle))
+                string pluginDirectory = Path.GetDirectoryName(typeof(Plugin).Assembly.Location) ?? string.Empty;
+                GameObject pickupPrefab = File.Exists(Path.Combine(pluginDirectory, Bundle))
                     ? MolotovContentAssets.LoadWorldPrefab()
                     : null;
                 if (pickupPrefab == null)
@@ -630,10 +630,10 @@ namespace MelvoDex.Weapons
                 visual.transform.localPosition += placement;
                 localBounds.center += placement;
 
-                Material rockMaterial = renderer.sharedMaterial;
+                Material molotovMaterial = renderer.sharedMaterial;
                 Plugin.Log?.LogMessage("[ZENRIRIXAmmo] " + config.DisplayName + " visual: mesh=" +
                     (mesh != null ? mesh.name : "none") + " material=" +
-                    (rockMaterial != null ? rockMaterial.name : "none") + " " +
+                    (molotovMaterial != null ? molotovMaterial.name : "none") + " " +
                     "localBounds=(" + localBounds.size.x.ToString("F3") + ", " +
                     localBounds.size.y.ToString("F3") + ", " +
                     localBounds.size.z.ToString("F3") + ") m " +
@@ -683,28 +683,28 @@ namespace MelvoDex.Weapons
             // mesh's bounds, so rotations and scales in between are accounted for. It returns
             // false when no filter has both a mesh and a MeshRenderer.
             bounds = default(Bounds);
-            bool first = false;
+            bool hasBounds = false;
             Matrix4x4 rootInverse = root.worldToLocalMatrix;
             foreach (MeshFilter filter in filters)
             {
                 if (filter == null || filter.sharedMesh == null ||
                     filter.GetComponent<MeshRenderer>() == null) continue;
-                Bounds mesh = filter.sharedMesh.bounds;
+                Bounds meshBounds = filter.sharedMesh.bounds;
                 Matrix4x4 toRoot = rootInverse * filter.transform.localToWorldMatrix;
                 // Bits 0, 1 and 2 of corner select the -x/+x, -y/+y and -z/+z side of the box.
                 for (int corner = 0; corner < 8; corner++)
                 {
-                    Vector3 point = mesh.center + Vector3.Scale(mesh.extents, new Vector3(
+                    Vector3 point = meshBounds.center + Vector3.Scale(meshBounds.extents, new Vector3(
                         (corner & 1) == 0 ? -1f : 1f,
                         (corner & 2) == 0 ? -1f : 1f,
                         (corner & 4) == 0 ? -1f : 1f));
                     Vector3 local = toRoot.MultiplyPoint3x4(point);
                     // The box starts from the first corner rather than from default(Bounds), which
                     // would wrongly pull the world origin into it.
-                    if (!first)
+                    if (!hasBounds)
                     {
                         bounds = new Bounds(local, Vector3.zero);
-                        first = true;
+                        hasBounds = true;
                     }
                     else
                     {
@@ -712,7 +712,7 @@ namespace MelvoDex.Weapons
                     }
                 }
             }
-            return first;
+            return hasBounds;
         }
 
         private static void BuildScanNode(GameObject root, BoxCollider pickupCollider,

@@ -96,9 +96,9 @@ internal static class ChainsawContactWire
 		e.NormalX = GetSnorm(buffer, 32); e.NormalY = GetSnorm(buffer, 34); e.NormalZ = GetSnorm(buffer, 36);
 		// Snorm quantisation leaves the normal slightly off unit length, so it is renormalised; an
 		// all-zero normal becomes straight up.
-		var length_ = Math.Sqrt((double)e.NormalX * e.NormalX + (double)e.NormalY * e.NormalY + (double)e.NormalZ * e.NormalZ);
-		if (length_ == 0d) e.NormalY = 1f;
-		else { e.NormalX = (float)(e.NormalX / length_); e.NormalY = (float)(e.NormalY / length_); e.NormalZ = (float)(e.NormalZ / length_); }
+		var normalLength = Math.Sqrt((double)e.NormalX * e.NormalX + (double)e.NormalY * e.NormalY + (double)e.NormalZ * e.NormalZ);
+		if (normalLength == 0d) e.NormalY = 1f;
+		else { e.NormalX = (float)(e.NormalX / normalLength); e.NormalY = (float)(e.NormalY / normalLength); e.NormalZ = (float)(e.NormalZ / normalLength); }
 		e.StrikeX = GetSnorm(buffer, 38); e.StrikeY = GetSnorm(buffer, 40); e.StrikeZ = GetSnorm(buffer, 42);
 		MeleeMarkRules.SanitizeStrike(ref e.StrikeX, ref e.StrikeY, ref e.StrikeZ);
 		// A surface index outside 0..surfaceCount-1 reads as -1.

@@ -276,15 +276,15 @@ namespace MelvoDex.Weapons
                     normals[4]);
                 float toward = Vector3.Dot(normals[columns[i]] - normals[columns[(i + 1) % 6]],
                     normals[4]);
-                float[] one = { 1f, -1f };
+                float[] signs = { 1f, -1f };
                 bool diagonal = false;
                 for (int j = 0; j < 2; j++)
                 {
-                    if (over * one[j] > wall)
+                    if (over * signs[j] > wall)
                     {
                         diagonal = true;
                     }
-                    if (toward * one[j] > depth)
+                    if (toward * signs[j] > depth)
                     {
                         diagonal = true;
                     }

@@ -186,19 +186,19 @@ namespace MelvoDex.Weapons
                 return resolved;
             }
 
-            string[] families = MeleeMarkRules.PrefabNames(kind, family);
+            string[] prefabNames = MeleeMarkRules.PrefabNames(kind, family);
             int boundCount = 0;
-            for (int i = 0; i < families.Length; i++)
+            for (int i = 0; i < prefabNames.Length; i++)
             {
-                if (WeaponVfxRuntimeAssets.TryLoadPrefabQuiet(families[i]) != null)
+                if (WeaponVfxRuntimeAssets.TryLoadPrefabQuiet(prefabNames[i]) != null)
                 {
                     boundCount++;
                 }
             }
 
-            if (families.Length > 0 && boundCount == families.Length)
+            if (prefabNames.Length > 0 && boundCount == prefabNames.Length)
             {
-                resolved = families;
+                resolved = prefabNames;
             }
             else if (boundCount > 0)
             {
@@ -206,11 +206,11 @@ namespace MelvoDex.Weapons
                 // slot, both passes run only once per slot.
                 resolved = new string[boundCount];
                 int cursor = 0;
-                for (int i = 0; i < families.Length; i++)
+                for (int i = 0; i < prefabNames.Length; i++)
                 {
-                    if (WeaponVfxRuntimeAssets.TryLoadPrefabQuiet(families[i]) != null)
+                    if (WeaponVfxRuntimeAssets.TryLoadPrefabQuiet(prefabNames[i]) != null)
                     {
-                        resolved[cursor++] = families[i];
+                        resolved[cursor++] = prefabNames[i];
                     }
                 }
             }

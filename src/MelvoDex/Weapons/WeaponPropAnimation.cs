@@ -299,9 +299,9 @@ internal sealed class WeaponPropAnimation : MonoBehaviour
         // SetRocketSeatVisible has found it.
         if (_rocketSeatTransform == null)
             _rocketSeatTransform = FindDescendantByExactName(this.transform, RocketSeatName);
-        Transform seatTransform = _rocketSeatTransform != null ? _rocketSeatTransform.parent : null;
-        string local = seatTransform != null
-            ? seatTransform.localPosition.ToString("F3") : "none";
+        Transform seatParent = _rocketSeatTransform != null ? _rocketSeatTransform.parent : null;
+        string local = seatParent != null
+            ? seatParent.localPosition.ToString("F3") : "none";
         return $"state={state} inTransition={inTransition} renderers={renderers} "
             + $"forcedOff={forcedOff} enabled={enabled} rocketLocal={local}";
     }

@@ -147,9 +147,9 @@ namespace MelvoDex.Weapons.Patches
             try
             {
                 GrabbableObject targetObject;
-                bool onGround;
-                AmmoPickupItem pickup = FindAmmoTarget(__instance, out targetObject, out onGround);
-                bool box = IsLoadableBox(pickup, onGround);
+                bool collectable;
+                AmmoPickupItem pickup = FindAmmoTarget(__instance, out targetObject, out collectable);
+                bool box = IsLoadableBox(pickup, collectable);
 
                 // The menu, slot-switch and interaction guards.
                 bool interaction = !__instance.inSpecialMenu
@@ -741,8 +741,8 @@ namespace MelvoDex.Weapons.Patches
                     return false;
                 }
 
-                int current = owner.Config != null ? owner.Config.MagazineSize : 2;
-                if (!__instance.isReloading && __instance.shellsLoaded < current)
+                int magazineSize = owner.Config != null ? owner.Config.MagazineSize : 2;
+                if (!__instance.isReloading && __instance.shellsLoaded < magazineSize)
                 {
                     // StartReloadGun is called by reflection.
                     Traverse.Create(__instance).Method("StartReloadGun").GetValue();

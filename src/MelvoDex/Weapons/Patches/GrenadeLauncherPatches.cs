@@ -64,8 +64,8 @@ namespace MelvoDex.Weapons.Patches
             if (manager?.CustomMessagingManager == null) return;
             // 8 + 4 + 3 × 4 = 24 bytes. The write order (weapon id, shot id, x, y, z) must match
             // the reads in OnReceiveDetonation.
-            const int HeaderBytes = sizeof(ulong) + sizeof(uint) + sizeof(float) * 3;
-            using FastBufferWriter writer = new FastBufferWriter(HeaderBytes, Allocator.Temp);
+            const int PayloadBytes = sizeof(ulong) + sizeof(uint) + sizeof(float) * 3;
+            using FastBufferWriter writer = new FastBufferWriter(PayloadBytes, Allocator.Temp);
             writer.WriteValueSafe(weaponNetworkObjectId);
             writer.WriteValueSafe(shotId);
             writer.WriteValueSafe(position.x);
