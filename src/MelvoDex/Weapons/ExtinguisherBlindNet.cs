@@ -41,13 +41,12 @@ namespace MelvoDex.Weapons
             // Encode and hand over a fixed-size block, and skip the send when its length
             // ever drifts from it — a short payload would only be rejected by the receiver.
             if (!ExtinguisherRules.EncodeBlindPayload(SendBlock, victimClientId, expiryServerTime)) return;
-            byte[] payload = SendBlock;
 
             // 12 bytes: an 8-byte ulong target id plus a 4-byte float expiry.
             FastBufferWriter writer = new FastBufferWriter(12, Allocator.Temp);
             try
             {
-                writer.WriteBytesSafe(payload, 12);
+                writer.WriteBytesSafe(SendBlock, 12);
                 if (!Channel.HasExpectedSize(writer, 12, "blind")) return;
                 // ReliableSequenced keeps messages to one client in order, so an older expiry
                 // cannot overtake a newer one.

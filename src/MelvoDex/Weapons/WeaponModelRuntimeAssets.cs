@@ -449,8 +449,7 @@ namespace MelvoDex.Weapons
         {
             // Any loaded bundle holding an asset of this name wins over the weapon's own bundle,
             // in the order Unity lists the bundles.
-            IEnumerable<AssetBundle> loadedBundles = AssetBundle.GetAllLoadedAssetBundles();
-            foreach (AssetBundle loadedBundle in loadedBundles)
+            foreach (AssetBundle loadedBundle in AssetBundle.GetAllLoadedAssetBundles())
             {
                 // Assets cannot be loaded from streamed scene bundles, so those are skipped before
                 // calling LoadAsset.

@@ -150,12 +150,9 @@ internal static class WeaponVfxPrewarm
         double warmMs = (Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency;
         if (!_summaryLogged)
         {
-            int flashes = cursor.Flashes;
-            int bursts = cursor.Bursts;
-            int sawContacts = cursor.SawContacts;
             LogSummaryOnce(
-                $"VFX prewarm banked {flashes} muzzle flash, {bursts} impact burst, {decals} bullet hole " +
-                $"and {sawContacts} saw contact instances from {prefabs} prefabs over {cursor.Frames} frames, " +
+                $"VFX prewarm banked {cursor.Flashes} muzzle flash, {cursor.Bursts} impact burst, {decals} bullet hole " +
+                $"and {cursor.SawContacts} saw contact instances from {prefabs} prefabs over {cursor.Frames} frames, " +
                 $"{warmMs:F1} ms; {cutClips} chainsaw cut clips loaded; {BloodSummary(blood)} (round start; later rounds are silent).");
         }
     }
