@@ -14,13 +14,13 @@ internal static partial class AmmoCounterHud
     /// <summary>
     /// There is one slot per kind index. Indexes outside 0..1 get no icon.
     /// </summary>
-    private static readonly Sprite[] ThrowIcons = new Sprite[2];
-    private static readonly bool[] ThrowIconResolved = new bool[2];
+    private static readonly Sprite[] ThrowIcons = new Sprite[ThrowableSelectorModel.KindCount];
+    private static readonly bool[] ThrowIconResolved = new bool[ThrowableSelectorModel.KindCount];
     /// <summary>The kind and count last painted, and the last applied alpha.</summary>
     private static int _lastThrowKind = int.MinValue, _lastThrowCount = int.MinValue;
     private static float _lastThrowAlpha = -1f;
     /// <summary>The last widget line's width.</summary>
-    private static float _lineWidth = 250f;
+    private static float _lineWidth = AmmoThrowableLayout.Width;
 
     /// <summary>The throwable the widget currently shows, for other presentations.</summary>
     internal static bool TryGetThrowable(out Sprite icon, out int count, out bool held)

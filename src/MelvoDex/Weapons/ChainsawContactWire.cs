@@ -24,7 +24,7 @@ internal struct ChainsawContactEvent
 	internal byte GetBone(int level)
 	{
 		// The unsigned cast also rejects negative levels.
-		if ((uint)level >= 16) return 0;
+		if ((uint)level >= ChainsawContactWire.MaxBoneDepth) return 0;
 		// Levels 0-7 live in BonePathLo and 8-15 in BonePathHi, one byte each; level 9 is bits
 		// 8-15 of Hi.
 		return level < 8 ? (byte)(BonePathLo >> (level * 8)) : (byte)(BonePathHi >> ((level - 8) * 8));
@@ -32,7 +32,7 @@ internal struct ChainsawContactEvent
 
 	internal void SetBone(int level, byte index)
 	{
-		if ((uint)level >= 16) return;
+		if ((uint)level >= ChainsawContactWire.MaxBoneDepth) return;
 		var shift = (level & 7) * 8;
 		var mask = 0xFFul << shift;
 		if (level < 8)

@@ -43,11 +43,11 @@ namespace MelvoDex.Weapons
             if (!ExtinguisherRules.EncodeBlindPayload(SendBlock, victimClientId, expiryServerTime)) return;
 
             // 12 bytes: an 8-byte ulong target id plus a 4-byte float expiry.
-            FastBufferWriter writer = new FastBufferWriter(12, Allocator.Temp);
+            FastBufferWriter writer = new FastBufferWriter(ExtinguisherRules.BlindPayloadBytes, Allocator.Temp);
             try
             {
-                writer.WriteBytesSafe(SendBlock, 12);
-                if (!Channel.HasExpectedSize(writer, 12, "blind")) return;
+                writer.WriteBytesSafe(SendBlock, ExtinguisherRules.BlindPayloadBytes);
+                if (!Channel.HasExpectedSize(writer, ExtinguisherRules.BlindPayloadBytes, "blind")) return;
                 // ReliableSequenced keeps messages to one client in order, so an older expiry
                 // cannot overtake a newer one.
                 messaging.SendNamedMessage("ZENRIRIX_Extinguisher_Blind_v1", victimClientId, writer, NetworkDelivery.ReliableSequenced);
@@ -80,9 +80,9 @@ namespace MelvoDex.Weapons
 
                 int remaining = reader.Length - reader.Position;
                 // The length must be exactly 12. Short or padded payloads are both dropped.
-                if (remaining != 12)
+                if (remaining != ExtinguisherRules.BlindPayloadBytes)
                 {
-                    Channel.LogMalformed("blind", senderClientId, "payload is " + remaining + " bytes, expected " + 12);
+                    Channel.LogMalformed("blind", senderClientId, "payload is " + remaining + " bytes, expected " + ExtinguisherRules.BlindPayloadBytes);
                     return;
                 }
 
@@ -118,7 +118,7 @@ namespace MelvoDex.Weapons
             "BetterArmory.ExtinguisherBlindNet", LogPrefix, "malformed {0} message");
 
         // One block per direction so the send and receive paths never share a buffer.
-        private static readonly byte[] SendBlock = new byte[12];
-        private static readonly byte[] ReceiveBlock = new byte[12];
+        private static readonly byte[] SendBlock = new byte[ExtinguisherRules.BlindPayloadBytes];
+        private static readonly byte[] ReceiveBlock = new byte[ExtinguisherRules.BlindPayloadBytes];
     }
 }

@@ -52,7 +52,7 @@ internal static class VanillaShellRules
         if (!isOwner) return VanillaShellReload.RemoteSkip;
         // LoadFromReserve needs fewer than 2 loaded shells and a non-empty reserve. A full gun or
         // an empty reserve is Dry.
-        return shellsLoaded < 2 && reserve > 0 ? VanillaShellReload.LoadFromReserve : VanillaShellReload.Dry;
+        return shellsLoaded < VanillaShotgunCapacity && reserve > 0 ? VanillaShellReload.LoadFromReserve : VanillaShellReload.Dry;
     }
 
     // Where a ground shell that just touched the player ends up: the shared reserve, or the inventory.

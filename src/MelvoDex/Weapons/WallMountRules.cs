@@ -89,10 +89,10 @@ namespace MelvoDex.Weapons
         internal const float PatchDepthTolerance = 0.03f;
         internal const float PatchNormalDegrees = 8f;
         /// <summary>
-        /// Kept equal to PatchNormalDegrees by hand: cos 8 degrees is about 0.990.
+        /// Computed from PatchNormalDegrees: cos 8 degrees is about 0.990.
         /// </summary>
         private static readonly float PatchNormalMinDot =
-            (float)Math.Cos(8.0 * Math.PI / 180.0);
+            (float)Math.Cos(PatchNormalDegrees * Math.PI / 180.0);
 
         // Payload sizes in bytes.
         internal const int StatePayloadBytes = 8 + 1 + 1 + 1 + 12 + 4;

@@ -494,12 +494,12 @@ internal static class WeaponVfxPrewarmPlan
             // Three saw slots, bits 0 to 2 of the need mask. `<<` binds tighter than `&`, so the
             // test is on that slot's bit. The mask is re-read on every call, and SawSlot only
             // moves forward.
-            while (cursor.SawSlot < 3
+            while (cursor.SawSlot < ChainsawContactVfxRules.SlotCount
                 && (sawNeedMask & 1 << cursor.SawSlot) == 0)
             {
                 cursor.SawSlot += 1;
             }
-            if (cursor.SawSlot >= 3)
+            if (cursor.SawSlot >= ChainsawContactVfxRules.SlotCount)
             {
                 cursor.Phase = NextPhase((byte)cursor.Phase, out cursor.Done);
             }

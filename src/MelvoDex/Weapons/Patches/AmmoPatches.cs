@@ -586,7 +586,7 @@ namespace MelvoDex.Weapons.Patches
                         case VanillaShellReload.LoadFromReserve:
                             // -2 is the marker that DestroyItemInSlotAndSync_Prefix turns into a
                             // reserve spend, so vanilla's shell step destroys no inventory item.
-                            Traverse.Create(__instance).Field("ammoSlotToUse").SetValue(-2);
+                            Traverse.Create(__instance).Field("ammoSlotToUse").SetValue(VanillaShellRules.ReserveShellSlot);
                             __result = true;
                             return false;
                         case VanillaShellReload.Dry:
@@ -683,7 +683,7 @@ namespace MelvoDex.Weapons.Patches
                 }
                 // Armory guns, reloads that already succeeded, non-owners and a full vanilla
                 // magazine of 2 are left alone.
-                if (__instance == null || __instance.GetComponent<CyviMexItem>() != null || __result || !__instance.IsOwner || __instance.shellsLoaded >= 2)
+                if (__instance == null || __instance.GetComponent<CyviMexItem>() != null || __result || !__instance.IsOwner || __instance.shellsLoaded >= VanillaShellRules.VanillaShotgunCapacity)
                 {
                     return;
                 }
@@ -816,7 +816,7 @@ namespace MelvoDex.Weapons.Patches
         {
             // Slot -2 marks a vanilla shotgun shell loaded from the reserve:
             // the reserve round is spent instead of an inventory item.
-            if (__0 == -2)
+            if (__0 == VanillaShellRules.ReserveShellSlot)
             {
                 try
                 {
