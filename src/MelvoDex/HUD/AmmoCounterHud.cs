@@ -176,16 +176,16 @@ internal static partial class AmmoCounterHud
         if (!StillCarried(player, _lastWeapon)) _lastWeapon = null;
 
         // While a grenade is held, the selected armory weapon keeps its readout.
-        var tankPointer = heldGrenade ? WeaponHolderReconciliation.SelectedItem(player) : null;
+        var selectedItem = heldGrenade ? WeaponHolderReconciliation.SelectedItem(player) : null;
         // Only an armory weapon in the selected slot replaces the remembered one. Otherwise the
         // weapon shown last stays.
-        if (heldGrenade && WeaponHolderReconciliation.IsArmoryWeapon(tankPointer)) _lastWeapon = tankPointer;
+        if (heldGrenade && WeaponHolderReconciliation.IsArmoryWeapon(selectedItem)) _lastWeapon = selectedItem;
         // This read happens only while a grenade is held. When it succeeds it overwrites the
         // outputs of the held-item read above.
-        var pointShown = heldGrenade && _lastWeapon != null
+        var lastWeaponShown = heldGrenade && _lastWeapon != null
                          && TryResolveWeaponAmmo(_lastWeapon, out magazine, out magazineSize, out reserve, out readout, out revReadout);
 
-        var ammoHolder = pointShown ? _lastWeapon : heldItem;
+        var ammoHolder = lastWeaponShown ? _lastWeapon : heldItem;
         var feedKind = heldGrenade ? grenadeKind : ThrowableSelector.LastActive;
         // The feed resolves only while a grenade is held and its kind maps to an ammo type.
         // Otherwise WidgetCount gets a live count of 0.
@@ -196,7 +196,7 @@ internal static partial class AmmoCounterHud
         var widget = ArmoryContentConfig.ThrowableWidget;
         // A missing config entry counts as the widget being enabled.
         var widgetRun = ThrowableSelectorModel.WidgetShouldRun(widget is null || widget.Value, feedCount > 0, Frame.Fade.Visible);
-        _layout = AmmoThrowableLayout.Resolve(ammoShown, widgetRun, heldGrenade, pointShown,
+        _layout = AmmoThrowableLayout.Resolve(ammoShown, widgetRun, heldGrenade, lastWeaponShown,
             Frame.VisorOwnsReadout, Frame.Compact);
         // Neither line has a reason to show: retire the whole widget rather than float stray text.
         if (!_layout.AmmoVisible && !widgetRun)

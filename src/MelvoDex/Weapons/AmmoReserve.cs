@@ -346,7 +346,7 @@ namespace MelvoDex.Weapons
 
             // Migration runs before the grant, and the grant keeps the larger count. Example: 10
             // pistol rounds fold into small-caliber and a 24-round start raises it to 24, not 34.
-            bool migrated = MigrateRetiredFamilies(_data);
+            bool needsSave = MigrateRetiredFamilies(_data);
 
             // Starting reserve, once per save, after migration.
             bool granted = GrantStartingReserveOnce(_data);
@@ -356,12 +356,12 @@ namespace MelvoDex.Weapons
             if (buffered != null)
             {
                 FoldBuffer(_data, buffered, bufferedThrowable);
-                migrated = true;
+                needsSave = true;
             }
 
             // A single write covers migration, grant and fold; loading an unchanged file writes
             // nothing.
-            if (migrated || granted)
+            if (needsSave || granted)
                 Save();
             return _data;
         }

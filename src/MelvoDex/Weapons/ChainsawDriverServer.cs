@@ -468,9 +468,9 @@ internal sealed partial class ChainsawDriver
     {
         bool dead = enemy.isEnemyDead;
         EnemyAICollisionDetect detect = collider.GetComponent<EnemyAICollisionDetect>();
-        bool wants = detect != null && detect.onlyCollideWhenGrounded && !detect.alwaysAllowHitting;
+        bool groundedOnlyHitbox = detect != null && detect.onlyCollideWhenGrounded && !detect.alwaysAllowHitting;
         bool alreadyHit = TickEnemies.Contains(enemy);
-        if (ChainsawRules.ClassifyEnemy(true, dead, wants, alreadyHit, false) != ChainsawVerdict.Applied)
+        if (ChainsawRules.ClassifyEnemy(true, dead, groundedOnlyHitbox, alreadyHit, false) != ChainsawVerdict.Applied)
             return false;
         Vector3 eye = axis.Eye;
         Vector3 contact = CutContact(collider, false, in axis, out Vector3 barPoint);
@@ -555,11 +555,11 @@ internal sealed partial class ChainsawDriver
     {
         IHittable hittable = collider.GetComponentInParent<IHittable>();
         Component comp = hittable as Component;
-        bool spawned = comp != null;
-        bool wantsUse = hittable is EnemyAICollisionDetect;
-        bool ownColli = hittable is PlayerControllerB;
-        bool other = spawned && !wantsUse && !ownColli;
-        if (!ChainsawContactWire.IsDamageableCandidate(spawned, wantsUse, ownColli, other && collider.GetComponentInParent<EnemyAI>() != null,
+        bool hasHittable = comp != null;
+        bool hittableIsEnemyHitbox = hittable is EnemyAICollisionDetect;
+        bool hittableIsPlayer = hittable is PlayerControllerB;
+        bool other = hasHittable && !hittableIsEnemyHitbox && !hittableIsPlayer;
+        if (!ChainsawContactWire.IsDamageableCandidate(hasHittable, hittableIsEnemyHitbox, hittableIsPlayer, other && collider.GetComponentInParent<EnemyAI>() != null,
                 other && collider.GetComponentInParent<PlayerControllerB>() != null, other && IsOwnCollider(collider, holder)))
             return false;
         // Deduplicated per tick by the owning component's instance id. A full buffer skips further

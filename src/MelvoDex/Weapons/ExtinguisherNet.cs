@@ -245,14 +245,14 @@ namespace MelvoDex.Weapons
             }
             // Clamp to 0..ChargeMaxUnits before the ushort cast. For example, -5 becomes 0 and
             // 1200 becomes 1000.
-            int percent = state.ChargeUnits;
-            if (percent < 0)
+            int chargeUnits = state.ChargeUnits;
+            if (chargeUnits < 0)
             {
-                percent = 0;
+                chargeUnits = 0;
             }
-            else if (percent > ChargeMaxUnits)
+            else if (chargeUnits > ChargeMaxUnits)
             {
-                percent = ChargeMaxUnits;
+                chargeUnits = ChargeMaxUnits;
             }
             FastBufferWriter writer = new FastBufferWriter(StatePayloadSize, Allocator.Temp);
             try
@@ -260,8 +260,8 @@ namespace MelvoDex.Weapons
                 // Field order must match the reads in OnStateMessage: id, charge, flags, origin
                 // xyz, direction xyz.
                 writer.WriteValueSafe(networkObjectId);
-                ushort encodedPercent = (ushort)percent;
-                writer.WriteValueSafe(encodedPercent);
+                ushort encodedCharge = (ushort)chargeUnits;
+                writer.WriteValueSafe(encodedCharge);
                 byte flags = state.Spraying ? SprayingFlag : (byte)0;
                 writer.WriteValueSafe(flags);
                 writer.WriteValueSafe(state.Origin.X);

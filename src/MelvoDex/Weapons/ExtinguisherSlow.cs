@@ -246,10 +246,10 @@ internal static class ExtinguisherSlow
             try
             {
                 EnemyAI? enemy = ResolveEnemy(manager, id);
-                bool aliveOrPending = IsAlive(enemy);
-                ulong owner = aliveOrPending ? enemy!.OwnerClientId : 0UL;
+                bool alive = IsAlive(enemy);
+                ulong owner = alive ? enemy!.OwnerClientId : 0UL;
 
-                HostSlowVerdict verdict = HostTable.Evaluate(id, aliveOrPending, owner, now);
+                HostSlowVerdict verdict = HostTable.Evaluate(id, alive, owner, now);
                 switch (verdict)
                 {
                     case HostSlowVerdict.Send:

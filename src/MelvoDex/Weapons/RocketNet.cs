@@ -206,8 +206,8 @@ namespace MelvoDex.Weapons
                     writer.WriteValueSafe(damageRange);
                     writer.WriteValueSafe(playerDamage);
                     writer.WriteValueSafe(directHitDamage);
-                    byte wasSelf = (byte)(selfDamage ? 1 : 0);
-                    writer.WriteValueSafe(wasSelf);
+                    byte selfDamageByte = (byte)(selfDamage ? 1 : 0);
+                    writer.WriteValueSafe(selfDamageByte);
                     messaging.SendNamedMessageToAll(
                         DetonateMessage, writer, NetworkDelivery.ReliableSequenced);
                 }

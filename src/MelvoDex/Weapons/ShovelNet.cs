@@ -353,10 +353,10 @@ internal static class ShovelNet
         NetworkSpawnManager spawns = manager.SpawnManager;
         if (spawns == null)
             return null;
-        // Unity's == also treats a destroyed holder as null.
-        if (!spawns.SpawnedObjects.TryGetValue(shovelNetworkObjectId, out NetworkObject holder) || holder == null)
+        // Unity's == also treats a destroyed networkObject as null.
+        if (!spawns.SpawnedObjects.TryGetValue(shovelNetworkObjectId, out NetworkObject networkObject) || networkObject == null)
             return null;
-        return holder.GetComponent<Shovel>();
+        return networkObject.GetComponent<Shovel>();
     }
 
     // Prefers the shovel's holder, then falls back to matching the sender's client id over

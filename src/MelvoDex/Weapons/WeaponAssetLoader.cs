@@ -198,13 +198,13 @@ namespace MelvoDex.Weapons
                     // The throw icons (grenade, molotov) and the swap icon have thin strokes that
                     // reach out of their own bounds; the mip chain would blend them into the
                     // transparent surroundings, so they render from one level with point sampling.
-                    bool drawSoft = id == "grenade" || id == "molotov" || id == "swap";
+                    bool pointSampled = id == "grenade" || id == "molotov" || id == "swap";
                     Texture2D texture = new Texture2D(
-                        2, 2, TextureFormat.RGBA32, !drawSoft, false)
+                        2, 2, TextureFormat.RGBA32, !pointSampled, false)
                     {
                         name = $"ZENRIRIX_{SafeAssetName(id)}_Icon",
                         wrapMode = TextureWrapMode.Clamp,
-                        filterMode = drawSoft ? FilterMode.Point : FilterMode.Bilinear,
+                        filterMode = pointSampled ? FilterMode.Point : FilterMode.Bilinear,
                         hideFlags = HideFlags.HideAndDontSave
                     };
                     if (texture.LoadImage(bytes, true))

@@ -126,7 +126,7 @@ internal static class WeaponBulletHoleDecals
         int decalClass,
         string[] prefabs)
     {
-        int actualStackSlot = FindStackSlot(
+        int stackSlot = FindStackSlot(
             collider, point, normal, decalClass, out VfxInstanceCache.Entry overlappedDecal);
         // A same-class overlap is reused, so repeated hits on one spot do not consume capacity.
         if (overlappedDecal != null)
@@ -143,10 +143,10 @@ internal static class WeaponBulletHoleDecals
         {
             return;
         }
-        float stackSlot = BulletHoleDecalModel.OffsetForStackSlot(actualStackSlot);
+        float stackOffset = BulletHoleDecalModel.OffsetForStackSlot(stackSlot);
         // The stack offset pushes overlapping decals out along the normal, so each pile level sits
         // at its own depth.
-        Vector3 decalPosition = point + normal * stackSlot;
+        Vector3 decalPosition = point + normal * stackOffset;
         VfxInstanceCache.Entry entry = RentDecal(prefabName, prefab);
         if (entry == null)
         {
@@ -166,7 +166,7 @@ internal static class WeaponBulletHoleDecals
         var state = (DecalState)entry.State;
         state.Collider = collider;
         state.Normal = normal;
-        state.StackSlot = actualStackSlot;
+        state.StackSlot = stackSlot;
         state.Class = decalClass;
         // Forced so a recycled instance drops any faded block, even when its cached opacity
         // already matches.

@@ -271,7 +271,7 @@ namespace MelvoDex.Weapons
             float radial = Mathf.Sqrt(dx * dx + dy * dy);
             // Largest single-axis offset, as opposed to the radial distance. For dx = 0.001 and dy
             // = -0.003, this is 0.003 while radial is 0.00316.
-            float axisRadial = Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy));
+            float axisOffset = Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy));
 
             // Range is measured from the camera, not the shot origin. Below 4 m is near, 4 m to 20
             // m inclusive is mid, and above 20 m is far. For example, an impact at exactly 4.00 m
@@ -288,7 +288,7 @@ namespace MelvoDex.Weapons
             _aimBuckets[bucket].SumDx += dx;
             _aimBuckets[bucket].SumDy += dy;
             if (angleFromCrosshair > _aimBuckets[bucket].MaxAngle) _aimBuckets[bucket].MaxAngle = angleFromCrosshair;
-            if (axisRadial > _aimBuckets[bucket].MaxAxisOffset) _aimBuckets[bucket].MaxAxisOffset = axisRadial;
+            if (axisOffset > _aimBuckets[bucket].MaxAxisOffset) _aimBuckets[bucket].MaxAxisOffset = axisOffset;
 
             // The shot origin relative to the camera, and its part perpendicular to the view axis.
             Vector3 originRelative = origin - cameraPosition;

@@ -582,8 +582,8 @@ internal static class GrenadeThrowPatches
     private static void StartThrowClip(LocalThrow state)
     {
         var player = state.Player;
-        var testIndependent = ArmVisibilityOwner.DecideFor(player);
-        if (testIndependent.ThrowUsesBodyGesture)
+        var decision = ArmVisibilityOwner.DecideFor(player);
+        if (decision.ThrowUsesBodyGesture)
         {
             state.BodyGesture = true;
             StartBodyPresentation(state, "DebugTools third person");
@@ -715,16 +715,16 @@ internal static class GrenadeThrowPatches
             return;
         }
 
-        var claim = PackFor(state.Kind);
+        var pack = PackFor(state.Kind);
         // The warning is logged once per pack.
-        if (claim.ThrowTriggerWarned)
+        if (pack.ThrowTriggerWarned)
         {
             return;
         }
 
-        claim.ThrowTriggerWarned = true;
+        pack.ThrowTriggerWarned = true;
         Plugin.Log?.LogWarning(
-            $"{claim.LogPrefix} throw controller rejected trigger " +
+            $"{pack.LogPrefix} throw controller rejected trigger " +
             "'ZENRIRIX_Molotov_Throw'; the arms stay in Draw/Hold " +
             "until the throw ends, the release is unchanged.");
     }
@@ -739,18 +739,18 @@ internal static class GrenadeThrowPatches
             return;
         }
 
-        var claim = PackFor(state.Kind);
+        var pack = PackFor(state.Kind);
         var animator = state.Player.playerBodyAnimator;
-        var layer = animator != null && !string.IsNullOrEmpty(claim.ArmsLayerName)
-            ? animator.GetLayerIndex(claim.ArmsLayerName)
+        var layer = animator != null && !string.IsNullOrEmpty(pack.ArmsLayerName)
+            ? animator.GetLayerIndex(pack.ArmsLayerName)
             : -1;
         if (layer < 0)
         {
-            if (!claim.ArmsLayerWarned)
+            if (!pack.ArmsLayerWarned)
             {
-                claim.ArmsLayerWarned = true;
+                pack.ArmsLayerWarned = true;
                 Plugin.Log?.LogWarning(
-                    $"{claim.LogPrefix} arms layer '{claim.ArmsLayerName}' not found; the throw " +
+                    $"{pack.LogPrefix} arms layer '{pack.ArmsLayerName}' not found; the throw " +
                     "holds without pinning its pose.");
             }
 
@@ -1011,8 +1011,8 @@ internal static class GrenadeThrowPatches
         // A first-person throw switches to the body gesture when the view asks for it.
         if (state.InteractionHandle.IsValid)
         {
-            var claim = ArmVisibilityOwner.DecideFor(player);
-            if (claim.ThrowUsesBodyGesture)
+            var decision = ArmVisibilityOwner.DecideFor(player);
+            if (decision.ThrowUsesBodyGesture)
             {
                 HandThrowToBodyGesture(state);
             }
@@ -1267,9 +1267,9 @@ internal static class GrenadeThrowPatches
 
     private static ThrowTiming TimingFor(ThrowableKind kind)
     {
-        var claim = PackFor(kind);
-        TryLoadManifest(claim);
-        return claim.Timing;
+        var pack = PackFor(kind);
+        TryLoadManifest(pack);
+        return pack.Timing;
     }
 
     /// <summary>
@@ -1297,8 +1297,8 @@ internal static class GrenadeThrowPatches
         out InteractionAnimationHandle handle)
     {
         handle = InteractionAnimationHandle.Empty;
-        var claim = PackFor(kind);
-        if (!EnsurePackRegistered(claim))
+        var pack = PackFor(kind);
+        if (!EnsurePackRegistered(pack))
         {
             return false;
         }
@@ -1306,14 +1306,14 @@ internal static class GrenadeThrowPatches
         if (LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest
             {
                 Player = player,
-                PackId = claim.PackId,
-                InteractionId = claim.InteractionId,
+                PackId = pack.PackId,
+                InteractionId = pack.InteractionId,
             }, out handle, out var error))
         {
             return true;
         }
 
-        Plugin.Log?.LogWarning($"{claim.LogPrefix} retargeted throw could not start: {error}");
+        Plugin.Log?.LogWarning($"{pack.LogPrefix} retargeted throw could not start: {error}");
         return false;
     }
 
@@ -1472,8 +1472,8 @@ internal static class GrenadeThrowPatches
             return false;
         }
 
-        var idle = MolotovContentAssets.LoadAnimationClip(clips.Draw);
-        if (idle == null)
+        var drawClip = MolotovContentAssets.LoadAnimationClip(clips.Draw);
+        if (drawClip == null)
         {
             failureReason = $"clip '{clips.Draw}' (firstPersonClips.draw) is not in the bundle";
             return false;
@@ -1485,8 +1485,8 @@ internal static class GrenadeThrowPatches
             return false;
         }
 
-        var clip = MolotovContentAssets.LoadAnimationClip(clips.Throw);
-        if (clip == null)
+        var throwClip = MolotovContentAssets.LoadAnimationClip(clips.Throw);
+        if (throwClip == null)
         {
             failureReason = $"clip '{clips.Throw}' (firstPersonClips.throw) is not in the bundle";
             return false;
@@ -1495,10 +1495,10 @@ internal static class GrenadeThrowPatches
         // The draw clip's length and the throw clip's length, together with the manifest's release
         // second, must fit the hold rules, or the manifest is refused.
         if (!ThrowHoldRules.TryResolveClipTiming(
-                idle.length, clip.length, clips.ThrowReleaseSeconds,
+                drawClip.length, throwClip.length, clips.ThrowReleaseSeconds,
                 0.7f, out timing))
         {
-            failureReason = $"clip lengths do not fit (draw {idle.length:F3} s, throw {clip.length:F3} s, " +
+            failureReason = $"clip lengths do not fit (draw {drawClip.length:F3} s, throw {throwClip.length:F3} s, " +
                             $"firstPersonClips.throwReleaseSeconds {clips.ThrowReleaseSeconds:F3} s)";
             return false;
         }
