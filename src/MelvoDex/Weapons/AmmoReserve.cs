@@ -321,10 +321,9 @@ namespace MelvoDex.Weapons
                 Repoint();
             }
 
-            var p = GetPath(key);
             // A file that cannot be read keeps its unread counts: stay on an unkeyed reserve
             // until the read succeeds, without saving over it.
-            if (ReadReserveFile(key, p, out AmmoReserveData loaded) == ReserveFileRead.Blocked)
+            if (ReadReserveFile(key, GetPath(key), out AmmoReserveData loaded) == ReserveFileRead.Blocked)
             {
                 StayUnkeyed(key);
                 return _data;

@@ -362,7 +362,7 @@ internal static class MeleeSwingRules
             return VariantA;
         }
 
-        return (byte)(v == VariantA ? VariantB : VariantA);
+        return v == VariantA ? VariantB : VariantA;
     }
 
     internal static string ResolveTrigger(string baseTrigger, int alternateClips, byte variant)

@@ -146,8 +146,7 @@ namespace MelvoDex.Weapons
             bool isShooter = predicted != null && !predicted._launchReceived
                 && nm != null && nm.LocalClientId == shooterClientId;
 
-            var action = RocketRules.ResolveLaunch(isServer, isShooter);
-            switch (action)
+            switch (RocketRules.ResolveLaunch(isServer, isShooter))
             {
                 case RocketLaunchAction.Rebase:
                     predicted.Rebase(rocketId, spawn, direction, speed, gravity, maxFlight, shooterClientId);
@@ -976,8 +975,7 @@ namespace MelvoDex.Weapons
                 : WeaponCatalog.ById(weaponId)?.Rocket;
             if (tuning == null)
             {
-                WeaponConfig live = WeaponCatalog.ById("rpg7");
-                tuning = live?.Rocket;
+                tuning = WeaponCatalog.ById("rpg7")?.Rocket;
             }
             return tuning;
         }

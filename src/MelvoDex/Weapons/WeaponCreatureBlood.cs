@@ -278,9 +278,8 @@ internal static class WeaponCreatureBlood
             return false;
         }
 
-        float safeScale = SafeWoundScale(scale);
         return Effects.BloodFxBridge.BeginCreatureWound(key, anchor, localPoint,
-            localDirection, tint, safeScale, label);
+            localDirection, tint, SafeWoundScale(scale), label);
     }
 
     /// <summary>Intensity pulse for an open wound.</summary>
