@@ -83,7 +83,7 @@ namespace MelvoDex.Weapons
                 }
                 // 0 is the server's client id in Netcode. Reliable sequenced delivery means a
                 // press or release is neither lost nor applied out of order.
-                messaging.SendNamedMessage(UseMessageName, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                messaging.SendNamedMessage(UseMessageName, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
             }
             catch (Exception ex)
             {
@@ -175,7 +175,7 @@ namespace MelvoDex.Weapons
                 }
                 // Aim updates are frequent and each one supersedes the last. A lost packet is
                 // simply replaced, and sequencing discards older ones that arrive late.
-                messaging.SendNamedMessage(AimMessageName, 0UL, writer, NetworkDelivery.UnreliableSequenced);
+                messaging.SendNamedMessage(AimMessageName, NetworkManager.ServerClientId, writer, NetworkDelivery.UnreliableSequenced);
             }
             catch (Exception ex)
             {

@@ -19,7 +19,7 @@ internal static class ShovelNet
     /// 47 bytes = 8 (ulong id) + 9 × 4 (point, normal and strike floats) + 2 (short) + 1 (byte).
     /// Write and OnHitMessage must keep this field order.
     /// </summary>
-    private const int MessageSize = 47;
+    private const int MessageSize = ShovelMarkRules.HitPayloadBytes;
 
     // Shovel mark network message (v1): [networkObjectId ulong][point xyz float]
     // [normal xyz float][strike xyz float][surfaceIndex short][wallFamily byte].

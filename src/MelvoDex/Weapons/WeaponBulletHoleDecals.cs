@@ -25,10 +25,10 @@ internal static class WeaponBulletHoleDecals
     private static VfxInstanceCache _cache;
     private static bool _enabled = true;
     private static bool _marksEnabled = true;
-    private static float _lifetimeSeconds = 15f;
-    private static float _fadeSeconds = 2f;
-    private static float _scale = 1f;
-    private static int _maxLive = 32;
+    private static float _lifetimeSeconds = DefaultLifetimeSeconds;
+    private static float _fadeSeconds = DefaultFadeSeconds;
+    private static float _scale = DefaultScale;
+    private static int _maxLive = DefaultMaxLive;
 
     internal static bool MarksEnabled => _marksEnabled;
 
@@ -410,7 +410,7 @@ internal static class WeaponBulletHoleDecals
             maxSlot = Mathf.Max(maxSlot, state.StackSlot + 1);
         }
         // Slots wrap after 19. A pile topped at slot 18 puts the next decal at 0.
-        return maxSlot % 19;
+        return maxSlot % BulletHoleDecalModel.StackedSlotCount;
     }
 
     private static void EnsureCache()

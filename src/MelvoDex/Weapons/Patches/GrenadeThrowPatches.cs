@@ -405,7 +405,7 @@ internal static class GrenadeThrowPatches
         state.Stow = BetterArmory.Interactive.HeldItemStowService.Begin(
             player,
             StowReason,
-            timeoutSeconds: 14f,
+            timeoutSeconds: ThrowHoldRules.StowTimeoutSeconds,
             disableItemActions: true,
             force: true,
             silent: true);
@@ -644,7 +644,7 @@ internal static class GrenadeThrowPatches
     private static float BodyThrowSeconds(ThrowableThirdPersonPresentation? body) =>
         ThrowableBodyThrowRules.RestoreSeconds(
             body != null ? ThrowableBodyRelease.Pack : ThrowableBodyRelease.Vanilla,
-            1.16f);
+            ThrowHoldRules.VanillaThrowSeconds);
 
     /// <summary>
     /// Tells the arm visibility owner that a local throw starts or ends.
@@ -1496,7 +1496,7 @@ internal static class GrenadeThrowPatches
         // second, must fit the hold rules, or the manifest is refused.
         if (!ThrowHoldRules.TryResolveClipTiming(
                 drawClip.length, throwClip.length, clips.ThrowReleaseSeconds,
-                0.7f, out timing))
+                MolotovRules.IgniteSeconds, out timing))
         {
             failureReason = $"clip lengths do not fit (draw {drawClip.length:F3} s, throw {throwClip.length:F3} s, " +
                             $"firstPersonClips.throwReleaseSeconds {clips.ThrowReleaseSeconds:F3} s)";
@@ -1522,7 +1522,7 @@ internal static class GrenadeThrowPatches
         {
             // Max keeps a longer upper-body emote that is already running from being cut short to
             // 1.16 s.
-            player!.doingUpperBodyEmote = Mathf.Max(player.doingUpperBodyEmote, 1.16f);
+            player!.doingUpperBodyEmote = Mathf.Max(player.doingUpperBodyEmote, ThrowHoldRules.VanillaThrowSeconds);
             animator.SetTrigger(VanillaThrowState);
             // On an animator with no layer 3, only the trigger fires.
             if (animator.layerCount <= UpperBodyEmotesLayer)
@@ -1670,7 +1670,7 @@ internal static class GrenadeThrowPatches
         // A ticket lives 10.98 s from the moment the server accepts the start. A release checked
         // after ExpiresAt is refused, and no projectile spawns on any peer.
         ServerTickets[playerNetworkObjectId] = new ServerThrowTicket(
-            throwId, kind, Time.time + 10.98f);
+            throwId, kind, Time.time + ThrowHoldRules.TicketLifetimeSeconds);
         // The host's own throw is played by its local routine. Only a client's throw is presented
         // remotely on the host.
         if (player != GameNetworkManager.Instance?.localPlayerController)
@@ -2221,13 +2221,13 @@ internal static class GrenadeThrowPatches
         // Remote beats run 0.28 s behind the local timings, measured from the start of this
         // routine. Example: Lighter 0.5 s and Ignite 1.0 s give the lighter sound at 0.78 s and
         // the arm sound at 1.28 s of elapsed time.
-        var lighterSoundAt = 0.28f + timing.Lighter;
-        var armSoundAt = 0.28f + timing.Ignite;
+        var lighterSoundAt = ThrowHoldRules.StowSeconds + timing.Lighter;
+        var armSoundAt = ThrowHoldRules.StowSeconds + timing.Ignite;
         var itemSlot = player.currentItemSlot;
         var stow = BetterArmory.Interactive.HeldItemStowService.Begin(
             player,
             StowReason,
-            timeoutSeconds: 14f,
+            timeoutSeconds: ThrowHoldRules.StowTimeoutSeconds,
             disableItemActions: false,
             force: true,
             silent: true);
@@ -2247,7 +2247,7 @@ internal static class GrenadeThrowPatches
                 // can no longer be presented, or when the player climbs, enters a special
                 // interaction or switches slot. It also ends after 11.78 s of elapsed time.
                 if (presentation.Superseded || !IsPresentable(player) || LooksCancelled(player, itemSlot)
-                    || elapsed >= 11.78f)
+                    || elapsed >= ThrowHoldRules.RemotePresentationTimeoutSeconds)
                 {
                     yield break;
                 }
