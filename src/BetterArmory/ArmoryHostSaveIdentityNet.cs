@@ -29,8 +29,8 @@ namespace BetterArmory
             if (messaging == null) return;
 
             bool isHost = manager.IsServer;
-            bool isStandaloneClient = mode == ArmorySaveMode.Standalone;
-            if (!isHost && !isStandaloneClient) return;
+            bool isStandalone = mode == ArmorySaveMode.Standalone;
+            if (!isHost && !isStandalone) return;
 
             // Registration goes ahead only when the latch arms. Disarming on failure lets a later
             // call try again.
@@ -43,7 +43,7 @@ namespace BetterArmory
                         RequestMessage, OnRequestMessage);
                     // A Standalone host also answers requests on the upgrades channel name,
                     // replying on that channel.
-                    if (isStandaloneClient)
+                    if (isStandalone)
                     {
                         messaging.RegisterNamedMessageHandler(
                             "ZENRIRIXHostSave.RequestServerRpc",

@@ -163,11 +163,11 @@ namespace BetterArmory
                     "GetCurrentSaveKey",
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static,
                     null, System.Type.EmptyTypes, null);
-                var existingKey = apiType.GetMethod(
+                var getExistingOrSlotKey = apiType.GetMethod(
                     "GetCurrentExistingOrSlotSaveKey",
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static,
                     null, System.Type.EmptyTypes, null);
-                if (_getCurrentKey != null && existingKey != null)
+                if (_getCurrentKey != null && getExistingOrSlotKey != null)
                 {
                     return ArmorySaveMode.Api;
                 }

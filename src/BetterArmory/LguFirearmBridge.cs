@@ -80,10 +80,10 @@ namespace BetterArmory
 
             if (Switch(Plugin.LguHollowPoint) && _hollowPointBoost != null)
             {
-                // The argument doubles as the fallback, so a throwing call gives the same tier
-                // index as the unchanged input.
-                var tierIndex = Call(_hollowPointBoost, 5, 5, HollowPointMethod);
-                modifiers.DamageMultiplier = MelvoDex.Weapons.LguFirearmMath.HollowPointMultiplier(tierIndex);
+                // The argument doubles as the fallback, so a throwing call gives the same
+                // force as the unchanged input.
+                var boostedForce = Call(_hollowPointBoost, 5, 5, HollowPointMethod);
+                modifiers.DamageMultiplier = MelvoDex.Weapons.LguFirearmMath.HollowPointMultiplier(boostedForce);
             }
 
             if (Switch(Plugin.LguLongBarrel) && _longBarrelBoost != null)
@@ -435,9 +435,9 @@ namespace BetterArmory
             {
                 // Any null link in the bus, configuration, entry, Enabled chain ends as false.
                 object bus = _upgradeBusInstance?.Invoke();
-                var unifier = bus == null ? null : _pluginConfiguration?.GetValue(bus);
-                var field = ReadProperty(unifier, SilverBulletsConfigurationProperty);
-                var enabled = ReadProperty(field, EnabledProperty);
+                var configuration = bus == null ? null : _pluginConfiguration?.GetValue(bus);
+                var entry = ReadProperty(configuration, SilverBulletsConfigurationProperty);
+                var enabled = ReadProperty(entry, EnabledProperty);
                 // Enabled may be a plain bool or an object exposing Value. Both shapes are
                 // accepted.
                 if (enabled is bool flag)

@@ -37,7 +37,7 @@ internal static class VanillaEnemyPrefabs
         }
 
         var all = Resources.FindObjectsOfTypeAll<T>();
-        T inactive = null;
+        T sceneInstance = null;
         for (int i = 0; i < all.Length; i++)
         {
             var candidate = all[i];
@@ -46,10 +46,10 @@ internal static class VanillaEnemyPrefabs
             // at once.
             if (!candidate.gameObject.scene.IsValid()) return candidate;
             // Scene instances are only a fallback, and only the first one is kept.
-            inactive ??= candidate;
+            sceneInstance ??= candidate;
         }
 
-        return inactive;
+        return sceneInstance;
     }
 
     private static T FindInLevel<T>(SelectableLevel level, Func<T, bool> usable) where T : Component

@@ -244,14 +244,14 @@ internal static class TerminalFontLookup
             name = HudMaterialName
         };
 
-        string shader = "kept";
+        string shaderSource = "kept";
         // The shader is taken only when it is a separate object with the same name.
         if (shadow.shader != null && plain.shader != null && shadow.shader != plain.shader &&
             shadow.shader.name == plain.shader.name)
         {
             // A different copy of the same shader: use the shadow's.
             material.shader = shadow.shader;
-            shader = "from clock";
+            shaderSource = "from clock";
         }
 
         // Set even when the underlay properties turn out to be missing.
@@ -283,7 +283,7 @@ internal static class TerminalFontLookup
 
         Info?.Invoke(string.Format(CultureInfo.InvariantCulture,
             "HUD material '{0}': underlay from '{1}' x {2:F3} y {3:F3} dilate {4:F3} softness {5:F3} (scale {6:F3}) shader {7}",
-            HudMaterialName, shadowFont.name, offsetX, offsetY, dilate, softness, scale, shader));
+            HudMaterialName, shadowFont.name, offsetX, offsetY, dilate, softness, scale, shaderSource));
         return material;
     }
 
@@ -336,13 +336,13 @@ internal static class TerminalFontLookup
                 {
                     // Passed as tryAddCharacter, so checking a dynamic font with a source file may
                     // add probe glyphs to its atlas.
-                    bool dynamicDef = asset.atlasPopulationMode != AtlasPopulationMode.Static &&
+                    bool tryAddCharacter = asset.atlasPopulationMode != AtlasPopulationMode.Static &&
                                       asset.sourceFontFile != null;
                     covers = true;
                     string probe = TerminalFontChoice.ProbeText;
                     for (int characterIndex = 0; characterIndex < probe.Length; characterIndex++)
                     {
-                        if (!asset.HasCharacter(probe[characterIndex], false, dynamicDef))
+                        if (!asset.HasCharacter(probe[characterIndex], false, tryAddCharacter))
                         {
                             covers = false;
                             break;

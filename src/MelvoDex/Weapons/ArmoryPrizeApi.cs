@@ -68,10 +68,10 @@ namespace MelvoDex.Weapons
             {
                 WeaponConfig cfg = WeaponCatalog.ById(weaponId);
                 if (cfg == null || cfg.Id != weaponId) return;
-                ShotgunItem auto = instance.GetComponent<ShotgunItem>();
-                if (auto != null) auto.shellsLoaded = cfg.MagazineSize;
-                CyviMexBase common = instance.GetComponent<CyviMexBase>();
-                if (common != null) common.Magazine = cfg.MagazineSize;
+                ShotgunItem shotgun = instance.GetComponent<ShotgunItem>();
+                if (shotgun != null) shotgun.shellsLoaded = cfg.MagazineSize;
+                CyviMexBase weapon = instance.GetComponent<CyviMexBase>();
+                if (weapon != null) weapon.Magazine = cfg.MagazineSize;
             }
             catch (Exception ex) { Warn("weapon prize initialisation", ex); }
         }

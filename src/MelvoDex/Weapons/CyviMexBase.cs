@@ -442,10 +442,10 @@ namespace MelvoDex.Weapons
             // Both yaws are offset by 90°. The surface-aligned yaw is kept if it lies within 90°
             // of the seat yaw, otherwise its opposite is used. Example: seat 290 against surface
             // 90 differs by 160, so 270 is used.
-            float offset = Mathf.Repeat(Mathf.Abs(Mathf.DeltaAngle(surfaceVertical, seatYaw)) <= 90f
+            float floorYaw = Mathf.Repeat(Mathf.Abs(Mathf.DeltaAngle(surfaceVertical, seatYaw)) <= 90f
                 ? surfaceVertical : surfaceVertical + 180f, 360f);
             // Rounding can produce 360 from values just under it, and the modulo folds that to 0.
-            return Mathf.RoundToInt(offset) % 360;
+            return Mathf.RoundToInt(floorYaw) % 360;
         }
 
         public override void SetControlTipsForItem()
@@ -644,8 +644,8 @@ namespace MelvoDex.Weapons
             // must be scaled by the reload's own factor.
             float durationScale = _reloadDurationScale;
             StopReload();
-            AudioClip right = ReloadStageEndClip != null ? ReloadStageEndClip : ReloadFinishClip;
-            PlayLocalClip(right, ReloadStageEndClip != null ? StageClipVolume(right) : 1f);
+            AudioClip endClip = ReloadStageEndClip != null ? ReloadStageEndClip : ReloadFinishClip;
+            PlayLocalClip(endClip, ReloadStageEndClip != null ? StageClipVolume(endClip) : 1f);
             // The trigger that interrupted does not fire. The next shot waits out the scaled end
             // beat while the end cue plays.
             HoldFireGate(LguFirearmMath.ScaleReloadBeat(config.ReloadEndSeconds, durationScale));
@@ -862,7 +862,7 @@ namespace MelvoDex.Weapons
         {
             // A near-zero aim vector cannot be normalized, so the weapon's own forward is used.
             Vector3 aim = forward.sqrMagnitude > 0.000001f ? forward.normalized : transform.forward;
-            int layer = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
+            int layerMask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
             Transform seat = FindRocketSeat();
             bool seatAvailable = RocketRules.UsesSpawnAnchor(seat != null,
                 seat != null ? Vector3.Distance(seat.position, origin) : float.PositiveInfinity);
@@ -880,12 +880,12 @@ namespace MelvoDex.Weapons
             };
             // If level geometry lies between the eye and the preferred spawn point, the rocket
             // starts at the eye instead of behind that geometry.
-            bool preferredBlocked = Physics.Linecast(origin, preferred, layer, QueryTriggerInteraction.Ignore);
+            bool preferredBlocked = Physics.Linecast(origin, preferred, layerMask, QueryTriggerInteraction.Ignore);
             spawn = RocketRules.ResolveSpawnSource(candidate, preferredBlocked) == RocketSpawnSource.AimOrigin
                 ? origin : preferred;
             // The rocket is steered from its spawn point toward what the crosshair hits within 200
             // m, or toward a point 200 m down the aim.
-            Vector3 target = Physics.Raycast(origin, aim, out RaycastHit aimProbe, 200f, layer,
+            Vector3 target = Physics.Raycast(origin, aim, out RaycastHit aimProbe, 200f, layerMask,
                                              QueryTriggerInteraction.Ignore)
                 ? aimProbe.point : origin + aim * 200f;
             Vector3 aimDirection = target - spawn;
@@ -922,26 +922,26 @@ namespace MelvoDex.Weapons
                 return;
             bool shouldShow = Magazine > 0 || IsReloading || ReloadInFlight;
             float now = Time.time;
-            bool remoteRackSeats = RocketRules.IsWorldRocketSeated(
+            bool worldRocketSeated = RocketRules.IsWorldRocketSeated(
                 Magazine, IsReloading, _rocketReloadStartedAt, _rocketReloadSpeed, now, 1.8f);
-            bool idempotentHostSeat = false;
+            bool seatCorrected = false;
             WeaponPropAnimation rocketProp = _propAnimation;
             if (rocketProp != null)
             {
-                rocketProp.SetRocketSeatVisible(remoteRackSeats);
+                rocketProp.SetRocketSeatVisible(worldRocketSeated);
                 // Clip time runs at the reload speed, floored at 0.01 so a zero speed still
                 // advances. Example: 1 s at speed 1.5 is 1.5 s of clip.
                 float clipElapsedSeconds = _rocketReloadStartedAt >= 0f
                     ? (now - _rocketReloadStartedAt) * Mathf.Max(_rocketReloadSpeed, 0.01f) : 0f;
-                idempotentHostSeat = rocketProp.EnsureLauncherRocketSeated(remoteRackSeats, IsReloading,
+                seatCorrected = rocketProp.EnsureLauncherRocketSeated(worldRocketSeated, IsReloading,
                                                                             clipElapsedSeconds);
             }
             // Logged on each change of visibility and whenever the seat was corrected; never per frame.
-            if (idempotentHostSeat || !_rocketSeatLoggedKnown || _rocketSeatLoggedVisible != remoteRackSeats)
+            if (seatCorrected || !_rocketSeatLoggedKnown || _rocketSeatLoggedVisible != worldRocketSeated)
             {
                 _rocketSeatLoggedKnown = true;
-                _rocketSeatLoggedVisible = remoteRackSeats;
-                LogRocketSeat(remoteRackSeats, idempotentHostSeat, now, rocketProp);
+                _rocketSeatLoggedVisible = worldRocketSeated;
+                LogRocketSeat(worldRocketSeated, seatCorrected, now, rocketProp);
             }
             // The world seat follows reload timing, but the local holder's first-person prop shows
             // the rocket whenever one is loaded or a reload is underway.
@@ -1934,11 +1934,11 @@ namespace MelvoDex.Weapons
                 }
             }
 
-            bool tacticalPauseStage = wasEmpty && config.HasStagedEmptyReload;
+            bool emptyStage = wasEmpty && config.HasStagedEmptyReload;
             // At least one loop cue plays even when no round count is known. The empty stage plays
             // just one, for its single commit.
-            int inserts = tacticalPauseStage ? 1 : Mathf.Max(1, roundsDrawn);
-            float middleDuration = LguFirearmMath.ScaleReloadBeat(tacticalPauseStage
+            int inserts = emptyStage ? 1 : Mathf.Max(1, roundsDrawn);
+            float middleDuration = LguFirearmMath.ScaleReloadBeat(emptyStage
                 ? Mathf.Max(0f, config.ReloadEmptySeconds - config.ReloadStartSeconds - config.ReloadEndSeconds)
                 : Mathf.Max(0f, config.ReloadPerRoundSeconds), durationScale);
             for (int i = 0; i < inserts; i++)

@@ -7,7 +7,7 @@ internal struct FlamethrowerStreamEnvelope
     internal const float DefaultAttackSeconds = 0.25f;
     internal const float DefaultReleaseSeconds = 1f;
     internal const float DefaultLightLumens = 900f;
-    internal const float DefaultFlameBrightness = 0.4f;
+    internal const float DefaultFlameSeconds = 0.4f;
 
     bool _releasing;
     float _elapsed;
@@ -39,7 +39,7 @@ internal struct FlamethrowerStreamEnvelope
         Firing = false;
         _releaseIntensity = Intensity;
         _elapsed = 0f;
-        float flameSeconds = Bounded(particleLifetime, DefaultFlameBrightness, 0f, 2f);
+        float flameSeconds = Bounded(particleLifetime, DefaultFlameSeconds, 0f, 2f);
         // Release lasts at least the particle lifetime, and emission stops that much earlier so
         // particles already emitted can finish. Example: lifetime 0.4, seconds 1 gives 1 s of
         // release with 0.6 s of emission; lifetime 2, seconds 1 gives 2 s with no emission.

@@ -143,15 +143,15 @@ namespace MelvoDex.Weapons
             double scaled = Math.Round((double)force * SanitizeMultiplier(multiplier), 5);
             double floor = Math.Floor(scaled);
             double fraction = scaled - floor;
-            int ceiling = (int)floor;
+            int rounded = (int)floor;
             // Unit is never 1, so a fraction of 0 never rounds up. The same seed and pellet always
             // give the same result.
             if (fraction > 0d && Unit(seed ^ DitherSalt, (uint)pellet) < fraction)
             {
-                ceiling++;
+                rounded++;
             }
 
-            return ceiling;
+            return rounded;
         }
 
         /// <summary>One beat of the vanilla reload rhythm, stretched or squeezed. No per-beat rounding:

@@ -563,8 +563,8 @@ namespace MelvoDex.Weapons
                 // Bit 0 of i picks the x sign, bit 1 the y sign and bit 2 the z sign. For example,
                 // i = 0 gives (-x, -y, -z), i = 5 gives (+x, -y, +z) and i = 7 gives (+x, +y, +z),
                 // which covers all eight corners.
-                Vector3 sign = new Vector3((i & 1) == 0 ? -extents.x : extents.x, (i & 2) == 0 ? -extents.y : extents.y, (i & 4) == 0 ? -extents.z : extents.z);
-                Vector3 worldPoint = mounted.TransformPoint(center + sign);
+                Vector3 cornerOffset = new Vector3((i & 1) == 0 ? -extents.x : extents.x, (i & 2) == 0 ? -extents.y : extents.y, (i & 4) == 0 ? -extents.z : extents.z);
+                Vector3 worldPoint = mounted.TransformPoint(center + cornerOffset);
                 Vector3 rootLocal = root.transform.InverseTransformPoint(worldPoint);
                 if (!any)
                 {

@@ -601,7 +601,7 @@ namespace MelvoDex.Weapons
         {
             WeaponImpactSoundFamily family = WeaponImpactAudioModel.FamilyForSurfaceTag(
                 WeaponSurfaceClassifier.SurfaceTag(surfaceIndex));
-            bool generated = WeaponImpactAudioRuntimeAssets.TrySelectClip(family, out AudioClip clip);
+            bool authored = WeaponImpactAudioRuntimeAssets.TrySelectClip(family, out AudioClip clip);
             if (clip == null)
             {
                 clip = WeaponSurfaceClassifier.HitSurfaceClip(surfaceIndex);
@@ -614,7 +614,7 @@ namespace MelvoDex.Weapons
                 && family != WeaponImpactSoundFamily.General
                 && WeaponImpactAudioRuntimeAssets.TrySelectClip(WeaponImpactSoundFamily.General, out clip))
             {
-                generated = true;
+                authored = true;
             }
 
             if (clip == null)
@@ -623,7 +623,7 @@ namespace MelvoDex.Weapons
             }
 
             // Bundled clips get ±3% pitch and surface clips ±6%, for example 0.94 to 1.06.
-            float variation = generated ? AuthoredPitchVariation : VanillaPitchVariation;
+            float variation = authored ? AuthoredPitchVariation : VanillaPitchVariation;
             PlayAt(clip, point, ImpactVolume, UnityEngine.Random.Range(1f - variation, 1f + variation));
         }
 
