@@ -22,8 +22,7 @@ internal static partial class AmmoCounterHud
         if (_revHeader == rev && (!rev || ReferenceEquals(_shownRevHeaderText, _revHeaderText))) return;
         _revHeader = rev;
         _shownRevHeaderText = rev ? _revHeaderText : null;
-        var text = rev ? _revHeaderText : AmmoHeader;
-        _header.text = text;
+        _header.text = rev ? _revHeaderText : AmmoHeader;
         // The readout's text identity changed — digits must recompute even when the value is numerically equal.
         _lastMagazine = int.MinValue;
         _lastReserve = int.MinValue;

@@ -169,7 +169,6 @@ internal sealed class OptionalHudSurfaceSlot
         _failed = false;
         if (slot == null || api == null)
             return;
-        int surface = Surface;
         try
         {
             api.Unbind(slot);
@@ -177,7 +176,7 @@ internal sealed class OptionalHudSurfaceSlot
         catch (Exception ex)
         {
             OptionalHudSurfaces.Warn?.Invoke(
-                $"{OptionalHudSurfaces.Tag}HUD theme slot for surface {surface} failed in Unbind at shutdown ({OptionalHudSurfaces.Describe(ex)}); that view's theme attachment is dropped without release; check the ZENRIRIXCore version."
+                $"{OptionalHudSurfaces.Tag}HUD theme slot for surface {Surface} failed in Unbind at shutdown ({OptionalHudSurfaces.Describe(ex)}); that view's theme attachment is dropped without release; check the ZENRIRIXCore version."
             );
         }
     }
@@ -195,9 +194,8 @@ internal sealed class OptionalHudSurfaceSlot
         object? slot = _slot;
         _failed = true;
         _slot = null;
-        int surface = Surface;
         OptionalHudSurfaces.Warn?.Invoke(
-            $"HUD theme slot for surface {surface} failed in {operation} ({OptionalHudSurfaces.Describe(ex)}); that view keeps its stock look."
+            $"HUD theme slot for surface {Surface} failed in {operation} ({OptionalHudSurfaces.Describe(ex)}); that view keeps its stock look."
         );
         // Best-effort: if Core is the thing that broke, it cannot be asked, and the handle simply
         // stays dead on its stock view.

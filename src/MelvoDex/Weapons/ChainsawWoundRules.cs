@@ -62,7 +62,7 @@ namespace MelvoDex.Weapons
 
         // Stream-key salt for the player-victim swing — keeps its key
         // distinct from the rev loop's wound key for the same weapon.
-        private const int PlayerSlashSalt = unchecked((int)1511506142);
+        private const int PlayerSlashSalt = 1511506142;
         // Minimum meaningful vector length.
         private const float DegenerateLength = 1e-6f;
 

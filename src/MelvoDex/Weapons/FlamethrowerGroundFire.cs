@@ -690,8 +690,7 @@ internal sealed class FlamethrowerGroundFirePatch : MonoBehaviour
     /// </summary>
     private void AdvanceFade()
     {
-        float linear = Mathf.Clamp01((_fadeEndTime - Time.time) / FadeSeconds);
-        float amount = linear;
+        float amount = Mathf.Clamp01((_fadeEndTime - Time.time) / FadeSeconds);
         if (_molotov && _particles != null)
         {
             float elapsed = Time.time - (_fadeEndTime - FadeSeconds);

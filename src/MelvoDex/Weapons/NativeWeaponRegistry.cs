@@ -734,8 +734,7 @@ namespace MelvoDex.Weapons
             }
             if (config.FireMode == WeaponFireMode.ExtinguisherStream)
             {
-                string hand = config.TwoHanded ? "two-handed" : "one-handed";
-                return $"{hand} extinguisher";
+                return (config.TwoHanded ? "two-handed" : "one-handed") + " extinguisher";
             }
             if (config.FireMode == WeaponFireMode.HitscanPellets)
             {
