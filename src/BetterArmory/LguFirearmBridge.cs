@@ -82,7 +82,7 @@ namespace BetterArmory
             {
                 // The argument doubles as the fallback, so a throwing call gives the same
                 // force as the unchanged input.
-                var boostedForce = Call(_hollowPointBoost, 5, 5, HollowPointMethod);
+                var boostedForce = Call(_hollowPointBoost, MelvoDex.Weapons.LguFirearmMath.HollowPointReferenceForce, MelvoDex.Weapons.LguFirearmMath.HollowPointReferenceForce, HollowPointMethod);
                 modifiers.DamageMultiplier = MelvoDex.Weapons.LguFirearmMath.HollowPointMultiplier(boostedForce);
             }
 

@@ -96,11 +96,11 @@ internal sealed partial class ChainsawDriver : MonoBehaviour, IChainsawHudSource
     /// Events are encoded here before publishing. A written length of zero counts as a failed
     /// encode.
     /// </summary>
-    private static readonly byte[] ContactEventBuffer = new byte[70];
+    private static readonly byte[] ContactEventBuffer = new byte[ChainsawContactWire.MaxBytes];
     /// <summary>
     /// Bone paths deeper than 16 levels are cut to their first 16.
     /// </summary>
-    private static readonly int[] BonePathScratch = new int[16];
+    private static readonly int[] BonePathScratch = new int[ChainsawContactWire.MaxBoneDepth];
     private static readonly Dictionary<int, Transform[]> BoneCache = new();
     private static readonly List<Transform> BoneScratch = new();
     private static readonly ChainsawTuning FallbackTuning = new();

@@ -27,7 +27,7 @@ internal static class ChainsawNet
     /// payload length.
     /// </summary>
     private static readonly byte[] ContactReceiveBuffer =
-        new byte[70];
+        new byte[ChainsawContactWire.MaxBytes];
     private static readonly WeaponMessageChannel Channel = new(
         "BetterArmory.ChainsawNet",
         "[ZENRIRIXChainsaw] ",
@@ -431,8 +431,8 @@ internal static class ChainsawNet
         // Lengths outside 54 to 70 bytes would be refused by every receiver, so they are not sent.
         // The buffer.Length check keeps WriteBytesSafe from reading past the array.
         if (messaging == null || !manager.IsServer || buffer == null
-            || length < 54
-            || length > 70 || length > buffer.Length)
+            || length < ChainsawContactWire.FixedBytes
+            || length > ChainsawContactWire.MaxBytes || length > buffer.Length)
         {
             return;
         }
@@ -472,8 +472,8 @@ internal static class ChainsawNet
             int payloadLength = reader.Length - reader.Position;
             // These bounds mirror PublishContactEvent. The upper bound keeps ReadBytesSafe within
             // the 70-byte shared buffer.
-            if (payloadLength < 54
-                || payloadLength > 70)
+            if (payloadLength < ChainsawContactWire.FixedBytes
+                || payloadLength > ChainsawContactWire.MaxBytes)
             {
                 Channel.LogMalformed("contact event", senderClientId,
                     "payload is " + payloadLength + " bytes");
@@ -516,7 +516,7 @@ internal static class ChainsawNet
                         targetCollider, "chainsaw");
                 }
             }
-            else if ((byte)contactEvent.Kind == 0)
+            else if (contactEvent.Kind == ChainsawContactKind.World)
             {
                 WeaponHostingApi.PlayWorldImpact(
                     new Vector3(contactEvent.PointX, contactEvent.PointY,

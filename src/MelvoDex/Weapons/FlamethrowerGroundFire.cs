@@ -281,7 +281,7 @@ internal sealed class FlamethrowerGroundFirePatch : MonoBehaviour
     /// <summary>
     /// Molotov pools fade over 2 s, flamethrower pools over 1 s.
     /// </summary>
-    private float FadeSeconds => _molotov ? 2f : FlamethrowerFadeSeconds;
+    private float FadeSeconds => _molotov ? MolotovRules.PoolFadeSeconds : FlamethrowerFadeSeconds;
 
     internal Vector3 Position => transform.position;
 
@@ -366,13 +366,13 @@ internal sealed class FlamethrowerGroundFirePatch : MonoBehaviour
         system.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         ParticleSystem.MainModule main = system.main;
         main.loop = true;
-        main.duration = 1f;
+        main.duration = MolotovRules.SustainedFire.LoopSeconds;
         main.prewarm = true;
         main.startDelay = 0f;
         main.stopAction = ParticleSystemStopAction.None;
-        main.startLifetime = 1f;
-        main.startSpeed = new ParticleSystem.MinMaxCurve(0.5f);
-        main.gravityModifier = new ParticleSystem.MinMaxCurve(-0.1f);
+        main.startLifetime = MolotovRules.SustainedFire.StartLifetimeSeconds;
+        main.startSpeed = new ParticleSystem.MinMaxCurve(MolotovRules.SustainedFire.StartSpeed);
+        main.gravityModifier = new ParticleSystem.MinMaxCurve(MolotovRules.SustainedFire.GravityModifier);
 
         ParticleSystem.EmissionModule emission = system.emission;
         int authored = 0;
@@ -388,14 +388,14 @@ internal sealed class FlamethrowerGroundFirePatch : MonoBehaviour
         // The preset's cap is sized for its burst totals; raise it so rate x lifetime fits.
         main.maxParticles = Mathf.Max(main.maxParticles, authored * 2);
 
-        float emissionRate = authored / 1f;
+        float emissionRate = authored / MolotovRules.SustainedFire.LoopSeconds;
         emission.rateOverTime = new ParticleSystem.MinMaxCurve(emissionRate);
 
         ParticleSystem.ShapeModule shape = system.shape;
         shape.radius = radius;
         shape.randomPositionAmount = 0f;
         // The 90° tilt about X lays the emitter shape flat on the ground.
-        shape.rotation = new Vector3(90f, 0f, 0f);
+        shape.rotation = new Vector3(MolotovRules.SustainedFire.ShapeRotationX, 0f, 0f);
         // The rate is returned so AdvanceFade can scale it down during the fade.
         return emissionRate;
     }

@@ -58,7 +58,7 @@ internal static class ThrowHoldRules
         ThrowTiming defaults = DefaultTiming();
         // Ignite at 0.7 s, or at ready if that is earlier. The lighter comes at 0.4 s, or at
         // ignite if that is earlier.
-        float ignite = Math.Min(0.7f, defaults.Ready);
+        float ignite = Math.Min(MolotovRules.IgniteSeconds, defaults.Ready);
         return new ThrowTiming(
             defaults.Release,
             defaults.Ready,
@@ -166,7 +166,7 @@ internal static class ThrowHoldRules
         }
         float release = drawSeconds + throwReleaseSeconds;
         // Written negated so a NaN sum is rejected too.
-        if (!(release <= 3.2f))
+        if (!(release <= MolotovRules.MaxReleaseSeconds))
         {
             return false;
         }

@@ -135,7 +135,7 @@ namespace MelvoDex.Weapons
                 RoomGateCounts counts = default(RoomGateCounts);
                 // A gate receives a cached walk only when its measure was supplied.
                 int pick = FacilityRoomRules.ChooseAnchored(_open, entranceGate, elevatorGate,
-                    30f,
+                    FacilityRoomRules.DefaultMinimumEntranceDistance,
                     entranceDistance != null ? _entranceWalk : null,
                     elevatorDistance != null ? _elevatorWalk : null,
                     ref counts, out distance, out anchor);
