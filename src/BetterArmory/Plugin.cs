@@ -381,7 +381,7 @@ namespace BetterArmory
             // migration pass below go into a single save. The finally block restores the caller's
             // setting even if a pass throws, so entries set later in the session are written
             // again.
-            var wroteConfig = Config.SaveOnConfigSet;
+            var previousSaveOnConfigSet = Config.SaveOnConfigSet;
             Config.SaveOnConfigSet = false;
             try
             {
@@ -398,7 +398,7 @@ namespace BetterArmory
             }
             finally
             {
-                Config.SaveOnConfigSet = wroteConfig;
+                Config.SaveOnConfigSet = previousSaveOnConfigSet;
             }
         }
 
@@ -757,7 +757,7 @@ namespace BetterArmory
                 return Key.Digit0;
             }
             // Names that fail to parse give null and reserve nothing.
-            return Enum.TryParse<Key>(key, true, out var action) ? action : (Key?)null;
+            return Enum.TryParse<Key>(key, true, out var parsed) ? parsed : (Key?)null;
         }
 
         private static void ReserveKey(System.Collections.Generic.HashSet<Key> used, Key? key)

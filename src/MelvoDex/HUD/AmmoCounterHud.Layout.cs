@@ -313,11 +313,11 @@ internal static partial class AmmoCounterHud
             if (_throwGroup != null && !readoutOwned) _throwGroup.alpha = alpha;
         }
 
-        var tiles = !readoutOwned && fade.Visible;
-        if (_throwRoot.gameObject.activeSelf != tiles)
+        var shown = !readoutOwned && fade.Visible;
+        if (_throwRoot.gameObject.activeSelf != shown)
         {
-            _throwRoot.gameObject.SetActive(tiles);
-            AmmoReadoutBridge.PublishThrowable(tiles);
+            _throwRoot.gameObject.SetActive(shown);
+            AmmoReadoutBridge.PublishThrowable(shown);
         }
 
         // The swap clip plays even while the visor owns the readout.

@@ -915,9 +915,9 @@ namespace MelvoDex.Weapons
 
         private void BurnExposedPlayers(float now)
         {
-            int direct = PlayerDamage;
+            int playerDamage = PlayerDamage;
             // Zero player damage turns player burning off entirely.
-            if (direct <= 0) return;
+            if (playerDamage <= 0) return;
             PlayerControllerB player = _shotgun.playerHeldBy;
             StartOfRound round = StartOfRound.Instance;
             PlayerControllerB[] players = round != null ? round.allPlayerScripts : null;
@@ -926,13 +926,13 @@ namespace MelvoDex.Weapons
             for (int i = 0; i < players.Length; i++)
             {
                 PlayerControllerB target = players[i];
-                if (target == null || !FlamethrowerPlayerBurnRules.IsBurnable(target == player, target.isPlayerControlled, target.isPlayerDead, ExtinguisherDouse.IsPlayerDoused(target), direct))
+                if (target == null || !FlamethrowerPlayerBurnRules.IsBurnable(target == player, target.isPlayerControlled, target.isPlayerDead, ExtinguisherDouse.IsPlayerDoused(target), playerDamage))
                 {
                     continue;
                 }
                 // Each exposed victim burns at most once per its own interval.
                 if (!IsPlayerExposed(target) || !PlayerBurns.TryConsume(target.NetworkObjectId, now, PlayerIntervalSeconds)) continue;
-                try { MolotovNet.SendBurn(target, direct); }
+                try { MolotovNet.SendBurn(target, playerDamage); }
                 catch (Exception ex)
                 {
                     // The flag is static, so one warning covers every instance for the life of the

@@ -235,16 +235,16 @@ internal sealed class ThrowableThirdPersonPresentation
         {
             return null;
         }
-        Transform mesh = prop.transform;
-        Vector3 scale = mesh.localScale;
+        Transform propTransform = prop.transform;
+        Vector3 scale = propTransform.localScale;
         // Only the x scale is used, so the hand is assumed to scale uniformly. Dividing by it
         // keeps the seat offset and size in world units. With a hand scale of 0.2, a seat 0.08 up
         // becomes 0.4 locally. The floor avoids dividing by zero. The prop must already have a
         // parent.
-        float parent = Mathf.Max(mesh.parent.lossyScale.x, 0.0001f);
-        mesh.localPosition = position / parent;
-        mesh.localRotation = rotation;
-        mesh.localScale = scale / parent;
+        float parentScale = Mathf.Max(propTransform.parent.lossyScale.x, 0.0001f);
+        propTransform.localPosition = position / parentScale;
+        propTransform.localRotation = rotation;
+        propTransform.localScale = scale / parentScale;
         // The result includes the prop itself and its inactive children.
         foreach (Transform piece in prop.GetComponentsInChildren<Transform>(includeInactive: true))
         {
