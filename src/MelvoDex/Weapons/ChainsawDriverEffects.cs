@@ -105,8 +105,7 @@ internal sealed partial class ChainsawDriver
         bool latched = false;
         bool probed = false;
         Collider probeHit = null;
-        bool localFrame = frame.IsLocalHolder;
-        if (localFrame && frame.Equipped)
+        if (frame.IsLocalHolder && frame.Equipped)
             latched = WeaponFirstPersonAnimation.TryGetChainsawProbe(_fxWeapon, out probed, out probeHit);
         float now = Time.time;
         // A probe material is looked up only when the latched probe hit something and the loop

@@ -827,8 +827,7 @@ namespace MelvoDex.Weapons
             {
                 for (int i = 0; i < spawned.Count; i++)
                 {
-                    EnemyAI candidate = spawned[i];
-                    DamageEnemyIfExposed(candidate, player);
+                    DamageEnemyIfExposed(spawned[i], player);
                 }
             }
             else
@@ -940,8 +939,7 @@ namespace MelvoDex.Weapons
                     if (!_playerBurnFailureLogged)
                     {
                         _playerBurnFailureLogged = true;
-                        BepInEx.Logging.ManualLogSource log = BetterArmory.Plugin.Log;
-                        log?.LogWarning("[Flamethrower] player burn threw (logged once): " + ex);
+                        BetterArmory.Plugin.Log?.LogWarning("[Flamethrower] player burn threw (logged once): " + ex);
                     }
                 }
             }

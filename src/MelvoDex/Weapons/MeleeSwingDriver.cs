@@ -72,8 +72,7 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
             if (profile == null && _weapon != null && !_missingProfileLogged)
             {
                 _missingProfileLogged = true;
-                BepInEx.Logging.ManualLogSource log = BetterArmory.Plugin.Log;
-                log?.LogWarning($"[ZENRIRIXMelee] {_weapon.ConfigId} is a melee swing weapon without a swing profile; it cannot swing.");
+                BetterArmory.Plugin.Log?.LogWarning($"[ZENRIRIXMelee] {_weapon.ConfigId} is a melee swing weapon without a swing profile; it cannot swing.");
             }
             return profile;
         }

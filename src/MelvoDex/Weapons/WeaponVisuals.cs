@@ -526,8 +526,7 @@ namespace MelvoDex.Weapons
                 if (root != null)
                 {
                     float largest = 0f;
-                    Renderer[] rs = root.GetComponentsInChildren<Renderer>(true);
-                    foreach (Renderer r in rs)
+                    foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
                     {
                         Mesh m = GetRendererMesh(r);
                         if (m == null) continue;
