@@ -87,8 +87,8 @@ namespace MelvoDex.Weapons {
     /// given values.
     /// </summary>
     internal static GameObject CreateCloudObject(Transform parent, float rangeMetres, float endRadiusMetres, float density) {
-      float range = FlamethrowerStreamEnvelope.Bounded(rangeMetres, 8f, 0.5f, 60f);
-      float endRadius = FlamethrowerStreamEnvelope.Bounded(endRadiusMetres, 0.9f, MuzzleRadiusMetres, 20f);
+      float range = FlamethrowerStreamEnvelope.Bounded(rangeMetres, ExtinguisherRules.DefaultRangeMetres, 0.5f, 60f);
+      float endRadius = FlamethrowerStreamEnvelope.Bounded(endRadiusMetres, ExtinguisherRules.EndRadius, MuzzleRadiusMetres, 20f);
       float visualEndRadius = ExtinguisherRules.CloudVisualEndRadius(endRadius);
       GameObject root = CreateInactiveRoot(CloudRootName, parent);
       if (TryBuildVanillaClone(
@@ -316,7 +316,7 @@ namespace MelvoDex.Weapons {
       foreach (var system in systems) {
         // The veil sits 0.8 m ahead of the root along local Z, the same offset the veil fallback
         // uses.
-        ResetTransform(system.transform, new Vector3(0f, 0f, 0.8f));
+        ResetTransform(system.transform, new Vector3(0f, 0f, ExtinguisherRules.VeilDistanceMetres));
         ApplyVeilShape(system, density, systems.Length);
         DisableMotionModules(system);
       }
@@ -377,13 +377,13 @@ namespace MelvoDex.Weapons {
       main.simulationSpace = ParticleSystemSimulationSpace.Local;
       main.scalingMode = ParticleSystemScalingMode.Local;
       main.gravityModifier = 0f;
-      main.startLifetime = new ParticleSystem.MinMaxCurve(0.9f, 1.4f);
+      main.startLifetime = new ParticleSystem.MinMaxCurve(ExtinguisherRules.VeilLifetimeMin, ExtinguisherRules.VeilLifetimeMax);
       // Slow: a lingering volume, not a stream.
-      main.startSpeed = new ParticleSystem.MinMaxCurve(0.05f, 0.3f);
+      main.startSpeed = new ParticleSystem.MinMaxCurve(ExtinguisherRules.VeilSpeedMin, ExtinguisherRules.VeilSpeedMax);
       var shape = particle.shape;
       shape.enabled = true;
       shape.shapeType = ParticleSystemShapeType.Sphere;
-      shape.radius = 0.5f;
+      shape.radius = ExtinguisherRules.VeilSphereRadius;
       shape.radiusThickness = 1f;
       shape.arc = 360f;
       shape.position = Vector3.zero;
@@ -393,8 +393,8 @@ namespace MelvoDex.Weapons {
       shape.randomDirectionAmount = 0f;
       shape.sphericalDirectionAmount = 0f;
       ApplyLook(particle,
-        1.4f,
-        2.4f,
+        ExtinguisherRules.VeilStartSizeMin,
+        ExtinguisherRules.VeilStartSizeMax,
         ExtinguisherRules.VeilStartColorA,
         ExtinguisherRules.VeilStartColorB,
         ExtinguisherRules.VeilAlphaOverLifetime,
@@ -406,8 +406,8 @@ namespace MelvoDex.Weapons {
 
     private static void ApplyCloudLook(ParticleSystem particle, float visualEndRadius, float density, int systemCount) {
       ApplyLook(particle,
-        0.35f,
-        0.7f,
+        ExtinguisherRules.CloudStartSizeMin,
+        ExtinguisherRules.CloudStartSizeMax,
         ExtinguisherRules.CloudStartColorA,
         ExtinguisherRules.CloudStartColorB,
         ExtinguisherRules.CloudAlphaOverLifetime,
@@ -508,7 +508,7 @@ namespace MelvoDex.Weapons {
 
     private static void BuildVeilFallback(Transform root, float density) {
       var particle = CreateFallbackSystem(root);
-      particle.transform.localPosition = new Vector3(0f, 0f, 0.8f);
+      particle.transform.localPosition = new Vector3(0f, 0f, ExtinguisherRules.VeilDistanceMetres);
       ApplyVeilShape(particle, density, 1);
       ApplySoftRenderer(particle, LookKind.Veil);
       LogFallbackUsed();
@@ -531,7 +531,7 @@ namespace MelvoDex.Weapons {
       // Caps each veil billboard at one viewport size, so a particle right at the camera cannot
       // grow past the screen.
       if (kind == LookKind.Veil)
-        renderer.maxParticleSize = 1f;
+        renderer.maxParticleSize = ExtinguisherRules.VeilMaxParticleSize;
     }
 
     private static void LogFallbackUsed() {
@@ -703,7 +703,7 @@ namespace MelvoDex.Weapons {
     /// </summary>
     private static Color MaterialColor(LookKind kind) {
       var tint = ExtinguisherRules.CloudStartColorA;
-      float alpha = kind == LookKind.Veil ? 0.05f : 0.16f;
+      float alpha = kind == LookKind.Veil ? ExtinguisherRules.VeilMaterialAlpha : ExtinguisherRules.CloudMaterialAlpha;
       return new Color(tint.R, tint.G, tint.B, alpha);
     }
 
@@ -769,7 +769,7 @@ namespace MelvoDex.Weapons {
           renderer.sharedMaterial = material;
 
         if (kind == LookKind.Veil)
-          renderer.maxParticleSize = 1f;
+          renderer.maxParticleSize = ExtinguisherRules.VeilMaxParticleSize;
       }
     }
 

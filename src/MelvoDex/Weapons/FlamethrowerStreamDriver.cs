@@ -52,7 +52,7 @@ namespace MelvoDex.Weapons
         // The configurable strength (damage per second on contact) and its derived
         // timing: at most one hit per MinDamageInterval with a larger hit above that
         // rate, otherwise single points stretched out to MaxDamageInterval.
-        internal static float DamagePerSecond { get; private set; } = 0.5f;
+        internal static float DamagePerSecond { get; private set; } = DefaultDamagePerSecond;
         /// <summary>
         /// These defaults match SetDamagePerSecond(0.5): one point every 2 s.
         /// </summary>
@@ -60,8 +60,8 @@ namespace MelvoDex.Weapons
         internal static int DirectDamage { get; private set; } = 1;
 
         // Player burn baseline: 8 HP every half second.
-        internal static int PlayerDamage { get; private set; } = 8;
-        internal static float PlayerIntervalSeconds { get; private set; } = 0.5f;
+        internal static int PlayerDamage { get; private set; } = FlamethrowerPlayerBurnRules.DefaultPlayerDamage;
+        internal static float PlayerIntervalSeconds { get; private set; } = FlamethrowerPlayerBurnRules.DefaultIntervalSeconds;
 
         private static readonly List<FlamethrowerStreamDriver> Instances = new List<FlamethrowerStreamDriver>();
         private static readonly NamedMessageLatch Latch = new NamedMessageLatch();
@@ -175,7 +175,7 @@ namespace MelvoDex.Weapons
 
         // The stream's reach: full range while nothing has been hit, then the
         // measured trace distance for the light's placement.
-        private float _streamReach = 8f;
+        private float _streamReach = MaxRange;
 
         private static class ShaderIds
         {

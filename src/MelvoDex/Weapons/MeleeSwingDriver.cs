@@ -342,7 +342,7 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
         try
         {
             hitCount = Physics.SphereCastNonAlloc(eye, profile.RadiusMetres, forward, SweepHits,
-                profile.ReachMetres, 11012424, QueryTriggerInteraction.Collide);
+                profile.ReachMetres, MeleeSwingRules.WorldMaskFists, QueryTriggerInteraction.Collide);
             // This clamp keeps the loop inside the buffer whatever count the cast reports.
             hitCount = Mathf.Min(hitCount, SweepHits.Length);
             Candidates.Clear();
@@ -782,7 +782,7 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
         bool inElevator = holder != null ? holder.isInElevator : _weapon.isInElevator;
         // The noise is outside the try, so enemies still hear the hit when presentation threw. Its
         // 17 m radius is the one AudioMaxDistance is sized to.
-        RoundManager.Instance?.PlayAudibleNoise(point, 17f, 0.8f, 0,
+        RoundManager.Instance?.PlayAudibleNoise(point, MeleeSwingRules.NoiseRange, MeleeSwingRules.NoiseLoudness, 0,
             inElevator && round != null && round.hangarDoorsClosed, 0);
     }
 
@@ -897,16 +897,16 @@ internal sealed class MeleeSwingDriver : MonoBehaviour
         float pitch = MeleeImpactAudioRules.Pitch(weaponId, serial, MeleeAudioClass.World,
             set.WorldPitchMin, set.WorldPitchMax);
         WeaponImpactAudio.PlayMeleeWorldHit(chosen, variant, surfaceIndex, point,
-            profile != null ? profile.HitAudioVolume : 1f, pitch);
+            profile != null ? profile.HitAudioVolume : MeleeSwingRules.DefaultHitAudioVolume, pitch);
     }
 
     private static float HitVolume(MeleeSwingProfile profile)
     {
         if (profile == null)
         {
-            return 1f;
+            return MeleeSwingRules.DefaultHitAudioVolume;
         }
-        return Mathf.Clamp(profile.HitAudioVolume, 0f, 2f);
+        return Mathf.Clamp(profile.HitAudioVolume, MeleeSwingRules.MinHitAudioVolume, MeleeSwingRules.MaxHitAudioVolume);
     }
 
     private void ResolveAudio()

@@ -44,7 +44,7 @@ namespace MelvoDex.Weapons
             if (config.FireMode == WeaponFireMode.ContinuousStream)
             {
                 // Nozzle radius 0.9 at stream distance 8: atan2(0.9, 8) ≈ 0.112 rad ≈ 6.4 degrees.
-                return Mathf.Atan2(0.9f, 8f) * Mathf.Rad2Deg;
+                return Mathf.Atan2(FlamethrowerStreamDriver.EndRadius, FlamethrowerStreamDriver.MaxRange) * Mathf.Rad2Deg;
             }
 
             // Negative authored spread is read as "aim with no spread", not rejected.
