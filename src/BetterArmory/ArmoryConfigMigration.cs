@@ -152,18 +152,18 @@ namespace BetterArmory
                     return;
                 }
             }
-            bool hasPreLayoutSettings = false;
-            foreach (string raw in _ownFileBeforeBind.Keys)
+            bool hasCurrentLayoutSettings = false;
+            foreach (string key in _ownFileBeforeBind.Keys)
             {
                 foreach (var renamed in RenamedSections)
                 {
                     // A key under a current renamed-section name marks a file written with the
                     // current layout; "Ammo: Rifle Rounds::Rounds Per Box" is one example. The
                     // comparison ignores case.
-                    hasPreLayoutSettings |= raw.StartsWith(renamed.Section + "::", StringComparison.OrdinalIgnoreCase);
+                    hasCurrentLayoutSettings |= key.StartsWith(renamed.Section + "::", StringComparison.OrdinalIgnoreCase);
                 }
             }
-            if (!hasPreLayoutSettings)
+            if (!hasCurrentLayoutSettings)
             {
                 return;
             }

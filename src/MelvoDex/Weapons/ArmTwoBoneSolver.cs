@@ -26,24 +26,24 @@ namespace MelvoDex.Weapons {
             if (!IsFinite(target) || float.IsNaN(weight) || float.IsInfinity(weight)) return false;
             Vector3 shoulder = upper.position;
             Vector3 elbow = lower.position;
-            Vector3 bendFrom = hand.position;
-            if (!IsFinite(shoulder) || !IsFinite(elbow) || !IsFinite(bendFrom)) return false;
+            Vector3 handPosition = hand.position;
+            if (!IsFinite(shoulder) || !IsFinite(elbow) || !IsFinite(handPosition)) return false;
             // Bone lengths come from the current pose, so the solve keeps whatever lengths the rig
             // has this frame.
-            Vector3 originalBendLine = elbow - shoulder;
-            Vector3 originalReachLine = bendFrom - elbow;
-            float upperLength = originalBendLine.magnitude;
-            float lowerLength = originalReachLine.magnitude;
+            Vector3 upperBone = elbow - shoulder;
+            Vector3 lowerBone = handPosition - elbow;
+            float upperLength = upperBone.magnitude;
+            float lowerLength = lowerBone.magnitude;
             Vector3 toTarget = target - shoulder;
             float targetDistance = toTarget.magnitude;
             if (upperLength < MinLength || lowerLength < MinLength || targetDistance < MinLength) return false;
             Vector3 targetAxis = toTarget / targetDistance;
-            Vector3 bendDiff = bendFrom - shoulder;
-            float bendDist = bendDiff.magnitude;
-            Vector3 bendAxis = bendDist >= MinLength ? bendDiff / bendDist : Vector3.zero;
+            Vector3 shoulderToHand = handPosition - shoulder;
+            float shoulderToHandLength = shoulderToHand.magnitude;
+            Vector3 shoulderToHandAxis = shoulderToHandLength >= MinLength ? shoulderToHand / shoulderToHandLength : Vector3.zero;
             // This is the elbow's offset perpendicular to the current shoulder-to-hand line. Using
             // it keeps the bend on the same side as the incoming pose.
-            Vector3 preferredCross = bendDist >= MinLength ? originalBendLine - bendAxis * Vector3.Dot(originalBendLine, bendAxis) : Vector3.zero;
+            Vector3 preferredCross = shoulderToHandLength >= MinLength ? upperBone - shoulderToHandAxis * Vector3.Dot(upperBone, shoulderToHandAxis) : Vector3.zero;
             if (!TryPerpendicular(preferredCross, targetAxis, out Vector3 perpendicularDirection) && !TryPerpendicular(upper.up, targetAxis, out perpendicularDirection) && !TryPerpendicular(upper.forward, targetAxis, out perpendicularDirection)) return false;
             float totalReach = upperLength + lowerLength;
             // The lower bound of |upper - lower| keeps a valid triangle. Example: upper 0.3, lower
@@ -53,19 +53,19 @@ namespace MelvoDex.Weapons {
             // Law of cosines for the angle at the shoulder between the target axis and the upper
             // bone. Example: 0.3, 0.25, distance 0.4 gives (0.09 + 0.16 - 0.0625) / 0.24 =
             // 0.78125.
-            float cosElbow = (upperLength * upperLength + extendedDistance * extendedDistance - lowerLength * lowerLength) / (2f * upperLength * extendedDistance);
-            cosElbow = Mathf.Clamp(cosElbow, -1f, 1f);
-            float sinElbow = Mathf.Sqrt(Mathf.Max(0f, 1f - cosElbow * cosElbow));
-            Vector3 solvedElbow = shoulder + targetAxis * (cosElbow * upperLength) + perpendicularDirection * (sinElbow * upperLength);
+            float cosShoulder = (upperLength * upperLength + extendedDistance * extendedDistance - lowerLength * lowerLength) / (2f * upperLength * extendedDistance);
+            cosShoulder = Mathf.Clamp(cosShoulder, -1f, 1f);
+            float sinShoulder = Mathf.Sqrt(Mathf.Max(0f, 1f - cosShoulder * cosShoulder));
+            Vector3 solvedElbow = shoulder + targetAxis * (cosShoulder * upperLength) + perpendicularDirection * (sinShoulder * upperLength);
             Vector3 solvedHand = shoulder + targetAxis * extendedDistance;
             Quaternion upperRotation = upper.rotation;
             Quaternion lowerRotation = lower.rotation;
             // The deltas left-multiply the world rotations. The lower bone first inherits the
             // upper delta, then turns from the moved elbow toward the solved hand.
-            Quaternion solvedUpperRotation = Quaternion.FromToRotation(originalBendLine, solvedElbow - shoulder);
-            Quaternion solvedLowerRotation = Quaternion.FromToRotation(solvedUpperRotation * originalReachLine, solvedHand - solvedElbow);
-            Quaternion solvedUpperWorld = solvedUpperRotation * upperRotation;
-            Quaternion solvedLowerWorld = solvedLowerRotation * (solvedUpperRotation * lowerRotation);
+            Quaternion upperDelta = Quaternion.FromToRotation(upperBone, solvedElbow - shoulder);
+            Quaternion lowerDelta = Quaternion.FromToRotation(upperDelta * lowerBone, solvedHand - solvedElbow);
+            Quaternion solvedUpperWorld = upperDelta * upperRotation;
+            Quaternion solvedLowerWorld = lowerDelta * (upperDelta * lowerRotation);
             if (!IsFinite(solvedUpperWorld) || !IsFinite(solvedLowerWorld)) return false;
             float blend = Mathf.Clamp01(weight);
             // Weight 0 still returns true, but only after every validity check has passed.

@@ -266,8 +266,8 @@ namespace MelvoDex.Weapons
             out float y,
             out float z)
         {
-            float normal = Length(normalX, normalY, normalZ);
-            if (!IsFinite(normal) || normal < 1e-6f)
+            float normalLength = Length(normalX, normalY, normalZ);
+            if (!IsFinite(normalLength) || normalLength < 1e-6f)
             {
                 x = 0f;
                 y = 1f;
@@ -275,23 +275,23 @@ namespace MelvoDex.Weapons
                 return;
             }
 
-            float nx = normalX / normal;
-            float ny = normalY / normal;
-            float nz = normalZ / normal;
+            float nx = normalX / normalLength;
+            float ny = normalY / normalLength;
+            float nz = normalZ / normalLength;
             x = nx;
             y = ny;
             z = nz;
 
-            float bar = Length(barX, barY, barZ);
+            float barLength = Length(barX, barY, barZ);
             // With no bar direction, the result is the unit normal.
-            if (!IsFinite(bar) || bar < 1e-6f)
+            if (!IsFinite(barLength) || barLength < 1e-6f)
             {
                 return;
             }
 
-            float ux = barX / bar;
-            float uy = barY / bar;
-            float uz = barZ / bar;
+            float ux = barX / barLength;
+            float uy = barY / barLength;
+            float uz = barZ / barLength;
             float dot = ux * nx + uy * ny + uz * nz;
             // Mirror of the bar off the surface: r = u - 2(u·n)n. For example, bar (0.707, -0.707,
             // 0) on a floor with normal (0, 1, 0) gives (0.707, 0.707, 0).

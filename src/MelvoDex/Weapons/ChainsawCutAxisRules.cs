@@ -149,10 +149,10 @@ internal static class ChainsawCutAxisRules
             return ChainsawBarPoseEyeVerdict.BadForward;
 
         var eyeTolerance = BarPoseEyeToleranceMetres * BarPoseEyeToleranceMetres;
-        var eX = (double)ex - hex;
-        var eY = (double)ey - hey;
-        var eZ = (double)ez - hez;
-        if (eX * eX + eY * eY + eZ * eZ > eyeTolerance)
+        var eyeOffsetX = (double)ex - hex;
+        var eyeOffsetY = (double)ey - hey;
+        var eyeOffsetZ = (double)ez - hez;
+        if (eyeOffsetX * eyeOffsetX + eyeOffsetY * eyeOffsetY + eyeOffsetZ * eyeOffsetZ > eyeTolerance)
             return ChainsawBarPoseEyeVerdict.FarFromHostEye;
 
         // The bar root must also lie near the eye the client reported.

@@ -25,28 +25,28 @@ internal sealed partial class ChainsawDriver
         Vector3 forward = view.forward;
         Vector3 barBase = eye;
         Vector3 barTip = eye;
-        bool havePose = holderIsLocal &&
+        bool fpBarVerified = holderIsLocal &&
                         WeaponFirstPersonAnimation.TryGetFirstPersonChainsawBar(_weapon, out Vector3 fpBase, out Vector3 fpTip) &&
                         TryBarCutCapsule(fpBase, fpTip, tipPad, out barBase, out barTip);
-        bool serverPose = !holderIsLocal &&
+        bool ownerPoseAccepted = !holderIsLocal &&
                           JudgeOwnerBarPose(holder, !body, eye, now) == ChainsawBarPoseVerdict.Accepted &&
                           TryBarCutCapsule(_barPoseBase, _barPoseTip, tipPad, out barBase, out barTip);
-        bool barFoundForPoseProvenance = false;
+        bool worldBarFound = false;
         bool worldbarResolved = false;
         ChainsawCutAxisSource source;
         ChainsawBarPoseEyeVerdict eyeVerdict;
         bool ownerEye;
-        if (!havePose && !serverPose)
+        if (!fpBarVerified && !ownerPoseAccepted)
         {
             bool probeDue = now >= _nextWorldBarSearchAt;
-            barFoundForPoseProvenance = TryResolveWorldBar(probeDue, out Vector3 worldBase, out Vector3 worldTip);
+            worldBarFound = TryResolveWorldBar(probeDue, out Vector3 worldBase, out Vector3 worldTip);
             // A failed search waits at least one tick interval, and at least 0.05 s, before trying
             // again.
-            if (probeDue && !barFoundForPoseProvenance)
+            if (probeDue && !worldBarFound)
                 _nextWorldBarSearchAt = now + Mathf.Max(interval, _fxMinPullDuration);
-            worldbarResolved = barFoundForPoseProvenance && TryBarCutCapsule(worldBase, worldTip, tipPad, out barBase, out barTip);
+            worldbarResolved = worldBarFound && TryBarCutCapsule(worldBase, worldTip, tipPad, out barBase, out barTip);
         }
-        source = ChainsawCutAxisRules.SelectCutAxisSource(holderIsLocal, havePose, serverPose, worldbarResolved);
+        source = ChainsawCutAxisRules.SelectCutAxisSource(holderIsLocal, fpBarVerified, ownerPoseAccepted, worldbarResolved);
         // The sent eye is judged only for an owner pose. Every other source counts as refused.
         eyeVerdict = source == ChainsawCutAxisSource.OwnerPose ? JudgeOwnerEye(holder, !body, eye, forward, now) : ChainsawBarPoseEyeVerdict.BarRefused;
         ownerEye = ChainsawCutAxisRules.UsesOwnerEye(source, eyeVerdict);
@@ -56,7 +56,7 @@ internal sealed partial class ChainsawDriver
                 out float sbx, out float sby, out float sbz, out float stx, out float sty, out float stz);
             barBase = new Vector3(sbx, sby, sbz);
             barTip = new Vector3(stx, sty, stz);
-            NoteEyeFallback(holder, holderIsLocal, barFoundForPoseProvenance, now);
+            NoteEyeFallback(holder, holderIsLocal, worldBarFound, now);
         }
         else
         {

@@ -68,8 +68,8 @@ internal static class ChainsawFirstPersonContact
     {
         // A creature tick also counts as a swing. Both flags are cleared before probing, so each
         // queued tick is used by exactly one Step.
-        bool hit = _creatureTickPending;
-        bool swing = _tickPending | hit;
+        bool creatureTick = _creatureTickPending;
+        bool swing = _tickPending | creatureTick;
         _tickPending = false;
         _creatureTickPending = false;
         Vector3 axis = view.forward;
@@ -158,13 +158,13 @@ internal static class ChainsawFirstPersonContact
         if (revving && (onset | swing) && now - _lastKickAt >= 0.1f)
         {
             _lastKickAt = now;
-            float impulse = ChainsawContactRules.KickImpulse(hit, ChainsawContactFeel.Kick);
+            float impulse = ChainsawContactRules.KickImpulse(creatureTick, ChainsawContactFeel.Kick);
             // A new impulse can only raise the decaying kick, never cut it short.
             if (impulse > _kick)
             {
                 _kick = impulse;
             }
-            AddCameraShake(player, hit);
+            AddCameraShake(player, creatureTick);
         }
 
         Vector3 travel = -axis * _block;

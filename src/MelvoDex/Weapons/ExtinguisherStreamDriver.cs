@@ -309,8 +309,8 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         if (_localSpraying) return;
 
         var holder = weapon.playerHeldBy;
-        var hitHolder = LocalPlayerLookup.Resolve();
-        if (holder == null || hitHolder == null || holder != hitHolder)
+        var localPlayer = LocalPlayerLookup.Resolve();
+        if (holder == null || localPlayer == null || holder != localPlayer)
         {
             var net = NetworkManager.Singleton;
             // The id goes through long so a missing manager can report -1. Cast to ulong that
@@ -866,8 +866,8 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         if (weapon == null || !weapon.IsSpawned) return;
 
         var holder = weapon.playerHeldBy;
-        var hitHolder = LocalPlayerLookup.Resolve();
-        var isLocalHolder = holder != null && hitHolder != null && holder == hitHolder;
+        var localPlayer = LocalPlayerLookup.Resolve();
+        var isLocalHolder = holder != null && localPlayer != null && holder == localPlayer;
         var isServer = IsServerPeer();
         var now = Time.unscaledTime;
 
@@ -883,8 +883,8 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         if (weapon == null || _effects == null) return;
 
         var holder = weapon.playerHeldBy;
-        var hitHolder = LocalPlayerLookup.Resolve();
-        var isLocalHolder = holder != null && hitHolder != null && holder == hitHolder;
+        var localPlayer = LocalPlayerLookup.Resolve();
+        var isLocalHolder = holder != null && localPlayer != null && holder == localPlayer;
 
         // Renders only for a living holder with the weapon in hand, not pocketed.
         var shouldPresent = holder != null

@@ -399,9 +399,9 @@ namespace MelvoDex.Weapons
                 return false;
             }
             Vector3 eyes = new Vector3(standing.x, floorY + EyeHeight, standing.z);
-            Vector3 muzzle = point + normal * ((_footprintMin.z + _footprintMax.z) * 0.5f)
+            Vector3 caseCentre = point + normal * ((_footprintMin.z + _footprintMax.z) * 0.5f)
                 + Vector3.up * ((_footprintMin.y + _footprintMax.y) * 0.5f);
-            return !Physics.Linecast(eyes, muzzle, _mask, QueryTriggerInteraction.Ignore);
+            return !Physics.Linecast(eyes, caseCentre, _mask, QueryTriggerInteraction.Ignore);
         }
     }
 }

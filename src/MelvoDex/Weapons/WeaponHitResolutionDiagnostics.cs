@@ -79,13 +79,13 @@ internal static class WeaponHitResolutionDiagnostics
             .Append(!rayHit ? "none" : hitWorld ? "hit" : "passthrough");
 
         // The hit fields are only meaningful when rayHit is true.
-        var column = rayHit ? hit.collider : null;
+        var worldCollider = rayHit ? hit.collider : null;
         Builder.Append(" worldCollider=");
-        if (column != null)
+        if (worldCollider != null)
         {
-            AppendPath(column.transform);
+            AppendPath(worldCollider.transform);
             Builder.Append(" layer=")
-                .Append(column.gameObject.layer);
+                .Append(worldCollider.gameObject.layer);
             Builder.Append(" worldDist=")
                 .Append(F3(hit.distance));
         }
@@ -94,8 +94,8 @@ internal static class WeaponHitResolutionDiagnostics
             Builder.Append("- layer=- worldDist=-");
         }
         Builder.Append(" worldEnemy=");
-        var worldEnemy = column != null
-            ? column.GetComponentInParent<EnemyAI>(includeInactive: true)
+        var worldEnemy = worldCollider != null
+            ? worldCollider.GetComponentInParent<EnemyAI>(includeInactive: true)
             : null;
         AppendEnemy(worldEnemy);
         // This only queues the enemy; logging it here would reset Builder before End.

@@ -1549,11 +1549,11 @@ namespace MelvoDex.Weapons
         private static bool IsRemotePlayer(PlayerControllerB player)
         {
             if (player == null) return false;
-            var roundManager = StartOfRound.Instance;
+            var round = StartOfRound.Instance;
             var network = GameNetworkManager.Instance;
             // The network manager's local controller is preferred over the round's.
             var local = (network != null ? network.localPlayerController : null) ??
-                        (roundManager != null ? roundManager.localPlayerController : null);
+                        (round != null ? round.localPlayerController : null);
             if (ReferenceEquals(player, local)) return false;
             // With a known local player, every other player is remote. Before one is known, a
             // player counts as remote unless it is owned and controlled.
@@ -1563,10 +1563,10 @@ namespace MelvoDex.Weapons
         private static bool IsLocalPlayer(PlayerControllerB player)
         {
             if (player == null) return false;
-            var roundManager = StartOfRound.Instance;
+            var round = StartOfRound.Instance;
             var network = GameNetworkManager.Instance;
             var local = (network != null ? network.localPlayerController : null) ??
-                        (roundManager != null ? roundManager.localPlayerController : null);
+                        (round != null ? round.localPlayerController : null);
             return ReferenceEquals(player, local);
         }
 

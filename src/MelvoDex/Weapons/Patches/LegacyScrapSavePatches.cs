@@ -45,8 +45,8 @@ namespace MelvoDex.Weapons.Patches
             try
             {
                 string saveFileName = GameNetworkManager.Instance?.currentSaveFileName;
-                List<Item> scrapItems = __instance.allItemsList?.itemsList;
-                if (string.IsNullOrEmpty(saveFileName) || scrapItems == null)
+                List<Item> allItems = __instance.allItemsList?.itemsList;
+                if (string.IsNullOrEmpty(saveFileName) || allItems == null)
                 {
                     return;
                 }
@@ -75,8 +75,8 @@ namespace MelvoDex.Weapons.Patches
                 int legacyWeaponCount;
                 // Each saved ID indexes the current items list. Classify sorts each entry into
                 // scrap, legacy weapon, plain, or aborts.
-                LegacyScrapSaveCompat.CountEntries(itemIds, itemPositions.Length, scrapItems.Count,
-                    id => Classify(scrapItems[id], legacyWeapons),
+                LegacyScrapSaveCompat.CountEntries(itemIds, itemPositions.Length, allItems.Count,
+                    id => Classify(allItems[id], legacyWeapons),
                     out scrapCount, out legacyWeaponCount);
 
                 LegacyScrapSaveDecision decision =
@@ -158,11 +158,11 @@ namespace MelvoDex.Weapons.Patches
                     grabbable.scrapValue = authored != null ? authored.scrapValue : 0;
                     ScanNodeProperties live = grabbable.GetComponentInChildren<ScanNodeProperties>();
                     // Passing true also searches the prefab's inactive children for the scan node.
-                    ScanNodeProperties scrapNode = prefab.GetComponentInChildren<ScanNodeProperties>(true);
-                    if (live != null && scrapNode != null)
+                    ScanNodeProperties authoredNode = prefab.GetComponentInChildren<ScanNodeProperties>(true);
+                    if (live != null && authoredNode != null)
                     {
-                        live.subText = scrapNode.subText;
-                        live.scrapValue = scrapNode.scrapValue;
+                        live.subText = authoredNode.subText;
+                        live.scrapValue = authoredNode.scrapValue;
                     }
                 }
             }
