@@ -102,7 +102,7 @@ internal static class ChainsawFirstPersonContact
 
                 int mask = ChainsawDriver.WorldContactLayerMask(StartOfRound.Instance);
                 int inside = Physics.OverlapSphereNonAlloc(
-                    origin, 0.025f, OriginOverlap, mask, QueryTriggerInteraction.Ignore);
+                    origin, ChainsawContactRules.BlockProbeRadiusMetres, OriginOverlap, mask, QueryTriggerInteraction.Ignore);
                 // A sphere cast misses colliders it starts inside, so an overlapping origin counts
                 // as fully embedded, with penetration equal to the whole route.
                 if (inside > 0)
@@ -116,7 +116,7 @@ internal static class ChainsawFirstPersonContact
                     Array.Clear(OriginOverlap, 0,
                         inside < OriginOverlap.Length ? inside : OriginOverlap.Length);
                 }
-                else if (Physics.SphereCast(origin, 0.025f, axis, out RaycastHit hitInfo,
+                else if (Physics.SphereCast(origin, ChainsawContactRules.BlockProbeRadiusMetres, axis, out RaycastHit hitInfo,
                              route + 0.02f, mask, QueryTriggerInteraction.Ignore))
                 {
                     rawContact = true;
@@ -155,7 +155,7 @@ internal static class ChainsawFirstPersonContact
 
         _kick = ChainsawContactRules.StepKick(_kick, deltaTime);
         // Kicks happen only while revving and are spaced at least 0.1 s apart.
-        if (revving && (onset | swing) && now - _lastKickAt >= 0.1f)
+        if (revving && (onset | swing) && now - _lastKickAt >= ChainsawContactRules.KickMinSpacingSeconds)
         {
             _lastKickAt = now;
             float impulse = ChainsawContactRules.KickImpulse(creatureTick, ChainsawContactFeel.Kick);
@@ -202,6 +202,6 @@ internal static class ChainsawFirstPersonContact
             return;
         }
         WeaponRecoil.EnsureDriver(player)?.AddKick(
-            pitch, yaw, 16f, 40f, 0f, 1f);
+            pitch, yaw, ChainsawContactRules.ShakeCameraRecoverySpeed, ChainsawContactRules.ShakeBloomRecoverySpeed, 0f, 1f);
     }
 }

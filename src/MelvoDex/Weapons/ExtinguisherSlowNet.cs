@@ -46,7 +46,7 @@ namespace MelvoDex.Weapons
                 !manager.ConnectedClients.ContainsKey(clientId)) return;
 
             // Payload is 8 (ulong enemyId) + 4 (float multiplier) + 4 (float expiry) = 16 bytes.
-            var writer = new FastBufferWriter(16, Allocator.Temp);
+            var writer = new FastBufferWriter(ExtinguisherRules.SlowPayloadBytes, Allocator.Temp);
             try
             {
                 writer.WriteValueSafe(ref enemyId);
@@ -54,7 +54,7 @@ namespace MelvoDex.Weapons
                 writer.WriteValueSafe(ref expiryServerTime);
                 // Skips the send if the written layout ever stops being exactly the 16 bytes the
                 // reader expects.
-                if (!Channel.HasExpectedSize(writer, 16, "slow")) return;
+                if (!Channel.HasExpectedSize(writer, ExtinguisherRules.SlowPayloadBytes, "slow")) return;
 
                 // Unreliable is enough because the slow is cosmetic; a dropped message only means
                 // no slow.
@@ -81,10 +81,10 @@ namespace MelvoDex.Weapons
                 if (manager == null || manager.IsServer) return;
                 // Reserving 16 bytes up front is what lets the unchecked ReadValue calls below run
                 // safely.
-                if (!reader.TryBeginRead(16))
+                if (!reader.TryBeginRead(ExtinguisherRules.SlowPayloadBytes))
                 {
                     Channel.LogMalformed("slow", senderClientId,
-                        "payload shorter than " + 16 + " bytes");
+                        "payload shorter than " + ExtinguisherRules.SlowPayloadBytes + " bytes");
                     return;
                 }
 

@@ -581,9 +581,9 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         // fractional balance in _exact instead of snapping it to whole units each tick.
         if (magazine == ExtinguisherRules.ToMagazine(_exact)) return;
         // Clamps into 0..1000 and writes the clamped value back: 1200 becomes 1000, -5 becomes 0.
-        if (magazine < 0 || magazine > 1000)
+        if (magazine < 0 || magazine > ExtinguisherRules.ChargeUnits)
         {
-            magazine = magazine < 0 ? 0 : 1000;
+            magazine = magazine < 0 ? 0 : ExtinguisherRules.ChargeUnits;
             weapon.Magazine = magazine;
         }
         // Adopting the whole-unit value drops any fraction the exact balance held.

@@ -42,7 +42,7 @@ namespace MelvoDex.Weapons
             return WallMountProbe.TryGetSpot(score.Order, out spot);
         };
         private static NavMeshPath _path;
-        private static Vector3[] _corners = new Vector3[64];
+        private static Vector3[] _corners = new Vector3[InitialCornerCapacity];
         private const int InitialCornerCapacity = 64;
         private static WallMountRuntime _driver;
         private static bool _inPass;

@@ -1238,7 +1238,7 @@ namespace MelvoDex.Weapons
                 pendingYield.ClearSince = now;
                 return false;
             }
-            if (now - pendingYield.ClearSince < 0.4f) return false;
+            if (now - pendingYield.ClearSince < ForeignBodyOwnership.ForeignOwnerSettleSeconds) return false;
             var animator = player.playerBodyAnimator;
             // A missing body animator does not block the start.
             return animator == null || !animator.IsInTransition(0);
@@ -1261,7 +1261,7 @@ namespace MelvoDex.Weapons
                 // scale times envelope; scale 1 with envelope 0.5 gives 4.
                 liftDegrees = pose.LiftCurrent * 45f;
                 contactHeld = pose.ContactHeld;
-                pitchMagnitude = 8f * pose.ContactScale * pose.ContactEnvelope;
+                pitchMagnitude = ChainsawContactRules.ContactPosePitchDegrees * pose.ContactScale * pose.ContactEnvelope;
             }
 
             WriteChainsawPoseParameters(session, ChainsawRules.WallLiftFraction(liftDegrees), contactHeld);

@@ -52,8 +52,8 @@ namespace MelvoDex.Weapons.Patches
                 // reach 1.5, triggers included. At most 32 hits fit in the buffer, and any extra
                 // are dropped.
                 int hitCount = Physics.SphereCastNonAlloc(
-                    eyePosition + eye.right * -0.35f, 0.8f, eye.forward,
-                    Hits, 1.5f, ___shovelMask, QueryTriggerInteraction.Collide);
+                    eyePosition + eye.right * ShovelMarkRules.CastSideOffsetMetres, ShovelMarkRules.CastRadiusMetres, eye.forward,
+                    Hits, ShovelMarkRules.CastDistanceMetres, ___shovelMask, QueryTriggerInteraction.Collide);
                 if (hitCount <= 0)
                 {
                     return;
@@ -232,7 +232,7 @@ namespace MelvoDex.Weapons.Patches
         /// Both buffers are shared across swings and overwritten on each call. Equal sizes keep
         /// Candidates[i] lined up with Hits[i].
         /// </summary>
-        private static readonly RaycastHit[] Hits = new RaycastHit[32];
-        private static readonly ShovelHitCandidate[] Candidates = new ShovelHitCandidate[32];
+        private static readonly RaycastHit[] Hits = new RaycastHit[ShovelMarkRules.MaxCastHits];
+        private static readonly ShovelHitCandidate[] Candidates = new ShovelHitCandidate[ShovelMarkRules.MaxCastHits];
     }
 }
