@@ -117,7 +117,7 @@ namespace MelvoDex.Weapons
             ShotRedirect firstShotRedirect = default;
             bool hasFirstShotRedirect = false;
             // Counts segments, so 1 means straight through.
-            int liveShotThroughPortals = 1;
+            int maxSegments = 1;
 
             for (int p = 0; p < pelletCount; p++)
             {
@@ -258,9 +258,9 @@ namespace MelvoDex.Weapons
 
                 // Keeps the largest number of segments over all pellets; 1 means no pellet crossed
                 // a portal.
-                if (crossings + 1 > liveShotThroughPortals)
+                if (crossings + 1 > maxSegments)
                 {
-                    liveShotThroughPortals = crossings + 1;
+                    maxSegments = crossings + 1;
                 }
             }
 
@@ -272,12 +272,12 @@ namespace MelvoDex.Weapons
                 FlushShotForce(config, firedBy, hostDamageMultiplier, hostConfirmSilver, seed);
             }
 
-            if (liveShotThroughPortals > 1)
+            if (maxSegments > 1)
             {
                 // redirects is non-null here, because a count above 1 needs at least one crossing.
                 // Only the first crossing of the shot is reported, with the deepest pellet's
                 // segment count.
-                redirects.ReportShotThrough(in firstShotRedirect, config.Id, liveShotThroughPortals);
+                redirects.ReportShotThrough(in firstShotRedirect, config.Id, maxSegments);
             }
 
             // Runs on every peer; each one can only hurt its own local player.
@@ -356,7 +356,7 @@ namespace MelvoDex.Weapons
             int pelletIndex
         )
         {
-            var badHit = new EnemyPelletHit();
+            var noHit = new EnemyPelletHit();
             HitEnemiesThisPellet.Clear();
             // Keeps the cast radius positive.
             float radius = Mathf.Max(0.01f, config.EnemyCastRadiusMeters);
@@ -576,7 +576,7 @@ namespace MelvoDex.Weapons
             {
                 if (diagnose)
                     WeaponHitResolutionDiagnostics.Result(-1, default, false, 0f, 0f, 0, null);
-                return badHit;
+                return noHit;
             }
             // The chosen candidate can be non-damageable. It still stops the pellet and is
             // returned as a hit; only the damage is skipped.

@@ -16,12 +16,12 @@ internal static class MeleeSwingNet
     {
         // Both hit layouts stay registered so the older v1 hit message is still decoded alongside
         // v2.
-        Channel.Register(messaging, "Melee swing message handler registration failed: ", a =>
+        Channel.Register(messaging, "Melee swing message handler registration failed: ", manager =>
         {
-            a.RegisterNamedMessageHandler(MeleeSwingRules.SwingMessage, OnSwingMessage);
-            a.RegisterNamedMessageHandler(MeleeSwingRules.SwingStateMessage, OnSwingStateMessage);
-            a.RegisterNamedMessageHandler("ZENRIRIX_Melee_Hit_v2", OnHitMessage);
-            a.RegisterNamedMessageHandler("ZENRIRIX_Melee_Hit_v1", OnHitMessageV1);
+            manager.RegisterNamedMessageHandler(MeleeSwingRules.SwingMessage, OnSwingMessage);
+            manager.RegisterNamedMessageHandler(MeleeSwingRules.SwingStateMessage, OnSwingStateMessage);
+            manager.RegisterNamedMessageHandler("ZENRIRIX_Melee_Hit_v2", OnHitMessage);
+            manager.RegisterNamedMessageHandler("ZENRIRIX_Melee_Hit_v1", OnHitMessageV1);
             Plugin.Log?.LogInfo("[ZENRIRIXMelee] Melee swing named-message handlers registered.");
         });
     }
@@ -310,10 +310,10 @@ internal static class MeleeSwingNet
         StartOfRound round = StartOfRound.Instance;
         // With no round or no surface table, the count is 0, so every received index of 0 or more
         // resets to -1.
-        int foot = round != null && round.footstepSurfaces != null ? round.footstepSurfaces.Length : 0;
+        int surfaceCount = round != null && round.footstepSurfaces != null ? round.footstepSurfaces.Length : 0;
         if (!MeleeSwingRules.SanitizeHit(
                 ref kind, ref px, ref py, ref pz, ref nx, ref ny, ref nz,
-                ref surfaceIndex, ref family, foot, WorldFamilyCount))
+                ref surfaceIndex, ref family, surfaceCount, WorldFamilyCount))
         {
             return false;
         }

@@ -38,11 +38,11 @@ namespace MelvoDex.Weapons
 
         internal static void RegisterHandlers(CustomMessagingManager messaging)
         {
-            NetworkManager owner = NetworkManager.Singleton;
-            bool ownerGone = owner == null || owner.ShutdownInProgress;
+            NetworkManager network = NetworkManager.Singleton;
+            bool shuttingDown = network == null || network.ShutdownInProgress;
             // Handlers are registered once per armed latch; a null manager or a latch that refuses
             // to arm skips registration.
-            if (messaging == null || !Latch.TryArm(messaging, ownerGone)) return;
+            if (messaging == null || !Latch.TryArm(messaging, shuttingDown)) return;
             try
             {
                 messaging.RegisterNamedMessageHandler(FirePoolMessage, OnFirePoolMessage);

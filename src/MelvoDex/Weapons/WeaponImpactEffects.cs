@@ -396,13 +396,13 @@ namespace MelvoDex.Weapons
             // Inactive children are included, so systems on prewarmed inactive instances are
             // found.
             var systems = instance.GetComponentsInChildren<ParticleSystem>(true);
-            for (var system = 0; system < systems.Length; system++)
+            for (var index = 0; index < systems.Length; index++)
             {
-                if (systems[system] == null)
+                if (systems[index] == null)
                 {
                     continue;
                 }
-                ClampCollisionCost(systems[system]);
+                ClampCollisionCost(systems[index]);
             }
             return new VfxInstanceCache.Entry
             {

@@ -391,31 +391,31 @@ namespace MelvoDex.Weapons
         private static void ApplyFoley(Item item, WeaponSoundSet set)
         {
             if (item == null) return;
-            AudioClip native = set.Foley.HasValue ? FoleyClip(set.Foley.Value) : null;
-            AudioClip native2 = set.Foley.HasValue ? ResolvePocketClip(set.Foley.Value) : null;
+            AudioClip poolDropClip = set.Foley.HasValue ? FoleyClip(set.Foley.Value) : null;
+            AudioClip poolHolsterClip = set.Foley.HasValue ? ResolvePocketClip(set.Foley.Value) : null;
             if (set.GrabFoley.HasValue)
             {
                 item.grabSFX = set.GrabClip != null ? set.GrabClip : SilentFoleyClip();
             }
-            else if (native2 != null)
+            else if (poolHolsterClip != null)
             {
-                item.grabSFX = native2;
+                item.grabSFX = poolHolsterClip;
             }
             if (set.PocketFoley.HasValue)
             {
                 item.pocketSFX = set.PocketClip != null ? set.PocketClip : SilentFoleyClip();
             }
-            else if (native2 != null)
+            else if (poolHolsterClip != null)
             {
-                item.pocketSFX = native2;
+                item.pocketSFX = poolHolsterClip;
             }
             if (set.DropFoley.HasValue)
             {
                 item.dropSFX = set.DropClip != null ? set.DropClip : SilentFoleyClip();
             }
-            else if (native != null)
+            else if (poolDropClip != null)
             {
-                item.dropSFX = native;
+                item.dropSFX = poolDropClip;
             }
         }
 
