@@ -105,7 +105,7 @@ namespace MelvoDex.Weapons
                 bool attackerKnown = attacker != null;
                 // The 0 is only used when there is no attacker. In that case Route skips, so it
                 // never becomes a target.
-                ulong attackerId = attackerKnown ? (ulong)attacker.actualClientId : 0UL;
+                ulong attackerId = attackerKnown ? attacker.actualClientId : 0UL;
                 PlayerControllerB local = attackerKnown ? LocalPlayerLookup.Resolve() : null;
                 // Every fact is captured once here, so the rules never read the singleton. The
                 // local-player test compares references, and connection is checked against the

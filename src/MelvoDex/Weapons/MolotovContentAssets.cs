@@ -44,8 +44,7 @@ namespace MelvoDex.Weapons
 
         internal static GameObject LoadLighterPrefab()
         {
-            string lighterName = ResolveLighterPrefabName();
-            return Load<GameObject>(ref _lighterPrefab, lighterName);
+            return Load<GameObject>(ref _lighterPrefab, ResolveLighterPrefabName());
         }
 
         internal static GameObject LoadWorldPrefab()

@@ -660,10 +660,9 @@ namespace MelvoDex.Weapons
                     Plugin.Log?.LogWarning(
                         "[CyviMexs] WeaponAssets directory is unavailable; built-in loose audio cannot load.");
                 }
-                IEnumerator sounds = LoadAllSounds(directory, loadPool);
                 // A null result means the coroutine did not start. Checking _loadRunning keeps a
                 // load that has already cleared the flag from being marked as failed.
-                if (BetterArmory.ArmoryPersistentRunner.Run(sounds) == null && _loadRunning)
+                if (BetterArmory.ArmoryPersistentRunner.Run(LoadAllSounds(directory, loadPool)) == null && _loadRunning)
                 {
                     SettleFailedLoad("Could not start the weapon sound load.");
                 }

@@ -854,9 +854,7 @@ namespace MelvoDex.Interactive.Feedback
                 return -1f;
             }
 
-            PlayerControllerB player = GameNetworkManager.Instance?.localPlayerController;
-
-            return ReticleSizing.ResolveViewRadius(player, _weaponConfig, _weaponShape);
+            return ReticleSizing.ResolveViewRadius(GameNetworkManager.Instance?.localPlayerController, _weaponConfig, _weaponShape);
         }
 
         private static Sprite GetPixelSprite()
