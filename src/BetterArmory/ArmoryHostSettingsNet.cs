@@ -37,7 +37,7 @@ namespace BetterArmory
         private static readonly ArmoryHostSettingsAudit Audit =
             new ArmoryHostSettingsAudit(
                 () => Time.unscaledTime,
-                hostClientId: 0UL,
+                hostClientId: NetworkManager.ServerClientId,
                 reportSilent: ReportSilentClient);
 
         /// <summary>

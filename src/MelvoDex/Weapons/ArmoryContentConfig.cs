@@ -587,7 +587,7 @@ namespace MelvoDex.Weapons
                 settings.ExplosionNoiseRange = ArmoryHostSettings.BindHostSetting(config, section,
                     "Explosion Noise Range", rocket.BlastNoiseRangeMeters, new ConfigDescription(
                     "Radius in metres within which enemies hear the blast. Every peer emits it; enemies usually respond on the host. In a lobby the host's value applies.",
-                    new AcceptableValueRange<float>(0f, 200f)));
+                    new AcceptableValueRange<float>(0f, RocketRules.MaxBlastNoiseRangeMeters)));
                 settings.ExplosionNoiseLoudness = ArmoryHostSettings.BindHostSetting(config, section,
                     "Explosion Noise Loudness", rocket.BlastNoiseLoudness, new ConfigDescription(
                     "Loudness from 0 to 1 for enemies hearing the blast within 'Explosion Noise Range'. Every "
@@ -658,15 +658,15 @@ namespace MelvoDex.Weapons
                     "Enemy Force", swing.EnemyForce, new ConfigDescription(
                     "Enemy damage per hit in shovel blows (a shovel hit is 1). Half values alternate, 0.5 = "
                     + "one damage every second hit.",
-                    new AcceptableValueRange<float>(0f, 20f)));
+                    new AcceptableValueRange<float>(MeleeSwingRules.MinEnemyForce, MeleeSwingRules.MaxEnemyForce)));
                 settings.MeleeSwingCadenceSeconds = ArmoryHostSettings.BindHostSetting(config, section,
                     "Swing Cadence Seconds", swing.CadenceSeconds, new ConfigDescription(
                     "Minimum seconds between swings.",
-                    new AcceptableValueRange<float>(0.2f, 10f)));
+                    new AcceptableValueRange<float>(MeleeSwingRules.MinCadenceSeconds, MeleeSwingRules.MaxCadenceSeconds)));
                 settings.MeleePlayerDamage = ArmoryHostSettings.BindHostSetting(config, section,
                     "Player Damage", swing.PlayerDamage, new ConfigDescription(
                     "Health taken from another player per hit; 0 never hurts players.",
-                    new AcceptableValueRange<int>(0, 100)));
+                    new AcceptableValueRange<int>(MeleeSwingRules.MinPlayerDamage, MeleeSwingRules.MaxPlayerDamage)));
             }
 
             if (weapon.Extinguisher != null)
@@ -679,25 +679,25 @@ namespace MelvoDex.Weapons
                     new ConfigDescription(
                     "Seconds of spraying a full extinguisher holds. Nothing refills it; the charge stays with "
                     + "the item when it is dropped, pocketed or saved. Decided by the host.",
-                    new AcceptableValueRange<float>(1f, 120f)));
+                    new AcceptableValueRange<float>(ExtinguisherRules.MinChargeSeconds, ExtinguisherRules.MaxChargeSeconds)));
                 settings.ExtinguisherRangeMetres = ArmoryHostSettings.BindHostSetting(config, section,
                     "Range Metres", ExtinguisherRules.ClampRangeMetres(extinguisher.RangeMetres),
                     new ConfigDescription(
                     "Length in metres of the spray cone, which keeps the flame thrower's angle, so it widens "
                     + "with the range. Decided by the host.",
-                    new AcceptableValueRange<float>(2f, 12f)));
+                    new AcceptableValueRange<float>(ExtinguisherRules.MinRangeMetres, ExtinguisherRules.MaxRangeMetres)));
                 settings.ExtinguisherSlowMultiplier = ArmoryHostSettings.BindHostSetting(config, section,
                     "Slow Multiplier", ExtinguisherRules.ClampSlowMultiplier(extinguisher.SlowMultiplier),
                     new ConfigDescription(
                         "Fraction of its own current speed a sprayed creature keeps while slowed; 0.5 halves it "
                         + "and 1 disables the slow. Players are never slowed. Decided by the host.",
-                        new AcceptableValueRange<float>(0.1f, 1f)));
+                        new AcceptableValueRange<float>(ExtinguisherRules.MinSlowMultiplier, ExtinguisherRules.MaxSlowMultiplier)));
                 settings.ExtinguisherSlowSeconds = ArmoryHostSettings.BindHostSetting(config, section,
                     "Slow Seconds", ExtinguisherRules.ClampSlowSeconds(extinguisher.SlowSeconds),
                     new ConfigDescription(
                         "Seconds a creature stays slowed after the spray last touched it; staying in the cloud "
                         + "keeps refreshing it. Decided by the host.",
-                        new AcceptableValueRange<float>(0.5f, 15f)));
+                        new AcceptableValueRange<float>(ExtinguisherRules.MinSlowSeconds, ExtinguisherRules.MaxSlowSeconds)));
                 settings.ExtinguisherBlindEnabled = ArmoryHostSettings.BindHostSetting(config, section,
                     "Blind Enabled", extinguisher.BlindEnabled,
                     "A teammate caught in the spray is blinded like vanilla steam: helmet condensation, the "
@@ -706,7 +706,7 @@ namespace MelvoDex.Weapons
                     "Blind Seconds", ExtinguisherRules.ClampBlindSeconds(extinguisher.BlindSeconds),
                     new ConfigDescription(
                         "How long the blind holds after the last spray hit, before it fades. Decided by the host.",
-                        new AcceptableValueRange<float>(0.5f, 10f)));
+                        new AcceptableValueRange<float>(ExtinguisherRules.BlindSecondsMin, ExtinguisherRules.BlindSecondsMax)));
             }
 
             // Registered only after every row is bound, so Weapons never holds a half-built entry.
@@ -942,7 +942,7 @@ namespace MelvoDex.Weapons
                 {
                     // The same bounds as the 'Explosion Noise Range' slider. Loudness is held to
                     // 0..1 the same way.
-                    rocket.BlastNoiseRangeMeters = Mathf.Clamp(s.ExplosionNoiseRange.Apply(), 0f, 200f);
+                    rocket.BlastNoiseRangeMeters = Mathf.Clamp(s.ExplosionNoiseRange.Apply(), 0f, RocketRules.MaxBlastNoiseRangeMeters);
                 }
 
                 if (s.ExplosionNoiseLoudness != null)

@@ -89,7 +89,7 @@ namespace MelvoDex.Weapons
 
             // This runs before any particle access so a scene-destroyed cloud is not touched.
             ForgetDestroyedCloud();
-            _envelope.Tick(deltaTime, 0.25f);
+            _envelope.Tick(deltaTime, FlamethrowerStreamEnvelope.DefaultAttackSeconds);
 
             ApplyIntensity();
 
@@ -178,7 +178,7 @@ namespace MelvoDex.Weapons
         {
             // The cloud is only detached if the envelope accepted the release. Once detached, it
             // stays in the world and no longer follows the held nozzle.
-            if (!_envelope.Release(BaseAudioVolume, _tailSeconds)) return;
+            if (!_envelope.Release(FlamethrowerStreamEnvelope.DefaultReleaseSeconds, _tailSeconds)) return;
             if (_cloud != null) _cloud.transform.SetParent(null, true);
         }
 

@@ -61,16 +61,16 @@ internal static class MeleeImpactAudioRules
         {
             WeaponId = "fireaxe",
             Swing = new[] { MeleeClipRef.KnifeSwing("SwingKnife") },
-            SwingPitchMin = 0.85f, SwingPitchMax = 0.92f,
+            SwingPitchMin = MinPitch, SwingPitchMax = 0.92f,
             Creature = new[]
             {
                 MeleeClipRef.Impact(WeaponImpactSoundFamily.Soft, 1),
                 MeleeClipRef.Impact(WeaponImpactSoundFamily.Soft, 2),
                 MeleeClipRef.Impact(WeaponImpactSoundFamily.Soft, 3),
             },
-            CreaturePitchMin = 0.85f, CreaturePitchMax = 0.95f,
+            CreaturePitchMin = MinPitch, CreaturePitchMax = 0.95f,
             WorldMetal = WeaponImpactSoundFamily.Metal, WorldWood = WeaponImpactSoundFamily.Wood,
-            WorldPitchMin = 0.85f, WorldPitchMax = 0.95f,
+            WorldPitchMin = MinPitch, WorldPitchMax = 0.95f,
         },
         new MeleeAudioSet
         {

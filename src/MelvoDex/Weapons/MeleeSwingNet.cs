@@ -68,9 +68,9 @@ internal static class MeleeSwingNet
             // field list cannot go out with a mismatched size.
             if (Channel.HasExpectedSize(writer, MeleeSwingRules.SwingPayloadBytes, "swing"))
             {
-                // 0UL addresses the server. Sequenced delivery keeps one owner's requests in
+                // ServerClientId addresses the server. Sequenced delivery keeps one owner's requests in
                 // order.
-                messaging.SendNamedMessage(MeleeSwingRules.SwingMessage, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                messaging.SendNamedMessage(MeleeSwingRules.SwingMessage, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
             }
         }
         catch (Exception exception)

@@ -20,7 +20,7 @@ namespace MelvoDex.Weapons
         /// Must equal MolotovPoolWire.PoolBytes: PoolBlock is this size and every pool read
         /// consumes exactly this many bytes.
         /// </summary>
-        private const int PoolPayloadBytes = 48;
+        private const int PoolPayloadBytes = MolotovPoolWire.PoolBytes;
         /// <summary>
         /// Caps one snapshot at 2 + 48 * 24 = 1154 bytes; receivers reject a larger count.
         /// </summary>

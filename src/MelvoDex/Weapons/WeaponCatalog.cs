@@ -550,7 +550,7 @@ internal static class WeaponCatalog
         Native = true,
         AmmoType = WeaponAmmoType.None,
         FireMode = WeaponFireMode.ExtinguisherStream,
-        MagazineSize = 1000,
+        MagazineSize = ExtinguisherRules.ChargeUnits,
         CanReload = false,
         ReloadFillsMagazine = false,
         EmptyTriggerStartsReload = false,

@@ -100,7 +100,7 @@ internal sealed class WeaponRecoilDriver : MonoBehaviour
 
         // Refreshed on every climbing or interaction frame, so the 0.75 s cooldown counts from the
         // last such frame. Unscaled time keeps it independent of time scale.
-        _specialInteractCooldownUntil = Time.unscaledTime + 0.75f;
+        _specialInteractCooldownUntil = Time.unscaledTime + SpecialInteractCooldownSeconds;
         if (_spring.Active)
         {
             // Only the remaining debt is snapped back. Climb that already arrived stays in the
@@ -173,7 +173,7 @@ internal sealed class WeaponRecoilDriver : MonoBehaviour
         // Sets the same cooldown as the settle path, so both paths agree.
         if (player.isClimbingLadder || player.inSpecialInteractAnimation)
         {
-            _specialInteractCooldownUntil = Time.unscaledTime + 0.75f;
+            _specialInteractCooldownUntil = Time.unscaledTime + SpecialInteractCooldownSeconds;
             EnterJanitorState(JanitorState.SpecialInteractActive);
             return;
         }
@@ -186,7 +186,7 @@ internal sealed class WeaponRecoilDriver : MonoBehaviour
 
         if (BetterArmory.Effects.SlideAnimationBridge.IsActive(player))
         {
-            _parkourCooldownUntil = Time.unscaledTime + 0.75f;
+            _parkourCooldownUntil = Time.unscaledTime + ParkourCooldownSeconds;
             EnterJanitorState(JanitorState.ParkourActive);
             return;
         }
@@ -221,7 +221,7 @@ internal sealed class WeaponRecoilDriver : MonoBehaviour
         // residue.
         if (BetterArmory.UpgradesBridge.IsDebugThirdPersonCamActive())
         {
-            _debugCameraCooldownUntil = Time.unscaledTime + 0.75f;
+            _debugCameraCooldownUntil = Time.unscaledTime + DebugCameraCooldownSeconds;
             EnterJanitorState(JanitorState.DebugCameraActive);
             return;
         }
