@@ -337,7 +337,7 @@ internal static class TerminalFontLookup
                     // Passed as tryAddCharacter, so checking a dynamic font with a source file may
                     // add probe glyphs to its atlas.
                     bool tryAddCharacter = asset.atlasPopulationMode != AtlasPopulationMode.Static &&
-                                      asset.sourceFontFile != null;
+                                            asset.sourceFontFile != null;
                     covers = true;
                     string probe = TerminalFontChoice.ProbeText;
                     for (int characterIndex = 0; characterIndex < probe.Length; characterIndex++)
