@@ -381,7 +381,7 @@ namespace BetterArmory
             // migration pass below go into a single save. The finally block restores the caller's
             // setting even if a pass throws, so entries set later in the session are written
             // again.
-            var wroteConfig = Config.SaveOnConfigSet;
+            var previousSaveOnConfigSet = Config.SaveOnConfigSet;
             Config.SaveOnConfigSet = false;
             try
             {
@@ -398,7 +398,7 @@ namespace BetterArmory
             }
             finally
             {
-                Config.SaveOnConfigSet = wroteConfig;
+                Config.SaveOnConfigSet = previousSaveOnConfigSet;
             }
         }
 
@@ -757,7 +757,7 @@ namespace BetterArmory
                 return Key.Digit0;
             }
             // Names that fail to parse give null and reserve nothing.
-            return Enum.TryParse<Key>(key, true, out var action) ? action : (Key?)null;
+            return Enum.TryParse<Key>(key, true, out var parsed) ? parsed : (Key?)null;
         }
 
         private static void ReserveKey(System.Collections.Generic.HashSet<Key> used, Key? key)
@@ -987,9 +987,16 @@ namespace BetterArmory
             {
                 return null;
             }
-            // Enum names are tried first, ignoring case. The switch below handles the "caps" alias
+            // A single digit names the top-row digit key. Other numeric text is never read as an
+            // enum value.
+            string trimmedName = keyName.Trim();
+            if (trimmedName.Length == 1 && trimmedName[0] >= '0' && trimmedName[0] <= '9')
+            {
+                return trimmedName[0] == '0' ? Key.Digit0 : (Key)((int)Key.Digit1 + (trimmedName[0] - '1'));
+            }
+            // Enum names are tried next, ignoring case. The switch below handles the "caps" alias
             // and trimmed input.
-            if (Enum.TryParse<Key>(keyName, ignoreCase: true, out var key))
+            if (!int.TryParse(trimmedName, out _) && Enum.TryParse<Key>(keyName, ignoreCase: true, out var key))
             {
                 return key;
             }

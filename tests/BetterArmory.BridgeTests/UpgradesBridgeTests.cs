@@ -10,7 +10,7 @@ using Upgrades = global::MelvoDex;
 
 namespace BetterArmory.Tests
 {
-    // Issue 18: the Upgrades plug-in's APIs in play, its stand-in loaded beside the plug-in (grenade key M: it reserves B).
+    // The Upgrades plug-in's APIs in play, its stand-in loaded beside the plug-in (grenade key M: it reserves B).
     public class UpgradesBridgeTests
     {
         [Fact]
@@ -192,6 +192,9 @@ namespace BetterArmory.Tests
                 Assert.Null(Plugin.GetGrenadeKey());
                 Resolve("caps");
                 Assert.Equal(Key.CapsLock, Plugin.GetGrenadeKey());
+                // A single digit is the top-row digit key.
+                Resolve("5");
+                Assert.Equal(Key.Digit5, Plugin.GetGrenadeKey());
             }
             finally
             {

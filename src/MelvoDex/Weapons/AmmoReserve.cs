@@ -321,10 +321,9 @@ namespace MelvoDex.Weapons
                 Repoint();
             }
 
-            var p = GetPath(key);
             // A file that cannot be read keeps its unread counts: stay on an unkeyed reserve
             // until the read succeeds, without saving over it.
-            if (ReadReserveFile(key, p, out AmmoReserveData loaded) == ReserveFileRead.Blocked)
+            if (ReadReserveFile(key, GetPath(key), out AmmoReserveData loaded) == ReserveFileRead.Blocked)
             {
                 StayUnkeyed(key);
                 return _data;
@@ -346,7 +345,7 @@ namespace MelvoDex.Weapons
 
             // Migration runs before the grant, and the grant keeps the larger count. Example: 10
             // pistol rounds fold into small-caliber and a 24-round start raises it to 24, not 34.
-            bool migrated = MigrateRetiredFamilies(_data);
+            bool needsSave = MigrateRetiredFamilies(_data);
 
             // Starting reserve, once per save, after migration.
             bool granted = GrantStartingReserveOnce(_data);
@@ -356,12 +355,12 @@ namespace MelvoDex.Weapons
             if (buffered != null)
             {
                 FoldBuffer(_data, buffered, bufferedThrowable);
-                migrated = true;
+                needsSave = true;
             }
 
             // A single write covers migration, grant and fold; loading an unchanged file writes
             // nothing.
-            if (migrated || granted)
+            if (needsSave || granted)
                 Save();
             return _data;
         }

@@ -309,8 +309,8 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         if (_localSpraying) return;
 
         var holder = weapon.playerHeldBy;
-        var hitHolder = LocalPlayerLookup.Resolve();
-        if (holder == null || hitHolder == null || holder != hitHolder)
+        var localPlayer = LocalPlayerLookup.Resolve();
+        if (holder == null || localPlayer == null || holder != localPlayer)
         {
             var net = NetworkManager.Singleton;
             // The id goes through long so a missing manager can report -1. Cast to ulong that
@@ -581,9 +581,9 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         // fractional balance in _exact instead of snapping it to whole units each tick.
         if (magazine == ExtinguisherRules.ToMagazine(_exact)) return;
         // Clamps into 0..1000 and writes the clamped value back: 1200 becomes 1000, -5 becomes 0.
-        if (magazine < 0 || magazine > 1000)
+        if (magazine < 0 || magazine > ExtinguisherRules.ChargeUnits)
         {
-            magazine = magazine < 0 ? 0 : 1000;
+            magazine = magazine < 0 ? 0 : ExtinguisherRules.ChargeUnits;
             weapon.Magazine = magazine;
         }
         // Adopting the whole-unit value drops any fraction the exact balance held.
@@ -866,8 +866,8 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         if (weapon == null || !weapon.IsSpawned) return;
 
         var holder = weapon.playerHeldBy;
-        var hitHolder = LocalPlayerLookup.Resolve();
-        var isLocalHolder = holder != null && hitHolder != null && holder == hitHolder;
+        var localPlayer = LocalPlayerLookup.Resolve();
+        var isLocalHolder = holder != null && localPlayer != null && holder == localPlayer;
         var isServer = IsServerPeer();
         var now = Time.unscaledTime;
 
@@ -883,8 +883,8 @@ internal sealed class ExtinguisherStreamDriver : MonoBehaviour, IChainsawHudSour
         if (weapon == null || _effects == null) return;
 
         var holder = weapon.playerHeldBy;
-        var hitHolder = LocalPlayerLookup.Resolve();
-        var isLocalHolder = holder != null && hitHolder != null && holder == hitHolder;
+        var localPlayer = LocalPlayerLookup.Resolve();
+        var isLocalHolder = holder != null && localPlayer != null && holder == localPlayer;
 
         // Renders only for a living holder with the weapon in hand, not pocketed.
         var shouldPresent = holder != null

@@ -52,7 +52,7 @@ namespace MelvoDex.Weapons
         // The configurable strength (damage per second on contact) and its derived
         // timing: at most one hit per MinDamageInterval with a larger hit above that
         // rate, otherwise single points stretched out to MaxDamageInterval.
-        internal static float DamagePerSecond { get; private set; } = 0.5f;
+        internal static float DamagePerSecond { get; private set; } = DefaultDamagePerSecond;
         /// <summary>
         /// These defaults match SetDamagePerSecond(0.5): one point every 2 s.
         /// </summary>
@@ -60,8 +60,8 @@ namespace MelvoDex.Weapons
         internal static int DirectDamage { get; private set; } = 1;
 
         // Player burn baseline: 8 HP every half second.
-        internal static int PlayerDamage { get; private set; } = 8;
-        internal static float PlayerIntervalSeconds { get; private set; } = 0.5f;
+        internal static int PlayerDamage { get; private set; } = FlamethrowerPlayerBurnRules.DefaultPlayerDamage;
+        internal static float PlayerIntervalSeconds { get; private set; } = FlamethrowerPlayerBurnRules.DefaultIntervalSeconds;
 
         private static readonly List<FlamethrowerStreamDriver> Instances = new List<FlamethrowerStreamDriver>();
         private static readonly NamedMessageLatch Latch = new NamedMessageLatch();
@@ -175,7 +175,7 @@ namespace MelvoDex.Weapons
 
         // The stream's reach: full range while nothing has been hit, then the
         // measured trace distance for the light's placement.
-        private float _streamReach = 8f;
+        private float _streamReach = MaxRange;
 
         private static class ShaderIds
         {
@@ -827,8 +827,7 @@ namespace MelvoDex.Weapons
             {
                 for (int i = 0; i < spawned.Count; i++)
                 {
-                    EnemyAI candidate = spawned[i];
-                    DamageEnemyIfExposed(candidate, player);
+                    DamageEnemyIfExposed(spawned[i], player);
                 }
             }
             else
@@ -915,9 +914,9 @@ namespace MelvoDex.Weapons
 
         private void BurnExposedPlayers(float now)
         {
-            int direct = PlayerDamage;
+            int playerDamage = PlayerDamage;
             // Zero player damage turns player burning off entirely.
-            if (direct <= 0) return;
+            if (playerDamage <= 0) return;
             PlayerControllerB player = _shotgun.playerHeldBy;
             StartOfRound round = StartOfRound.Instance;
             PlayerControllerB[] players = round != null ? round.allPlayerScripts : null;
@@ -926,13 +925,13 @@ namespace MelvoDex.Weapons
             for (int i = 0; i < players.Length; i++)
             {
                 PlayerControllerB target = players[i];
-                if (target == null || !FlamethrowerPlayerBurnRules.IsBurnable(target == player, target.isPlayerControlled, target.isPlayerDead, ExtinguisherDouse.IsPlayerDoused(target), direct))
+                if (target == null || !FlamethrowerPlayerBurnRules.IsBurnable(target == player, target.isPlayerControlled, target.isPlayerDead, ExtinguisherDouse.IsPlayerDoused(target), playerDamage))
                 {
                     continue;
                 }
                 // Each exposed victim burns at most once per its own interval.
                 if (!IsPlayerExposed(target) || !PlayerBurns.TryConsume(target.NetworkObjectId, now, PlayerIntervalSeconds)) continue;
-                try { MolotovNet.SendBurn(target, direct); }
+                try { MolotovNet.SendBurn(target, playerDamage); }
                 catch (Exception ex)
                 {
                     // The flag is static, so one warning covers every instance for the life of the
@@ -940,8 +939,7 @@ namespace MelvoDex.Weapons
                     if (!_playerBurnFailureLogged)
                     {
                         _playerBurnFailureLogged = true;
-                        BepInEx.Logging.ManualLogSource log = BetterArmory.Plugin.Log;
-                        log?.LogWarning("[Flamethrower] player burn threw (logged once): " + ex);
+                        BetterArmory.Plugin.Log?.LogWarning("[Flamethrower] player burn threw (logged once): " + ex);
                     }
                 }
             }

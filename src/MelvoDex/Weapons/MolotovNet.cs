@@ -20,7 +20,7 @@ namespace MelvoDex.Weapons
         /// Must equal MolotovPoolWire.PoolBytes: PoolBlock is this size and every pool read
         /// consumes exactly this many bytes.
         /// </summary>
-        private const int PoolPayloadBytes = 48;
+        private const int PoolPayloadBytes = MolotovPoolWire.PoolBytes;
         /// <summary>
         /// Caps one snapshot at 2 + 48 * 24 = 1154 bytes; receivers reject a larger count.
         /// </summary>
@@ -38,11 +38,11 @@ namespace MelvoDex.Weapons
 
         internal static void RegisterHandlers(CustomMessagingManager messaging)
         {
-            NetworkManager owner = NetworkManager.Singleton;
-            bool ownerGone = owner == null || owner.ShutdownInProgress;
+            NetworkManager network = NetworkManager.Singleton;
+            bool shuttingDown = network == null || network.ShutdownInProgress;
             // Handlers are registered once per armed latch; a null manager or a latch that refuses
             // to arm skips registration.
-            if (messaging == null || !Latch.TryArm(messaging, ownerGone)) return;
+            if (messaging == null || !Latch.TryArm(messaging, shuttingDown)) return;
             try
             {
                 messaging.RegisterNamedMessageHandler(FirePoolMessage, OnFirePoolMessage);

@@ -19,7 +19,7 @@ internal static class ShovelNet
     /// 47 bytes = 8 (ulong id) + 9 × 4 (point, normal and strike floats) + 2 (short) + 1 (byte).
     /// Write and OnHitMessage must keep this field order.
     /// </summary>
-    private const int MessageSize = 47;
+    private const int MessageSize = ShovelMarkRules.HitPayloadBytes;
 
     // Shovel mark network message (v1): [networkObjectId ulong][point xyz float]
     // [normal xyz float][strike xyz float][surfaceIndex short][wallFamily byte].
@@ -353,10 +353,10 @@ internal static class ShovelNet
         NetworkSpawnManager spawns = manager.SpawnManager;
         if (spawns == null)
             return null;
-        // Unity's == also treats a destroyed holder as null.
-        if (!spawns.SpawnedObjects.TryGetValue(shovelNetworkObjectId, out NetworkObject holder) || holder == null)
+        // Unity's == also treats a destroyed networkObject as null.
+        if (!spawns.SpawnedObjects.TryGetValue(shovelNetworkObjectId, out NetworkObject networkObject) || networkObject == null)
             return null;
-        return holder.GetComponent<Shovel>();
+        return networkObject.GetComponent<Shovel>();
     }
 
     // Prefers the shovel's holder, then falls back to matching the sender's client id over

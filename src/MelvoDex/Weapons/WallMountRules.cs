@@ -89,10 +89,10 @@ namespace MelvoDex.Weapons
         internal const float PatchDepthTolerance = 0.03f;
         internal const float PatchNormalDegrees = 8f;
         /// <summary>
-        /// Kept equal to PatchNormalDegrees by hand: cos 8 degrees is about 0.990.
+        /// Computed from PatchNormalDegrees: cos 8 degrees is about 0.990.
         /// </summary>
         private static readonly float PatchNormalMinDot =
-            (float)Math.Cos(8.0 * Math.PI / 180.0);
+            (float)Math.Cos(PatchNormalDegrees * Math.PI / 180.0);
 
         // Payload sizes in bytes.
         internal const int StatePayloadBytes = 8 + 1 + 1 + 1 + 12 + 4;
@@ -276,15 +276,15 @@ namespace MelvoDex.Weapons
                     normals[4]);
                 float toward = Vector3.Dot(normals[columns[i]] - normals[columns[(i + 1) % 6]],
                     normals[4]);
-                float[] one = { 1f, -1f };
+                float[] signs = { 1f, -1f };
                 bool diagonal = false;
                 for (int j = 0; j < 2; j++)
                 {
-                    if (over * one[j] > wall)
+                    if (over * signs[j] > wall)
                     {
                         diagonal = true;
                     }
-                    if (toward * one[j] > depth)
+                    if (toward * signs[j] > depth)
                     {
                         diagonal = true;
                     }

@@ -25,10 +25,10 @@ internal static class WeaponBulletHoleDecals
     private static VfxInstanceCache _cache;
     private static bool _enabled = true;
     private static bool _marksEnabled = true;
-    private static float _lifetimeSeconds = 15f;
-    private static float _fadeSeconds = 2f;
-    private static float _scale = 1f;
-    private static int _maxLive = 32;
+    private static float _lifetimeSeconds = DefaultLifetimeSeconds;
+    private static float _fadeSeconds = DefaultFadeSeconds;
+    private static float _scale = DefaultScale;
+    private static int _maxLive = DefaultMaxLive;
 
     internal static bool MarksEnabled => _marksEnabled;
 
@@ -126,7 +126,7 @@ internal static class WeaponBulletHoleDecals
         int decalClass,
         string[] prefabs)
     {
-        int actualStackSlot = FindStackSlot(
+        int stackSlot = FindStackSlot(
             collider, point, normal, decalClass, out VfxInstanceCache.Entry overlappedDecal);
         // A same-class overlap is reused, so repeated hits on one spot do not consume capacity.
         if (overlappedDecal != null)
@@ -143,10 +143,10 @@ internal static class WeaponBulletHoleDecals
         {
             return;
         }
-        float stackSlot = BulletHoleDecalModel.OffsetForStackSlot(actualStackSlot);
+        float stackOffset = BulletHoleDecalModel.OffsetForStackSlot(stackSlot);
         // The stack offset pushes overlapping decals out along the normal, so each pile level sits
         // at its own depth.
-        Vector3 decalPosition = point + normal * stackSlot;
+        Vector3 decalPosition = point + normal * stackOffset;
         VfxInstanceCache.Entry entry = RentDecal(prefabName, prefab);
         if (entry == null)
         {
@@ -166,7 +166,7 @@ internal static class WeaponBulletHoleDecals
         var state = (DecalState)entry.State;
         state.Collider = collider;
         state.Normal = normal;
-        state.StackSlot = actualStackSlot;
+        state.StackSlot = stackSlot;
         state.Class = decalClass;
         // Forced so a recycled instance drops any faded block, even when its cached opacity
         // already matches.
@@ -410,7 +410,7 @@ internal static class WeaponBulletHoleDecals
             maxSlot = Mathf.Max(maxSlot, state.StackSlot + 1);
         }
         // Slots wrap after 19. A pile topped at slot 18 puts the next decal at 0.
-        return maxSlot % 19;
+        return maxSlot % BulletHoleDecalModel.StackedSlotCount;
     }
 
     private static void EnsureCache()

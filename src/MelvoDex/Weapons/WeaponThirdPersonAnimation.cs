@@ -1238,7 +1238,7 @@ namespace MelvoDex.Weapons
                 pendingYield.ClearSince = now;
                 return false;
             }
-            if (now - pendingYield.ClearSince < 0.4f) return false;
+            if (now - pendingYield.ClearSince < ForeignBodyOwnership.ForeignOwnerSettleSeconds) return false;
             var animator = player.playerBodyAnimator;
             // A missing body animator does not block the start.
             return animator == null || !animator.IsInTransition(0);
@@ -1261,7 +1261,7 @@ namespace MelvoDex.Weapons
                 // scale times envelope; scale 1 with envelope 0.5 gives 4.
                 liftDegrees = pose.LiftCurrent * 45f;
                 contactHeld = pose.ContactHeld;
-                pitchMagnitude = 8f * pose.ContactScale * pose.ContactEnvelope;
+                pitchMagnitude = ChainsawContactRules.ContactPosePitchDegrees * pose.ContactScale * pose.ContactEnvelope;
             }
 
             WriteChainsawPoseParameters(session, ChainsawRules.WallLiftFraction(liftDegrees), contactHeld);
@@ -1549,11 +1549,11 @@ namespace MelvoDex.Weapons
         private static bool IsRemotePlayer(PlayerControllerB player)
         {
             if (player == null) return false;
-            var roundManager = StartOfRound.Instance;
+            var round = StartOfRound.Instance;
             var network = GameNetworkManager.Instance;
             // The network manager's local controller is preferred over the round's.
             var local = (network != null ? network.localPlayerController : null) ??
-                        (roundManager != null ? roundManager.localPlayerController : null);
+                        (round != null ? round.localPlayerController : null);
             if (ReferenceEquals(player, local)) return false;
             // With a known local player, every other player is remote. Before one is known, a
             // player counts as remote unless it is owned and controlled.
@@ -1563,10 +1563,10 @@ namespace MelvoDex.Weapons
         private static bool IsLocalPlayer(PlayerControllerB player)
         {
             if (player == null) return false;
-            var roundManager = StartOfRound.Instance;
+            var round = StartOfRound.Instance;
             var network = GameNetworkManager.Instance;
             var local = (network != null ? network.localPlayerController : null) ??
-                        (roundManager != null ? roundManager.localPlayerController : null);
+                        (round != null ? round.localPlayerController : null);
             return ReferenceEquals(player, local);
         }
 

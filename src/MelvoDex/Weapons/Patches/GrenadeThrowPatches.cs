@@ -405,7 +405,7 @@ internal static class GrenadeThrowPatches
         state.Stow = BetterArmory.Interactive.HeldItemStowService.Begin(
             player,
             StowReason,
-            timeoutSeconds: 14f,
+            timeoutSeconds: ThrowHoldRules.StowTimeoutSeconds,
             disableItemActions: true,
             force: true,
             silent: true);
@@ -582,8 +582,8 @@ internal static class GrenadeThrowPatches
     private static void StartThrowClip(LocalThrow state)
     {
         var player = state.Player;
-        var testIndependent = ArmVisibilityOwner.DecideFor(player);
-        if (testIndependent.ThrowUsesBodyGesture)
+        var decision = ArmVisibilityOwner.DecideFor(player);
+        if (decision.ThrowUsesBodyGesture)
         {
             state.BodyGesture = true;
             StartBodyPresentation(state, "DebugTools third person");
@@ -644,7 +644,7 @@ internal static class GrenadeThrowPatches
     private static float BodyThrowSeconds(ThrowableThirdPersonPresentation? body) =>
         ThrowableBodyThrowRules.RestoreSeconds(
             body != null ? ThrowableBodyRelease.Pack : ThrowableBodyRelease.Vanilla,
-            1.16f);
+            ThrowHoldRules.VanillaThrowSeconds);
 
     /// <summary>
     /// Tells the arm visibility owner that a local throw starts or ends.
@@ -715,16 +715,16 @@ internal static class GrenadeThrowPatches
             return;
         }
 
-        var claim = PackFor(state.Kind);
+        var pack = PackFor(state.Kind);
         // The warning is logged once per pack.
-        if (claim.ThrowTriggerWarned)
+        if (pack.ThrowTriggerWarned)
         {
             return;
         }
 
-        claim.ThrowTriggerWarned = true;
+        pack.ThrowTriggerWarned = true;
         Plugin.Log?.LogWarning(
-            $"{claim.LogPrefix} throw controller rejected trigger " +
+            $"{pack.LogPrefix} throw controller rejected trigger " +
             "'ZENRIRIX_Molotov_Throw'; the arms stay in Draw/Hold " +
             "until the throw ends, the release is unchanged.");
     }
@@ -739,18 +739,18 @@ internal static class GrenadeThrowPatches
             return;
         }
 
-        var claim = PackFor(state.Kind);
+        var pack = PackFor(state.Kind);
         var animator = state.Player.playerBodyAnimator;
-        var layer = animator != null && !string.IsNullOrEmpty(claim.ArmsLayerName)
-            ? animator.GetLayerIndex(claim.ArmsLayerName)
+        var layer = animator != null && !string.IsNullOrEmpty(pack.ArmsLayerName)
+            ? animator.GetLayerIndex(pack.ArmsLayerName)
             : -1;
         if (layer < 0)
         {
-            if (!claim.ArmsLayerWarned)
+            if (!pack.ArmsLayerWarned)
             {
-                claim.ArmsLayerWarned = true;
+                pack.ArmsLayerWarned = true;
                 Plugin.Log?.LogWarning(
-                    $"{claim.LogPrefix} arms layer '{claim.ArmsLayerName}' not found; the throw " +
+                    $"{pack.LogPrefix} arms layer '{pack.ArmsLayerName}' not found; the throw " +
                     "holds without pinning its pose.");
             }
 
@@ -1011,8 +1011,8 @@ internal static class GrenadeThrowPatches
         // A first-person throw switches to the body gesture when the view asks for it.
         if (state.InteractionHandle.IsValid)
         {
-            var claim = ArmVisibilityOwner.DecideFor(player);
-            if (claim.ThrowUsesBodyGesture)
+            var decision = ArmVisibilityOwner.DecideFor(player);
+            if (decision.ThrowUsesBodyGesture)
             {
                 HandThrowToBodyGesture(state);
             }
@@ -1267,9 +1267,9 @@ internal static class GrenadeThrowPatches
 
     private static ThrowTiming TimingFor(ThrowableKind kind)
     {
-        var claim = PackFor(kind);
-        TryLoadManifest(claim);
-        return claim.Timing;
+        var pack = PackFor(kind);
+        TryLoadManifest(pack);
+        return pack.Timing;
     }
 
     /// <summary>
@@ -1297,8 +1297,8 @@ internal static class GrenadeThrowPatches
         out InteractionAnimationHandle handle)
     {
         handle = InteractionAnimationHandle.Empty;
-        var claim = PackFor(kind);
-        if (!EnsurePackRegistered(claim))
+        var pack = PackFor(kind);
+        if (!EnsurePackRegistered(pack))
         {
             return false;
         }
@@ -1306,14 +1306,14 @@ internal static class GrenadeThrowPatches
         if (LCInteractionAnimationAPI.TryStartInteraction(new InteractionAnimationRequest
             {
                 Player = player,
-                PackId = claim.PackId,
-                InteractionId = claim.InteractionId,
+                PackId = pack.PackId,
+                InteractionId = pack.InteractionId,
             }, out handle, out var error))
         {
             return true;
         }
 
-        Plugin.Log?.LogWarning($"{claim.LogPrefix} retargeted throw could not start: {error}");
+        Plugin.Log?.LogWarning($"{pack.LogPrefix} retargeted throw could not start: {error}");
         return false;
     }
 
@@ -1472,8 +1472,8 @@ internal static class GrenadeThrowPatches
             return false;
         }
 
-        var idle = MolotovContentAssets.LoadAnimationClip(clips.Draw);
-        if (idle == null)
+        var drawClip = MolotovContentAssets.LoadAnimationClip(clips.Draw);
+        if (drawClip == null)
         {
             failureReason = $"clip '{clips.Draw}' (firstPersonClips.draw) is not in the bundle";
             return false;
@@ -1485,8 +1485,8 @@ internal static class GrenadeThrowPatches
             return false;
         }
 
-        var clip = MolotovContentAssets.LoadAnimationClip(clips.Throw);
-        if (clip == null)
+        var throwClip = MolotovContentAssets.LoadAnimationClip(clips.Throw);
+        if (throwClip == null)
         {
             failureReason = $"clip '{clips.Throw}' (firstPersonClips.throw) is not in the bundle";
             return false;
@@ -1495,10 +1495,10 @@ internal static class GrenadeThrowPatches
         // The draw clip's length and the throw clip's length, together with the manifest's release
         // second, must fit the hold rules, or the manifest is refused.
         if (!ThrowHoldRules.TryResolveClipTiming(
-                idle.length, clip.length, clips.ThrowReleaseSeconds,
-                0.7f, out timing))
+                drawClip.length, throwClip.length, clips.ThrowReleaseSeconds,
+                MolotovRules.IgniteSeconds, out timing))
         {
-            failureReason = $"clip lengths do not fit (draw {idle.length:F3} s, throw {clip.length:F3} s, " +
+            failureReason = $"clip lengths do not fit (draw {drawClip.length:F3} s, throw {throwClip.length:F3} s, " +
                             $"firstPersonClips.throwReleaseSeconds {clips.ThrowReleaseSeconds:F3} s)";
             return false;
         }
@@ -1522,7 +1522,7 @@ internal static class GrenadeThrowPatches
         {
             // Max keeps a longer upper-body emote that is already running from being cut short to
             // 1.16 s.
-            player!.doingUpperBodyEmote = Mathf.Max(player.doingUpperBodyEmote, 1.16f);
+            player!.doingUpperBodyEmote = Mathf.Max(player.doingUpperBodyEmote, ThrowHoldRules.VanillaThrowSeconds);
             animator.SetTrigger(VanillaThrowState);
             // On an animator with no layer 3, only the trigger fires.
             if (animator.layerCount <= UpperBodyEmotesLayer)
@@ -1670,7 +1670,7 @@ internal static class GrenadeThrowPatches
         // A ticket lives 10.98 s from the moment the server accepts the start. A release checked
         // after ExpiresAt is refused, and no projectile spawns on any peer.
         ServerTickets[playerNetworkObjectId] = new ServerThrowTicket(
-            throwId, kind, Time.time + 10.98f);
+            throwId, kind, Time.time + ThrowHoldRules.TicketLifetimeSeconds);
         // The host's own throw is played by its local routine. Only a client's throw is presented
         // remotely on the host.
         if (player != GameNetworkManager.Instance?.localPlayerController)
@@ -2221,13 +2221,13 @@ internal static class GrenadeThrowPatches
         // Remote beats run 0.28 s behind the local timings, measured from the start of this
         // routine. Example: Lighter 0.5 s and Ignite 1.0 s give the lighter sound at 0.78 s and
         // the arm sound at 1.28 s of elapsed time.
-        var lighterSoundAt = 0.28f + timing.Lighter;
-        var armSoundAt = 0.28f + timing.Ignite;
+        var lighterSoundAt = ThrowHoldRules.StowSeconds + timing.Lighter;
+        var armSoundAt = ThrowHoldRules.StowSeconds + timing.Ignite;
         var itemSlot = player.currentItemSlot;
         var stow = BetterArmory.Interactive.HeldItemStowService.Begin(
             player,
             StowReason,
-            timeoutSeconds: 14f,
+            timeoutSeconds: ThrowHoldRules.StowTimeoutSeconds,
             disableItemActions: false,
             force: true,
             silent: true);
@@ -2247,7 +2247,7 @@ internal static class GrenadeThrowPatches
                 // can no longer be presented, or when the player climbs, enters a special
                 // interaction or switches slot. It also ends after 11.78 s of elapsed time.
                 if (presentation.Superseded || !IsPresentable(player) || LooksCancelled(player, itemSlot)
-                    || elapsed >= 11.78f)
+                    || elapsed >= ThrowHoldRules.RemotePresentationTimeoutSeconds)
                 {
                     yield break;
                 }
