@@ -744,20 +744,27 @@ namespace BetterArmory
             }
 
             string key = path.Substring(prefix.Length).Trim();
-            // Binding paths name the top-row digits "1".."9" and "0", not "Digit1".."Digit9", so a
-            // literal parse would throw away exactly the digit bindings.
-            if (key.Length == 1 && key[0] >= '1' && key[0] <= '9')
+            Key? digit = TopRowDigitKey(key);
+            if (digit.HasValue)
             {
-                // This relies on Digit1..Digit9 being consecutive in the Key enum. For example,
-                // "3" gives Digit1 + 2 = Digit3. "0" is handled on its own below.
-                return (Key)((int)Key.Digit1 + (key[0] - '1'));
-            }
-            if (key == "0")
-            {
-                return Key.Digit0;
+                return digit;
             }
             // Names that fail to parse give null and reserve nothing.
             return Enum.TryParse<Key>(key, true, out var parsed) ? parsed : (Key?)null;
+        }
+
+        // Binding paths and the grenade key name the top-row digits "1".."9" and "0", not
+        // "Digit1".."Digit9", so a literal parse would throw away exactly the digit keys. Null for
+        // any other text.
+        private static Key? TopRowDigitKey(string name)
+        {
+            if (name.Length == 1 && name[0] >= '1' && name[0] <= '9')
+            {
+                // This relies on Digit1..Digit9 being consecutive in the Key enum. For example,
+                // "3" gives Digit1 + 2 = Digit3. "0" is handled on its own below.
+                return (Key)((int)Key.Digit1 + (name[0] - '1'));
+            }
+            return name == "0" ? Key.Digit0 : (Key?)null;
         }
 
         private static void ReserveKey(System.Collections.Generic.HashSet<Key> used, Key? key)
@@ -990,9 +997,10 @@ namespace BetterArmory
             // A single digit names the top-row digit key. Other numeric text is never read as an
             // enum value.
             string trimmedName = keyName.Trim();
-            if (trimmedName.Length == 1 && trimmedName[0] >= '0' && trimmedName[0] <= '9')
+            Key? digit = TopRowDigitKey(trimmedName);
+            if (digit.HasValue)
             {
-                return trimmedName[0] == '0' ? Key.Digit0 : (Key)((int)Key.Digit1 + (trimmedName[0] - '1'));
+                return digit;
             }
             // Enum names are tried next, ignoring case. The switch below handles the "caps" alias
             // and trimmed input.
